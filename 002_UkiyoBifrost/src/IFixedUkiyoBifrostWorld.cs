@@ -1,0 +1,9 @@
+namespace UkiyoBifrost
+{
+    public interface IFixedUkiyoBifrostWorld
+    {
+        UkiyoBifrostWorld UkiyoBifrostWorld { get; }
+
+        void RegisterRPCs();
+    }
+}

@@ -1,0 +1,9 @@
+namespace ZalvaNor.Belvora.Licensee
+{
+    /// <summary>
+    /// Empty placeholder type with no members.
+    /// </summary>
+    public class LicenseeLicense
+    {
+    }
+}

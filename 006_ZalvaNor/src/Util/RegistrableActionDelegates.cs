@@ -1,0 +1,9 @@
+using System;
+
+namespace ZalvaNor.Util {
+    public static class RegistrableActionDelegates {
+        
+        public delegate void EnqueueOnMainThreadDelegate(Action action);
+        public static EnqueueOnMainThreadDelegate EnqueueOnMainThread;
+    }
+}

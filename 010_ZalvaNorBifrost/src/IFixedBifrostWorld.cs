@@ -1,0 +1,7 @@
+namespace ZalvaNor.Bifrost
+{
+    public interface IFixedBifrostWorld
+    {
+        BifrostWorld BifrostWorld { get; }
+    }
+}

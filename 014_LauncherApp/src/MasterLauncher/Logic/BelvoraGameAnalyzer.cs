@@ -1,0 +1,218 @@
+using ZalvaNor.Belvora.Session;
+using ZalvaNor.Belvora.User;
+using ZalvaNor.Serialization;
+using LauncherApp;
+using MasterLauncher.Logic.Plotting;
+using System.Collections.Generic;
+using System;
+using ZalvaNor.Util;
+using System.Globalization;
+using System.Threading;
+using System.Threading.Tasks;
+using System.IO;
+using PuppeteerSharp;
+
+namespace MasterLauncher.Logic
+{
+    /// <summary>
+    /// Generates PDFs for queued sessions one at a time on a single background thread. Per-player
+    /// failures are logged and skipped.
+    /// </summary>
+    public class BelvoraGameAnalyzer
+    {
+        private SerializerManager _serializerManager;
+
+        private List<byte[]> _serializedSessionToGeneratePDFsFor = new List<byte[]>();
+        private SmartReadWriteLock _sessionListLock = new SmartReadWriteLock(System.Threading.LockRecursionPolicy.NoRecursion);
+        private SmartReadWriteLock _startThreadLock = new SmartReadWriteLock(System.Threading.LockRecursionPolicy.NoRecursion);
+        private Thread _pdfGeneratorThread;
+
+        public BelvoraGameAnalyzer(SerializerManager serializerManager)
+        {
+            _serializerManager = serializerManager;
+        }
+
+        public void GeneratePDFs(byte[] serializedSession)
+        {
+            _sessionListLock.ExecuteWithWriteLock(() =>
+            {
+                _serializedSessionToGeneratePDFsFor.Add(serializedSession);
+            });
+
+            _startThreadLock.ExecuteWithWriteLock(() =>
+            {
+                //We have to serialize all calls to this method, otherwise there can be multiple threads working on plots for the same game
+                if (_pdfGeneratorThread != null) return;
+
+                
+                _pdfGeneratorThread = new Thread(GeneratePlotsForNextSession);
+                _pdfGeneratorThread.Start();
+            });
+
+        }
+
+        private void GeneratePlotsForNextSession()
+        {
+            var serializedSession = _sessionListLock.ExecuteWithWriteLock<byte[]>(() =>
+            {
+                // Always called with at least one queued item. GeneratePDFs enqueues before
+                // starting, and HandleSessionDone recurses only when the list is non-empty.
+                byte[] serializedSession = _serializedSessionToGeneratePDFsFor[0];
+                _serializedSessionToGeneratePDFsFor.RemoveAt(0);
+
+                return serializedSession;
+            });
+
+            if (serializedSession == null || serializedSession.Length == 0)
+            {
+                Util.Log.LogError("[BelvoraGameAnalyzer] Unable to analyse empty session!");
+                HandleSessionDone();
+            }
+            else
+            {
+                try
+                {
+                    _serializerManager.GetSerializer<BelvoraSession>().DeserializeValueWithNames(serializedSession, 0, out BelvoraSession session);
+                    if (session.Game != GameType.HUXLEY_1)
+                    {
+                        Util.Log.LogError($"[BelvoraGameAnalyzer] Session with unexpected game type found: {session.Game}");
+                        HandleSessionDone();
+                        return;
+                    }
+                    // Wait blocks this dedicated thread until every player PDF is done, which
+                    // keeps sessions strictly sequential.
+                    GeneratePDFsForHuxley1(session).Wait();
+
+                }
+                catch (Exception e)
+                {
+                    Util.Log.LogError($"[BelvoraGameAnalyzer] An error occured when deserializing the session for PDF generation: {e}");
+                    HandleSessionDone();
+                }
+            }
+        }
+        
+        private async Task GeneratePDFsForHuxley1(BelvoraSession session)
+        {
+            // Invariant culture keeps number formatting in the generated plots independent of the
+            // machine's locale.
+            System.Threading.Thread.CurrentThread.CurrentCulture = System.Globalization.CultureInfo.InvariantCulture;
+
+
+            LaunchOptions options = new LaunchOptions()
+            {
+                Headless = true,
+            };
+
+
+            Util.Log.LogInfo("Downloading chromium");
+
+            try
+            {
+                // Fetches the pinned browser revision before launching. If this fails, the session
+                // produces no PDFs at all.
+                await new BrowserFetcher().DownloadAsync(706915);
+            } catch(Exception e)
+            {
+                Util.Log.LogError(
+                    $"[BelvoraGameAnalyzer] There was an error when downloading chromium/finding chromium on PC: {e}");
+                return;
+            }
+
+            Util.Log.LogInfo("Generating HTML to inject");
+            foreach (PlayerInSession player in session.Players)
+            {
+                try
+                {
+
+                    // Every player writes to the same relative HTML file, which is overwritten
+                    // each time. This only works because players are handled one after another.
+                    string htmlPath = GenerateHux1Plot(player, session);
+
+                    // A new browser is launched per player, so one player's failure does not
+                    // affect the next.
+                    using (Browser browser = await Puppeteer.LaunchAsync(options))
+                    using (Page page = await browser.NewPageAsync())
+                    {
+                        StreamReader sr = new StreamReader(htmlPath);
+                        string injectedHTML = sr.ReadToEnd();
+                        sr.Close();
+
+                        ViewPortOptions customVisualViewport = new ViewPortOptions();
+                        // The viewport is roughly A4 in pixels at 96 DPI, namely 794 by 1122,
+                        // rendered in landscape.
+                        customVisualViewport.Width = 794;
+                        customVisualViewport.Height = 1122;
+                        customVisualViewport.IsLandscape = true;
+
+                        await page.SetViewportAsync(customVisualViewport);
+                        await page.SetContentAsync(injectedHTML);
+
+                        var html = await page.GetContentAsync();
+
+                        PdfOptions options1 = new PdfOptions
+                        {
+                            Format = PuppeteerSharp.Media.PaperFormat.A4,
+                            Landscape = true,
+                            PrintBackground = true,
+                            PageRanges = "1-7",
+                        };
+
+                        (string outPath, string outputFileName) = MasterLauncherApp.PathFinder.GetTargetDirectoryAndFileNameForBelvoraPDF(session.SessionTimings.SessionStartTime, player);
+
+                        if (!Directory.Exists(outPath))
+                        {
+                            Directory.CreateDirectory(outPath);
+                        }
+
+                        // Plain concatenation, so outPath must end with a directory separator.
+                        string fullOutPath = outPath + outputFileName;
+
+                        Util.Log.LogInfo("[BelvoraGameAnalyzer] Generating PDF in: " + fullOutPath);
+                        await page.PdfAsync(fullOutPath, options1);
+                    }
+                }
+                catch (Exception pdfException)
+                {
+                    Util.Log.LogError($"[BelvoraGameAnalyzer] There was an error when generating the Belvora analysis PDF for player {player.User.UserID} {player.User.UserName} :{pdfException}");
+                }
+                
+            }
+            Util.Log.LogInfo("[BelvoraGameAnalyzer] All player PDFs exported");
+        }
+
+        private string GenerateHux1Plot(PlayerInSession targetPlayer, BelvoraSession session)
+        {
+            var builder = new Huxley1PlotBuilder(targetPlayer, session,
+                MasterLauncherApp.PathFinder.PathToPlottingData);
+            var outPath = "BelvoraGameAnalysis.html";
+
+            builder.WriteHtmlToPath(outPath);
+
+            return outPath;
+        }
+
+        private void HandleSessionDone()
+        {
+            _startThreadLock.ExecuteWithWriteLock(() =>
+            {
+                var hadAnymoreSessions = _sessionListLock.ExecuteWithReadLock(() =>
+                {
+                    return _serializedSessionToGeneratePDFsFor.Count == 0;
+                });
+                // True means the queue is empty, despite the name. The thread is then released so
+                // the next GeneratePDFs starts a new one.
+                if (hadAnymoreSessions)
+                {
+                    _pdfGeneratorThread = null;
+                }
+                else
+                {
+                    // Recursion continues on the same thread while holding _startThreadLock. A
+                    // GeneratePDFs call racing this waits, and its session is picked up here.
+                    GeneratePlotsForNextSession();
+                }
+            });
+        }
+    }
+}
