@@ -5,7 +5,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Threading;
 
-namespace ZalvaNor.ZalvaNor.Settings
+namespace ZalvaNor.Settings
 {
     /// <summary>
     /// Queues settings-file rewrites and applies them one at a time on a single background thread.
