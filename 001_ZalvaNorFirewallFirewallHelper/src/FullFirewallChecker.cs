@@ -27,7 +27,7 @@ namespace ZalvaNor.Firewall.FirewallHelper
 
         public FullFirewallChecker(string launcherDirectory, bool isSettingUpForMasterLauncher)
         {
-            _pathFinder = new PathFinder(ClientVersion.VR, launcherDirectory);
+            _pathFinder = new PathFinder(33533, launcherDirectory);
 
             SetUpFirewallHelpers(launcherDirectory, isSettingUpForMasterLauncher);
         }

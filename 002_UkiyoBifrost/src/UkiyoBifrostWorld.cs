@@ -67,6 +67,8 @@ namespace UkiyoBifrost
         /// </summary>
         public BelvoraStream BelvoraStream { get; }
 
+        private int _connectActionInvoked;
+
         /// <summary>
         /// Creates a new <see cref="UkiyoBifrostWorld"/> instance with the given <paramref name="worldName"/>. Note: To establish connections see <see cref="StartServer"/> or <see cref="ConnectToLauncher"/>.
         /// </summary>
@@ -126,36 +128,38 @@ namespace UkiyoBifrost
             if (Network.IsMasterClient)
                 return;
             
+            _connectActionInvoked = 0;
             Network.ConnectToServer(serverIp, serverPort, false, 11002, true);
 
-            // If the connection is already up once ConnectToServer returns, the matching action is
-            // invoked at once, on the calling thread.
+            // A single-use listener fires the action the first time MasterClient reaches
+            // Connected. It is registered before the state is read, so a Connected that comes in
+            // between is not missed. Later reconnects do not fire it again unless
+            // ConnectToLauncher is called again.
+            if (toMasterLauncher)
+                Network.MasterClient.ConnectionStateChangedEvents.Listener.RegisterSingleUseListener(BifrostClient.ConnectionStatus.Connected, OnConnectToMasterLauncher);
+            else
+                Network.MasterClient.ConnectionStateChangedEvents.Listener.RegisterSingleUseListener(BifrostClient.ConnectionStatus.Connected, OnConnectToClientLauncher);
+
+            // If the connection is already up, the matching action is invoked at once, on the
+            // calling thread; the callbacks let the action run only once.
             if (Network.MasterClient.ConnectionState == BifrostClient.ConnectionStatus.Connected)
             {
                 if (toMasterLauncher)
-                    ConnectToMasterLauncherAction.Invoke();
+                    OnConnectToMasterLauncher();
                 else
-                    ConnectToClientLauncherAction.Invoke();
-            }
-            else
-            {
-                // Otherwise a single-use listener fires the action the first time MasterClient
-                // reaches Connected. Later reconnects do not fire it again unless
-                // ConnectToLauncher is called again.
-                if (toMasterLauncher)
-                    Network.MasterClient.ConnectionStateChangedEvents.Listener.RegisterSingleUseListener(BifrostClient.ConnectionStatus.Connected, OnConnectToMasterLauncher);
-                else
-                    Network.MasterClient.ConnectionStateChangedEvents.Listener.RegisterSingleUseListener(BifrostClient.ConnectionStatus.Connected, OnConnectToClientLauncher);
+                    OnConnectToClientLauncher();
             }
         }
 
         private void OnConnectToMasterLauncher()
         {
+            if (System.Threading.Interlocked.Exchange(ref _connectActionInvoked, 1) != 0) return;
             ConnectToMasterLauncherAction.Invoke();
         }
 
         private void OnConnectToClientLauncher()
         {
+            if (System.Threading.Interlocked.Exchange(ref _connectActionInvoked, 1) != 0) return;
             ConnectToClientLauncherAction.Invoke();
         }
 
@@ -225,7 +229,7 @@ namespace UkiyoBifrost
         
         private void DeregisterListener()
         {            
-            HandShaker.NewClientToUkiyoAction.Listener.RegisterMasterListener(OnNewClientToUkiyo);
+            HandShaker.NewClientToUkiyoAction.Listener.DeregisterMasterListener(OnNewClientToUkiyo);
         }
     }
 }

@@ -73,7 +73,7 @@ namespace Updater {
                     // The rules are set up only when they are out of date and the user presses OK.
                     // Any exception in this method is logged and the install still goes on to
                     // start the launcher.
-                    if(MessageBoxWrapper.ShowOkCancel("In order to use the software, it needs to be allowed access through the firewall. Admin rights are requested once to add those rules for the Windows firewall. Press OK to continue or Cancel to abort.", "FIREWALL SETUP") == MessageBoxWrapperResult.OK)
+                    if(MessageBoxWrapper.ShowOkCancel("In order to use the software, it needs to be allowed access through the firewall. Admin rights are requested once to add those rules for the Windows firewall. Press OK to continue or Cancel to abort.", "FIREWALL SETUP") == MessageBoxWrapperResult.Ok)
                     {
                         firewallChecker.SetUpFirewall();
                     }

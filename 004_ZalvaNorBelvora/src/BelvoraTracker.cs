@@ -163,7 +163,14 @@ namespace ZalvaNor.Belvora
         }
         public void AddSessionRestore(DateTime dateTime)
         {
-            _lock.ExecuteWithWriteLock(() => BelvoraSession.SessionTimings.SessionRestore.Add(dateTime));    
+            _lock.ExecuteWithWriteLock(() =>
+            {
+                if (BelvoraSession.SessionTimings == null)
+                {
+                    CreateSessionTime();
+                }
+                BelvoraSession.SessionTimings.SessionRestore.Add(dateTime);
+            });    
         }
         /// <summary>
         /// This sets a session property if not null. 
@@ -210,7 +217,14 @@ namespace ZalvaNor.Belvora
 
         public void SetSessionModifiedTime(DateTime updateUtcTime)
         {
-            _lock.ExecuteWithWriteLock(() =>  BelvoraSession.SessionTimings.SessionModifiedTime = updateUtcTime);
+            _lock.ExecuteWithWriteLock(() =>
+            {
+                if (BelvoraSession.SessionTimings == null)
+                {
+                    CreateSessionTime();
+                }
+                BelvoraSession.SessionTimings.SessionModifiedTime = updateUtcTime;
+            });
         }
 
         public void SetTeleportState(bool isTeleportSession)
@@ -982,9 +996,8 @@ namespace ZalvaNor.Belvora
         public byte[] GetSerializedSessionForRestoring()
         {
             var restoreSession = GetSessionForRestoring();
-            // This uses SerializeValue, not the named variant used by SerializeBelvoraSession and
-            // read by DeserializeBelvoraSession and UpdateSession.
-            return _lock.ExecuteWithReadLock(() => _belvoraSerializer.SerializeValue(restoreSession));
+            // Written with names, as SerializeBelvoraSession; the clients read it with DeserializeValueWithNames.
+            return _lock.ExecuteWithReadLock(() => _belvoraSerializer.SerializeValueWithNames(restoreSession));
         }
     }
 }

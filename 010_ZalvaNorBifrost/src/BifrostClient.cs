@@ -2,7 +2,6 @@ using ZalvaNor.Bifrost.Channel;
 using ZalvaNor.Crypto;
 using ZalvaNor.Serialization;
 using ZalvaNor.Util;
-using ZalvaNor.Util.Extensions;
 using System;
 using System.Net;
 using System.Net.NetworkInformation;
@@ -28,6 +27,7 @@ namespace ZalvaNor.Bifrost
         private readonly BifrostChannel _unreliableChannel;
         private readonly Socket _localUdpServerSocket;
         private bool _wasHandshakeCompleted;
+        private bool _wasVersionCheckAccepted;
 
         /// <summary>
         /// The IP-Address of the remote peer.
@@ -115,6 +115,10 @@ namespace ZalvaNor.Bifrost
             {
                 newState = ConnectionStatus.Connecting;
             }
+            else if (_reliableChannel.ConnectionState == ConnectionStatus.Connected && _wasVersionCheckAccepted)
+            {
+                newState = ConnectionStatus.AuthenticatedWithServer;
+            }
             else if (_reliableChannel.ConnectionState == ConnectionStatus.Connected)
             {
                 newState = ConnectionStatus.Handshaking;
@@ -149,6 +153,16 @@ namespace ZalvaNor.Bifrost
             // The flag is set before UpdateState so the recomputation can move from Handshaking to
             // Connecting or Connected.
             _wasHandshakeCompleted = true;
+            UpdateState();
+        }
+
+        /// <summary>
+        /// Call this method to inform the client that the remote server accepted our versions.
+        /// The remaining handshakers run after this, so it comes before <see cref="HandshakeCompleted"/>.
+        /// </summary>
+        public void VersionCheckAccepted()
+        {
+            _wasVersionCheckAccepted = true;
             UpdateState();
         }
 
@@ -522,6 +536,10 @@ namespace ZalvaNor.Bifrost
             /// Client is currently performing the initial handshake.
             /// </summary>
             Handshaking,
+            /// <summary>
+            /// The remote server accepted the version check; the remaining handshakers are still running.
+            /// </summary>
+            AuthenticatedWithServer,
             /// <summary>
             /// Client is currently establishing TCP and UDP connection.
             /// </summary>

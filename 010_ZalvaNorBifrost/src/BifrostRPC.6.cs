@@ -1,6 +1,5 @@
 #region Using Directives
 
-using ZalvaNor.Network;
 using ZalvaNor.Serialization;
 using ZalvaNor.Bifrost;
 

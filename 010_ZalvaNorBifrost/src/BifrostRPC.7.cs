@@ -1,6 +1,5 @@
 using System;
 using ZalvaNor.Serialization;
-using Jormungandr.Message;
 
 // ReSharper disable once CheckNamespace
 namespace ZalvaNor.Bifrost

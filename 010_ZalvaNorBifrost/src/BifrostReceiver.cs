@@ -51,7 +51,7 @@ namespace ZalvaNor.Bifrost
             length -= MESSAGE_FIELD_LENGTH;
 
             // While the handshake is not finished, these messages are buffered whole and replayed once it completes
-            if (sender.ConnectionState < BifrostClient.ConnectionStatus.HandshakeSuccessful && (UInt16)message >= 100)
+            if (sender.ConnectionState < BifrostClient.ConnectionStatus.Connecting && (UInt16)message >= 100)
             {
                 AddBufferedHandshakeMessage(sender, message, content, index - MESSAGE_FIELD_LENGTH - MESSAGE_FIELD_LENGTH, length + MESSAGE_FIELD_LENGTH + MESSAGE_FIELD_LENGTH);
                 return;

@@ -3,7 +3,6 @@ using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 using ZalvaNor.Util;
-using Jormungandr.Message;
 
 // ReSharper disable once CheckNamespace
 namespace ZalvaNor.Bifrost
@@ -196,7 +195,7 @@ namespace ZalvaNor.Bifrost
             {
                 handler = TcpServer.EndAccept(ar);
             }
-            catch (ObjectDisposedException)
+            catch (Exception e) when (e is ObjectDisposedException || e is SocketException)
             {
                 _allDone.Set();
                 return;

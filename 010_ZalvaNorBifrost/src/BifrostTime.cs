@@ -98,7 +98,7 @@ namespace ZalvaNor.Bifrost
                 if (TimeOnStartUp == DateTime.MinValue)
                 {
                     Log.LogWarning("[BifrostTime] (" + BifrostWorld.WorldName + ") TimeOnStartup has not been set.");
-                    return 0;
+                    return 0u;
                 }
                 // The cast to uint truncates to whole milliseconds. The uint range covers about
                 // 49.7 days of uptime.

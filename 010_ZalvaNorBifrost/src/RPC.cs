@@ -308,7 +308,7 @@ namespace ZalvaNor.Bifrost
                     
                 }
             }
-            Util.Log.LogInfo(output);
+            ZalvaNor.Util.Log.LogInfo(output);
         }
 
         /// <summary>
@@ -363,7 +363,7 @@ namespace ZalvaNor.Bifrost
                 {
                     if (assembly.FullName.Contains(assemblyPrefix))
                     {
-                        Util.Log.LogInfo("[RPC] Loaded RPC assembly: " + assembly.FullName);
+                        ZalvaNor.Util.Log.LogInfo("[RPC] Loaded RPC assembly: " + assembly.FullName);
                         break;
                     }
                 }
@@ -413,7 +413,7 @@ namespace ZalvaNor.Bifrost
             var info1Parameters = info1.GetParameters();
             var info2Parameters = info2.GetParameters();
 
-            returnValue = Math.Sign(info1Parameters.Length - info2Parameters.Length);
+            returnValue = System.Math.Sign(info1Parameters.Length - info2Parameters.Length);
             if (returnValue != 0)
             {
                 return returnValue;

@@ -111,7 +111,7 @@ namespace UkiyoBifrost.Components
         [RPC]
         private void OnAcceptGameVersion(BifrostClient sender, LauncherLicense launcherLicense, List<string> settings, Vector3 offset)
         {
-            if (LicenseManager.ValidateGameLicense(UkiyoBifrostWorld.SerializerManager, launcherLicense, UkiyoBifrostWorld.GameType, UkiyoBifrostWorld.GameVersion) != LicenseManager.LicenseStatus.Valid)
+            if (LicenseManager.ValidateGameLicense(UkiyoBifrostWorld.SerializerManager, launcherLicense, UkiyoBifrostWorld.GameType, UkiyoBifrostWorld.GameVersion) != LicenseManager.LicenseStatus.LicenseValid)
             {
                 _rpcHandShakeResult.SendToMasterClient((byte)HandShakeResult.LicenseError);
                 HandShakeResultAction.BeginInvoke(HandShakeResult.LicenseError);

@@ -43,31 +43,31 @@ namespace ZalvaNor.Belvora.Serialization {
             serializerManager.AddAutoConverter<UserType, byte>((type) => (byte) type, (type) => (UserType) type);
             
             // Serializers
-            serializerManager.SetSerializer(new GenericSerializer<GameLicense>(serializerManager, SerializedType.GameLicense, true));
+            serializerManager.SetSerializer(new GenericSerializer<GameLicense>(serializerManager, SerializedType.BelvoraGameLicense, true));
             // Launcher licenses use their own serializer; every other type uses GenericSerializer.
             serializerManager.SetSerializer(new LauncherLicenseSerializer(serializerManager));
-            serializerManager.SetSerializer(new GenericSerializer<CollectibleItem>(serializerManager, SerializedType.CollectibleItem, true));
-            serializerManager.SetSerializer(new GenericSerializer<Achievement.Achievement>(serializerManager, SerializedType.Achievement, true));
-            serializerManager.SetSerializer(new GenericSerializer<UserDetails>(serializerManager, SerializedType.UserDetails, true));
-            serializerManager.SetSerializer(new GenericSerializer<AvatarPart>(serializerManager, SerializedType.AvatarPart, true));
-            serializerManager.SetSerializer(new GenericSerializer<AvatarAccessory>(serializerManager, SerializedType.AvatarAccessory, true));
-            serializerManager.SetSerializer(new GenericSerializer<ClientSoftware>(serializerManager, SerializedType.ClientSoftware, true));
-            serializerManager.SetSerializer(new GenericSerializer<ClientHardware>(serializerManager, SerializedType.ClientHardware, true));
+            serializerManager.SetSerializer(new GenericSerializer<CollectibleItem>(serializerManager, SerializedType.BelvoraCollectibleItem, true));
+            serializerManager.SetSerializer(new GenericSerializer<Achievement.Achievement>(serializerManager, SerializedType.BelvoraAchievement, true));
+            serializerManager.SetSerializer(new GenericSerializer<UserDetails>(serializerManager, SerializedType.BelvoraUserDetails, true));
+            serializerManager.SetSerializer(new GenericSerializer<AvatarPart>(serializerManager, SerializedType.BelvoraAvatarPart, true));
+            serializerManager.SetSerializer(new GenericSerializer<AvatarAccessory>(serializerManager, SerializedType.BelvoraAvatarAccessory, true));
+            serializerManager.SetSerializer(new GenericSerializer<ClientSoftware>(serializerManager, SerializedType.BelvoraClientSoftware, true));
+            serializerManager.SetSerializer(new GenericSerializer<ClientHardware>(serializerManager, SerializedType.BelvoraClientHardware, true));
             serializerManager.SetSerializer(new GenericSerializer<BelvoraClient>(serializerManager, SerializedType.BelvoraClient, true));
-            serializerManager.SetSerializer(new GenericSerializer<PlayerClientUsage>(serializerManager, SerializedType.PlayerClientUsage, true));
+            serializerManager.SetSerializer(new GenericSerializer<PlayerClientUsage>(serializerManager, SerializedType.BelvoraPlayerClientUsage, true));
             serializerManager.SetSerializer(new GenericSerializer<BelvoraUser>(serializerManager, SerializedType.BelvoraUser, true));
             serializerManager.SetSerializer(new GenericSerializer<BelvoraAvatar>(serializerManager, SerializedType.BelvoraAvatar, true));
             // Each SerializedType tag identifies its type in the binary stream, so a tag must stay
             // unique and unchanged once data using it has been stored.
-            serializerManager.SetSerializer(new GenericSerializer<LoggedSceneTime>(serializerManager, SerializedType.LoggedSceneTime, true));
-            serializerManager.SetSerializer(new GenericSerializer<SessionTimings>(serializerManager, SerializedType.SessionTimings, true));
+            serializerManager.SetSerializer(new GenericSerializer<LoggedSceneTime>(serializerManager, SerializedType.BelvoraLoggedSceneTime, true));
+            serializerManager.SetSerializer(new GenericSerializer<SessionTimings>(serializerManager, SerializedType.BelvoraSessionTime, true));
             serializerManager.SetSerializer(new GenericSerializer<BelvoraHint>(serializerManager, SerializedType.BelvoraHint, true));
             serializerManager.SetSerializer(new GenericSerializer<BelvoraScore>(serializerManager, SerializedType.BelvoraScore, true));
-            serializerManager.SetSerializer(new GenericSerializer<SpeechEvent>(serializerManager, SerializedType.SpeechEvent, true));
-            serializerManager.SetSerializer(new GenericSerializer<Movement>(serializerManager, SerializedType.Movement, true));
-            serializerManager.SetSerializer(new GenericSerializer<PlayerPersonality>(serializerManager, SerializedType.PlayerPersonality, true));
-            serializerManager.SetSerializer(new GenericSerializer<InteractionEvent>(serializerManager, SerializedType.InteractionEvent, true));
-            serializerManager.SetSerializer(new GenericSerializer<PlayerInSession>(serializerManager, SerializedType.PlayerInSession, true));
+            serializerManager.SetSerializer(new GenericSerializer<SpeechEvent>(serializerManager, SerializedType.BelvoraSpeechEvent, true));
+            serializerManager.SetSerializer(new GenericSerializer<Movement>(serializerManager, SerializedType.BelvoraMovement, true));
+            serializerManager.SetSerializer(new GenericSerializer<PlayerPersonality>(serializerManager, SerializedType.BelvoraPlayerPersonality, true));
+            serializerManager.SetSerializer(new GenericSerializer<InteractionEvent>(serializerManager, SerializedType.BelvoraInteractionEvent, true));
+            serializerManager.SetSerializer(new GenericSerializer<PlayerInSession>(serializerManager, SerializedType.BelvoraPlayerInSession, true));
             // The session comes last, after every type it contains has already been registered.
             serializerManager.SetSerializer(new GenericSerializer<BelvoraSession>(serializerManager, SerializedType.BelvoraSession, true));
         }

@@ -178,13 +178,13 @@ namespace ZalvaNor.Belvora.Session {
                 // The int score is stored in a float-valued dictionary; each type key is added
                 // once, so Add cannot throw here.
                 int explorerScore = this.CalculateExplorerScore(player.Movements);
-                personalityTypes.Add(PlayerPersonalityType.PersonalityExplorer, explorerScore);
+                personalityTypes.Add(PlayerPersonalityType.Explorer, explorerScore);
 
                 int geniusScore = this.CalculateGeniusScore(player.InteractionEvents);
-                personalityTypes.Add(PlayerPersonalityType.PersonalityGenius, geniusScore);
+                personalityTypes.Add(PlayerPersonalityType.Genius, geniusScore);
 
                 int knowledgeSharerScore = this.CalculateKnowledgeSharerScore(player.SpeechEvents);
-                personalityTypes.Add(PlayerPersonalityType.PersonalityKnowledgeSharer, knowledgeSharerScore);
+                personalityTypes.Add(PlayerPersonalityType.KnowledgeSharer, knowledgeSharerScore);
                 
                 PlayerPersonality playerPersonality = new PlayerPersonality() {
                     PersonalityTypes = personalityTypes,

@@ -28,6 +28,8 @@ namespace ZalvaNor.Belvora.Session
 		Huxley3 = 20,
 		/// In development.
 		Huxmanji = 30,
+		/// Tutorial; no image and no collected logs.
+		HuxleyTutorial = 40,
 		/// Master launcher.
 		MasterLauncher = 230,
 		/// Client launcher launched by the master launcher.

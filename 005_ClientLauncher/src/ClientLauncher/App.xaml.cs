@@ -1,6 +1,4 @@
 using System.Windows;
-using ZalvaNor.ClientLauncher.Networking;
-using ZalvaNor.Util;
 
 namespace ClientLauncher
 {

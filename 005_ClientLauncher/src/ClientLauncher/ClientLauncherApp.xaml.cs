@@ -11,7 +11,6 @@ using ZalvaNor.YggBifrost.Networking;
 using ZalvaNor.Math;
 using ZalvaNor.Serialization;
 using ZalvaNor.Util;
-using Microsoft.Win32;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -20,7 +19,6 @@ using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using System.Windows.Threading;
 
 namespace ClientLauncher
 {
@@ -57,7 +55,7 @@ namespace ClientLauncher
 
         private ushort _masterLauncherServerPort = MasterLauncherSettings.ServerPort;
 
-        private GameType _currentGame = GameType.INVALID;
+        private GameType _currentGame = GameType.Unknown;
 
         private SettingsManager _settingsManager;
 
@@ -107,7 +105,7 @@ namespace ClientLauncher
                 Log.LogInfo($"[MasterLauncher] Local directory path in registry found {pathInRegistry}!");
                 _pathFinder.LocalPath = pathInRegistry;
             }
-            Log.LogInfo("So e.g. Hux1 should be located at " + _pathFinder.GetPathToGame(GameType.HUXLEY1));
+            Log.LogInfo("So e.g. Hux1 should be located at " + _pathFinder.GetPathToGame(GameType.Huxley1));
 
             BelvoraSerializer.HookupSerializers(_serializerManager);
 
@@ -116,9 +114,9 @@ namespace ClientLauncher
             _gameHandler = new GameHandlerCore(_pathFinder, _serializerManager);
             _settingsManager = new SettingsManager(_pathFinder);
 
-            _ukiyoBifrostHandler = new UkiyoBifrostHandlerCore("ClientLauncherWorld", _pathFinder, GameType.INVALID, 
+            _ukiyoBifrostHandler = new UkiyoBifrostHandlerCore("ClientLauncherWorld", _pathFinder, GameType.Unknown, 
                 ZalvaNor.Serialization.SerializableVersion.STANDARD_VERSION, _settingsManager, ZalvaNor.Belvora.BelvoraTracker.Instance);
-            _ukiyoBifrostHandler.GameNetworkStateChangedAction.Listener.RegisterListener(UkiyoBifrostHandlerCore.GameNetworkState.WAITING_FOR_CLIENT, HandleGameConnectionClosed);
+            _ukiyoBifrostHandler.GameNetworkStateChangedAction.Listener.RegisterListener(UkiyoBifrostHandlerCore.GameNetworkState.ConnectionToGameClosed, HandleGameConnectionClosed);
             _ukiyoBifrostHandler.StartServer(OnBifrostSamsaraRunning);
 
             Log.LogInfo(Path.GetFullPath(_pathFinder.LocalPath));
@@ -333,8 +331,8 @@ namespace ClientLauncher
             try
             {
                 LauncherDownloadManager downloadManager = new LauncherDownloadManager(host, _pathFinder);
-                downloadManager.DownloadManagerStateChangeAction.Listener.RegisterListener(DownloadManagerCore.DownloadManagerState.CLOSED_FOR_INSTALLATION, HandleCloseForInstallation);
-                downloadManager.UpdateDownloadProgressAction.Listener.RegisterListener(GameType.CLIENT_LAUNCHER, HandleClientLauncherDownloadUpdate);
+                downloadManager.DownloadManagerStateChangeAction.Listener.RegisterListener(DownloadManagerCore.DownloadManagerState.CloseSoftwareForInstallation, HandleCloseForInstallation);
+                downloadManager.UpdateDownloadProgressAction.Listener.RegisterListener(GameType.ClientLauncher, HandleClientLauncherDownloadUpdate);
 
                 ConnectionToMasterLauncher networkLogic = new ConnectionToMasterLauncher(_gameHandler, _pathFinder, _clientLauncherVersion, downloadManager, _serializerManager);
                 networkLogic.StartGameAction.Listener.RegisterMasterListener((ConnectionToMasterLauncher.GameStartInformation gameInformation) => HandleGameStartRequest(gameInformation, networkLogic));
@@ -408,7 +406,7 @@ namespace ClientLauncher
             int indexOfDisconnected = _hosts.FindIndex((string hostName) => hostName == disconnectedHost);
             _hosts.RemoveAt(indexOfDisconnected);
             _connectors.RemoveAt(indexOfDisconnected);
-            if (_currentGame != GameType.INVALID)
+            if (_currentGame != GameType.Unknown)
             {
                 _ukiyoBifrostHandler.SendStopMessage(_currentGame);
             }
@@ -427,8 +425,7 @@ namespace ClientLauncher
         }
 
         /// <summary>
-        /// The settings are kept in _settings because a later restore request reuses them instead
-        /// of reading settings from the restore information.
+        /// The settings are kept in _settings; a restore request replaces them with its own.
         /// </summary>
         private void HandleGameStartRequest(ConnectionToMasterLauncher.GameStartInformation gameInfo, ConnectionToMasterLauncher logic)
         {
@@ -443,7 +440,7 @@ namespace ClientLauncher
             bool useTeleportMode = gameInfo.UseTeleportMode;
             _settingsManager.RegisterSettingsAndOffset(_settings, offset);
 
-            if (_currentGame != GameType.INVALID)
+            if (_currentGame != GameType.Unknown)
             {
                 Log.LogInfo($"Trying to start {game}, but {_currentGame} should still be running.");
             }
@@ -457,7 +454,7 @@ namespace ClientLauncher
         }
 
         /// <summary>
-        /// Fires whenever the game's Bifrost link drops back to WAITING_FOR_CLIENT. _isGameClosing
+        /// Fires whenever the game's Bifrost link closes (ConnectionToGameClosed). _isGameClosing
         /// separates a stop this launcher requested from a crash, and only a crash is reported to
         /// every connected master.
         /// </summary>
@@ -484,9 +481,10 @@ namespace ClientLauncher
             ushort clientId = gameInfo.ClientId;
             Vector3 offset = gameInfo.Offset;
             bool useTeleportMode = gameInfo.UseTeleportMode;
+            _settings = new List<string>(gameInfo.Settings);
             _settingsManager.RegisterSettingsAndOffset(_settings, offset);
 
-            if (_currentGame != GameType.INVALID)
+            if (_currentGame != GameType.Unknown)
             {
                 Log.LogInfo($"Trying to restore {game}, but {_currentGame} should still be running.");
             }
@@ -522,7 +520,7 @@ namespace ClientLauncher
             {
                 Log.LogWarning($"Trying to stop game {gameToStop}, but {_currentGame} is supposed to run currently");
             }
-            _currentGame = GameType.INVALID;
+            _currentGame = GameType.Unknown;
             
             // no difference between write lock and normal lock, but if it ever is changed, two game closures will happen otherwise.
             _gameClosingLock.ExecuteWithWriteLock(() =>
@@ -644,19 +642,19 @@ namespace ClientLauncher
             // Forward slashes are converted to backslashes, probably because the firewall helper
             // wants Windows-style paths; the other paths come straight from PathFinder.
             string  fullPath = Path.Combine(_pathFinder.LocalPath, "ClientLauncher.exe").Replace("/", "\\");
-            FirewallHelper helper = new FirewallHelper(GameType.CLIENT_LAUNCHER, fullPath, strPathToLauncherNetshRunner, false);
+            FirewallHelper helper = new FirewallHelper(GameType.ClientLauncher, fullPath, strPathToLauncherNetshRunner, false);
             helper.FixFirewall();
 
-            fullPath = _pathFinder.GetPathToGameExe(GameType.HUXLEY1);
-            helper = new FirewallHelper(GameType.HUXLEY1, fullPath, strPathToLauncherNetshRunner, false);
+            fullPath = _pathFinder.GetPathToGameExe(GameType.Huxley1);
+            helper = new FirewallHelper(GameType.Huxley1, fullPath, strPathToLauncherNetshRunner, false);
             helper.FixFirewall();
 
-            fullPath = _pathFinder.GetPathToGameExe(GameType.HUXLEY2);
-            helper = new FirewallHelper(GameType.HUXLEY2, fullPath, strPathToLauncherNetshRunner, false);
+            fullPath = _pathFinder.GetPathToGameExe(GameType.Huxley2);
+            helper = new FirewallHelper(GameType.Huxley2, fullPath, strPathToLauncherNetshRunner, false);
             helper.FixFirewall();
 
-            fullPath = _pathFinder.GetPathToGameExe(GameType.HUXMANJI);
-            helper = new FirewallHelper(GameType.HUXMANJI, fullPath, strPathToLauncherNetshRunner, false);
+            fullPath = _pathFinder.GetPathToGameExe(GameType.Huxmanji);
+            helper = new FirewallHelper(GameType.Huxmanji, fullPath, strPathToLauncherNetshRunner, false);
             helper.FixFirewall();
 
         }
@@ -672,19 +670,19 @@ namespace ClientLauncher
 
         private void Huxley1LogButton_Click(object sender, RoutedEventArgs e)
         {
-            string fullPath =  _pathFinder.GetLogFilePathForGame(GameType.HUXLEY1).Replace("/", "\\");
+            string fullPath =  _pathFinder.GetLogFilePathForGame(GameType.Huxley1).Replace("/", "\\");
             Process.Start("explorer.exe", fullPath);
         }
 
         private void Huxley2LogButton_Click(object sender, RoutedEventArgs e)
         {
-            string fullPath = _pathFinder.GetLogFilePathForGame(GameType.HUXLEY2).Replace("/", "\\");
+            string fullPath = _pathFinder.GetLogFilePathForGame(GameType.Huxley2).Replace("/", "\\");
             Process.Start("explorer.exe", fullPath);
         }
 
         private void HuxmanjiLogButton_Click(object sender, RoutedEventArgs e)
         {
-            string fullPath = _pathFinder.GetLogFilePathForGame(GameType.HUXMANJI).Replace("/", "\\");
+            string fullPath = _pathFinder.GetLogFilePathForGame(GameType.Huxmanji).Replace("/", "\\");
             Process.Start("explorer.exe", fullPath);
         }
     }

@@ -27,7 +27,7 @@ namespace ZalvaNor.Util
         }
 
         public static string LOCAL_DIRECTORY { get; set; } = "./";
-        public static string LOG_DIRECTORY => LOCAL_DIRECTORY + "DebugLogs/";
+        public static string LOG_DIRECTORY => Path.Combine(LOCAL_DIRECTORY, "DebugLogs/");
 
         /// <summary>
         /// Folder is read per write, so a run crossing UTC midnight switches to a new date folder.

@@ -138,7 +138,7 @@ namespace ZalvaNor.Bifrost.Channel
 				}
 			});
 
-			ConnectionState = connectionSuccessful ? BifrostClient.ConnectionStatus.Connected : BifrostClient.ConnectionStatus.Error;
+			ConnectionState = connectionSuccessful ? BifrostClient.ConnectionStatus.Connected : BifrostClient.ConnectionStatus.ConnectionFailed;
 			return connectionSuccessful;
 		}
 		
@@ -163,7 +163,7 @@ namespace ZalvaNor.Bifrost.Channel
 				}
 			});
 
-			ConnectionState = connectionSuccessful ? BifrostClient.ConnectionStatus.Connected : BifrostClient.ConnectionStatus.Error;
+			ConnectionState = connectionSuccessful ? BifrostClient.ConnectionStatus.Connected : BifrostClient.ConnectionStatus.ConnectionFailed;
 			return connectionSuccessful;
 		}
 		

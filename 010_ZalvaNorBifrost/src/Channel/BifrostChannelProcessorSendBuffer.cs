@@ -7,7 +7,7 @@ using System.Net.Sockets;
 namespace ZalvaNor.Bifrost.Channel
 {
 	/// <summary>
-	/// Holds outgoing messages while the channel is NotConnected or Connecting, and sends them once
+	/// Holds outgoing messages while the channel is Uninitialized or Connecting, and sends them once
 	/// it reports Connected. After that it removes itself from the chain.
 	/// </summary>
 	public class BifrostChannelProcessorSendBuffer : IBifrostChannelProcessor
@@ -48,7 +48,7 @@ namespace ZalvaNor.Bifrost.Channel
         {
             // In any other state the message passes through untouched (false), so only
             // pre-connection traffic is held.
-            if(_bifrostChannel.ConnectionState != BifrostClient.ConnectionStatus.NotConnected &&
+            if(_bifrostChannel.ConnectionState != BifrostClient.ConnectionStatus.Uninitialized &&
                 _bifrostChannel.ConnectionState != BifrostClient.ConnectionStatus.Connecting) return false;
 
             // Ref parameters cannot be captured by a lambda, so their values are copied into

@@ -57,7 +57,7 @@ namespace ZalvaNor.Bifrost.Handshake {
 
         //Receiver
         private void ReceiveHandshake(BifrostClient bifrostClient) {
-            var cryptoChannel = CryptoUtil.GetCryptoChannelAndGenerateNewKey(EncryptionAlgorithmType.Rijndael);
+            var cryptoChannel = CryptoUtil.GetCryptoChannelAndGenerateNewKey(EncryptionAlgorithmType.AES256);
 
             var symmetricalCryptoChannelData = cryptoChannel.GetKeyData();
             var encryptedSymmetricalCryptoChannelData = _asymmetricalCryptoChannel.EncryptData(symmetricalCryptoChannelData, 0, symmetricalCryptoChannelData.Length);
@@ -82,7 +82,7 @@ namespace ZalvaNor.Bifrost.Handshake {
         [RPC(BifrostMessage.CryptoTunnelRequest)]
         private void OnNetworkCryptoTunnelRequest(BifrostClient sender, byte[] encryptedKeyData, int verificationValueFromReceiver) {
             var decryptedData = _asymmetricalCryptoChannel.DecryptData(encryptedKeyData, 0, encryptedKeyData.Length);
-            var cryptoChannel = CryptoUtil.GetCryptoChannelWithExistingKey(EncryptionAlgorithmType.Rijndael, decryptedData);
+            var cryptoChannel = CryptoUtil.GetCryptoChannelWithExistingKey(EncryptionAlgorithmType.AES256, decryptedData);
 
             // Encryption starts before the reply, so the challenge answer travels under the new
             // session key.

@@ -182,6 +182,7 @@ namespace ZalvaNor.Bifrost.Handshake
 			// Confirms the peer's verdict back to the initiator; the receiver then starts its own
 			// handshaker chain.
 			_rpcVersionCheckComplete.SendToClient(sender);
+			sender.VersionCheckAccepted();
 
 			ReceiveNextHandshaker(sender, true);
 		}

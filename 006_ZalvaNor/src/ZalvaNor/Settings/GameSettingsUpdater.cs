@@ -96,10 +96,10 @@ namespace ZalvaNor.Settings
             StreamReader reader = null;
             try
             {
-                // The temp file sits next to the settings file; File.Copy without overwrite throws
-                // if a temp file from an earlier run is still there.
+                // The temp file sits next to the settings file; one left over from an earlier run is
+                // overwritten.
                 string pathToTemp = Path.Combine(Path.GetDirectoryName(pathToSettingsFile), "tempSettings.ini");
-                File.Copy(pathToSettingsFile, pathToTemp);
+                File.Copy(pathToSettingsFile, pathToTemp, true);
 
                 // read old settings
                 List<String> oldSettings = new List<String>();

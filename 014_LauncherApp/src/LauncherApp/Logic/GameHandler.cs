@@ -1,7 +1,7 @@
 using ZalvaNor.Belvora.Session;
 using ZalvaNor.Serialization;
 using ZalvaNor.LauncherCore.Logic;
-using ZalvaNor.LauncherCore.Logic.Game;
+using static ZalvaNor.LauncherCore.Logic.Game;
 using ZalvaNor.LauncherCore.Util;
 using ZalvaNor.Util;
 using ZalvaNor.YggBifrost.Networking;

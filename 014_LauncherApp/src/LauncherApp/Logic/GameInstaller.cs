@@ -3,7 +3,6 @@ using ZalvaNor.LauncherCore.Logic;
 using ZalvaNor.LauncherCore.Util;
 using ZalvaNor.Util;
 using ZalvaNor.YggBifrost.Networking;
-using ZalvaNor.YggBifrost.Util;
 using System;
 using System.Collections.Generic;
 using System.IO;

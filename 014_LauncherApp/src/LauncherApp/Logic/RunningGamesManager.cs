@@ -5,18 +5,14 @@ using ZalvaNor.Belvora;
 using ZalvaNor.Belvora.Client;
 using ZalvaNor.Belvora.Session;
 using ZalvaNor.Belvora.User;
-using ZalvaNor.Monitor;
 using ZalvaNor.Util;
 using ZalvaNor.YggBifrost.Networking;
 using LauncherApp.Network;
 using ZalvaNor.LauncherCore.Networking;
 using System.Threading;
-using ZalvaNor.Belvora.InteractionSteps;
 using ZalvaNor.Serialization;
 using ZalvaNor.LauncherCore.Util;
-using LauncherApp.Ui.Windows;
 using MasterLauncher.Logic;
-using MasterLauncher.Util;
 
 namespace LauncherApp.Logic
 {

@@ -12,7 +12,7 @@ using ZalvaNor.Serialization;
 using ZalvaNor.Util;
 using ZalvaNor.YggBifrost.Networking;
 using LauncherApp.Utils;
-using MasterLauncher;
+using static LauncherApp.MasterLauncher;
 using YggdrasilBivrost.Util;
 
 namespace LauncherApp.Views

@@ -1,6 +1,5 @@
 using LauncherApp;
 using LauncherApp.Logic;
-using LauncherApp.UI.Windows;
 using LauncherApp.Views.MainViewControls;
 using MasterLauncher.Views.PlayAreaViews;
 using System.Windows;
@@ -9,8 +8,6 @@ using System.Collections.Generic;
 using ZalvaNor.Belvora.Session;
 using ZalvaNor.Util;
 using ZalvaNor.YggBifrost.Networking;
-using LauncherApp.Logic.Communication;
-using LauncherApp.UI.Components;
 using System.Threading;
 using System.IO;
 using ZalvaNor.Serialization;

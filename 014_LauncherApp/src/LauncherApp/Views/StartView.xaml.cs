@@ -1,7 +1,5 @@
 using System;
 using LauncherApp.Logic;
-using LauncherApp.UI;
-using LauncherApp.UI.Windows;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;

@@ -194,6 +194,12 @@ namespace ZalvaNor.ClientLauncher.Networking
         }
         private void OnGameFromMasterLauncherInstalled(GameType downloadedGame)
         {
+            // The client launcher's own update is installed by the Updater, not checked as a game.
+            if (downloadedGame == GameType.ClientLauncher)
+            {
+                return;
+            }
+
             SerializableVersion serializableVersion = _gameHandler.GetGameVersion(downloadedGame);
             String pathToGame = _pathFinder.GetPathToGame(downloadedGame);
 

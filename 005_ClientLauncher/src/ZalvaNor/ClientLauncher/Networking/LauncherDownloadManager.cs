@@ -213,6 +213,12 @@ namespace ZalvaNor.ClientLauncher.Networking
                 finishedWebClient = (WebClient) sender;
                 GameType game = _downloadedGameByWebClient[finishedWebClient];
 
+                // A failed download goes to the failure handling below, not out as finished.
+                if (eventArgs.Error != null)
+                {
+                    throw eventArgs.Error;
+                }
+
                 DownloadFinishedAction.Invoke(game);
 
                 (string targetPath, string unzipPath) = _pathDataByWebClient[finishedWebClient];

@@ -84,7 +84,7 @@ namespace ZalvaNor.YggBifrost.Networking
 					return true;
 				// Nested read lock; this relies on the lock allowing recursion.
 				var stateOfExistingLicense = CheckLicense();
-				if (stateOfExistingLicense != LicenseManager.LicenseStatus.Valid)
+				if (stateOfExistingLicense != LicenseManager.LicenseStatus.LicenseValid)
 					return true;
 				// Only the month is compared, not the year, so a licence ending in the same month
 				// of another year also counts.
@@ -105,7 +105,7 @@ namespace ZalvaNor.YggBifrost.Networking
 				DateTime startOfThisMonth = new DateTime(DateTime.UtcNow.Year, DateTime.UtcNow.Month, 1);
 				DateTime startOfNextMonth = startOfThisMonth.AddMonths(1);
 				var stateOfExistingLicense = CheckLicense();
-				if (stateOfExistingLicense != LicenseManager.LicenseStatus.Valid)
+				if (stateOfExistingLicense != LicenseManager.LicenseStatus.LicenseValid)
 					return true;
 				// True when the licence expires before next month starts, e.g. ValidUntil on the
 				// 1st of next month minus one day lands in this month.
@@ -178,9 +178,9 @@ namespace ZalvaNor.YggBifrost.Networking
 
 		public bool HasBelvoraLicenseFor(GameType game)
 		{
-			// Only Hanajoshi can have a Belvora licence, and that comes from the HanaHanajoshi game
+			// Only Huxley1 can have a Belvora licence, and that comes from the Huxley1_Belvora game
 			// entry.
-			return game == GameType.Hanajoshi && HasGameLicense(GameType.HanaHanajoshi);
+			return game == GameType.Huxley1 && HasGameLicense(GameType.Huxley1_Belvora);
 		}
 	}
 }

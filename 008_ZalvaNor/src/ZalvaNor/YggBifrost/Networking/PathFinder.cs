@@ -111,19 +111,19 @@ namespace ZalvaNor.YggBifrost.Networking
         {
             switch (game)
             {
-                case GameType.Huxley:
+                case GameType.Huxley1:
                     return LocalPath+"Images/HUXLEY_VR_hux1_512x512.jpg";
-                case GameType.HuxleyTwo:
+                case GameType.Huxley2:
                     return LocalPath + "Images/HUXLEY_VR_hux2_512x512.jpg";
                 case GameType.HuxleyTutorial:
                     return null;
-                case GameType.Manji:
+                case GameType.Huxmanji:
                     return LocalPath + "Images/HUXLEY_VR_huxmanji_512x512.jpg";
-                case GameType.None:
+                case GameType.Unknown:
                     return null;
                 default:
                     // Unlisted enum values throw, so a new GameType must be added here. The
-                    // tutorial and None have no image and return null.
+                    // tutorial and Unknown have no image and return null.
                     throw new ArgumentOutOfRangeException(nameof(game), game, null);
             }
         }
@@ -145,7 +145,7 @@ namespace ZalvaNor.YggBifrost.Networking
 
         public string GetPathToGame(GameType name)
         {
-            // The enum name is used as the folder, for example LocalPath + "Data/Games/Huxley/".
+            // The enum name is used as the folder, for example LocalPath + "Data/Games/Huxley1/".
             // Renaming an enum member moves its install path.
             return Path.GetFullPath(LocalPath+"Data/Games/"+name+"/");
         }
@@ -570,12 +570,12 @@ namespace ZalvaNor.YggBifrost.Networking
 
         public List<string> GetCollectedLogDirectories()
         {
-            // Only these games are scanned. HuxleyTutorial and None are left out.
+            // Only these games are scanned. HuxleyTutorial and Unknown are left out.
             List<GameType> activeClientGameTypes = new List<GameType>
             {
-                GameType.Huxley,
-                GameType.HuxleyTwo,
-                GameType.Manji
+                GameType.Huxley1,
+                GameType.Huxley2,
+                GameType.Huxmanji
             };
 
             List<string> logDirs = new List<string>();

@@ -1,6 +1,4 @@
 using ZalvaNor.Bifrost;
-using ZalvaNor.Belvora;
-using Microsoft.Win32;
 using ZalvaNor.Serialization;
 using ZalvaNor.Util;
 using ZalvaNor.Belvora.Session;
@@ -155,7 +153,7 @@ namespace ZalvaNor.YggBifrost.Networking
 
         #region Receivers
 
-        [RPC(BifrostMessage.YggBivrostHandshakeSuccess)]
+        [RPC(BifrostMessage.YggHandshakeSuccess)]
         private void OnHandshakeSuccess(BifrostClient sender)
         {
             // Handlers run through BeginInvoke, so each receiver returns without waiting for them.
@@ -164,7 +162,7 @@ namespace ZalvaNor.YggBifrost.Networking
             OnHandshakeSuccessAction.BeginInvoke(sender);
         }
 
-        [RPC(BifrostMessage.YggBivrostDownloadLinksResponse)]
+        [RPC(BifrostMessage.YggDownloadLinkResponse)]
         private void OnDownloadLinkResponse(BifrostClient sender, ulong requestId, SerializableVersion gameVersion, string downloadLinkGame, string downloadLinkHashTable)
         {
             // The sender is dropped here, so handlers match the answer to its request only by
@@ -172,19 +170,19 @@ namespace ZalvaNor.YggBifrost.Networking
             OnDownloadLinkResponseAction.BeginInvoke(requestId, gameVersion, downloadLinkGame, downloadLinkHashTable);
         }
 
-        [RPC(BifrostMessage.YggBivrostDownloadLinkRequest)]
+        [RPC(BifrostMessage.YggDownloadLinkRequest)]
         private void OnDownloadLinkRequest(BifrostClient sender, ulong requestId, byte[] token, string loginMail, GameType game, byte dlcType)
         {
             OnDownloadLinkRequestAction.BeginInvoke(sender, requestId, token, loginMail, game, dlcType);
         }
 
-        [RPC(BifrostMessage.YggBivrostSessionUploadFinished)]
+        [RPC(BifrostMessage.YggFinishedSessionUploadMessage)]
         private void OnSessionUploadFinished(BifrostClient sender, byte[] token, string loginMail, bool uploadSuccessful)
         {
             OnSessionUploadFinishedAction.BeginInvoke(sender, token, loginMail, uploadSuccessful);
         }
 
-        [RPC(BifrostMessage.YggBifrostSessionUploadFinishedResponse)]
+        [RPC(BifrostMessage.YggFinishedSessionUploadResponse)]
         private void OnSessionUploadFinishedResponse(BifrostClient sender, bool uploadingClosedSuccessfully)
         {
             OnSessionUploadFinishedResponseAction.BeginInvoke(sender, uploadingClosedSuccessfully);
@@ -218,7 +216,7 @@ namespace ZalvaNor.YggBifrost.Networking
             OnNetworkDeactivateLauncherResponseAction.BeginInvoke(sender, deactivated);
         }
 
-        [RPC(BifrostMessage.YggBifrostSessionUploadResponse)]
+        [RPC(BifrostMessage.YggSessionUploadResponse)]
         private void OnNetworkSessionUploadResponse(BifrostClient sender, ulong requestId, bool isSuccessful)
         {
             OnNetworkSessionUploadResponseAction.BeginInvoke(sender, requestId, isSuccessful);
@@ -228,7 +226,7 @@ namespace ZalvaNor.YggBifrost.Networking
         /// Chunked upload in which each call carries its own position and the total. The handler
         /// has to reassemble the chunks, using requestId to keep concurrent uploads apart.
         /// </summary>
-        [RPC(BifrostMessage.YggBifrostSessionUploadData)]
+        [RPC(BifrostMessage.YggUploadSessionDataChunk)]
         private void OnNetworkUploadSessionData(BifrostClient sender, ulong requestId, byte[] token, string loginMail, byte[] sessionDataChunk, uint currentChunkNumber, uint numberOfChunks)
         {
             OnNetworkUploadSessionDataAction.BeginInvoke(sender, requestId, token, loginMail, sessionDataChunk, currentChunkNumber, numberOfChunks);
@@ -237,7 +235,7 @@ namespace ZalvaNor.YggBifrost.Networking
         /// Older chunk format that only flags the first and last chunk. It is still registered so
         /// that clients sending this format are handled.
         /// </summary>
-        [RPC(BifrostMessage.YggBifrostSessionUploadDataOld)]
+        [RPC(BifrostMessage.YggUploadSessionData)]
         private void OnNetworkUploadSessionDataOld(BifrostClient sender, ulong requestId, byte[] token, string loginMail, byte[] sessionDataChunk, bool isFirstChunk, bool isLastChunk)
         {
             OnNetworkUploadSessionDataOldAction.BeginInvoke(sender, requestId, token, loginMail, sessionDataChunk, isFirstChunk, isLastChunk);
@@ -282,19 +280,19 @@ namespace ZalvaNor.YggBifrost.Networking
         /// The password arrives in plain form as a string argument and is passed to handlers
         /// unchanged.
         /// </summary>
-        [RPC(BifrostMessage.YggBifrostEmailPasswordLogin)]
+        [RPC(BifrostMessage.YggEmailPasswordLoginRequest)]
         private void OnNetworkValidateEmailPasswordLogin(BifrostClient sender, ulong requestId, string eMail, string password)
         {
             OnNetworkValidateEmailPasswordLoginAction.BeginInvoke(sender, requestId, eMail, password);
         }
 
-        [RPC(BifrostMessage.YggBivrostTokenLogin)]
+        [RPC(BifrostMessage.YggTokenLoginRequest)]
         private void OnNetworkTokenLogin(BifrostClient sender, ulong requestId, byte[] token)
         {
             OnNetworkTokenLoginAction.BeginInvoke(sender, requestId, token);
         }
 
-        [RPC(BifrostMessage.YggBifrostLoginAnswer)]
+        [RPC(BifrostMessage.YggLoginResponse)]
         void OnNetworkLoginAnswer(BifrostClient sender, ulong requestId, bool isValid, SerializableVersion expectedLauncherVersion)
         {
             OnNetworkLoginAnswerAction.BeginInvoke(sender, requestId, isValid, expectedLauncherVersion);
@@ -306,13 +304,13 @@ namespace ZalvaNor.YggBifrost.Networking
             OnLauncherClosedAction.BeginInvoke(sender, backendToken, loginMail);
         }
 
-        [RPC(BifrostMessage.YggBivrostLogsReadyForUpload)]
+        [RPC(BifrostMessage.YggLogsReadyForUpload)]
         private void OnLogsReadyForUploadReceived(BifrostClient sender, byte[] loginToken, string loginMail)
         {
             LogsReadyForUploadReceivedAction.BeginInvoke(sender, loginToken, loginMail);
         }
 
-        [RPC(BifrostMessage.YggBivrostLogUploadResponse)]
+        [RPC(BifrostMessage.YggLogUploadResponse)]
         private void OnLogUploadResponseReceived(BifrostClient sender, bool shouldLogBeUploaded)
         {
             // As with the download link response, the sender is not passed on, so handlers cannot
@@ -320,13 +318,13 @@ namespace ZalvaNor.YggBifrost.Networking
             LogUploadResponseReceivedAction.BeginInvoke(shouldLogBeUploaded);
         }
 
-        [RPC(BifrostMessage.YggBivrostUploadLogChunk)]
+        [RPC(BifrostMessage.YggUploadLogChunk)]
         private void OnLogChunkReceived(BifrostClient sender, ulong requestId, string formattedStartTime, byte[] loginToken, string loginMail, byte[] logChunk, uint chunkNumber, uint totalChunks)
         {
             LogChunkReceivedAction.BeginInvoke(sender, requestId, formattedStartTime, loginToken, loginMail, logChunk, chunkNumber, totalChunks);
         }
 
-        [RPC(BifrostMessage.YggBivrostLogUploadSuccess)]
+        [RPC(BifrostMessage.YggLogUploadSuccess)]
         private void OnLogUploadSuccessReceived(BifrostClient sender, ulong requestId, bool wasSuccess)
         {
             // The sender is dropped as well; requestId identifies which log upload the result

@@ -15,8 +15,7 @@ using ZalvaNor.Util;
 using ZalvaNor.YggBifrost;
 using ZalvaNor.YggBifrost.Networking;
 using LauncherApp.Logic;
-using LauncherApp.Logic.GameInstaller;
-using LauncherApp.Logic.GameLauncher;
+using static LauncherApp.Logic.GameInstaller;
 using LauncherApp.Views.MainViewControls.DownloadPageViews;
 using MasterLauncher.Views.MainViewControls.DownloadPageViews;
 

@@ -16,7 +16,7 @@ using LauncherApp.Logic;
 using ZalvaNor.Util;
 using MasterLauncher.Logic;
 using MasterLauncher.Views.MainViewControls.GameSessionViews.Windows;
-using ZalvaNor.LauncherCore.Logic.Game;
+using static ZalvaNor.LauncherCore.Logic.Game;
 using ZalvaNor.Serialization;
 using ZalvaNor.YggBifrost.Networking;
 using LauncherApp.Utils;

@@ -3,13 +3,11 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json.Serialization;
 
-using ZalvaNor.LauncherCore.Belvora;
 using ZalvaNor.Belvora.GameEvents;
 using ZalvaNor.Belvora.Session;
 using ZalvaNor.Belvora.User;
 using HtmlPlotterNetStandard.PlotCollections;
 using System.Text.Json;
-using ZalvaNor.LauncherCore.Enums;
 using System.Threading;
 using ZalvaNor.Util;
 

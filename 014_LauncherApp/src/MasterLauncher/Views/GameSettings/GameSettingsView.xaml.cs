@@ -9,7 +9,7 @@ using System.Windows.Media;
 using ZalvaNor.Firewall.FirewallHelper;
 using ZalvaNor.Belvora.Session;
 using ZalvaNor.Util;
-using ZalvaNor.ZalvaNor.Settings;
+using ZalvaNor.Settings;
 using LauncherApp;
 using Samsara.Settings;
 using Game = ZalvaNor.Belvora.Session.GameType;
@@ -247,7 +247,7 @@ namespace MasterLauncher.Views.GameSettings
             }
           
             Log.LogInfo("[GameSettingsView.xaml.cs] Settings were changed by the user -> updating the session file");
-            ZalvaNor.ZalvaNor.Settings.GameSettingsUpdater.StartGameSettingsUpdate(path, changesToSet);
+            ZalvaNor.Settings.GameSettingsUpdater.StartGameSettingsUpdate(path, changesToSet);
         }
 
         private void DetermineChanges(GameSettings settingsToUpdate)

@@ -14,7 +14,7 @@ using LauncherApp;
 using System.Linq;
 using ZalvaNor.Serialization;
 using LauncherApp.Logic;
-using LauncherApp.Views.MainViewControls.GameSessionView;
+using static LauncherApp.Views.MainViewControls.GameSessionView;
 using ZalvaNor.Util;
 
 namespace MasterLauncher.Views.PlayAreaViews

@@ -3,7 +3,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
-using MasterLauncherApp;
+using static LauncherApp.MasterLauncherApp;
 using Microsoft.Win32;
 
 namespace LauncherApp.Views.MainViewControls.DownloadPageViews

@@ -6,12 +6,12 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using ZalvaNor.Bifrost;
 using ZalvaNor.Belvora.Session;
-using ZalvaNor.LauncherCore.Logic.Game;
+using static ZalvaNor.LauncherCore.Logic.Game;
 using ZalvaNor.YggBifrost;
 using ZalvaNor.YggBifrost.Networking;
 using LauncherApp.Logic;
 using MasterLauncher.Views.MainViewControls.DownloadPageViews;
-using MasterLauncherApp;
+using static LauncherApp.MasterLauncherApp;
 using Util = ZalvaNor.Util.Log;
 
 namespace LauncherApp.Views.MainViewControls.DownloadPageViews

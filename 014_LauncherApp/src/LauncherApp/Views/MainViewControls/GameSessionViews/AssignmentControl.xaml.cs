@@ -11,11 +11,9 @@ using ZalvaNor.Bifrost;
 using ZalvaNor.Belvora.Client;
 using ZalvaNor.Belvora.Session;
 using ZalvaNor.Belvora.User;
-using ZalvaNor.LauncherCore.Logic.Game;
+using static ZalvaNor.LauncherCore.Logic.Game;
 using ZalvaNor.Util;
 using LauncherApp.Logic;
-using MasterLauncher.Belvora;
-using MasterLauncher.Util;
 using MasterLauncher.Views.MainViewControls.GameSessionViews;
 using MasterLauncher.Views.PlayAreaViews;
 

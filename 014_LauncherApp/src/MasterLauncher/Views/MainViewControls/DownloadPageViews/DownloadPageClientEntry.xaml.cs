@@ -5,7 +5,7 @@ using System.Threading;
 using System.Windows.Controls;
 using System.Windows.Media;
 using ZalvaNor.Belvora.Session;
-using ZalvaNor.LauncherCore.Logic.Game;
+using static ZalvaNor.LauncherCore.Logic.Game;
 using ZalvaNor.Util;
 using ZalvaNor.YggBifrost.Networking;
 using LauncherApp;

@@ -1,6 +1,6 @@
 using ZalvaNor.Belvora.Session;
 using ZalvaNor.LauncherCore.Logic;
-using ZalvaNor.LauncherCore.Logic.Game;
+using static ZalvaNor.LauncherCore.Logic.Game;
 using LauncherApp;
 using LauncherApp.Logic;
 using LauncherApp.Utils;
@@ -19,14 +19,13 @@ namespace MasterLauncher.Views.MainViewControls.DownloadPageViews
     using ZalvaNor.YggBifrost.Networking;
     using ZalvaNor.Util;
     using System.Collections.Generic;
-    using LauncherApp.MasterLauncher;
+    using static LauncherApp.MasterLauncher;
     using System.Windows;
     using System.Windows.Input;
     using ZalvaNor.Bifrost;
     using static LauncherApp.Logic.ComputerManager;
     using static LauncherApp.Logic.WebDownloadManager;
     using static ZalvaNor.LauncherCore.Logic.Game.GameStates;
-    using static ZalvaNor.LauncherCore.Network.Updates.UpdateCommands;
     using static LauncherApp.MasterLauncherApp;
 
     /// <summary>

@@ -1,4 +1,4 @@
-using LauncherApp.Views.MainViewControls.GameSessionView;
+using static LauncherApp.Views.MainViewControls.GameSessionView;
 using LauncherApp.Views.MainViewControls.GameSessionViews;
 using System.Collections.Generic;
 using System.Windows;

@@ -1,5 +1,5 @@
 using ZalvaNor.Util;
-using LauncherApp.Logic.Computer;
+using static LauncherApp.Logic.Computer;
 using LauncherApp.Views.MainViewControls;
 using LauncherApp.Views.MainViewControls.GameSessionViews;
 using System.Threading;

@@ -1,0 +1,118 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using ZalvaNor.Belvora;
+using ZalvaNor.Belvora.GameEvents;
+using ZalvaNor.Belvora.Score;
+using ZalvaNor.Belvora.Serialization;
+using ZalvaNor.Belvora.Session;
+using ZalvaNor.Math;
+using ZalvaNor.Serialization;
+using Xunit;
+
+namespace ZalvaNor.Tests
+{
+    public class BelvoraTrackerTests
+    {
+        private static readonly DateTime Start = new DateTime(2026, 3, 1, 10, 0, 0, DateTimeKind.Utc);
+
+        /// <summary>
+        /// Feeds a tracker as the master launcher (game, players, clients, times, restore) and the
+        /// game stream (scores, movement, speech, interaction, scene times) do.
+        /// </summary>
+        private static BelvoraTracker FeedSession()
+        {
+            var tracker = BelvoraTracker.GenerateNonInstanceBelvoraTracker();
+            tracker.SetGame(GameType.Huxley1);
+            tracker.SetGameVersion(new SerializableVersion(1, 4, 2));
+            tracker.SetLanguage(Language.English);
+            tracker.SetSessionStartTime(Start);
+            var client1 = tracker.CreateNewBelvoraClient("VR-PC-1", 1);
+            var client2 = tracker.CreateNewBelvoraClient("VR-PC-2", 2);
+            var anna = tracker.CreateNewPlayer(11, "Anna");
+            var ben = tracker.CreateNewPlayer(12, "Ben");
+            tracker.UpdateClientUsage(new Dictionary<ulong, Belvora.Client.BelvoraClient> { { 11, client1 }, { 12, client2 } });
+
+            tracker.AddPlayerScore(11, new BelvoraScore { ScoreType = ScoreType.Huxley1_BowShooting, ScorePoints = 120, ScoreTime = Start.AddMinutes(5) });
+            tracker.AddLoggedSceneTime(new LoggedSceneTime { Scene = (byte) Huxley1Scenes.Planet_Surface, RemainingTimeAtStartOfScene = TimeSpan.FromMinutes(40) });
+            tracker.AddMovement(tracker.GetPlayerByUserID(11), new Movement { Distance = 1.0f, WorldPositions = new List<Vector3> { new Vector3(1, 0, 2) }, TimeStamp = Start.AddMinutes(1) });
+            tracker.AddMovement(tracker.GetPlayerByUserID(11), new Movement { Distance = 2.0f, TimeStamp = Start.AddMinutes(2) });
+            tracker.AddSpeechEvent(11, new SpeechEvent { SpeakShare = 10f, TimeStamp = Start.AddMinutes(1) });
+            tracker.AddSpeechEvent(11, new SpeechEvent { SpeakShare = 20f, TimeStamp = Start.AddMinutes(2) });
+            tracker.AddInteractionEvent(tracker.GetPlayerByUserID(11), new InteractionEvent { Riddle = (byte) Huxley1Riddles.Mirrors, ObjectName = "Mirror", Score = 40, TimeStamp = Start.AddMinutes(3) });
+            tracker.AddInteractionEvent(tracker.GetPlayerByUserID(11), new InteractionEvent { Riddle = (byte) Huxley1Riddles.Color_Mixer, Score = 35, TimeStamp = Start.AddMinutes(4) });
+            tracker.AddSessionRestore(Start.AddMinutes(6));
+            tracker.SetSessionModifiedTime(Start.AddMinutes(7));
+            tracker.SetSessionStopTime(Start.AddMinutes(30));
+            return tracker;
+        }
+
+        private static BelvoraSession Read(byte[] bytes)
+        {
+            var serializerManager = new SerializerManager();
+            BelvoraSerializer.HookupSerializers(serializerManager);
+            serializerManager.GetSerializer<BelvoraSession>().DeserializeValueWithNames(bytes, 0, out BelvoraSession session);
+            return session;
+        }
+
+        [Fact]
+        public void FedSessionSerializedWithNamesReadsBackTheSame()
+        {
+            var tracker = FeedSession();
+
+            var read = Read(tracker.SerializeBelvoraSession());
+
+            var o = tracker.BelvoraSession;
+            Assert.True(read.SessionTimings.IsEqual(o.SessionTimings), "timings");
+            Assert.True(ZalvaNor.Util.OverrideUtil.IsCollectionEqual(read.Clients, o.Clients), "clients");
+            for (int i = 0; i < 2; i++) Assert.True(read.Players[i].IsEqual(o.Players[i]), "player" + i + read.Players[i] + " ||| " + o.Players[i]);
+            Assert.True(read.IsEqual(tracker.BelvoraSession));
+            Assert.Equal(new[] { "Anna", "Ben" }, read.Players.Select(p => p.User.UserName));
+            Assert.Equal(2, read.Players[0].Movements.Count);
+            Assert.Equal(75, read.Players[0].InteractionEvents.Sum(e => e.Score));
+            Assert.Equal(TimeSpan.FromMinutes(30), read.SessionTimings.SessionDuration);
+            Assert.Equal(new[] { Start.AddMinutes(6) }, read.SessionTimings.SessionRestore);
+        }
+
+        [Fact]
+        public void RestoreBytesReadBackWithTheirPlayersAndWithoutEvents()
+        {
+            var tracker = FeedSession();
+
+            var restored = Read(tracker.GetSerializedSessionForRestoring());
+
+            Assert.Equal(GameType.Huxley1, restored.Game);
+            Assert.Equal(new[] { "Anna", "Ben" }, restored.Players.Select(p => p.User.UserName));
+            Assert.Equal(120, restored.Players[0].Scores.Single().ScorePoints);
+            Assert.Empty(restored.Players[0].Movements);
+            Assert.Equal(2, restored.Clients.Count);
+        }
+
+        [Fact]
+        public void RestoreAndModifiedTimeAreKeptOnANewSession()
+        {
+            var tracker = BelvoraTracker.GenerateNonInstanceBelvoraTracker();
+
+            tracker.AddSessionRestore(Start);
+            tracker.SetSessionModifiedTime(Start.AddMinutes(1));
+
+            Assert.Equal(new[] { Start }, tracker.BelvoraSession.SessionTimings.SessionRestore);
+            Assert.Equal(Start.AddMinutes(1), tracker.BelvoraSession.SessionTimings.SessionModifiedTime);
+        }
+
+        [Fact]
+        public void PersonalitiesAreScoredFromMovementInteractionAndSpeech()
+        {
+            var tracker = FeedSession();
+
+            tracker.CalculatePlayerPersonalities();
+
+            var anna = tracker.GetPlayerByUserID(11).PlayerPersonalities.Single().PersonalityTypes;
+            Assert.Equal(4f, anna[PlayerPersonalityType.Explorer]);
+            Assert.Equal(6f, anna[PlayerPersonalityType.Genius]);
+            Assert.Equal(5f, anna[PlayerPersonalityType.KnowledgeSharer]);
+            var ben = tracker.GetPlayerByUserID(12).PlayerPersonalities.Single().PersonalityTypes;
+            Assert.Equal(new[] { 2f, 2f, 2f }, new[] { ben[PlayerPersonalityType.Explorer], ben[PlayerPersonalityType.Genius], ben[PlayerPersonalityType.KnowledgeSharer] });
+        }
+    }
+}
