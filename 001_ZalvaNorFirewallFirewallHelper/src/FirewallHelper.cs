@@ -442,7 +442,7 @@ namespace ZalvaNor.Firewall.FirewallHelper
 
         /// <summary>
         /// Verb "runas" with UseShellExecute requests elevation through UAC; "runas" has no effect
-        /// unless UseShellExecute is true.
+        /// unless UseShellExecute is true. Off Windows .NET knows no verb but "open" and throws for "runas".
         /// </summary>
         private void StartNetshRunner(string netshRunnerArguments, bool invokeHandleCheck = true)
         {
@@ -454,7 +454,7 @@ namespace ZalvaNor.Firewall.FirewallHelper
 
             var process = Process.Start(new ProcessStartInfo(fixerProcessPath, netshRunnerArguments)
             {
-                Verb = "runas",
+                Verb = OperatingSystem.IsWindows() ? "runas" : "",
                 UseShellExecute = true,
                 CreateNoWindow = true
             });

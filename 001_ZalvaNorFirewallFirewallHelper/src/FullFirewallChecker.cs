@@ -77,7 +77,7 @@ namespace ZalvaNor.Firewall.FirewallHelper
                 // this always uses the path finder's runner.
                 var process = Process.Start(new ProcessStartInfo(_pathFinder.PathToLauncherNetshRunner, netshArguments)
                 {
-                    Verb = "runas",
+                    Verb = OperatingSystem.IsWindows() ? "runas" : "",
                     UseShellExecute = true,
                     CreateNoWindow = true
                 });

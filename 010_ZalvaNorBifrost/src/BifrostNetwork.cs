@@ -126,7 +126,8 @@ namespace ZalvaNor.Bifrost
                 return null;
             }
 
-            _BifrostHandshake.ReceiveHandshake(bifrostClient);
+            // The channel already receives here, so the handshake's receiving side is prepared by
+            // BifrostHandshake.OnNetworkVersionCheckRequest, before the server's answer can arrive.
 
             AddBifrostClient(bifrostClient);
 

@@ -20,9 +20,9 @@ namespace NetshRunner {
                     arg = arg.Replace("\u00B0", "\"");
                     Console.WriteLine("next argument " + arg);
                     // The runas verb only works with UseShellExecute true, and each argument
-                    // starts its own elevated netsh run.
+                    // starts its own elevated netsh run; off Windows .NET throws for "runas".
                     var process = Process.Start(new ProcessStartInfo("netsh.exe",arg) {
-                        Verb = "runas",
+                        Verb = OperatingSystem.IsWindows() ? "runas" : "",
                         UseShellExecute = true,
                         CreateNoWindow = true
                     });

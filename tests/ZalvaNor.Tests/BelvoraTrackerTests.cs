@@ -2,16 +2,20 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using ZalvaNor.Belvora;
+using ZalvaNor.Belvora.Client;
 using ZalvaNor.Belvora.GameEvents;
 using ZalvaNor.Belvora.Score;
 using ZalvaNor.Belvora.Serialization;
 using ZalvaNor.Belvora.Session;
+using ZalvaNor.Belvora.User;
 using ZalvaNor.Math;
 using ZalvaNor.Serialization;
+using ZalvaNor.Util;
 using Xunit;
 
 namespace ZalvaNor.Tests
 {
+    [Collection("SerializerManager")]
     public class BelvoraTrackerTests
     {
         private static readonly DateTime Start = new DateTime(2026, 3, 1, 10, 0, 0, DateTimeKind.Utc);
@@ -23,15 +27,21 @@ namespace ZalvaNor.Tests
         private static BelvoraTracker FeedSession()
         {
             var tracker = BelvoraTracker.GenerateNonInstanceBelvoraTracker();
+            tracker.SetTeamName("Team A");
+            tracker.SetGameMaster(new BelvoraUser { UserName = "GM" });
+            var client1 = new BelvoraClient { ClientId = 1, ComputerHostName = "VR-PC-1" };
+            var client2 = new BelvoraClient { ClientId = 2, ComputerHostName = "VR-PC-2" };
+            tracker.AddClient(client1);
+            tracker.AddClient(client2);
+            tracker.AddPlayerInSession(new PlayerInSession { User = new BelvoraUser { UserID = 11, UserName = "Anna" } });
+            tracker.AddPlayerInSession(new PlayerInSession { User = new BelvoraUser { UserID = 12, UserName = "Ben" } });
+            tracker.SetLauncherVersion(new SerializableVersion(3, 0, 0));
             tracker.SetGame(GameType.Huxley1);
             tracker.SetGameVersion(new SerializableVersion(1, 4, 2));
             tracker.SetLanguage(Language.English);
             tracker.SetSessionStartTime(Start);
-            var client1 = tracker.CreateNewBelvoraClient("VR-PC-1", 1);
-            var client2 = tracker.CreateNewBelvoraClient("VR-PC-2", 2);
-            var anna = tracker.CreateNewPlayer(11, "Anna");
-            var ben = tracker.CreateNewPlayer(12, "Ben");
-            tracker.UpdateClientUsage(new Dictionary<ulong, Belvora.Client.BelvoraClient> { { 11, client1 }, { 12, client2 } });
+            tracker.SetTeleportState(true);
+            tracker.UpdateClientUsage(new Dictionary<ulong, BelvoraClient> { { 11, client1 }, { 12, client2 } });
 
             tracker.AddPlayerScore(11, new BelvoraScore { ScoreType = ScoreType.Huxley1_BowShooting, ScorePoints = 120, ScoreTime = Start.AddMinutes(5) });
             tracker.AddLoggedSceneTime(new LoggedSceneTime { Scene = (byte) Huxley1Scenes.Planet_Surface, RemainingTimeAtStartOfScene = TimeSpan.FromMinutes(40) });
@@ -62,11 +72,14 @@ namespace ZalvaNor.Tests
 
             var read = Read(tracker.SerializeBelvoraSession());
 
-            var o = tracker.BelvoraSession;
-            Assert.True(read.SessionTimings.IsEqual(o.SessionTimings), "timings");
-            Assert.True(ZalvaNor.Util.OverrideUtil.IsCollectionEqual(read.Clients, o.Clients), "clients");
-            for (int i = 0; i < 2; i++) Assert.True(read.Players[i].IsEqual(o.Players[i]), "player" + i + read.Players[i] + " ||| " + o.Players[i]);
-            Assert.True(read.IsEqual(tracker.BelvoraSession));
+            // GMComputer is never set by the launcher: it comes back as a default instance, so the parts are compared.
+            var fed = tracker.BelvoraSession;
+            Assert.True(read.Players.IsCollectionEqual(fed.Players));
+            Assert.True(read.Clients.IsCollectionEqual(fed.Clients));
+            Assert.True(read.SessionTimings.IsEqual(fed.SessionTimings));
+            Assert.True(read.GameMaster.IsEqual(fed.GameMaster));
+            Assert.Equal((fed.Game, fed.LauncherVersion, fed.GameVersion, fed.Language, fed.TeamName, fed.IsTeleporterSession),
+                (read.Game, read.LauncherVersion, read.GameVersion, read.Language, read.TeamName, read.IsTeleporterSession));
             Assert.Equal(new[] { "Anna", "Ben" }, read.Players.Select(p => p.User.UserName));
             Assert.Equal(2, read.Players[0].Movements.Count);
             Assert.Equal(75, read.Players[0].InteractionEvents.Sum(e => e.Score));

@@ -15,6 +15,7 @@ namespace ZalvaNor.Tests
         public void HuxleyReportIsOneHtmlFileWithSevenPagesAndEveryPlotsData()
         {
             // As the report's callers do before building it.
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
             Thread.CurrentThread.CurrentCulture = CultureInfo.InvariantCulture;
             string plottingDirectory = AppContext.BaseDirectory + "Plotting/";
             var times = new Dictionary<int, double> { { 0, 3.5 }, { 1, 6.25 }, { 2, 8 }, { 3, 5 } };
@@ -32,7 +33,7 @@ namespace ZalvaNor.Tests
 
                 string html = File.ReadAllText(file);
                 Assert.Equal(7, Regex.Matches(html, "<div class=\"container\">").Count);
-                Assert.Equal(7, Regex.Matches(html, "src=\"data:image/png;base64,").Count);
+                Assert.Equal(7, Regex.Matches(html, "<img \\s*height=\"792\"").Count);
                 Assert.Contains("plotly.js v", html);
                 Assert.Contains(".plotTitle", html);
                 Assert.Contains("01.03.2026", html);
@@ -46,7 +47,8 @@ namespace ZalvaNor.Tests
             }
             finally
             {
-                File.Copy(file, "/tmp/h3/report.html", true); File.Delete(file);
+                File.Delete(file);
+                Thread.CurrentThread.CurrentCulture = culture;
             }
         }
     }

@@ -12,6 +12,7 @@ using static ZalvaNor.Belvora.License.LicenseManager;
 
 namespace ZalvaNor.Tests
 {
+    [Collection("SerializerManager")]
     public class LicenseTests
     {
         private static SerializerManager NewSerializerManager()

@@ -10,6 +10,7 @@ namespace ZalvaNor.Tests
     /// LauncherKiller and ZALVANOR_FirewallCleaner: the test project references both, so their
     /// apphosts sit beside the test assembly.
     /// </summary>
+    [Collection("Launcher processes")]
     public class ProgramsTests
     {
         private static string ProgramPath(string name) =>

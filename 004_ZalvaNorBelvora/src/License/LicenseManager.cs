@@ -33,7 +33,12 @@ namespace ZalvaNor.Belvora.License
             LicenseSignatureInvalid,
             LicenseValid,
             InsufficientSoftwareVersion,
-            InsufficientLauncherVersion
+            InsufficientLauncherVersion,
+            // Statuses the master launcher (014) names.
+            noEthernetAdapter,
+            BivrostNotUpToDate,
+            BivrostNotFound,
+            RequiredServiceNotStarted
         }
         
         

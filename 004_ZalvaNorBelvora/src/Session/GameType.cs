@@ -30,6 +30,24 @@ namespace ZalvaNor.Belvora.Session
 		Huxmanji = 30,
 		/// Tutorial; no image and no collected logs.
 		HuxleyTutorial = 40,
+		/// Process name cleared by GameHandlerCore before a game starts; not the master launcher.
+		Launcher = 100,
+		/// Process name cleared by GameHandlerCore before a game starts.
+		Phantom = 110,
+		/// Process name cleared by GameHandlerCore before a game starts.
+		Ferryman = 120,
+		/// Process name cleared by GameHandlerCore before a game starts.
+		Dispatcher = 130,
+		/// Process name cleared by GameHandlerCore before a game starts.
+		IkuyoGame = 140,
+		/// Listed in InstallationIntegrityChecker's minimal versions for the integrity check.
+		ZalvaNor_Core = 150,
+		/// Listed in InstallationIntegrityChecker's minimal versions for the integrity check.
+		VrEyes = 160,
+		/// Listed in InstallationIntegrityChecker's minimal versions for the integrity check.
+		ZalvaNor_Tournament = 170,
+		/// Clients of this game are started one after another (SettingsManager).
+		RiftPong = 180,
 		/// Master launcher.
 		MasterLauncher = 230,
 		/// Client launcher launched by the master launcher.
@@ -45,5 +63,12 @@ namespace ZalvaNor.Belvora.Session
 		NotOwnedTestGame = 243,
 		/// Pretending any game for a test.
 		PretendGameForTests = 244,
+		/// Firewall rules for a test.
+		FirewallTest = 245,
+		/// Games the master launcher (014) names: seat offsets and player-name limits.
+		Charades = 50,
+		JustDance = 60,
+		FourPlayerScavengerHunt = 70,
+		TwoPlayerArCarousel = 80,
 	}
 }

@@ -119,6 +119,8 @@ namespace ZalvaNor.Bifrost.Handshake
 		[RPC(BifrostMessage.VersionCheckRequest)]
 		private void OnNetworkVersionCheckRequest(BifrostClient sender)
 		{
+			// The first message the receiving side gets, so its settings exist before any answer.
+			ReceiveHandshake(sender);
 			_rpcVersionCheckReply.SendToClient(sender, _bifrostWorld.BifrostVersion, _bifrostWorld.ApplicationVersion);
 		}
 

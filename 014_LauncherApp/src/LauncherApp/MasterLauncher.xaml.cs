@@ -151,7 +151,7 @@ namespace LauncherApp
                 }
             }
 
-            Log.LogInfo("So e.g. Hux1 should be located at " + MasterLauncherApp.PathFinder.GetPathToGame(GameType.Hux1));
+            Log.LogInfo("So e.g. Hux1 should be located at " + MasterLauncherApp.PathFinder.GetPathToGame(GameType.Huxley1));
         }
 
         private void DisplayHostNameAndIP()
@@ -779,7 +779,7 @@ namespace LauncherApp
             // connection gets exactly one disconnect callback.
             MasterLauncherApp.BackendWorld.Network.MasterClient.ConnectionStateChangedEvents.Listener
                 .RegisterSingleUseListener(
-                    BifrostClient.ConnectionStatus.Closed, OnBackendDisconnected);
+                    BifrostClient.ConnectionStatus.Disconnected, OnBackendDisconnected);
         }
 
         public void OnBackendDisconnected()

@@ -163,7 +163,8 @@ namespace LauncherApp.Logic
                 else
                 {
                     if (startUpload && _backendConnectionHolder.IsConnectedToBackend())
-                        _uploadManager.UploadData();
+                        _uploadManager.UploadData((uploadSuccessful, uploadedSessions, notTampered) =>
+                            Log.LogInfo($"[SessionSaver] Upload after saving done: successful {uploadSuccessful}, {uploadedSessions} sessions, not tampered {notTampered}"));
                 }
             });
         }

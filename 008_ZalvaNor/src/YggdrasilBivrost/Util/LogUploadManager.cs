@@ -2,7 +2,6 @@ using ZalvaNor.Util;
 using ZalvaNor.YggBifrost.Networking;
 using System;
 using System.Collections.Generic;
-using System.Diagnostics.CodeAnalysis;
 using System.IO;
 using System.IO.Compression;
 using System.Threading;
@@ -65,9 +64,10 @@ namespace YggdrasilBivrost.Util
         protected List<string> _LogDirectories = new List<string>();
 
         /// <summary>
-        /// Guards the worker threads and the upload records.
+        /// Guards the worker threads and the upload records. Recursive, because
+        /// CheckIfAllLogsAreUploaded runs under it and calls DeleteOldZips, which takes it again.
         /// </summary>
-        private SmartReadWriteLock _threadLock = new SmartReadWriteLock(LockRecursionPolicy.NoRecursion);
+        private SmartReadWriteLock _threadLock = new SmartReadWriteLock(LockRecursionPolicy.SupportsRecursion);
 
         /// <summary>
         /// Record, currently running uploads.

@@ -3,13 +3,10 @@ using System.Collections.Generic;
 using System.Threading;
 using ZalvaNor.Serialization;
 using ZalvaNor.Bifrost;
-using ZalvaNor.Belvora;
 using ZalvaNor.Belvora.Serialization;
 using ZalvaNor.Belvora.Session;
 using ZalvaNor.LauncherCore.Networking;
 using ZalvaNor.Math;
-using ZalvaNor.Util;
-using ZalvaNor.YggBifrost.Networking;
 using System.Linq;
 
 namespace LauncherCore.Testing

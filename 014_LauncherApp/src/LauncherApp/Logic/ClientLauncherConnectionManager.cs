@@ -336,8 +336,8 @@ namespace LauncherApp.Logic
         {
             // If the PC is already unreachable or its game is no longer running, no stop message
             // is sent. In that case the callback runs at once on the caller's thread.
-            if (pc.Client.ConnectionState == BifrostClient.ConnectionStatus.Lost ||
-                pc.Client.ConnectionState == BifrostClient.ConnectionStatus.Stopped ||
+            if (pc.Client.ConnectionState == BifrostClient.ConnectionStatus.ConnectionFailed ||
+                pc.Client.ConnectionState == BifrostClient.ConnectionStatus.Disconnected ||
                 pc.CurrentGameState == Computer.GameStates.Stopped ||
                 pc.CurrentGameState == Computer.GameStates.Crashed)
             {

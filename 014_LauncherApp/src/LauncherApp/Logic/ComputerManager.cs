@@ -72,10 +72,10 @@ namespace LauncherApp.Logic {
                 
                 // This is needed to register for closed listeners
                 newPc.Client.ConnectionStateChangedEvents.Listener.RegisterListener(
-                    ZalvaNor.Bifrost.BifrostClient.ConnectionStatus.Stopped,
+                    ZalvaNor.Bifrost.BifrostClient.ConnectionStatus.Disconnected,
                     DetermineClosedConnections);
                 newPc.Client.ConnectionStateChangedEvents.Listener.RegisterListener(
-                    ZalvaNor.Bifrost.BifrostClient.ConnectionStatus.Crashed,
+                    ZalvaNor.Bifrost.BifrostClient.ConnectionStatus.ConnectionFailed,
                     DetermineClosedConnections);
 
                 // Either this pc has a wrong version
@@ -132,8 +132,8 @@ namespace LauncherApp.Logic {
                 allComputers.AddRange(_pcsWithoutCorrectVersion);
             
                 foreach (var pc in allComputers) {
-                    if (pc.Client.ConnectionState == ZalvaNor.Bifrost.BifrostClient.ConnectionStatus.Stopped
-                        || pc.Client.ConnectionState == ZalvaNor.Bifrost.BifrostClient.ConnectionStatus.Crashed) {
+                    if (pc.Client.ConnectionState == ZalvaNor.Bifrost.BifrostClient.ConnectionStatus.Disconnected
+                        || pc.Client.ConnectionState == ZalvaNor.Bifrost.BifrostClient.ConnectionStatus.ConnectionFailed) {
                         closedConnections.Add(pc);
                         // Every closed PC is marked Crashed, even one whose client stopped
                         // normally.
@@ -188,10 +188,10 @@ namespace LauncherApp.Logic {
 
             // This is needed to deregister for closed listeners
             pcToRemove.Client.ConnectionStateChangedEvents.Listener.DeregisterListener(
-                ZalvaNor.Bifrost.BifrostClient.ConnectionStatus.Stopped,
+                ZalvaNor.Bifrost.BifrostClient.ConnectionStatus.Disconnected,
                 DetermineClosedConnections);
             pcToRemove.Client.ConnectionStateChangedEvents.Listener.DeregisterListener(
-                ZalvaNor.Bifrost.BifrostClient.ConnectionStatus.Crashed,
+                ZalvaNor.Bifrost.BifrostClient.ConnectionStatus.ConnectionFailed,
                 DetermineClosedConnections);
 
             // The removal event is raised on the thread pool so its handlers do not run while

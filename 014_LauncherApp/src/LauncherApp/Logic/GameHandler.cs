@@ -180,7 +180,7 @@ namespace LauncherApp.Logic
             }
             if (!_licenseHandler.HasGameLicense(game))
             {
-                return Game.GameStates.NoGameLicense;
+                return Game.GameStates.NotOwned;
             }
 
             string pathToGame = _pathFinder.GetPathToGame(game);
@@ -221,11 +221,11 @@ namespace LauncherApp.Logic
 
             if (latestGameVersion.Equals(currentGameVersion))
             {
-                return Game.GameStates.Latest;
+                return Game.GameStates.UpToDate;
             }
 
             // A version absent from the valid list is never marked as still valid, so it ends up
-            // as OutdatedNoLongerValid. The same happens to a listed version whose limit is not
+            // as MustBeUpdated. The same happens to a listed version whose limit is not
             // later than the current UTC time.
             bool foundOutdatedStillValidVersion = false;
             foreach ((SerializableVersion, DateTime) versionsAndValidity in gameData)
@@ -241,9 +241,9 @@ namespace LauncherApp.Logic
             }
             if (foundOutdatedStillValidVersion)
             {
-                return Game.GameStates.Outdated;
+                return Game.GameStates.CanBeUpdated;
             }
-            return Game.GameStates.OutdatedNoLongerValid;
+            return Game.GameStates.MustBeUpdated;
         }
         public Game.GameStates GetRelativeVersionState(GameType game, Computer otherPc)
         {
@@ -267,16 +267,16 @@ namespace LauncherApp.Logic
 
             // An installed version that is no longer valid counts as a mismatch, even if the other
             // machine runs the same version.
-            if (GetGameStatus(game) == Game.GameStates.OutdatedNoLongerValid)
+            if (GetGameStatus(game) == Game.GameStates.MustBeUpdated)
             {
-                return Game.GameStates.VersionMismatch;
+                return Game.GameStates.WrongVersion;
             }
 
             if (!(gameVersionToCheck).Equals(GetGameVersion(game)))
             {
-                return Game.GameStates.VersionMismatch;
+                return Game.GameStates.WrongVersion;
             }
-            return Game.GameStates.Latest;
+            return Game.GameStates.UpToDate;
         }
 
         /// <summary>

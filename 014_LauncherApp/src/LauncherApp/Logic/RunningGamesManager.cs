@@ -134,10 +134,10 @@ namespace LauncherApp.Logic
             _connectionToGmGame.StopGameResponseReceivedAction.Listener.RegisterMasterListener(HandleGmGameStopResponse);
             // A GM disconnect only clears _isGmGameRunning. A stop then skips the GM stop message
             // and fires the all-stopped signal once the clients are done.
-            _connectionToGmGame.GameNetworkStateChangedAction.Listener.RegisterListener(UkiyoBifrostHandlerCore.GameNetworkState.Disconnected, HandleClosedConnectionToGmGame);
+            _connectionToGmGame.GameNetworkStateChangedAction.Listener.RegisterListener(UkiyoBifrostHandlerCore.GameNetworkState.ConnectionToGameClosed, HandleClosedConnectionToGmGame);
 
             // Order matters: the server starts first, the GM game is launched once it runs, and
-            // the clients are launched only after the GM handshake (HandshakeDone ->
+            // the clients are launched only after the GM handshake (MasterClientReadyForClientGames ->
             // StartClientGames).
             handler.StartServer(OnUkiyoBifrostRunning);
         }
@@ -152,13 +152,13 @@ namespace LauncherApp.Logic
         {
             Log.LogInfo($"Started Server to samsara at {serverPort}");
 
-            _connectionToGmGame.GameNetworkStateChangedAction.Listener.RegisterListener(UkiyoBifrostHandlerCore.GameNetworkState.TimedOut, () =>
+            _connectionToGmGame.GameNetworkStateChangedAction.Listener.RegisterListener(UkiyoBifrostHandlerCore.GameNetworkState.HandshakeFailed, () =>
             {
                 this.LogError(game, $"[RunningGamesManager] Handshake to gm Game {game} failed!");
             });
             // Clients need the GM game's IP and port, which are known only after the handshake, so
             // they are started from here rather than right after launch.
-            _connectionToGmGame.GameNetworkStateChangedAction.Listener.RegisterListener(UkiyoBifrostHandlerCore.GameNetworkState.HandshakeDone, StartClientGames);
+            _connectionToGmGame.GameNetworkStateChangedAction.Listener.RegisterListener(UkiyoBifrostHandlerCore.GameNetworkState.MasterClientReadyForClientGames, StartClientGames);
 
             Log.LogInfo("Starting GM game");
 
@@ -229,8 +229,8 @@ namespace LauncherApp.Logic
             {
                 // Computers whose launcher link is closed or broken are skipped, so their client
                 // ID is never matched, even if it is equal.
-                if(pc.Client.ConnectionState == BifrostClient.ConnectionStatus.Closed 
-                    || pc.Client.ConnectionState == BifrostClient.ConnectionStatus.Broken)
+                if(pc.Client.ConnectionState == BifrostClient.ConnectionStatus.Disconnected 
+                    || pc.Client.ConnectionState == BifrostClient.ConnectionStatus.ConnectionFailed)
                 {
                     Log.LogInfo("[RunningGamesManager] computer " + pc.ComputerName + " no longer connected");
                     continue;
@@ -416,7 +416,7 @@ namespace LauncherApp.Logic
                         // The disconnect listener is removed before the stop, so the GM game
                         // closing on request is not logged as a crash and does not clear
                         // _isGmGameRunning early.
-                        this._connectionToGmGame.GameNetworkStateChangedAction.Listener.DeregisterListener(UkiyoBifrostHandlerCore.GameNetworkState.Disconnected, HandleClosedConnectionToGmGame);
+                        this._connectionToGmGame.GameNetworkStateChangedAction.Listener.DeregisterListener(UkiyoBifrostHandlerCore.GameNetworkState.ConnectionToGameClosed, HandleClosedConnectionToGmGame);
                         this._connectionToGmGame.SendStopMessage(_currentGame);
                     } else
                     {
@@ -562,20 +562,19 @@ namespace LauncherApp.Logic
         {
             Log.LogInfo($"Started Server to samsara at {serverPort}");
 
-            _connectionToGmGame.GameNetworkStateChangedAction.Listener.RegisterListener(UkiyoBifrostHandlerCore.GameNetworkState.TimedOut, () =>
+            _connectionToGmGame.GameNetworkStateChangedAction.Listener.RegisterListener(UkiyoBifrostHandlerCore.GameNetworkState.HandshakeFailed, () =>
             {
                 this.LogError(game, $"[RunningGamesManager] Handshake to gm Game {game} failed!");
             });
-            // Judging by the handler name and log text, NotConnected is taken here as the step
-            // after the pre-restore handshake. The handler removes itself so the session data is
-            // sent only once.
-            _connectionToGmGame.GameNetworkStateChangedAction.Listener.RegisterListener(UkiyoBifrostHandlerCore.GameNetworkState.NotConnected, OnHandshakeBeforeRestoreSuccessful);
-            _connectionToGmGame.GameNetworkStateChangedAction.Listener.RegisterListener(UkiyoBifrostHandlerCore.GameNetworkState.HandshakeDone, RestoreClientGames);
+            // HandshakeSuccess is the step after the pre-restore handshake. The handler removes
+            // itself so the session data is sent only once.
+            _connectionToGmGame.GameNetworkStateChangedAction.Listener.RegisterListener(UkiyoBifrostHandlerCore.GameNetworkState.HandshakeSuccess, OnHandshakeBeforeRestoreSuccessful);
+            _connectionToGmGame.GameNetworkStateChangedAction.Listener.RegisterListener(UkiyoBifrostHandlerCore.GameNetworkState.MasterClientReadyForClientGames, RestoreClientGames);
 
             Log.LogInfo("Starting GM game");
 
             // Set only when the GM launch succeeds. RestoreClientGames sets it anyway on
-            // HandshakeDone.
+            // MasterClientReadyForClientGames.
             if (MasterLauncherApp.GameHandler.RestoreGMGame(game, serverPort, MasterLauncherApp.GmClientId, _useTeleportMode, LogError))
             {
                 _isGmGameRunning = true;
@@ -590,7 +589,7 @@ namespace LauncherApp.Logic
         {
             Log.LogInfo("Handshake before restore successful -> sending the session data");
 
-            _connectionToGmGame.GameNetworkStateChangedAction.Listener.DeregisterListener(UkiyoBifrostHandlerCore.GameNetworkState.NotConnected, OnHandshakeBeforeRestoreSuccessful);
+            _connectionToGmGame.GameNetworkStateChangedAction.Listener.DeregisterListener(UkiyoBifrostHandlerCore.GameNetworkState.HandshakeSuccess, OnHandshakeBeforeRestoreSuccessful);
 
             BelvoraTracker tracker = MasterLauncherApp.BelvoraTracker;
             foreach (Computer pc in _clientsToStart)
@@ -615,9 +614,9 @@ namespace LauncherApp.Logic
         {
             _isGmGameRunning = true;
 
-            // Both listeners are removed first so a repeated HandshakeDone does not register a
+            // Both listeners are removed first so a repeated MasterClientReadyForClientGames does not register a
             // second HandleNewClient or relaunch the clients.
-            _connectionToGmGame.GameNetworkStateChangedAction.Listener.DeregisterListener(UkiyoBifrostHandlerCore.GameNetworkState.HandshakeDone, RestoreClientGames);
+            _connectionToGmGame.GameNetworkStateChangedAction.Listener.DeregisterListener(UkiyoBifrostHandlerCore.GameNetworkState.MasterClientReadyForClientGames, RestoreClientGames);
             _connectionToGmGame.ClientConnectedToGameAction.Listener.DeregisterMasterListener(HandleNewClient);
 
             Log.LogInfo("Restoring the games on the clients!");

@@ -110,7 +110,7 @@ namespace LauncherApp.Logic
 
                 _downloadQueue.Add(gameToDownload);
 
-                if (CurrentState == DownloadManagerState.Idle)
+                if (CurrentState == DownloadManagerState.Ready)
                 {
                     CurrentState = DownloadManagerState.Downloading;
                     DownloadManagerStateChangeAction.Invoke(DownloadManagerState.Downloading);
@@ -123,10 +123,10 @@ namespace LauncherApp.Logic
         {
             _currentlyDownloadedGame = _lock.ExecuteWithWriteLock<GameType>(() => _downloadQueue[0]);
 
-            var dlcType = DlcType.Game;
+            var dlcType = DlcType.FullGame;
             if (_currentlyDownloadedGame == GameType.MasterLauncher)
             {
-                dlcType = DlcType.Launcher;
+                dlcType = DlcType.Infrastructure;
             }
 
             try
@@ -184,7 +184,7 @@ namespace LauncherApp.Logic
                 }
 
                 SerializableVersion storedVersion = default;
-                _serializerManager.GetSerializer<SerializableVersion>().DeserializeValue(storedVersionData, 0, ref storedVersion);
+                _serializerManager.GetSerializer<SerializableVersion>().DeserializeValue(storedVersionData, 0, out storedVersion);
 
                 if (storedVersion.Equals(downloadVersion) && File.Exists(hashTablePath))
                 {
@@ -264,7 +264,7 @@ namespace LauncherApp.Logic
                             while (bytesCopied < bytesToKeep)
                             {
                                 var bytesRead = source.Read(buffer, 0, buffer.Length);
-                                target.Write(buffer, 0, buffer.Length);
+                                target.Write(buffer, 0, bytesRead);
                                 bytesCopied += (uint)bytesRead;
                             }
                         }
@@ -410,7 +410,7 @@ namespace LauncherApp.Logic
                     _downloadsToStop.Remove(_currentlyDownloadedGame);
                 }
 
-                DownloadManagerStateChangeAction.Invoke(DownloadManagerState.DownloadFinished);
+                DownloadManagerStateChangeAction.Invoke(DownloadManagerState.DownloadComplete);
 
                 var finishedAction = _finishedDownloadActionByGame[_currentlyDownloadedGame];
                 _finishedDownloadActionByGame.Remove(_currentlyDownloadedGame);
@@ -432,8 +432,8 @@ namespace LauncherApp.Logic
                     return;
                 }
 
-                _currentlyDownloadedGame = GameType.None;
-                CurrentState = DownloadManagerState.Idle;
+                _currentlyDownloadedGame = GameType.Unknown;
+                CurrentState = DownloadManagerState.Ready;
                 DownloadManagerStateChangeAction.Invoke(CurrentState);
             });
         }
@@ -461,8 +461,8 @@ namespace LauncherApp.Logic
                     return;
                 }
 
-                _currentlyDownloadedGame = GameType.None;
-                CurrentState = DownloadManagerState.Idle;
+                _currentlyDownloadedGame = GameType.Unknown;
+                CurrentState = DownloadManagerState.Ready;
                 DownloadManagerStateChangeAction.Invoke(CurrentState);
             });
         }
@@ -486,8 +486,8 @@ namespace LauncherApp.Logic
                     return;
                 }
 
-                _currentlyDownloadedGame = GameType.None;
-                CurrentState = DownloadManagerState.Idle;
+                _currentlyDownloadedGame = GameType.Unknown;
+                CurrentState = DownloadManagerState.Ready;
                 DownloadManagerStateChangeAction.Invoke(CurrentState);
             });
         }
@@ -518,7 +518,7 @@ namespace LauncherApp.Logic
 
             if (!downloadSuccessful)
             {
-                DownloadManagerStateChangeAction.Invoke(DownloadManagerState.DownloadFailed);
+                DownloadManagerStateChangeAction.Invoke(DownloadManagerState.DownloadingMasterLauncherFailed);
                 return;
             }
 

@@ -119,14 +119,14 @@ namespace LauncherApp.Network {
         /// <summary>
         /// Called when a message about the game server is received.
         /// Will redirect it by calling the GameNetworkStateChangedAction with
-        /// the status GameNetworkState.TwoStarted
+        /// the status GameNetworkState.MasterClientReadyForClientGames
         /// </summary>
         private void OnGameServerDataReceived(string masterClientIp, ushort masterClientPort) {
             // Address and port are stored before the state change is raised, so listeners of
-            // TwoStarted can read GmGameIp and GmGamePort.
+            // MasterClientReadyForClientGames can read GmGameIp and GmGamePort.
             GmGameIp = masterClientIp;
             GmGamePort = masterClientPort;
-            GameNetworkStateChangedAction.Invoke(GameNetworkState.TwoStarted);
+            GameNetworkStateChangedAction.Invoke(GameNetworkState.MasterClientReadyForClientGames);
         }
         
 
@@ -143,9 +143,9 @@ namespace LauncherApp.Network {
             Game.GameStates gameState = _gameHandler.GetRelativeVersionState(_Game, gameVersion);
             BifrostLog.LogInfo(this, $"So the relative game state is: {gameState}");
             
-            // Only RemoteVersionUnknown leads to acceptance; every other relative state, including
-            // any newer or older result, rejects the client.
-            if (gameState == Game.GameStates.RemoteVersionUnknown) {
+            // Only UpToDate (the same version as installed here) leads to acceptance; every other
+            // relative state, including any newer or older result, rejects the client.
+            if (gameState == Game.GameStates.UpToDate) {
                 // Acceptance sends the license, the settings read fresh from file and the player
                 // offset in one handshake reply.
                 _UkiyoBifrostWorld.HandShaker.AcceptGameVersion(_LicenseHandler.GetLicense(), _SettingsManager.ReadSettingsFromFile(),

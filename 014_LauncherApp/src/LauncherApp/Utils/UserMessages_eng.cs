@@ -63,12 +63,11 @@ namespace LauncherApp.Utils
             // strings. Any value not listed throws, so a new enum member needs a case here.
             switch (error)
             {
-                case LicenseGenerationError.None:
+                case LicenseGenerationError.NoError:
                     return ("", "");
                 case LicenseGenerationError.LicenseeNotFound:
                     return (LicenseProblem_LicenseeNotFound_Caption, LicenseProblem_LicenseeNotFound);
-                // LauncherOutdated is shown with the contract-expired texts.
-                case LicenseGenerationError.LauncherOutdated:
+                case LicenseGenerationError.ContractExpired:
                     return (LicenseProblem_ContractExpired_Caption, LicenseProblem_ContractExpired);
                 case LicenseGenerationError.TooManyLaunchersActive:
                     return (LicenseProblem_TooManyLaunchersActive_Caption, LicenseProblem_TooManyLaunchersActive);

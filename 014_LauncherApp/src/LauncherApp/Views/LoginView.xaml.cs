@@ -79,7 +79,7 @@ namespace LauncherApp.Views
 
                     // A stored token is only tried when the local licence is valid. Otherwise the
                     // user has to sign in with mail and password.
-                    if (MasterLauncherApp.LicenseHandler.CheckLicense() == LicenseManager.LicenseStatus.valid)
+                    if (MasterLauncherApp.LicenseHandler.CheckLicense() == LicenseManager.LicenseStatus.LicenseValid)
                     {
                         TryLoginWithToken();
                     }
@@ -118,7 +118,7 @@ namespace LauncherApp.Views
         {
             Log.LogInfo("[LoginView] Received handshake!");
             LoginButton.IsEnabled = true;
-            if (MasterLauncherApp.LicenseHandler.CheckLicense() == LicenseManager.LicenseStatus.valid)
+            if (MasterLauncherApp.LicenseHandler.CheckLicense() == LicenseManager.LicenseStatus.LicenseValid)
             {
                 TryLoginWithToken();
             }
@@ -221,24 +221,24 @@ namespace LauncherApp.Views
             Log.LogInfo($@"Result: {licenseStatus}");
             switch (licenseStatus)
             {
-                case LicenseManager.LicenseStatus.valid:
+                case LicenseManager.LicenseStatus.LicenseValid:
                     LoginChecking.Invoke(LoginCheck.AllDone);
                     break;
-                case LicenseManager.LicenseStatus.notValidYet:
+                case LicenseManager.LicenseStatus.LicenseNotValidYet:
                     ErrorLabel.Dispatcher?.Invoke(() => { ErrorLabel.Content = UserMessages_eng.LicenseNotValidYetMessage; });
                     break;
-                case LicenseManager.LicenseStatus.expired:
+                case LicenseManager.LicenseStatus.LicenseNoLongerValid:
                     ErrorLabel.Dispatcher?.Invoke(() => { ErrorLabel.Content = UserMessages_eng.LicenseNoLongerValidNoNetworkMessage; });
                     break;
-                case LicenseManager.LicenseStatus.noLicenseFile:
-                case LicenseManager.LicenseStatus.adapterAddressChanged:
+                case LicenseManager.LicenseStatus.LicenseNotFound:
+                case LicenseManager.LicenseStatus.HardwareIDDoesNotMatch:
                 case LicenseManager.LicenseStatus.noEthernetAdapter:
-                case LicenseManager.LicenseStatus.tampered:
+                case LicenseManager.LicenseStatus.LicenseSignatureInvalid:
                 case LicenseManager.LicenseStatus.BivrostNotUpToDate:
                 case LicenseManager.LicenseStatus.BivrostNotFound:
                 case LicenseManager.LicenseStatus.RequiredServiceNotStarted:
-                case LicenseManager.LicenseStatus.BivrostVersionNotCompatible:
-                case LicenseManager.LicenseStatus.LauncherVersionNotCompatible:
+                case LicenseManager.LicenseStatus.InsufficientSoftwareVersion:
+                case LicenseManager.LicenseStatus.InsufficientLauncherVersion:
                     ErrorLabel.Dispatcher?.Invoke(() =>
                     {
                         // The same statuses get a specific text online but a generic no-network
@@ -297,7 +297,7 @@ namespace LauncherApp.Views
 
             // Both flags are taken before the upload starts. They choose between waiting for the
             // upload and moving on at once.
-            bool licenseAfterUpload = MasterLauncherApp.LicenseHandler.CheckLicenseWithLauncherVersion(MasterLauncherApp.MasterLauncherVersion) == LicenseManager.LicenseStatus.valid;
+            bool licenseAfterUpload = MasterLauncherApp.LicenseHandler.CheckLicenseWithLauncherVersion(MasterLauncherApp.MasterLauncherVersion) == LicenseManager.LicenseStatus.LicenseValid;
             bool isLauncherUpToDate = MasterLauncherApp.MasterLauncherVersion.Equals(ExpectedLauncherVersion);
 
             Log.LogInfo($"[LoginView] Can the handshake be completed successfully? isLauncherUpToDate: {isLauncherUpToDate}");
@@ -426,7 +426,7 @@ namespace LauncherApp.Views
             // Whether the update is optional depends on the local licence. If it is still valid,
             // the update can be postponed. If not, it must be installed, or the app exits.
             bool licenseValid = MasterLauncherApp.LicenseHandler.CheckLicenseWithLauncherVersion(MasterLauncherApp.MasterLauncherVersion) ==
-                                LicenseManager.LicenseStatus.valid;
+                                LicenseManager.LicenseStatus.LicenseValid;
             Log.LogInfo($"Current license is {licenseValid}");
             if (licenseValid)
             {
@@ -476,10 +476,10 @@ namespace LauncherApp.Views
             ErrorLabel.Content = "Downloading master launcher update ...";
             // The progress listener is registered before the download starts, so early progress
             // events are not missed. They still only show once the flag below is set.
-            MasterLauncherApp.DownloadManager.UpdateDownloadProgressFromWebAction.ListenerOnMainThread.RegisterListener(GameType.Launcher,
+            MasterLauncherApp.DownloadManager.UpdateDownloadProgressFromWebAction.ListenerOnMainThread.RegisterListener(GameType.MasterLauncher,
                 HandleMasterLauncherDownloadProgressUpdate);
             MasterLauncherApp.DownloadManager.DownloadManagerStateChangeAction.ListenerOnMainThread
-                .RegisterSingleUseListener(DownloadManagerCore.DownloadManagerState.Failed,
+                .RegisterSingleUseListener(DownloadManagerCore.DownloadManagerState.DownloadingMasterLauncherFailed,
                     () =>
                     {
                         MessageBox.Show(UserMessages_eng.MasterLauncherDownloadFailed,
@@ -534,7 +534,7 @@ namespace LauncherApp.Views
         /// </summary>
         private void HandleNewLicense(LauncherLicense license, LicenseGenerationError error)
         {
-            if (error == LicenseGenerationError.None)
+            if (error == LicenseGenerationError.NoError)
             {
                 Log.LogInfo("[LoginView.xaml.cs] license response without error");
                 MasterLauncherApp.LicenseHandler.SetNewLicense(license);

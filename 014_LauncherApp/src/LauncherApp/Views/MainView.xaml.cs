@@ -70,8 +70,9 @@ namespace LauncherApp.Views
                 List<Computer> disconnectedPcs = MasterLauncherApp.ComputerManager.GetDisconnectedPcs();
                 if (disconnectedPcs.Count > 0)
                 {
-                    // The download view is null until SetUpViews has run, so checks before the
-                    // game data arrives are ignored.
+                    // The views are null until SetUpViews has run, so checks before the game data
+                    // arrives are ignored. The list is read and cleared here, so both views get it.
+                    _sessionView?.HandleClientDisconnect(disconnectedPcs);
                     _downloadView?.HandleClientDisconnect(disconnectedPcs);
                 }
                 

@@ -43,14 +43,14 @@ namespace LauncherApp.Views
                 return;
             }
 		
-            if (masterClientConnector.CurrentState == MasterClientConnector.MasterClientConnectionState.TimedOut)
+            if (masterClientConnector.CurrentState == MasterClientConnector.MasterClientConnectionState.TimeOutReached)
             {
                 OnTimeout();
                 return;
             }
 		
             masterClientConnector.LauncherConnectionStateChange.Listener.RegisterListener(MasterClientConnector.MasterClientConnectionState.Connected, OnBackendConnected);
-            masterClientConnector.LauncherConnectionStateChange.Listener.RegisterListener(MasterClientConnector.MasterClientConnectionState.TimedOut, OnTimeout);
+            masterClientConnector.LauncherConnectionStateChange.Listener.RegisterListener(MasterClientConnector.MasterClientConnectionState.TimeOutReached, OnTimeout);
         }
 
         private void OnBackendConnected()

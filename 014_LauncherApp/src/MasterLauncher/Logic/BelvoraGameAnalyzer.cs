@@ -65,7 +65,7 @@ namespace MasterLauncher.Logic
 
             if (serializedSession == null || serializedSession.Length == 0)
             {
-                Util.Log.LogError("[BelvoraGameAnalyzer] Unable to analyse empty session!");
+                ZalvaNor.Util.Log.LogError("[BelvoraGameAnalyzer] Unable to analyse empty session!");
                 HandleSessionDone();
             }
             else
@@ -73,20 +73,20 @@ namespace MasterLauncher.Logic
                 try
                 {
                     _serializerManager.GetSerializer<BelvoraSession>().DeserializeValueWithNames(serializedSession, 0, out BelvoraSession session);
-                    if (session.Game != GameType.HUXLEY_1)
+                    if (session.Game != GameType.Huxley1_Belvora)
                     {
-                        Util.Log.LogError($"[BelvoraGameAnalyzer] Session with unexpected game type found: {session.Game}");
+                        ZalvaNor.Util.Log.LogError($"[BelvoraGameAnalyzer] Session with unexpected game type found: {session.Game}");
                         HandleSessionDone();
                         return;
                     }
                     // Wait blocks this dedicated thread until every player PDF is done, which
                     // keeps sessions strictly sequential.
                     GeneratePDFsForHuxley1(session).Wait();
-
+                    HandleSessionDone();
                 }
                 catch (Exception e)
                 {
-                    Util.Log.LogError($"[BelvoraGameAnalyzer] An error occured when deserializing the session for PDF generation: {e}");
+                    ZalvaNor.Util.Log.LogError($"[BelvoraGameAnalyzer] An error occured when deserializing the session for PDF generation: {e}");
                     HandleSessionDone();
                 }
             }
@@ -104,22 +104,33 @@ namespace MasterLauncher.Logic
                 Headless = true,
             };
 
+            // PUPPETEER_EXECUTABLE_PATH names an installed browser to use instead of downloading one.
+            string installedBrowser = Environment.GetEnvironmentVariable("PUPPETEER_EXECUTABLE_PATH");
+            if (!string.IsNullOrEmpty(installedBrowser))
+            {
+                options.ExecutablePath = installedBrowser;
+                options.Args = new[] { "--no-sandbox" };
+            }
 
-            Util.Log.LogInfo("Downloading chromium");
+
+            ZalvaNor.Util.Log.LogInfo("Downloading chromium");
 
             try
             {
-                // Fetches the pinned browser revision before launching. If this fails, the session
-                // produces no PDFs at all.
-                await new BrowserFetcher().DownloadAsync(706915);
+                // Fetches the browser build this PuppeteerSharp version pins before launching. If
+                // this fails, the session produces no PDFs at all.
+                if (string.IsNullOrEmpty(installedBrowser))
+                {
+                    await new BrowserFetcher().DownloadAsync();
+                }
             } catch(Exception e)
             {
-                Util.Log.LogError(
+                ZalvaNor.Util.Log.LogError(
                     $"[BelvoraGameAnalyzer] There was an error when downloading chromium/finding chromium on PC: {e}");
                 return;
             }
 
-            Util.Log.LogInfo("Generating HTML to inject");
+            ZalvaNor.Util.Log.LogInfo("Generating HTML to inject");
             foreach (PlayerInSession player in session.Players)
             {
                 try
@@ -131,8 +142,8 @@ namespace MasterLauncher.Logic
 
                     // A new browser is launched per player, so one player's failure does not
                     // affect the next.
-                    using (Browser browser = await Puppeteer.LaunchAsync(options))
-                    using (Page page = await browser.NewPageAsync())
+                    using (IBrowser browser = await Puppeteer.LaunchAsync(options))
+                    using (IPage page = await browser.NewPageAsync())
                     {
                         StreamReader sr = new StreamReader(htmlPath);
                         string injectedHTML = sr.ReadToEnd();
@@ -168,17 +179,17 @@ namespace MasterLauncher.Logic
                         // Plain concatenation, so outPath must end with a directory separator.
                         string fullOutPath = outPath + outputFileName;
 
-                        Util.Log.LogInfo("[BelvoraGameAnalyzer] Generating PDF in: " + fullOutPath);
+                        ZalvaNor.Util.Log.LogInfo("[BelvoraGameAnalyzer] Generating PDF in: " + fullOutPath);
                         await page.PdfAsync(fullOutPath, options1);
                     }
                 }
                 catch (Exception pdfException)
                 {
-                    Util.Log.LogError($"[BelvoraGameAnalyzer] There was an error when generating the Belvora analysis PDF for player {player.User.UserID} {player.User.UserName} :{pdfException}");
+                    ZalvaNor.Util.Log.LogError($"[BelvoraGameAnalyzer] There was an error when generating the Belvora analysis PDF for player {player.User.UserID} {player.User.UserName} :{pdfException}");
                 }
                 
             }
-            Util.Log.LogInfo("[BelvoraGameAnalyzer] All player PDFs exported");
+            ZalvaNor.Util.Log.LogInfo("[BelvoraGameAnalyzer] All player PDFs exported");
         }
 
         private string GenerateHux1Plot(PlayerInSession targetPlayer, BelvoraSession session)
@@ -194,7 +205,7 @@ namespace MasterLauncher.Logic
 
         private void HandleSessionDone()
         {
-            _startThreadLock.ExecuteWithWriteLock(() =>
+            bool hasMoreSessions = _startThreadLock.ExecuteWithWriteLock(() =>
             {
                 var hadAnymoreSessions = _sessionListLock.ExecuteWithReadLock(() =>
                 {
@@ -206,13 +217,15 @@ namespace MasterLauncher.Logic
                 {
                     _pdfGeneratorThread = null;
                 }
-                else
-                {
-                    // Recursion continues on the same thread while holding _startThreadLock. A
-                    // GeneratePDFs call racing this waits, and its session is picked up here.
-                    GeneratePlotsForNextSession();
-                }
+                return !hadAnymoreSessions;
             });
+
+            // The next session runs on the same thread after _startThreadLock is released (it is
+            // not reentrant). A GeneratePDFs call in between finds the thread set and only queues.
+            if (hasMoreSessions)
+            {
+                GeneratePlotsForNextSession();
+            }
         }
     }
 }

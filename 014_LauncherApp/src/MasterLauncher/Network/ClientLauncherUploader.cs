@@ -211,7 +211,7 @@ namespace MasterLauncher.Network
                 }
 
                 // Any state other than CONNECTED counts as losing the target.
-                if (newState != BifrostClient.ConnectionStatus.CONNECTED)
+                if (newState != BifrostClient.ConnectionStatus.Connected)
                 {
                     Log.LogWarning($"[ClientLauncherUploader] {_currentDownloadTarget} to which we uploaded {_currentlyDownloadedGame} disconnected!");
                     FindNextDownloadTaskWithoutLock();

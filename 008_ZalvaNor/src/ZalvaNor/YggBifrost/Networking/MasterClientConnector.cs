@@ -134,9 +134,10 @@ namespace ZalvaNor.YggBifrost.Networking
 			Log.LogInfo("Connection to " + _host + " successfull!");
 			CurrentState = MasterClientConnectionState.Connected;
 			LauncherConnectionStateChange.Invoke(CurrentState);
-			// Removes the other success listener, so a later AuthenticatedWithServer event does
-			// not report success twice.
-			_world.Network.MasterClient.ConnectionStateChangedEvents.Listener.DeregisterListener(BifrostClient.ConnectionStatus.AuthenticatedWithServer, OnConnectionSuccessful);
+			// Removes both single-use success listeners, so the later of Connected and
+			// AuthenticatedWithServer does not report success twice.
+			_world.Network.MasterClient.ConnectionStateChangedEvents.Listener.DeregisterSingleUseListener(BifrostClient.ConnectionStatus.AuthenticatedWithServer, OnConnectionSuccessful);
+			_world.Network.MasterClient.ConnectionStateChangedEvents.Listener.DeregisterSingleUseListener(BifrostClient.ConnectionStatus.Connected, OnConnectionSuccessful);
 			// Stops further retries once connected.
 			_runThread = false;
 			_backendConnectedAction?.Invoke();

@@ -336,7 +336,7 @@ namespace ZalvaNor.YggBifrost.Networking {
                         var requestId = this._backendConnectionManager.GetFreeRequestId();
 
                         try {
-                            this._sessionSerializer.DeserializeValueWithNames(sessionData, 0, ref deserializedSession);
+                            this._sessionSerializer.DeserializeValueWithNames(sessionData, 0, out deserializedSession);
                             Log.LogInfo(
                                 $"[UploadManager] Uploading session {sessionFiles} with request ID {requestId}: {deserializedSession}");
                         }

@@ -104,14 +104,14 @@ namespace ZalvaNor.YggBifrost.Networking
             bool isHidden = default;
             for(int i = 0; i < infoCount; i ++)
             {
-                offset += ushortSerializer.DeserializeValue(versionData, offset, ref game);
+                offset += ushortSerializer.DeserializeValue(versionData, offset, out game);
                 // The count is a ushort, so one entry holds at most 65535 versions.
-                offset += ushortSerializer.DeserializeValue(versionData, offset, ref versionCount);
+                offset += ushortSerializer.DeserializeValue(versionData, offset, out versionCount);
                 List<(SerializableVersion version, DateTime validUntil)> versions = new List<(SerializableVersion version, DateTime validUntil)>();
                 for(int j = 0; j < versionCount; j ++)
                 {
-                    offset += versionSerializer.DeserializeValue(versionData, offset, ref version);
-                    offset += dateTimeSerializer.DeserializeValue(versionData, offset, ref validUntil);
+                    offset += versionSerializer.DeserializeValue(versionData, offset, out version);
+                    offset += dateTimeSerializer.DeserializeValue(versionData, offset, out validUntil);
                     // The tuple copies the current values, so reusing version and validUntil in
                     // the next pass does not alter pairs already added.
                     versions.Add((version, validUntil));
@@ -119,9 +119,9 @@ namespace ZalvaNor.YggBifrost.Networking
 
                 // The deserializer assigns into this shared variable on each pass, so entries
                 // share the dictionary if the deserializer reuses the existing one.
-                offset += languageByVersionSerializer.DeserializeValue(versionData, offset, ref languagesByVersion);
+                offset += languageByVersionSerializer.DeserializeValue(versionData, offset, out languagesByVersion);
 
-                offset += isHiddenSerializer.DeserializeValue(versionData, offset, ref isHidden);
+                offset += isHiddenSerializer.DeserializeValue(versionData, offset, out isHidden);
 
                 VersionInformation information = new VersionInformation()
                 {

@@ -14,7 +14,9 @@ namespace ZalvaNor.LauncherCore.Logic
             MustBeUpdated,
             UpToDate,
             WrongVersion,
-            NotOwned
+            NotOwned,
+            Installing,
+            Uninstalling
         }
 
         #endregion

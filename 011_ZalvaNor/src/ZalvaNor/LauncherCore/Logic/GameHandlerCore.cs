@@ -254,7 +254,7 @@ namespace ZalvaNor.LauncherCore.Logic
             // started.
             var messageBoxResult = MessageBoxWrapper.ShowOkCancel("In order to use the software, it needs to be allowed access through the firewall. " +
                 "Admin rights are requested once to add those rules for the Windows firewall. Press OK to continue or Cancel to abort.", "FIREWALL SETUP");
-            if (messageBoxResult == MessageBoxWrapperResult.OK)
+            if (messageBoxResult == MessageBoxWrapperResult.Ok)
             {
                 firewallHelper.FirewallCheckFinishedAction.Listener.RegisterMasterListener((bool isFirewallReady) =>
                 {

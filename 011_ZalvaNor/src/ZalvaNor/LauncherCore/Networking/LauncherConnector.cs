@@ -172,7 +172,7 @@ namespace ZalvaNor.LauncherCore.Networking {
         /// <summary>
         ///     Action to process an incoming message to start a handshake with this client.
         /// </summary>
-        [RPC(BifrostMessage.START_HANDSHAKE)]
+        [RPC(BifrostMessage.LauncherStartHandshake)]
         private void OnNetworkStartHandshake(BifrostClient sender, SerializableVersion clientLauncherVersion,
             string name) {
             // The name is the sending machine's computer name, as passed by SendStartHandshake.
@@ -209,7 +209,7 @@ namespace ZalvaNor.LauncherCore.Networking {
         /// <summary>
         ///     Action to process an incoming message about the download progress of a game.
         /// </summary>
-        [RPC(BifrostMessage.DOWNLOAD_PROGRESS)]
+        [RPC(BifrostMessage.LauncherUpdateProgress)]
         private void OnNetworkDownloadProgressReceived(BifrostClient sender, GameType downloadingGame,
             int progress) {
             // The progress is an integer percentage, as sent by SendDownloadProgressMessage.
@@ -227,7 +227,7 @@ namespace ZalvaNor.LauncherCore.Networking {
         /// <summary>
         ///     Action to process an incoming message to end the download of the client launcher.
         /// </summary>
-        [RPC(BifrostMessage.FINISHED_CLIENT_DOWNLOAD)]
+        [RPC(BifrostMessage.LauncherUpdateDownloadFinished)]
         private void OnClientLauncherDownloaded(BifrostClient sender) {
             ClientLauncherDownloadFinishedAction.Invoke(sender);
         }
@@ -243,7 +243,7 @@ namespace ZalvaNor.LauncherCore.Networking {
         /// <summary>
         ///     Action called when a message is received about how much the client installed.
         /// </summary>
-        [RPC(BifrostMessage.INSTALLATION_PROGRESS)]
+        [RPC(BifrostMessage.LauncherInstallationProgress)]
         private void OnInstallationProgressReceived(BifrostClient sender, GameType game,
             float percentInstalled) {
             // Installation progress is a float, while download progress is an int percentage. The
@@ -339,7 +339,7 @@ namespace ZalvaNor.LauncherCore.Networking {
         /// <summary>
         ///     Action to process an incoming message from the master launcher to request an update for the client launcher
         /// </summary>
-        [RPC(BifrostMessage.UPDATE_CLIENT_LAUNCHER)]
+        [RPC(BifrostMessage.LauncherUpdateCommand)]
         private void OnClientLauncherUpdateRequestReceived(BifrostClient sender) {
             UpdateClientLauncherRequestReceivedAction.Invoke(sender);
         }
@@ -347,7 +347,7 @@ namespace ZalvaNor.LauncherCore.Networking {
         /// <summary>
         ///     Action to process an incoming message from the client that the handshake succeeded.
         /// </summary>
-        [RPC(BifrostMessage.REPORT_HANDSHAKE_SUCCESS)]
+        [RPC(BifrostMessage.LauncherHandshakeSuccess)]
         private void OnHandshakeSuccess(BifrostClient sender, ushort clientId) {
             // The id is the one the master chose in SendHandshakeSuccessMessage, so the client
             // learns its id from this reply.

@@ -149,9 +149,9 @@ namespace ZalvaNor.LauncherCore.Networking
 
             // Checks the state after starting, so a server that came up during StartServer is not
             // missed waiting for an event that already fired.
-            if (_UkiyoBifrostWorld.Network.Server.CurrentState != BifrostServer.ServerState.ServerRunning)
+            if (_UkiyoBifrostWorld.Network.Server.CurrentState != BifrostServer.ServerState.Running)
             {
-                _UkiyoBifrostWorld.Network.Server.ServerStateChange.Listener.RegisterListener(BifrostServer.ServerState.ServerRunning,
+                _UkiyoBifrostWorld.Network.Server.ServerStateChange.Listener.RegisterListener(BifrostServer.ServerState.Running,
                     OnServerRunning);
             }
             else

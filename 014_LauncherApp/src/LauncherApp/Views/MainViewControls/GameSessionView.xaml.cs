@@ -252,7 +252,7 @@ namespace LauncherApp.Views.MainViewControls
             RegisterListeners();
             _assignmentControl = new AssignmentControl(this, _clientButtonNotSelectedBrush, _clientButtonSelectedBrush);
             AssignmentControlContent.Content = _assignmentControl;
-            Log.LogInfo($"[GameSessionView] The LN has a hux1 belvora license: {MasterLauncherApp.LicenseHandler.HasBelvoraLicenseFor(GameType.Hux1)}");
+            Log.LogInfo($"[GameSessionView] The LN has a hux1 belvora license: {MasterLauncherApp.LicenseHandler.HasBelvoraLicenseFor(GameType.Huxley1)}");
             FillGameDropdown();
             GenerateClientInformation();
         }
@@ -698,13 +698,13 @@ namespace LauncherApp.Views.MainViewControls
                         _assignmentControl.TryDeselectClient(pc);
                         gridRow.ChangeVisibility(Visibility.Collapsed);
                     }
-                    else if (versionState == GameStates.UpdateRequired)
+                    else if (versionState == GameStates.WrongVersion)
                     {
                         clientData.ListEntry.ClientStatusImage.Source = _updateRequiredImageSource;
                         _assignmentControl.TryDeselectClient(pc);
                         gridRow.ChangeVisibility(Visibility.Collapsed);
                     }
-                    else if (versionState == GameStates.Installed)
+                    else if (versionState == GameStates.UpToDate)
                     {
                         clientData.ListEntry.ClientStatusImage.Source = _clientReadyImageSource;
 
@@ -1095,13 +1095,13 @@ namespace LauncherApp.Views.MainViewControls
             tracker.CalculatePlayerPersonalities();
             // Reprocessing is needed only when an analytics session is running for Hux1 and the
             // licence is still present; in that case the game stored in the session becomes
-            // HuxBelvoraAnalytics before it is serialized.
+            // Huxley1_Belvora before it is serialized.
             bool needsBelvoraReprocessing = MasterLauncherApp.RunningGamesManager.IsBelvoraAnalyticsSessionRunning &&
-                                           CurrentGame == GameType.Hux1 &&
-                                           MasterLauncherApp.LicenseHandler.HasBelvoraLicenseFor(GameType.Hux1);
+                                           CurrentGame == GameType.Huxley1 &&
+                                           MasterLauncherApp.LicenseHandler.HasBelvoraLicenseFor(GameType.Huxley1);
             if (needsBelvoraReprocessing)
             {
-                tracker.SetGame(GameType.HuxBelvoraAnalytics);
+                tracker.SetGame(GameType.Huxley1_Belvora);
             }
 
             // This serialization has to come after SetGame, so the saved bytes and the PDFs carry
@@ -1233,7 +1233,7 @@ namespace LauncherApp.Views.MainViewControls
 
                 // The analytics checkbox is offered only for Hux1 with a Belvora licence, and it
                 // starts unchecked in each new session.
-                if (_currentGame == GameType.Hux1 && MasterLauncherApp.LicenseHandler.HasBelvoraLicenseFor(GameType.Hux1))
+                if (_currentGame == GameType.Huxley1 && MasterLauncherApp.LicenseHandler.HasBelvoraLicenseFor(GameType.Huxley1))
                 {
                     StartAsBelvoraSessionCheckBox.Visibility = Visibility.Visible;
                     StartAsBelvoraSessionCheckBox.IsChecked = false;
@@ -1484,8 +1484,8 @@ namespace LauncherApp.Views.MainViewControls
             var needsBelvoraBuild = StartAsBelvoraSessionCheckBox.Visibility == Visibility.Visible
                                    && StartAsBelvoraSessionCheckBox.IsChecked!= null
                                    && ((bool)StartAsBelvoraSessionCheckBox.IsChecked 
-                                       && CurrentGame == GameType.Hux1
-                                       && MasterLauncherApp.LicenseHandler.HasBelvoraLicenseFor(GameType.Hux1));
+                                       && CurrentGame == GameType.Huxley1
+                                       && MasterLauncherApp.LicenseHandler.HasBelvoraLicenseFor(GameType.Huxley1));
             // The confirmation dialog is shown only for a Belvora analytics session; answering No
             // cancels the start.
             if (needsBelvoraBuild && 
@@ -1764,8 +1764,8 @@ namespace LauncherApp.Views.MainViewControls
             {
                 bool startBelvoraSession = StartAsBelvoraSessionCheckBox.IsChecked != null 
                                           && (bool)StartAsBelvoraSessionCheckBox.IsChecked
-                                          && CurrentGame == GameType.Hux1
-                                          && MasterLauncherApp.LicenseHandler.HasBelvoraLicenseFor(GameType.Hux1);
+                                          && CurrentGame == GameType.Huxley1
+                                          && MasterLauncherApp.LicenseHandler.HasBelvoraLicenseFor(GameType.Huxley1);
                 MasterLauncherApp.RunningGamesManager.RestoreGameOnAllPcs(stoppedGame, _clientsToStartTheGameOn, isTeleportNeeded, startBelvoraSession);
             });
         }

@@ -57,19 +57,19 @@ namespace MasterLauncher.Logic.Plotting
             // in the axis labels; this also affects later code on that thread.
             Thread.CurrentThread.CurrentCulture = System.Globalization.CultureInfo.InvariantCulture;
 
-            _UsedPersonalityTypes.Add(PlayerPersonalityType.Creative);
-            _UsedPersonalityTypes.Add(PlayerPersonalityType.Hero);
-            _UsedPersonalityTypes.Add(PlayerPersonalityType.Helpful);
+            _UsedPersonalityTypes.Add(PlayerPersonalityType.Explorer);
+            _UsedPersonalityTypes.Add(PlayerPersonalityType.Genius);
+            _UsedPersonalityTypes.Add(PlayerPersonalityType.KnowledgeSharer);
 
-            _puzzleOrder.Add(Huxley1Riddles.BloodSample);
-            _puzzleOrder.Add(Huxley1Riddles.WireNoise);
-            _puzzleOrder.Add(Huxley1Riddles.MysticalNumbers);
-            _puzzleOrder.Add(Huxley1Riddles.MagicalDrill);
-            _puzzleOrder.Add(Huxley1Riddles.ProteinCode);
+            _puzzleOrder.Add(Huxley1Riddles.Surface);
+            _puzzleOrder.Add(Huxley1Riddles.Mirrors);
+            _puzzleOrder.Add(Huxley1Riddles.Color_Mixer);
+            _puzzleOrder.Add(Huxley1Riddles.Wheel_Riddle);
+            _puzzleOrder.Add(Huxley1Riddles.Pipe_Riddle);
             // The position of each riddle in this list is its slot in every player's interaction
             // score array.
-            _puzzleOrder.Add(Huxley1Riddles.CollectingMemories);
-            _puzzleOrder.Add(Huxley1Riddles.MurderNote);
+            _puzzleOrder.Add(Huxley1Riddles.Maze);
+            _puzzleOrder.Add(Huxley1Riddles.Brain);
 
             ParseSessionData(targetPlayer, _sessionToPlot, pathToPlotDataDirectory);
         }
@@ -81,12 +81,12 @@ namespace MasterLauncher.Logic.Plotting
 
             // Scene Names
             _SceneNumberByScene = new Dictionary<Huxley1Scenes, int>();
-            _SceneNumberByScene.Add(Huxley1Scenes.Command, 0);
-            _SceneNumberByScene.Add(Huxley1Scenes.Elevator, 1);
-            _SceneNumberByScene.Add(Huxley1Scenes.Landing, 2);
-            _SceneNumberByScene.Add(Huxley1Scenes.Reception, 3);
-            _SceneNumberByScene.Add(Huxley1Scenes.Security, 4);
-            _SceneNumberByScene.Add(Huxley1Scenes.Lab, 5);
+            _SceneNumberByScene.Add(Huxley1Scenes.Space_Station, 0);
+            _SceneNumberByScene.Add(Huxley1Scenes.Planet_Surface, 1);
+            _SceneNumberByScene.Add(Huxley1Scenes.Huxley_Present, 2);
+            _SceneNumberByScene.Add(Huxley1Scenes.Huxley_Past, 3);
+            _SceneNumberByScene.Add(Huxley1Scenes.Maze, 4);
+            _SceneNumberByScene.Add(Huxley1Scenes.Brain, 5);
 
             _PlayerNumberByUserID = new Dictionary<ulong, int>();
             Dictionary<int, string> playerNameByPlayerNumber = new Dictionary<int, string>();

@@ -138,10 +138,10 @@ namespace MasterLauncher.Views.PlayAreaViews
                 string areaName = "";
                 // Each serializer returns how many bytes it consumed, so the offset follows
                 // variable-length names.
-                offset += stringSerializer.DeserializeValue(data, offset, ref areaName);
+                offset += stringSerializer.DeserializeValue(data, offset, out areaName);
 
                 byte limit = 0;
-                offset += byteSerializer.DeserializeValue(data, offset, ref limit);
+                offset += byteSerializer.DeserializeValue(data, offset, out limit);
 
                 PlayArea area = new PlayArea(areaName, limit, true);
                 playAreasToSave.Add(area);
@@ -164,13 +164,13 @@ namespace MasterLauncher.Views.PlayAreaViews
             for (int i = 0; i < serializedListLength; i++)
             {
                 string areaName = "";
-                offset += stringSerializer.DeserializeValue(data, offset, ref areaName);
+                offset += stringSerializer.DeserializeValue(data, offset, out areaName);
 
                 byte limit = 0;
-                offset += byteSerializer.DeserializeValue(data, offset, ref limit);
+                offset += byteSerializer.DeserializeValue(data, offset, out limit);
 
                 bool isFreeRoaming = true;
-                offset += boolSerializer.DeserializeValue(data, offset, ref isFreeRoaming);
+                offset += boolSerializer.DeserializeValue(data, offset, out isFreeRoaming);
 
                 PlayArea area = new PlayArea(areaName, limit, isFreeRoaming);
                 playAreasToSave.Add(area);

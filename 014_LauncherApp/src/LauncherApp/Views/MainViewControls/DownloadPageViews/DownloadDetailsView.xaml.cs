@@ -100,7 +100,7 @@ namespace LauncherApp.Views.MainViewControls.DownloadPageViews
             }
             
             // The client launcher has no banner, so its finish updates the station header instead.
-            if (downloadedGame == GameType.CLIENT_LAUNCHER)
+            if (downloadedGame == GameType.ClientLauncher)
             {
                 HandleClientDownloadFinished();
                 return;
@@ -152,7 +152,7 @@ namespace LauncherApp.Views.MainViewControls.DownloadPageViews
             }
             else
             {
-                if (updatedGame == GameType.CLIENT_LAUNCHER)
+                if (updatedGame == GameType.ClientLauncher)
                     HandleClientLauncherDownloadProgress(percentageDone);
                 else
                 {
@@ -168,7 +168,7 @@ namespace LauncherApp.Views.MainViewControls.DownloadPageViews
             if (_clientLauncherDownloadFinished)
                 return;
 
-            _client.NotifyAboutUpdateProgress(GameType.CLIENT_LAUNCHER);
+            _client.NotifyAboutUpdateProgress(GameType.ClientLauncher);
             Dispatcher.Invoke(() =>
             {
                 if (_clientLauncherDownloadFinished)
@@ -212,7 +212,7 @@ namespace LauncherApp.Views.MainViewControls.DownloadPageViews
                 
                 // Hidden games are skipped only when unlicensed; hidden licensed games and
                 // unhidden unlicensed ones still get a banner.
-                if (gameData.IsHidden && MasterLauncherApp.GameHandler.GetGameStatus(gameData.Game) == GameStates.NoLicense)
+                if (gameData.IsHidden && MasterLauncherApp.GameHandler.GetGameStatus(gameData.Game) == GameStates.NotOwned)
                 {
                     continue;
                 }

@@ -242,7 +242,7 @@ namespace LauncherApp.Views.MainViewControls.DownloadPageViews
 				if (version.IsHidden &&
 				    LicenseManager.ValidateGameLicense(MasterLauncherApp.SerializerManager, MasterLauncherApp.LicenseHandler.GetLicense(), version.Game, 
 					    new SerializableVersion(ushort.MaxValue, ushort.MaxValue, ushort.MaxValue, true)) !=
-				    LicenseManager.LicenseStatus.Valid)
+				    LicenseManager.LicenseStatus.LicenseValid)
 					continue;
 
 				var gmDownloadColumnDefinition = new ColumnDefinition { Width = GridLength.Auto };

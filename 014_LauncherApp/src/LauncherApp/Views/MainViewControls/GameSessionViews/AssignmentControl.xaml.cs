@@ -457,7 +457,7 @@ namespace LauncherApp.Views.MainViewControls.GameSessionViews
                 // A client chosen beforehand whose game version does not match is refused, and the
                 // selection is kept. When nothing was chosen beforehand, the code goes on, and
                 // after session creation the add-client window opens.
-                if (_parentView.LastSelectedClientData != null && MasterLauncherApp.GameHandler.GetRelativeVersionState(_parentView.CurrentGame, _parentView.LastSelectedClientData.Client) != GameStates.ContinusHashesMatching)
+                if (_parentView.LastSelectedClientData != null && MasterLauncherApp.GameHandler.GetRelativeVersionState(_parentView.CurrentGame, _parentView.LastSelectedClientData.Client) != GameStates.UpToDate)
                 {
                     Log.LogWarning("The user tried to assign a client to a game that is not up-to-date on the client");
                     return;
@@ -847,8 +847,8 @@ namespace LauncherApp.Views.MainViewControls.GameSessionViews
 
                 // A dead or timed-out connection counts as a crash, whatever game state the pc
                 // last reported.
-                if( controlWrapper.AssignedClientData.Client.Client.ConnectionState == BifrostClient.ConnectionStatus.Dead ||
-                    controlWrapper.AssignedClientData.Client.Client.ConnectionState == BifrostClient.ConnectionStatus.TimeOut )
+                if( controlWrapper.AssignedClientData.Client.Client.ConnectionState == BifrostClient.ConnectionStatus.Disconnected ||
+                    controlWrapper.AssignedClientData.Client.Client.ConnectionState == BifrostClient.ConnectionStatus.ConnectionFailed )
                 {
                     controlWrapper.PcStateIcon.Source = _clientOfflineSource;
                     
@@ -898,7 +898,7 @@ namespace LauncherApp.Views.MainViewControls.GameSessionViews
                 {
                     if( control.AssignedClientData != null &&
                         control.AssignedClientData.Client.Client != null &&
-                        control.AssignedClientData.Client.Client.ConnectionState == BifrostClient.ConnectionStatus.Live )
+                        control.AssignedClientData.Client.Client.ConnectionState == BifrostClient.ConnectionStatus.Connected )
                     {
                         activeClientAmount += 1;
                     }
@@ -913,7 +913,7 @@ namespace LauncherApp.Views.MainViewControls.GameSessionViews
                     {
                         if( control.AssignedClientData != null &&
                             control.AssignedClientData.Client.Client != null &&
-                            control.AssignedClientData.Client.Client.ConnectionState == BifrostClient.ConnectionStatus.Live )
+                            control.AssignedClientData.Client.Client.ConnectionState == BifrostClient.ConnectionStatus.Connected )
                         {
                             Computer pc = control.AssignedClientData.Client;
                             // Player is written onto the shared Computer object, so it changes for
@@ -932,7 +932,7 @@ namespace LauncherApp.Views.MainViewControls.GameSessionViews
             {
                 if( control.AssignedClientData != null &&
                     control.AssignedClientData.Client.Client != null &&
-                    control.AssignedClientData.Client.Client.ConnectionState == BifrostClient.ConnectionStatus.Live )
+                    control.AssignedClientData.Client.Client.ConnectionState == BifrostClient.ConnectionStatus.Connected )
                 {
                     Computer pc = control.AssignedClientData.Client;
                     pc.Player = control.AssignedPlayerData?.Player;
@@ -1020,8 +1020,8 @@ namespace LauncherApp.Views.MainViewControls.GameSessionViews
             {
                 if( controls.AssignedClientData != null )
                 {
-                    if( controls.AssignedClientData.Client.Client.ConnectionState == BifrostClient.ConnectionStatus.Dead ||
-                        controls.AssignedClientData.Client.Client.ConnectionState == BifrostClient.ConnectionStatus.TimeOut )
+                    if( controls.AssignedClientData.Client.Client.ConnectionState == BifrostClient.ConnectionStatus.Disconnected ||
+                        controls.AssignedClientData.Client.Client.ConnectionState == BifrostClient.ConnectionStatus.ConnectionFailed )
                     {
                         // A reconnect is recognized only for a row whose old connection is dead or
                         // timed out, and only when both the name and the IP match the new

@@ -145,16 +145,14 @@ public partial class DownloadPageClientEntry : UserControl
 
                                         // Games missing on the master side are ignored, since
                                         // there is nothing to compare against.
-                                        if( currentGameStatus != GameStates.NotDownloaded &&
-                                            currentGameStatus != GameStates.NotPresent )
+                                        if( currentGameStatus != GameStates.NotInstalled &&
+                                            currentGameStatus != GameStates.NotOwned )
                                         {
                                             GameStates relState = gHandler.GetRelativeVersionState(gameType, Pc);
 
                                             // A client build ahead of the master also counts as
                                             // needing an update.
-                                            if( relState is GameStates.UpdateAvailable or GameStates.BuildAhead
-                                                                                        or GameStates.OutOfDate
-                                              )
+                                            if( relState is GameStates.WrongVersion )
                                             {
                                                 hasUpdates = true;
                                             }

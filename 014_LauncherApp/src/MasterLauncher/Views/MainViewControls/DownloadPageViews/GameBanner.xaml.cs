@@ -193,7 +193,7 @@ namespace MasterLauncher.Views.MainViewControls.DownloadPageViews
                 PauseDownloadButton.IsEnabled = false;
                 CancelDownloadButton.IsEnabled = false;
             }
-            else if (connectionChange == AppUpdates.ReconnectedToBackend)
+            else if (connectionChange == AppUpdates.ConnectedToBackend)
             {
                 ResumeDownloadButton.IsEnabled = true;
                 PauseDownloadButton.IsEnabled = true;
@@ -392,7 +392,7 @@ namespace MasterLauncher.Views.MainViewControls.DownloadPageViews
                 case GameType.Huxmanji:
                     gameName = "HUXMANJI";
                     break;
-                case GameType.TestGame:
+                case GameType.PretendGameForTests:
                     gameName = "TEST GAME";
                     break;
                 default:
@@ -438,7 +438,7 @@ namespace MasterLauncher.Views.MainViewControls.DownloadPageViews
                         var gameState = MasterLauncherApp.GameHandler.GetGameStatus(_game);
                         // The master's own license and installation status is checked first. A
                         // client cannot get a game the master does not have.
-                        if (gameState == NoLicense)
+                        if (gameState == NotOwned)
                         {
                             GameStateTextBlock.Text = "NO LICENSE";
                             var image = new System.Windows.Controls.Image
@@ -489,7 +489,7 @@ namespace MasterLauncher.Views.MainViewControls.DownloadPageViews
                                 _timeOutLock.ExecuteWithWriteLock(
                                     () => _waitingForInstallationToFinish = false);
                                 break;
-                            case UpdateRequired:
+                            case WrongVersion:
                                 GameStateTextBlock.Text = "UPDATE";
                                 var updateImage = new System.Windows.Controls.Image
                                 {
@@ -530,7 +530,7 @@ namespace MasterLauncher.Views.MainViewControls.DownloadPageViews
                     UpdateButton.Visibility = Visibility.Visible;
                     UpdateAllClientsButton.Visibility = Visibility.Hidden;
 
-                    // Every state except the default jumps to UpdateRequired with goto, so the
+                    // Every state except the default jumps to WrongVersion with goto, so the
                     // client-update check and the backend check run last for all of them.
                     switch (gameState)
                     {
@@ -547,11 +547,11 @@ namespace MasterLauncher.Views.MainViewControls.DownloadPageViews
 
                             ValidityTextBlock.Visibility = Visibility.Hidden;
                             VersionInformationTextBlock.Visibility = Visibility.Hidden;
-                            goto case UpdateRequired;
+                            goto case WrongVersion;
 
                         // If server connection is broken, try circumventing the update button
-                        case NoConnectionToUpdateServer:
-                        case UnableToQueryInformation:
+                        case CanBeUpdated:
+                        case MustBeUpdated:
                             if (!_downloadFromWebRunning)
                             {
                                 GameStateTextBlock.Text = "UPDATE";
@@ -574,7 +574,7 @@ namespace MasterLauncher.Views.MainViewControls.DownloadPageViews
                             VersionInformationTextBlock.Visibility = Visibility.Visible;
                             var version = MasterLauncherApp.GameHandler.GetGameVersion(_game);
                             VersionInformationTextBlock.Text = GetGameVersionString(version);
-                            goto case UpdateRequired;
+                            goto case WrongVersion;
 
                         case UpToDate:
                             GameStateTextBlock.Text = "INSTALLED";
@@ -589,9 +589,9 @@ namespace MasterLauncher.Views.MainViewControls.DownloadPageViews
                             var version1 = MasterLauncherApp.GameHandler.GetGameVersion(_game);
                             VersionInformationTextBlock.Text = GetGameVersionString(version1);
                             _downloadFromWebRunning = false;
-                            goto case UpdateRequired;
+                            goto case WrongVersion;
 
-                        case NoLicense:
+                        case NotOwned:
                             GameStateTextBlock.Text = "NO LICENSE";
                             var image2 = new System.Windows.Controls.Image
                             {
@@ -601,14 +601,14 @@ namespace MasterLauncher.Views.MainViewControls.DownloadPageViews
                             UpdateButton.IsEnabled = false;
                             ValidityTextBlock.Visibility = Visibility.Hidden;
                             VersionInformationTextBlock.Visibility = Visibility.Hidden;
-                            goto case UpdateRequired;
+                            goto case WrongVersion;
 
                         default:
                             throw new ArgumentOutOfRangeException();
 
                         // This case sits after default on purpose, as the shared tail that the
                         // other cases jump to.
-                        case UpdateRequired:
+                        case WrongVersion:
                             // Without a backend connection, non-current games get a disabled
                             // install image. This overrides any enabling done above.
                             if (!MasterLauncherApp.IsConnectedToBackend)
@@ -682,7 +682,7 @@ namespace MasterLauncher.Views.MainViewControls.DownloadPageViews
                     UpdateButton.Content = new Image() { Source = _installGameDisabledSource };
                 }
             }
-            else if (state == NoConnectionToUpdateServer || state == UnableToQueryInformation)
+            else if (state == CanBeUpdated || state == MustBeUpdated)
             {
                 if (isEnabled)
                 {
@@ -705,9 +705,9 @@ namespace MasterLauncher.Views.MainViewControls.DownloadPageViews
                 state = MasterLauncherApp.GameHandler.GetRelativeVersionState(_game, _client);
             }
 
-            // Client updates reuse the install image for UpdateRequired, unlike the hover
+            // Client updates reuse the install image for WrongVersion, unlike the hover
             // handlers, which show the update hover image.
-            if (state == NotInstalled || state == UpdateRequired)
+            if (state == NotInstalled || state == WrongVersion)
             {
                 if (isEnabled)
                 {
@@ -718,7 +718,7 @@ namespace MasterLauncher.Views.MainViewControls.DownloadPageViews
                     UpdateButton.Content = new Image() { Source = _installGameDisabledSource };
                 }
             }
-            else if (state == NoConnectionToUpdateServer || state == UnableToQueryInformation)
+            else if (state == CanBeUpdated || state == MustBeUpdated)
             {
                 if (isEnabled)
                 {
@@ -1026,14 +1026,13 @@ namespace MasterLauncher.Views.MainViewControls.DownloadPageViews
 
         private void HandleTimePassed()
         {
-            // The timeout lock is created with NoRecursion. HandleInstallationTimeout runs while
-            // this write lock is held, so the failure path must not take the write lock again on
-            // this thread.
-            _timeOutLock.ExecuteWithWriteLock(delegate
+            // The timeout lock is created with NoRecursion, and the failure path takes it again,
+            // so HandleInstallationTimeout runs after this write lock is released.
+            bool timedOut = _timeOutLock.ExecuteWithWriteLock<bool>(delegate
             {
                 if(!_waitingForInstallationToFinish)
                 {
-                    return;
+                    return false;
                 }
 
                 // The threshold only moves forward through UpdateInstallationTimeOutThreshold.
@@ -1041,12 +1040,18 @@ namespace MasterLauncher.Views.MainViewControls.DownloadPageViews
                 // progress message times out on the first tick after 12:01:00.
                 if (DateTime.UtcNow > _installTimeoutThreshold)
                 {
-                    HandleInstallationTimeout();
                     // The flag is cleared here, inside the same write lock as the check. This
                     // keeps later ticks from reporting the same timeout again.
                     _waitingForInstallationToFinish = false;
+                    return true;
                 }
+                return false;
             });
+
+            if (timedOut)
+            {
+                HandleInstallationTimeout();
+            }
         }
 
         private void HandleInstallationTimeout()
@@ -1074,7 +1079,7 @@ namespace MasterLauncher.Views.MainViewControls.DownloadPageViews
                     newImage = _installButtonHoverSource;
                 }
                 
-                if (state == NoConnectionToUpdateServer || state == UnableToQueryInformation)
+                if (state == CanBeUpdated || state == MustBeUpdated)
                 {
                     newImage = _updateRequiredHoverSource;
                 }
@@ -1087,7 +1092,7 @@ namespace MasterLauncher.Views.MainViewControls.DownloadPageViews
                     newImage = _installButtonHoverSource;
                 }
 
-                if (state == NoConnectionToUpdateServer || state == UnableToQueryInformation || state == UpdateRequired)
+                if (state == CanBeUpdated || state == MustBeUpdated || state == WrongVersion)
                 {
                     newImage = _updateRequiredHoverSource;
                 }
@@ -1115,7 +1120,7 @@ namespace MasterLauncher.Views.MainViewControls.DownloadPageViews
                     newImage = _installButtonSource;
                 }
 
-                if (state == NoConnectionToUpdateServer || state == UnableToQueryInformation)
+                if (state == CanBeUpdated || state == MustBeUpdated)
                 {
                     newImage = _updateRequiredSource;
                 }
@@ -1128,7 +1133,7 @@ namespace MasterLauncher.Views.MainViewControls.DownloadPageViews
                     newImage = _installButtonSource;
                 }
 
-                if (state == NoConnectionToUpdateServer || state == UnableToQueryInformation || state == UpdateRequired)
+                if (state == CanBeUpdated || state == MustBeUpdated || state == WrongVersion)
                 {
                     newImage = _updateRequiredSource;
                 }

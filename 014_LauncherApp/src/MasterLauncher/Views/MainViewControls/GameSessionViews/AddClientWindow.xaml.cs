@@ -49,15 +49,15 @@ namespace MasterLauncher.Views.MainViewControls.GameSessionViews
             foreach (ClientData client in availableClients)
             {
                 //only display connected bifrost clients
-                if (client.Client.Client.ConnectionState != ZalvaNor.Bifrost.BifrostClient.ConnectionStatus.CONNECTED)
+                if (client.Client.Client.ConnectionState != ZalvaNor.Bifrost.BifrostClient.ConnectionStatus.Connected)
                 {
                     Log.LogInfo($"[AddClientWindow] {client} not connected yet!");
                     continue;
                 }
                 
                 var gameState = _gameHandler.GetRelativeVersionState(_currentGame, client.Client);
-                //display clients that have no game this client is interested in ("others")
-                if (gameState != ZalvaNor.LauncherCore.Logic.Game.GameStates.Others)
+                //display clients whose version of the game matches the master's
+                if (gameState != ZalvaNor.LauncherCore.Logic.Game.GameStates.UpToDate)
                 {
                     Log.LogInfo($"[AddClientWindow] {client} has version {gameState}, so it is not shown!");
                     continue;
