@@ -7,6 +7,7 @@ using System.Threading;
 using Xunit;
 using ZalvaNor.Belvora;
 using ZalvaNor.Belvora.Session;
+using ZalvaNor.Belvora.User;
 using ZalvaNor.Math;
 using ZalvaNor.Serialization;
 

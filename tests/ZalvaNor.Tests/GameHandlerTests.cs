@@ -42,6 +42,9 @@ namespace ZalvaNor.Tests
 
         public GameHandlerTests()
         {
+            // The game's log goes to MyDocuments/ZalvaNor/<Game>/DebugLogs/; there is no Documents folder here
+            Environment.SetEnvironmentVariable("XDG_DOCUMENTS_DIR", StandInGame.Documents);
+            Directory.CreateDirectory(StandInGame.Documents);
             _pathFinder = new PathFinder(33533, _directory);
             StandInGame.Install(_pathFinder, Game);
             _gameHandler = new GameHandlerCore(_pathFinder, new SerializerManager());
@@ -66,12 +69,15 @@ namespace ZalvaNor.Tests
             _gameHandler.StopGame(Game, 1, out _);
             _ukiyo.DeregisterListeners();
             _ukiyo.Close();
-            try
+            foreach (string directory in new[] { _directory, Path.Combine(StandInGame.Documents, "ZalvaNor", Game.ToString()) })
             {
-                Directory.Delete(_directory, true);
-            }
-            catch (IOException)
-            {
+                try
+                {
+                    Directory.Delete(directory, true);
+                }
+                catch (IOException)
+                {
+                }
             }
         }
 
@@ -148,7 +154,7 @@ namespace ZalvaNor.Tests
             Assert.True(stopped.TryTake(out var timeout, 15000));
             Assert.Equal(1, timeout);
             Assert.True(process.WaitForExit(Timeout));
-            Assert.DoesNotContain("Exiting", File.ReadAllText(logFile));
+            Assert.DoesNotContain("[GameStandIn] Exiting", File.ReadAllText(logFile));
         }
 
         [Fact]
@@ -204,6 +210,8 @@ namespace ZalvaNor.Tests
     internal static class StandInGame
     {
         private const string Name = "ZalvaNor.GameStandIn";
+
+        public static string Documents => Path.Combine(Path.GetTempPath(), "ZalvaNorTestDocuments");
 
         public static void Install(PathFinder pathFinder, GameType game)
         {
