@@ -313,7 +313,7 @@ namespace ZalvaNor.Bifrost
 
         /// <summary>
         /// References are walked breadth-first from the entry assembly, loading only those whose
-        /// public key token is listed. This forces them into the AppDomain before it is scanned. A
+        /// public key token is listed or is this assembly's own. This forces them into the AppDomain before it is scanned. A
         /// null entry assembly skips the walk and scans only what is already loaded.
         /// </summary>
         private static List<MethodInfo> GetRPCInfos()
@@ -330,9 +330,9 @@ namespace ZalvaNor.Bifrost
                     var refAssemblies = assembly.GetReferencedAssemblies();
                     foreach (var refAssembly in refAssemblies)
                     {
-                        // ignore everything besides us!
+                        // ignore everything besides us! (our assemblies carry our key, or none where this build is unsigned)
                         var publicKeyToken = BitConverter.ToString(refAssembly.GetPublicKeyToken());
-                        if (!_ourPublicKeyTokens.Contains(publicKeyToken))
+                        if (!_ourPublicKeyTokens.Contains(publicKeyToken) && publicKeyToken != BitConverter.ToString(typeof(RPC).Assembly.GetName().GetPublicKeyToken()))
                         {
                             continue;
                         }

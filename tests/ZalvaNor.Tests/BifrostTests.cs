@@ -22,6 +22,7 @@ namespace ZalvaNor.Tests
         private class TestRpcs
         {
             public readonly BifrostRPC<int, string, float> Numbers;
+            public readonly BifrostRPC<int, string, float> NumbersUnreliable;
             public readonly BifrostRPC<string> Start;
             public readonly BifrostRPC<ushort> Success;
             public readonly List<string> Received = new List<string>();
@@ -31,6 +32,7 @@ namespace ZalvaNor.Tests
             public TestRpcs(BifrostNetwork network)
             {
                 Numbers = new BifrostRPC<int, string, float>(network, OnNumbers);
+                NumbersUnreliable = new BifrostRPC<int, string, float>(network, OnNumbersUnreliable);
                 Start = new BifrostRPC<string>(network, OnNetworkStart);
                 Success = new BifrostRPC<ushort>(network, OnNetworkSuccess);
             }
@@ -40,6 +42,9 @@ namespace ZalvaNor.Tests
             {
                 lock (Received) Received.Add($"{number}|{text}|{value}");
             }
+
+            [RPC(ChannelType.Unreliable)]
+            private void OnNumbersUnreliable(BifrostClient sender, int number, string text, float value) => OnNumbers(sender, number, text, value);
 
             [RPC(BifrostMessage.BifrostMessageTest1)]
             private void OnNetworkStart(BifrostClient sender, string name) => OnStart?.Invoke(sender);
@@ -152,8 +157,9 @@ namespace ZalvaNor.Tests
 
                 clientRpcs.Numbers.SendToMasterClient(42, "to server", 2.5f);
                 serverRpcs.Numbers.SendToClient(ServerSide(server), -7, "to client", 0.25f);
+                clientRpcs.NumbersUnreliable.SendToMasterClient(3, "over udp", 4f);
 
-                WaitUntil(() => serverRpcs.Has("42|to server|2.5") && clientRpcs.Has("-7|to client|0.25"), "RPCs arrive");
+                WaitUntil(() => serverRpcs.Has("42|to server|2.5") && clientRpcs.Has("-7|to client|0.25") && serverRpcs.Has("3|over udp|4"), "RPCs arrive");
             }
             finally
             {

@@ -186,8 +186,8 @@ namespace ZalvaNor.Tests
             Task<string> output = process.StandardOutput.ReadToEndAsync();
             if (!process.WaitForExit(60000))
                 process.Kill(true);
-            Assert.True(output.Wait(10000));
-            Assert.True(process.HasExited);
+            Assert.True(output.Wait(10000), "output not closed");
+            Assert.True(process.HasExited, "no exit in a minute");
             return output.Result;
         }
 

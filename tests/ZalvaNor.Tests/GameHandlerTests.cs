@@ -69,7 +69,7 @@ namespace ZalvaNor.Tests
             _gameHandler.StopGame(Game, 1, out _);
             _ukiyo.DeregisterListeners();
             _ukiyo.Close();
-            foreach (string directory in new[] { _directory, Path.Combine(StandInGame.Documents, "ZalvaNor", Game.ToString()) })
+            foreach (string directory in new[] { _directory, StandInGame.Documents })
             {
                 try
                 {
@@ -211,7 +211,7 @@ namespace ZalvaNor.Tests
     {
         private const string Name = "ZalvaNor.GameStandIn";
 
-        public static string Documents => Path.Combine(Path.GetTempPath(), "ZalvaNorTestDocuments");
+        public static string Documents => Path.Combine(Path.GetTempPath(), "ZalvaNorTestDocuments_" + Environment.ProcessId);
 
         public static void Install(PathFinder pathFinder, GameType game)
         {

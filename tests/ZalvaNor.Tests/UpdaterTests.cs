@@ -55,7 +55,7 @@ namespace ZalvaNor.Tests
         {
             for (int i = 0; i < 50 && !File.Exists(LauncherExe + ".started"); i++)
                 Thread.Sleep(100);
-            Assert.True(File.Exists(LauncherExe + ".started"));
+            Assert.True(File.Exists(LauncherExe + ".started"), "launcher not started");
         }
 
         [Fact]
@@ -70,7 +70,7 @@ namespace ZalvaNor.Tests
                 {
                     string output = RunUpdater("OK\n", $"'{InstallDirectory}'", $"'{LauncherExe}'");
 
-                    Assert.True(launcher.WaitForExit(5000));
+                    Assert.True(launcher.WaitForExit(5000), "running launcher not stopped:\n" + output);
                     Assert.Contains("[FIREWALL SETUP]", output);
                 }
                 finally
