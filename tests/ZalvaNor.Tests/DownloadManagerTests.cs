@@ -36,7 +36,8 @@ namespace ZalvaNor.Tests
         {
             string arguments = _directory + "arguments.txt";
             File.WriteAllText(_directory + "Updater.exe", $"#!/bin/sh\necho \"$@\" > '{arguments}'\n");
-            File.SetUnixFileMode(_directory + "Updater.exe", UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+            if (!OperatingSystem.IsWindows())
+                File.SetUnixFileMode(_directory + "Updater.exe", UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
 
             _downloadManager.Update(_directory);
 

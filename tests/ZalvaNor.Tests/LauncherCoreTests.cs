@@ -5,6 +5,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading.Tasks;
 using Xunit;
 using ZalvaNor.Belvora.Serialization;
 using ZalvaNor.Belvora.Session;
@@ -24,7 +25,7 @@ namespace ZalvaNor.Tests
         private const int Timeout = 20000;
 
         [Fact]
-        public void SelfTestProgramRunsToTheEnd()
+        public async Task SelfTestProgramRunsToTheEnd()
         {
             // fixed loopback ports 11001/11002; its first waits have no timeout, so it is ended if it hangs
             var startInfo = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory,
@@ -41,8 +42,9 @@ namespace ZalvaNor.Tests
                     process.Kill();
                 Assert.True(exited);
                 Assert.Equal(0, process.ExitCode);
-                Assert.StartsWith("Starting tests", output.Result);
-                Assert.EndsWith("All tests done", output.Result.TrimEnd());
+                string text = await output;
+                Assert.StartsWith("Starting tests", text);
+                Assert.EndsWith("All tests done", text.TrimEnd());
             }
         }
 
