@@ -214,5 +214,46 @@ namespace Launchers.Tests
                 ZalvaNor.Util.Log.ErrorOutput = errorOutput;
             }
         }
+
+        [Fact]
+        public void PcWithWrongLauncherVersionIsHeldApartAndReportedOnceWhenItDisconnects()
+        {
+            // The master side of the link is 011's LauncherConnector as ClientLauncherConnectionManager
+            // answers a handshake (MasterSide); what that handler then does for a wrong launcher version
+            // is done here: the PC is marked not up to date and handed to the ComputerManager.
+            ushort port = FreePort.Get();
+            using MasterSide master = new MasterSide(port, 2, _root + "ML/");
+            ClientSide client = new ClientSide(_root + "CL/", port, master.HttpPort);
+            bool clientClosed = false;
+            try
+            {
+                Assert.NotNull(master.Heard.Wait("handshake"));
+                ComputerManager computerManager = new ComputerManager();
+                computerManager.RegisterLauncherWorld(master.World);
+                Heard heard = new Heard();
+                computerManager.NewClientWithWrongVersionAction.Listener.RegisterMasterListener((Computer pc) => heard.Add("wrong version " + pc.ComputerName));
+                computerManager.ComputerManagerEventTriggered.Listener.RegisterMasterListener((ComputerManager.ComputerManagerEvents e) => heard.Add(e.ToString()));
+                Computer computer = new Computer(master.Client, ClientSide.PcName, 2);
+                computer.MarkAsNotUpToDate();
+                computerManager.AddComputer(computer);
+
+                Assert.NotNull(heard.Wait("wrong version " + ClientSide.PcName));
+                Assert.Same(computer, Assert.Single(computerManager.GetPcsWithWrongClientVersion()));
+                Assert.Empty(computerManager.GetConnectedPcs());
+                Assert.Same(computer, computerManager.GetComputerByClient(master.Client));
+
+                client.Dispose();
+                clientClosed = true;
+                Assert.NotNull(heard.Wait("ComputerRemoved"));
+                Assert.Same(computer, Assert.Single(computerManager.GetDisconnectedPcs()));
+                Assert.Empty(computerManager.GetDisconnectedPcs());
+                Assert.Empty(computerManager.GetPcsWithWrongClientVersion());
+                Assert.Equal(Computer.GameStates.Crashed, computer.CurrentGameState);
+            }
+            finally
+            {
+                if (!clientClosed) client.Dispose();
+            }
+        }
     }
 }
