@@ -116,6 +116,9 @@ namespace Launchers.Tests
             Assert.True(File.Exists(installed + pathFinder.IntegrityCheckSuccessFlag));
             Assert.False(File.Exists(pathFinder.GetDownloadTargetDirectoryFor(GameType.VrEyes) + "VrEyes.zip"));
             Assert.Equal(new SerializableVersion(1, 3, 3), gameHandler.GetGameVersion(GameType.VrEyes));
+            // A game (GM game, client PC) with the installed version is the one UkiyoBifrostHandler and the session view accept.
+            Assert.Equal(Game.GameStates.UpToDate, gameHandler.GetRelativeVersionState(GameType.VrEyes, new SerializableVersion(1, 3, 3)));
+            Assert.Equal(Game.GameStates.WrongVersion, gameHandler.GetRelativeVersionState(GameType.VrEyes, new SerializableVersion(1, 3, 2)));
             // The tampered one fails its check and keeps its zip for another try.
             Assert.True(File.Exists(pathFinder.GetPathToGame(GameType.ZalvaNor_Core) + pathFinder.IntegrityCheckFailedFlag));
             Assert.True(File.Exists(pathFinder.GetDownloadTargetDirectoryFor(GameType.ZalvaNor_Core) + "ZalvaNor_Core.zip"));

@@ -40,9 +40,9 @@ namespace ZalvaNor.Tests
                 bool exited = process.WaitForExit(60000);
                 if (!exited)
                     process.Kill();
-                Assert.True(exited);
-                Assert.Equal(0, process.ExitCode);
                 string text = await output;
+                Assert.True(exited, text.Substring(System.Math.Max(0, text.Length - 3000)));
+                Assert.Equal(0, process.ExitCode);
                 Assert.StartsWith("Starting tests", text);
                 Assert.EndsWith("All tests done", text.TrimEnd());
             }
