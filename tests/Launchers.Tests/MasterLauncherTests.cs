@@ -7,6 +7,7 @@ using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
 using LauncherApp.Logic;
+using MasterLauncher.Logic;
 using MasterLauncher.Logic.Plotting;
 using PuppeteerSharp;
 using Xunit;
@@ -26,7 +27,7 @@ namespace Launchers.Tests
     /// one PathFinder and one SerializerManager with the Belvora serializers hooked up).
     ///
     /// WPF can't load here (it is not on this machine, and the Windows runtime pack's assemblies are
-    /// Windows/x64 images the runtime refuses), and a method that names a WPF type fails as a whole
+    /// precompiled Windows images this runtime refuses), and a method that names a WPF type fails as a whole
     /// when it is compiled. That includes every method naming MasterLauncherApp (an Application) or
     /// a view. These jobs stop at such a method and are followed through the code instead:
     /// - backend connect, mail/password login, licence refused, staying on the login screen:
@@ -47,12 +48,13 @@ namespace Launchers.Tests
     ///   SettingsManager, which ZalvaNor.Tests covers.
     /// - sessions: UkiyoBifrostHandler's and RunningGamesManager's constructors read
     ///   MasterLauncherApp (BelvoraTracker, GameHandler); assignment, start, save, stop and upload
-    ///   run from GameSessionView/AssignmentControl (views) and 008's SessionSaver.
+    ///   run from GameSessionView/AssignmentControl (views) and 008's SessionSaver; the session's
+    ///   auto-stop (TimeoutManager) is tested below.
     /// - result PDFs: BelvoraGameAnalyzer.GenerateHux1Plot reads MasterLauncherApp.PathFinder, so the
     ///   test below runs its steps for each player (Huxley1PlotBuilder over 013's HtmlPlotter, then
     ///   the same PuppeteerSharp print with the installed browser).
-    /// - closing: MasterLauncher_Closed (window) calls GameHandler.KillAllRunningGames (011) and the
-    ///   backend's closing message.
+    /// - closing: MasterLauncher_Closed (window) calls GameHandler.KillAllRunningGames (011, which kills
+    ///   processes by a fixed list of names) and the backend's closing message, then kills itself.
     /// </summary>
     public class MasterLauncherTests : IDisposable
     {
@@ -190,7 +192,7 @@ namespace Launchers.Tests
             // HandleSessionDone used to go on to the next queued session while still holding the
             // non-reentrant thread lock, and the next HandleSessionDone threw on the PDF thread.
             SerializerManager serializerManager = NewSerializerManager();
-            MasterLauncher.Logic.BelvoraGameAnalyzer analyzer = new MasterLauncher.Logic.BelvoraGameAnalyzer(serializerManager);
+            BelvoraGameAnalyzer analyzer = new BelvoraGameAnalyzer(serializerManager);
             byte[] notHuxley = serializerManager.GetSerializer<BelvoraSession>().SerializeValueWithNames(
                 new BelvoraSession { Game = GameType.Huxley2, SessionTimings = new SessionTimings() });
             Heard heard = new Heard();
@@ -256,6 +258,36 @@ namespace Launchers.Tests
             finally
             {
                 if (!clientClosed) client.Dispose();
+            }
+        }
+
+        [Fact]
+        public void SessionAutoStopWarnsThenStopsAndAnExtensionOrAStopPutsItOff()
+        {
+            // GameSessionView: a started session times out after 90 min (warning), the stop follows
+            // 10 min later; "extend" sets a new timeout, stopping the session clears it. Here in ms.
+            TimeoutManager timeouts = new TimeoutManager(TimeSpan.FromMilliseconds(800), 20);
+            Heard heard = new Heard();
+            timeouts.SoftTimeoutReachedAction.Listener.RegisterMasterListener(() => heard.Add("warning"));
+            timeouts.HardTimeoutReachedAction.Listener.RegisterMasterListener(() => heard.Add("stop"));
+            try
+            {
+                timeouts.SetTimeout(TimeSpan.FromMilliseconds(50));
+                Assert.NotNull(heard.Wait("warning", 5000));
+                timeouts.SetTimeout(TimeSpan.FromMilliseconds(100));
+                Thread.Sleep(300);
+                Assert.Equal(0, heard.Count("stop"));
+                Assert.NotNull(heard.Wait("stop", 5000));
+                Assert.Equal(2, heard.Count("warning"));
+
+                timeouts.SetTimeout(TimeSpan.FromMilliseconds(300));
+                timeouts.ClearTimeout();
+                Thread.Sleep(500);
+                Assert.Equal(new[] { "warning", "warning", "stop" }, heard.All());
+            }
+            finally
+            {
+                timeouts.DeactivateTimeoutManager();
             }
         }
     }

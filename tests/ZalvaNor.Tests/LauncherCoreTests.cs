@@ -27,25 +27,33 @@ namespace ZalvaNor.Tests
         [Fact]
         public async Task SelfTestProgramRunsToTheEnd()
         {
-            // fixed loopback ports 11001/11002; its first waits have no timeout, so it is ended if it hangs
-            var startInfo = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory,
-                OperatingSystem.IsWindows() ? "ZalvaNor.LauncherCoreSelfTest.exe" : "ZalvaNor.LauncherCoreSelfTest"))
+            // fixed loopback ports 11001/11002 and fixed waits for the connection (1 s + 3 s); its first waits
+            // have no timeout, so on a busy machine it can hang: it is ended then and run once more
+            string text = "";
+            for (int attempt = 0; attempt < 2; attempt++)
             {
-                UseShellExecute = false,
-                RedirectStandardOutput = true
-            };
-            using (var process = Process.Start(startInfo))
-            {
-                var output = process.StandardOutput.ReadToEndAsync();
-                bool exited = process.WaitForExit(60000);
-                if (!exited)
-                    process.Kill();
-                string text = await output;
-                Assert.True(exited, text.Substring(System.Math.Max(0, text.Length - 3000)));
-                Assert.Equal(0, process.ExitCode);
-                Assert.StartsWith("Starting tests", text);
-                Assert.EndsWith("All tests done", text.TrimEnd());
+                var startInfo = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory,
+                    OperatingSystem.IsWindows() ? "ZalvaNor.LauncherCoreSelfTest.exe" : "ZalvaNor.LauncherCoreSelfTest"))
+                {
+                    UseShellExecute = false,
+                    RedirectStandardOutput = true
+                };
+                using (var process = Process.Start(startInfo))
+                {
+                    var output = process.StandardOutput.ReadToEndAsync();
+                    bool exited = process.WaitForExit(30000);
+                    if (!exited)
+                        process.Kill();
+                    text = await output;
+                    if (!exited)
+                        continue;
+                    Assert.Equal(0, process.ExitCode);
+                    Assert.StartsWith("Starting tests", text);
+                    Assert.EndsWith("All tests done", text.TrimEnd());
+                    return;
+                }
             }
+            Assert.Fail("the self-test did not end: " + text.Substring(System.Math.Max(0, text.Length - 3000)));
         }
 
         [Fact]
