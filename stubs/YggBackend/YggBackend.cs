@@ -37,8 +37,8 @@ namespace ZalvaNor.YggBackend
         private readonly SerializableVersion _expectedLauncherVersion;
         private readonly BifrostBaseHandshaker _handshaker = new BifrostBaseHandshaker();
         private readonly YggConnector _connector = new YggConnector();
-        private readonly Dictionary<(BifrostClient, ulong), byte[][]> _sessionChunks = new Dictionary<(BifrostClient, ulong), byte[][]>();
-        private readonly Dictionary<(BifrostClient, ulong), byte[][]> _logChunks = new Dictionary<(BifrostClient, ulong), byte[][]>();
+        private readonly Dictionary<(string, ulong), byte[][]> _sessionChunks = new Dictionary<(string, ulong), byte[][]>();
+        private readonly Dictionary<(string, ulong), byte[][]> _logChunks = new Dictionary<(string, ulong), byte[][]>();
         private readonly HttpListener _http = new HttpListener();
         private readonly BifrostWorld _world;
 
@@ -137,7 +137,7 @@ namespace ZalvaNor.YggBackend
 
         private void OnSessionChunk(BifrostClient sender, ulong requestId, byte[] token, string mail, byte[] chunk, uint number, uint total)
         {
-            byte[] session = AddChunk(_sessionChunks, sender, requestId, chunk, number, total);
+            byte[] session = AddChunk(_sessionChunks, mail, requestId, chunk, number, total);
             if (session == null) return;
             Directory.CreateDirectory(DataPath("Sessions"));
             File.WriteAllBytes(DataPath($"Sessions/{DateTime.UtcNow:yyyy-MM-dd_HH.mm.ss}_{requestId}.session"), session);
@@ -146,7 +146,7 @@ namespace ZalvaNor.YggBackend
 
         private void OnLogChunk(BifrostClient sender, ulong requestId, string name, byte[] token, string mail, byte[] chunk, uint number, uint total)
         {
-            byte[] log = AddChunk(_logChunks, sender, requestId, chunk, number, total);
+            byte[] log = AddChunk(_logChunks, mail, requestId, chunk, number, total);
             if (log == null) return;
             Directory.CreateDirectory(DataPath("Logs"));
             File.WriteAllBytes(DataPath($"Logs/{Path.GetFileName(name)}.zip"), log);
@@ -155,17 +155,18 @@ namespace ZalvaNor.YggBackend
 
         /// <summary>
         /// Receivers run on pool threads, so chunks may come in any order; returns the joined bytes once
-        /// all are in, else null.
+        /// all are in, else null. Uploads are told apart by mail and request id: a BifrostClient's hash changes
+        /// when its ports are registered at the end of the handshake, so it can't be a key.
         /// </summary>
-        private static byte[] AddChunk(Dictionary<(BifrostClient, ulong), byte[][]> chunksByRequest, BifrostClient sender, ulong requestId, byte[] chunk, uint number, uint total)
+        private static byte[] AddChunk(Dictionary<(string, ulong), byte[][]> chunksByRequest, string mail, ulong requestId, byte[] chunk, uint number, uint total)
         {
             lock (chunksByRequest)
             {
-                if (!chunksByRequest.TryGetValue((sender, requestId), out var chunks))
-                    chunksByRequest[(sender, requestId)] = chunks = new byte[total][];
+                if (!chunksByRequest.TryGetValue((mail, requestId), out var chunks))
+                    chunksByRequest[(mail, requestId)] = chunks = new byte[total][];
                 chunks[number - 1] = chunk;
                 if (chunks.Any(c => c == null)) return null;
-                chunksByRequest.Remove((sender, requestId));
+                chunksByRequest.Remove((mail, requestId));
                 return chunks.SelectMany(c => c).ToArray();
             }
         }

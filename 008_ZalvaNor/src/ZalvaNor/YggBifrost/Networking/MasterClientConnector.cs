@@ -26,6 +26,7 @@ namespace ZalvaNor.YggBifrost.Networking
 		private volatile bool _runThread = true;
 		private DateTime _timeUntilTimeout = DateTime.MaxValue;
 		private int _reconnectWaitTime = 1000;
+		private int _connectionReported;
 
 		public MasterClientConnector(string host, ushort port, BifrostWorld world, Action callOnBackendConnection)
 		{
@@ -105,6 +106,7 @@ namespace ZalvaNor.YggBifrost.Networking
 
 			// it could still be possible, that the client didn't connect, since uNetwork.ConnectToServer may run asynchronous
 			Log.LogInfo("[MasterClientConnector] Connecting to server " + _host);
+			_connectionReported = 0;
 			_world.Network.ConnectToServer(_host, _port, true, 11002, true);
 
 			if (_world.Network.MasterClient == null || _world.Network.MasterClient.ConnectionState == BifrostClient.ConnectionStatus.ConnectionFailed)
@@ -113,24 +115,26 @@ namespace ZalvaNor.YggBifrost.Networking
 				return;
 			}
 
+			Log.LogInfo("[MasterClientConnector] Registering listeners for the connection to " + _host);
+			// Single-use listeners, so each attempt fires at most one success and one failure
+			// callback. They are registered before the state is read, so a change in between is not missed.
+			_world.Network.MasterClient.ConnectionStateChangedEvents.Listener.RegisterSingleUseListener(BifrostClient.ConnectionStatus.Connected, OnConnectionSuccessful);
+			_world.Network.MasterClient.ConnectionStateChangedEvents.Listener.RegisterSingleUseListener(BifrostClient.ConnectionStatus.AuthenticatedWithServer, OnConnectionSuccessful);
+			_world.Network.MasterClient.ConnectionStateChangedEvents.Listener.RegisterSingleUseListener(BifrostClient.ConnectionStatus.ConnectionFailed, OnConnectionFailed);
+
 			// A connection that has already succeeded is handled straight away, because no state
 			// change event will follow.
 			if (_world.Network.MasterClient.ConnectionState == BifrostClient.ConnectionStatus.Connected || _world.Network.MasterClient.ConnectionState == BifrostClient.ConnectionStatus.AuthenticatedWithServer)
 			{
 				OnConnectionSuccessful();
-				return;
 			}
-
-			Log.LogInfo("[MasterClientConnector] Connection to " + _host + " was not done until now -> registering listeners");
-			// Single-use listeners, so each attempt fires at most one success and one failure
-			// callback.
-			_world.Network.MasterClient.ConnectionStateChangedEvents.Listener.RegisterSingleUseListener(BifrostClient.ConnectionStatus.Connected, OnConnectionSuccessful);
-			_world.Network.MasterClient.ConnectionStateChangedEvents.Listener.RegisterSingleUseListener(BifrostClient.ConnectionStatus.AuthenticatedWithServer, OnConnectionSuccessful);
-			_world.Network.MasterClient.ConnectionStateChangedEvents.Listener.RegisterSingleUseListener(BifrostClient.ConnectionStatus.ConnectionFailed, OnConnectionFailed);
 		}
 
 		private void OnConnectionSuccessful()
 		{
+			// The listener and the direct call above may both come; success is reported once per attempt.
+			if (Interlocked.Exchange(ref _connectionReported, 1) != 0)
+				return;
 			Log.LogInfo("Connection to " + _host + " successfull!");
 			CurrentState = MasterClientConnectionState.Connected;
 			LauncherConnectionStateChange.Invoke(CurrentState);
