@@ -112,7 +112,8 @@ namespace ZalvaNor.Tests
             {
                 Connect(client, server);
                 WaitConnected(client, server);
-                Assert.Equal(1, connectedOnServer);
+                // ClientConnectedAction follows the state change on the receiving thread.
+                WaitUntil(() => Volatile.Read(ref connectedOnServer) == 1, "the server reports the client connected");
             }
             finally
             {
