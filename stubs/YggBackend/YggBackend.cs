@@ -201,8 +201,26 @@ namespace ZalvaNor.YggBackend
                     {
                         using (var file = File.OpenRead(path))
                         {
-                            context.Response.ContentLength64 = file.Length;
-                            file.CopyTo(context.Response.OutputStream);
+                            // The master launcher fetches games in ranges ("bytes=<first>-<last>"), one per hash table line.
+                            string range = context.Request.Headers["Range"];
+                            if (range != null && range.StartsWith("bytes="))
+                            {
+                                string[] bounds = range.Substring(6).Split('-');
+                                long first = long.Parse(bounds[0]);
+                                long last = bounds[1].Length > 0 ? System.Math.Min(file.Length - 1, long.Parse(bounds[1])) : file.Length - 1;
+                                byte[] content = new byte[System.Math.Max(0, last - first + 1)];
+                                file.Position = first;
+                                file.ReadExactly(content);
+                                context.Response.StatusCode = 206;
+                                context.Response.Headers["Content-Range"] = $"bytes {first}-{last}/{file.Length}";
+                                context.Response.ContentLength64 = content.Length;
+                                context.Response.OutputStream.Write(content);
+                            }
+                            else
+                            {
+                                context.Response.ContentLength64 = file.Length;
+                                file.CopyTo(context.Response.OutputStream);
+                            }
                         }
                     }
                     context.Response.Close();
