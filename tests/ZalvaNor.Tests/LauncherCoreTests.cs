@@ -3,8 +3,6 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using System.Threading.Tasks;
 using Xunit;
 using ZalvaNor.Belvora.Serialization;
@@ -83,8 +81,8 @@ namespace ZalvaNor.Tests
                 var connected = new BlockingCollection<BifrostClient>();
                 masterWorld.Network.ClientConnectedAction.Listener.RegisterMasterListener(connected.Add);
 
-                masterWorld.StartServer(FreePort(), true);
-                clientWorld.ConnectAsClient("127.0.0.1", masterWorld.Network.Server.LocalTcpPort, FreePort(), false, true);
+                masterWorld.StartServer(BifrostTests.FreePort(), true);
+                clientWorld.ConnectAsClient("127.0.0.1", masterWorld.Network.Server.LocalTcpPort, BifrostTests.FreePort(), false, true);
                 Assert.True(connected.TryTake(out var clientOnMaster, Timeout));
                 client.SendStartHandshake(new SerializableVersion(1, 1, 0), "PC-7");
 
@@ -106,15 +104,6 @@ namespace ZalvaNor.Tests
                 clientWorld.CloseWorld();
                 masterWorld.CloseWorld();
             }
-        }
-
-        private static ushort FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var port = (ushort)((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
         }
     }
 }
