@@ -192,43 +192,49 @@ namespace ZalvaNor.YggBackend
                 try { context = _http.GetContext(); }
                 catch (Exception) { return; }
 
-                try
+                // Each request on its own: the master launcher leaves one response unread while it asks for ranges.
+                ThreadPool.QueueUserWorkItem(_ => Serve(context));
+            }
+        }
+
+        private void Serve(HttpListenerContext context)
+        {
+            try
+            {
+                string path = Path.GetFullPath(DataPath(Uri.UnescapeDataString(context.Request.Url.AbsolutePath.TrimStart('/'))));
+                bool served = path.StartsWith(DataPath("Downloads") + Path.DirectorySeparatorChar) && File.Exists(path);
+                context.Response.StatusCode = served ? 200 : 404;
+                if (served)
                 {
-                    string path = Path.GetFullPath(DataPath(Uri.UnescapeDataString(context.Request.Url.AbsolutePath.TrimStart('/'))));
-                    bool served = path.StartsWith(DataPath("Downloads") + Path.DirectorySeparatorChar) && File.Exists(path);
-                    context.Response.StatusCode = served ? 200 : 404;
-                    if (served)
+                    using (var file = File.OpenRead(path))
                     {
-                        using (var file = File.OpenRead(path))
+                        // The master launcher fetches games in ranges ("bytes=<first>-<last>"), one per hash table line.
+                        string range = context.Request.Headers["Range"];
+                        if (range != null && range.StartsWith("bytes="))
                         {
-                            // The master launcher fetches games in ranges ("bytes=<first>-<last>"), one per hash table line.
-                            string range = context.Request.Headers["Range"];
-                            if (range != null && range.StartsWith("bytes="))
-                            {
-                                string[] bounds = range.Substring(6).Split('-');
-                                long first = long.Parse(bounds[0]);
-                                long last = bounds[1].Length > 0 ? System.Math.Min(file.Length - 1, long.Parse(bounds[1])) : file.Length - 1;
-                                byte[] content = new byte[System.Math.Max(0, last - first + 1)];
-                                file.Position = first;
-                                file.ReadExactly(content);
-                                context.Response.StatusCode = 206;
-                                context.Response.Headers["Content-Range"] = $"bytes {first}-{last}/{file.Length}";
-                                context.Response.ContentLength64 = content.Length;
-                                context.Response.OutputStream.Write(content);
-                            }
-                            else
-                            {
-                                context.Response.ContentLength64 = file.Length;
-                                file.CopyTo(context.Response.OutputStream);
-                            }
+                            string[] bounds = range.Substring(6).Split('-');
+                            long first = long.Parse(bounds[0]);
+                            long last = bounds[1].Length > 0 ? System.Math.Min(file.Length - 1, long.Parse(bounds[1])) : file.Length - 1;
+                            byte[] content = new byte[System.Math.Max(0, last - first + 1)];
+                            file.Position = first;
+                            file.ReadExactly(content);
+                            context.Response.StatusCode = 206;
+                            context.Response.Headers["Content-Range"] = $"bytes {first}-{last}/{file.Length}";
+                            context.Response.ContentLength64 = content.Length;
+                            context.Response.OutputStream.Write(content);
+                        }
+                        else
+                        {
+                            context.Response.ContentLength64 = file.Length;
+                            file.CopyTo(context.Response.OutputStream);
                         }
                     }
-                    context.Response.Close();
                 }
-                catch (Exception e)
-                {
-                    Log.LogWarning($"[YggBackend] Serving {context.Request.Url} failed: {e.Message}");
-                }
+                context.Response.Close();
+            }
+            catch (Exception e)
+            {
+                Log.LogWarning($"[YggBackend] Serving {context.Request.Url} failed: {e.Message}");
             }
         }
 

@@ -137,7 +137,7 @@ namespace Launchers.Tests
                 Environment.SetEnvironmentVariable("PUPPETEER_EXECUTABLE_PATH", "/usr/bin/chromium");
             }
             PathFinder pathFinder = new PathFinder(33533, AppContext.BaseDirectory);
-            DateTime start = new DateTime(2026, 3, 1, 10, 0, 0);
+            DateTime start = new DateTime(2026, 3, 1, 14, 30, 0);
             BelvoraSession session = new BelvoraSession { Game = GameType.Huxley1_Belvora, SessionTimings = new SessionTimings { SessionStartTime = start } };
             foreach ((Huxley1Scenes scene, double minutesLeft) in new[] { (Huxley1Scenes.Space_Station, 44.0), (Huxley1Scenes.Planet_Surface, 40.0), (Huxley1Scenes.Maze, 30.0), (Huxley1Scenes.Brain, 20.0) })
             {
@@ -174,11 +174,12 @@ namespace Launchers.Tests
                 await using IPage page = await browser.NewPageAsync();
                 await page.SetViewportAsync(new ViewPortOptions { Width = 794, Height = 1122, IsLandscape = true });
                 await page.SetContentAsync(File.ReadAllText(htmlPath));
-                (string _, string fileName) = pathFinder.GetTargetDirectoryAndFileNameForBelvoraPDF(start, player);
+                (string directory, string fileName) = pathFinder.GetTargetDirectoryAndFileNameForBelvoraPDF(start, player);
+                Assert.EndsWith("2026-03-01_14-30" + Path.DirectorySeparatorChar, directory);
                 await page.PdfAsync(_root + fileName, new PdfOptions { Format = PuppeteerSharp.Media.PaperFormat.A4, Landscape = true, PrintBackground = true, PageRanges = "1-7" });
             }
 
-            Assert.Equal(new[] { "2026-03-01_10-00_player10_Anna.pdf", "2026-03-01_10-00_player11_Ben.pdf" },
+            Assert.Equal(new[] { "2026-03-01_14-30_player10_Anna.pdf", "2026-03-01_14-30_player11_Ben.pdf" },
                 Array.ConvertAll(Directory.GetFiles(_root, "*.pdf"), Path.GetFileName).Order());
             foreach (string pdf in Directory.GetFiles(_root, "*.pdf"))
             {

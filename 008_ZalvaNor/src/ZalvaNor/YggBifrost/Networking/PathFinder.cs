@@ -533,10 +533,8 @@ namespace ZalvaNor.YggBifrost.Networking
                 playerNames = playerNames.Replace(forbiddenCharacter, '_');
             
             
-            // "hh" is the 12-hour clock with no AM/PM marker. Sessions started at 01:30 and 13:30
-            // on the same day both get "01-30" and share a directory and file name.
             string fileName = sessionStartTime.ToString("yyyy-MM-dd") + 
-                              "_"+ sessionStartTime.ToString("hh-mm") +
+                              "_"+ sessionStartTime.ToString("HH-mm") +
                               "_player" + playerNames+".pdf";
 
             string p = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
@@ -563,7 +561,7 @@ namespace ZalvaNor.YggBifrost.Networking
             
             string directory = "ZALVANOR_BELVORA/" + 
                                sessionStartTime.ToString("yyyy-MM-dd") + 
-                              "_"+ sessionStartTime.ToString("hh-mm") +"/";
+                              "_"+ sessionStartTime.ToString("HH-mm") +"/";
             
             return (Path.GetFullPath(p + directory),fileName);
         }
