@@ -230,7 +230,8 @@ namespace ZalvaNor.Firewall.FirewallHelper
                 // failed.
                 if (string.IsNullOrWhiteSpace(netshArguments))
                 {
-                    // nothing to do, just return
+                    // ignored if the rules were fine and true has already been raised
+                    HandleCheckFinished(false);
                     return;
                 }
 
