@@ -130,7 +130,7 @@ namespace ZalvaNor.Belvora.Avatar {
     Peridot      = 229,
     Sapphire     = 230,
     Topaz        = 231,
-    Zircon       = 230,
+    Zircon       = 232,
     
     // Standard materials (240-259)
     Leather     = 240,
