@@ -753,7 +753,7 @@ namespace ZalvaNor.Belvora
 
             var newAvatar = new BelvoraAvatar();
             
-            player.Avatars.Add(newAvatar);
+            _lock.ExecuteWithWriteLock(() => player.Avatars.Add(newAvatar));
             return newAvatar;
         }
         public void AddBelvoraClientIfAbsent(BelvoraClient belvoraClient)
@@ -850,9 +850,9 @@ namespace ZalvaNor.Belvora
             }
             _lock.ExecuteWithWriteLock(() =>
             {
-                // Takes the first usage of this client, whether or not it is still open, and
-                // stamps its end with the current UTC time.
-                var playerUsage = player.ClientUsage.FirstOrDefault((cu)=> cu.UsedClient.IsEqual(client));
+                // Takes the open usage of this client and stamps its end with the current UTC
+                // time.
+                var playerUsage = player.ClientUsage.FirstOrDefault((cu)=> cu.UsedClient.IsEqual(client) && cu.TimeUsageEnd == DateTime.MaxValue);
                 if (playerUsage == null)
                 {
                     Log.LogError("[BelvoraTracker] Trying to mark client as inactive that does not match the supplied client user information.");

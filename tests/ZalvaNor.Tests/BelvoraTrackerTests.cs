@@ -127,5 +127,21 @@ namespace ZalvaNor.Tests
             var ben = tracker.GetPlayerByUserID(12).PlayerPersonalities.Single().PersonalityTypes;
             Assert.Equal(new[] { 2f, 2f, 2f }, new[] { ben[PlayerPersonalityType.Explorer], ben[PlayerPersonalityType.Genius], ben[PlayerPersonalityType.KnowledgeSharer] });
         }
+
+        [Fact]
+        public void PlayerBackOnAnEarlierClientIsMarkedInactiveOnItsOpenUsage()
+        {
+            // The master launcher does this when a row's client is deleted during the session.
+            var tracker = FeedSession();
+            var anna = tracker.GetPlayerByUserID(11);
+            var client1 = tracker.GetBelvoraClientByClientID(1);
+            tracker.PlayerStartedUsingOrSwitchedClient(anna, tracker.GetBelvoraClientByClientID(2));
+            tracker.PlayerStartedUsingOrSwitchedClient(anna, client1);
+
+            tracker.MarkClientAsInactive(11, client1);
+
+            Assert.Equal(3, anna.ClientUsage.Count);
+            Assert.DoesNotContain(anna.ClientUsage, usage => usage.TimeUsageEnd == DateTime.MaxValue);
+        }
     }
 }
