@@ -60,7 +60,7 @@ namespace ZalvaNor.Belvora.User
 
             // The client's own values are copied only when it is the same client, so a usage never
             // switches to a different device.
-            if (UsedClient.IsEqual(other.UsedClient))
+            if (UsedClient != null && UsedClient.IsEqual(other.UsedClient))
                 UsedClient.OverrideValues(other.UsedClient);
             
             TimeUsageStart = other.TimeUsageStart;
