@@ -212,7 +212,7 @@ namespace ZalvaNor.Serialization
 
                 // Checks that the characters announced by the prefix really fit, before any are
                 // copied out.
-                if (index > array.Length - 2 * num - 4)
+                if (index > array.Length - 2L * num - 4)
                     throw new ArgumentOutOfRangeException("index");
 
                 char[] array3 = new char[num];
