@@ -108,7 +108,7 @@ namespace ZalvaNor.Serialization
             // DynamicMethod does not accept a by-ref return type here, so the private field is
             // overwritten with the by-ref type after construction; this depends on that
             // runtime-internal field name.
-            method.GetType().GetField("m_returnType").SetValue(method, typeof(V).MakeByRefType());
+            method.GetType().GetField("_returnType", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(method, typeof(V).MakeByRefType());
 
             ILGenerator gen = method.GetILGenerator();
 
