@@ -55,6 +55,7 @@ namespace ZalvaNor.Serialization
 			int result = index;
 			int num = ByteConverter.ReadInt32(array, index);
 			index += 4;
+			Clear();
 			for (int i = 0; i < num; i++)
 			{
 				index += _SerializerValue1.DeserializeValue(array, index, out T key);
