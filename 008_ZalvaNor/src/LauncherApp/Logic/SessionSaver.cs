@@ -45,6 +45,8 @@ namespace LauncherApp.Logic
         /// saved.
         /// </summary>
         private bool _needsToStartNewSavingThread;
+        //upload request of a finished pass that is carried over to the pending pass
+        private bool _uploadRequestedByEarlierPass;
         private Thread _sessionSaveThread;
         /// <summary>
         /// Needs recursion support because OnSavingThreadDone calls StartSessionSavingThread while
@@ -149,15 +151,18 @@ namespace LauncherApp.Logic
         /// <summary>
         /// Runs on the finishing saving thread. Clearing _sessionSaveThread first lets the nested
         /// StartSessionSavingThread create a new thread. An upload is requested only when no
-        /// further pass is pending, so the pending pass decides about the upload instead.
+        /// further pass is pending, so the pending pass carries the upload request over.
         /// </summary>
         private void OnSavingThreadDone(bool startUpload)
         {
             _saveThreadStartLock.ExecuteWithWriteLock(() =>
             {
                 _sessionSaveThread = null;
+                startUpload |= _uploadRequestedByEarlierPass;
+                _uploadRequestedByEarlierPass = false;
                 if (_needsToStartNewSavingThread)
                 {
+                    _uploadRequestedByEarlierPass = startUpload;
                     StartSessionSavingThread();
                 }
                 else
@@ -181,61 +186,68 @@ namespace LauncherApp.Logic
             WriteSaveInProgressTag();
             List<SessionToIDMapping> serializedSessionsToSave = GetSerializedSessionsToSave();
             bool uploadSessions = false;
-            foreach (SessionToIDMapping sessionToIDMapping in serializedSessionsToSave)
+            try
             {
-                // A fresh file name is computed on every iteration, even when the session is
-                // overwritten. In that case the name is unused, but it is recorded for IDs seen
-                // for the first time.
-                ulong sessionID = Utils.FindLargestFreeSessionFileId(_pathFinder.SessionDirectory, _pathFinder);
-                var fileName = "session" + _pathFinder.SessionNameDelimiter + sessionID + _pathFinder.SessionFileEnding;
-                string filePath = _pathFinder.SessionDirectory + fileName;
-
-                //first check if the session was already saved to a path or if there is a path associated with the id
-                //if so we will save the session anew to that path
-                string savePathForID = _sessionMappingLock.ExecuteWithWriteLock(() => {
-                    if (_sessionSavePathBySessionID.ContainsKey(sessionToIDMapping.sessionID))
-                    {
-                        return _sessionSavePathBySessionID[sessionToIDMapping.sessionID];
-                    }
-                    _sessionSavePathBySessionID.Add(sessionToIDMapping.sessionID,filePath);
-                    return string.Empty;
-                }); 
-                // A recorded path whose file was deleted is also written as a new file, at the
-                // newly computed path, while the map keeps the old path.
-                if (string.IsNullOrWhiteSpace(savePathForID) || !File.Exists(savePathForID)) //this session was not already saved, so we write a new file to the session directory.
-                { 
-                    EncryptAndSaveSession(sessionToIDMapping.serializedSessionData, filePath);
-                    _pathFinder.AddSessionToRegistry(fileName);
-                }
-                else //in this case overwrite the file in which the session was saved before. We do so by creating a new file and copying it over.
-                { 
-                    // The new content is written completely to a temp file before the existing
-                    // file is touched. A failed encryption or write therefore leaves the previous
-                    // file intact.
-                    string tempFilePath = savePathForID + _pathFinder.SessionFileTempSuffix;
-                    EncryptAndSaveSession(sessionToIDMapping.serializedSessionData, tempFilePath);
-
-                    //copy the two files over
-                    string oldTempFilePath = savePathForID + "_OldTemp";
-                    File.Copy(savePathForID, oldTempFilePath,true);
-                    File.Copy(tempFilePath, savePathForID, true);
-                    
-                        
-                    File.Delete(tempFilePath);
-                    File.Delete(oldTempFilePath);
-
-
-                }
-                // Remove returns true only if the ID was listed, and it drops only one entry. For
-                // example, an ID added twice to the upload list stays listed once after this pass.
-                bool uploadThisSession = _sessionMappingLock.ExecuteWithWriteLock(() =>
-                    _uploadAfterSavingOneOfTheseSessions.Remove(sessionToIDMapping.sessionID));
-                if (uploadThisSession)
+                foreach (SessionToIDMapping sessionToIDMapping in serializedSessionsToSave)
                 {
-                    uploadSessions = true;
+                    // A fresh file name is computed on every iteration, even when the session is
+                    // overwritten. In that case the name is unused, but it is recorded for IDs seen
+                    // for the first time.
+                    ulong sessionID = Utils.FindLargestFreeSessionFileId(_pathFinder.SessionDirectory, _pathFinder);
+                    var fileName = "session" + _pathFinder.SessionNameDelimiter + sessionID + _pathFinder.SessionFileEnding;
+                    string filePath = _pathFinder.SessionDirectory + fileName;
+
+                    //first check if the session was already saved to a path or if there is a path associated with the id
+                    //if so we will save the session anew to that path
+                    string savePathForID = _sessionMappingLock.ExecuteWithWriteLock(() => {
+                        if (_sessionSavePathBySessionID.ContainsKey(sessionToIDMapping.sessionID))
+                        {
+                            return _sessionSavePathBySessionID[sessionToIDMapping.sessionID];
+                        }
+                        _sessionSavePathBySessionID.Add(sessionToIDMapping.sessionID,filePath);
+                        return string.Empty;
+                    }); 
+                    // A recorded path whose file was deleted is also written as a new file, at the
+                    // newly computed path, while the map keeps the old path.
+                    if (string.IsNullOrWhiteSpace(savePathForID) || !File.Exists(savePathForID)) //this session was not already saved, so we write a new file to the session directory.
+                    { 
+                        EncryptAndSaveSession(sessionToIDMapping.serializedSessionData, filePath);
+                        _pathFinder.AddSessionToRegistry(fileName);
+                    }
+                    else //in this case overwrite the file in which the session was saved before. We do so by creating a new file and copying it over.
+                    { 
+                        // The new content is written completely to a temp file before the existing
+                        // file is touched. A failed encryption or write therefore leaves the previous
+                        // file intact.
+                        string tempFilePath = savePathForID + _pathFinder.SessionFileTempSuffix;
+                        EncryptAndSaveSession(sessionToIDMapping.serializedSessionData, tempFilePath);
+
+                        //copy the two files over
+                        string oldTempFilePath = savePathForID + "_OldTemp";
+                        File.Copy(savePathForID, oldTempFilePath,true);
+                        File.Copy(tempFilePath, savePathForID, true);
+                        
+                            
+                        File.Delete(tempFilePath);
+                        File.Delete(oldTempFilePath);
+
+
+                    }
+                    // Remove returns true only if the ID was listed, and it drops only one entry. For
+                    // example, an ID added twice to the upload list stays listed once after this pass.
+                    bool uploadThisSession = _sessionMappingLock.ExecuteWithWriteLock(() =>
+                        _uploadAfterSavingOneOfTheseSessions.Remove(sessionToIDMapping.sessionID));
+                    if (uploadThisSession)
+                    {
+                        uploadSessions = true;
+                    }
                 }
+                File.Delete(_pathFinder.SessionSaveActiveTag);
             }
-            File.Delete(_pathFinder.SessionSaveActiveTag);
+            catch (Exception e)
+            {
+                Log.LogError("[SessionSaver] Saving sessions failed: " + e);
+            }
 
             // No StartedSaving event is sent from this class, only FinishedSaving.
             SavingThreadEventDistributor.Invoke(SavingThreadEvent.FinishedSaving);
