@@ -220,10 +220,13 @@ namespace YggdrasilBivrost.Util
             {
                 // Both flags are cleared before any upload is registered; the completion check
                 // stays silent until every file has been registered.
-                _allLogsUploadedInvoked = false;
-                _allUploadsStarted = false;
+                _threadLock.ExecuteWithWriteLock(() =>
+                {
+                    _allLogsUploadedInvoked = false;
+                    _allUploadsStarted = false;
 
-                ResetUploadDataStructures();
+                    ResetUploadDataStructures();
+                });
 
                 foreach (string logDirectory in _LogDirectories)
                 {
