@@ -89,8 +89,8 @@ namespace ZalvaNor.YggBifrost.Networking
 			}
 			catch (System.Net.Sockets.SocketException ex)
 			{
-				// 11001 is the Windows host-not-found socket error; only that error triggers a
-				// retry, all others are rethrown.
+				// 11001 is the Windows host-not-found socket error; other socket errors are
+				// logged and retried as well.
 				if (ex.ErrorCode == 11001) //Host not found
 				{
 					Log.LogInfo("Host " + _host + " not found!");
@@ -100,7 +100,9 @@ namespace ZalvaNor.YggBifrost.Networking
 				}
 				else
 				{
-					throw;
+					Log.LogInfo("Name lookup for " + _host + " failed: " + ex.Message);
+					ThreadPool.QueueUserWorkItem((callback) => ConnectToMasterLauncher());
+					return;
 				}
 			}
 
