@@ -185,11 +185,11 @@ namespace ZalvaNor.YggBifrost.Networking {
                 return;
             }
 
+            // The flag is set again on every call, so skipping the tampering check applies only
+            // to the upload requested here.
+            this._checkForTampering = !ignoreTampering;
             if (ignoreTampering) {
                 Log.LogInfo("[UploadManager] Uploading sessions without checking for tampering!");
-                // The flag is never set back to true, so once one call skips the tampering check
-                // every later upload skips it as well.
-                this._checkForTampering = false;
             }
 
             Log.LogInfo("Start uploading the data");
@@ -329,6 +329,10 @@ namespace ZalvaNor.YggBifrost.Networking {
                         // tampering, even if earlier files were already sent.
                         if (sessionData == null || sessionData.Length == 0) {
                             Log.LogError("Could not decrypt the saved file " + sessionFilePath + "!");
+                            this._finalizeUploadLock.ExecuteWithWriteLock(() => {
+                                this._sessionUploadsIds.Clear();
+                                this._uploadResultById.Clear();
+                            });
                             this.CompleteUploadProcess(false, 0, false);
                             return;
                         }
@@ -348,8 +352,10 @@ namespace ZalvaNor.YggBifrost.Networking {
                             continue;
                         }
 
-                        this._pathToSessionFileById.Add(requestId, sessionFilePath);
-                        this._sessionUploadsIds.Add(requestId);
+                        this._finalizeUploadLock.ExecuteWithWriteLock(() => {
+                            this._pathToSessionFileById.Add(requestId, sessionFilePath);
+                            this._sessionUploadsIds.Add(requestId);
+                        });
                         Log.LogInfo(
                             string.Format("Starting to upload session from {0} with request ID {1}", sessionFilePath,
                                 requestId));
@@ -370,7 +376,9 @@ namespace ZalvaNor.YggBifrost.Networking {
                                     // Results arrive on backend callback threads; the write lock
                                     // keeps this insert from interleaving with the count-and-clear
                                     // in CheckIfUpdatesComplete.
-                                    this._uploadResultById.TryAdd(requestId, uploadSuccess);
+                                    if (this._sessionUploadsIds.Contains(requestId)) {
+                                        this._uploadResultById.TryAdd(requestId, uploadSuccess);
+                                    }
                                 });
 
                                 // Before _allUploadsStarted is set this returns at once; the final
@@ -387,6 +395,11 @@ namespace ZalvaNor.YggBifrost.Networking {
                 Log.LogInfo(string.Format(
                     "[UploadManager] The backend should now have received all {0} sessions. Check if the backend already returned all answers.",
                     anonymousThreadId));
+                if (anonymousThreadId == 0) {
+                    this.CompleteUploadProcess(false, 0);
+                    return;
+                }
+
                 // Set only after every request was sent, so a fast response cannot finish the run
                 // while files are still being queued.
                 this._allUploadsStarted = true;
