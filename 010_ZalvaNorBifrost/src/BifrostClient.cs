@@ -444,6 +444,7 @@ namespace ZalvaNor.Bifrost
             _unreliableChannel.Close();
 
             Log.LogInfo($"{this} Connection with {RemoteComputerName}:{ReliableChannelServerPort} closed.");
+            ConnectionStateChangedEvents.Invoke(ConnectionStatus.Disconnected, this);
         }
 
         /// <inheritdoc />
@@ -506,10 +507,9 @@ namespace ZalvaNor.Bifrost
         {
             unchecked
             {
-                // The hash uses RemoteIP, while equality uses RemoteComputerName; for clients
-                // connected by hostname, names and addresses need not agree. The factor 397 mixes
-                // the address hash with the port.
-                return ((RemoteIP == null ? 0 : RemoteIP.GetHashCode()) * 397) ^ ReliableChannelServerPort.GetHashCode();
+                // The hash uses RemoteComputerName, like equality. The factor 397 mixes
+                // the name hash with the port.
+                return ((RemoteComputerName == null ? 0 : RemoteComputerName.GetHashCode()) * 397) ^ ReliableChannelServerPort.GetHashCode();
             }
         }
 

@@ -136,6 +136,8 @@ namespace ZalvaNor.Tests
                 WaitUntil(() => client.Network.MasterClient.ConnectionState == BifrostClient.ConnectionStatus.Disconnected
                                 && serverSide.ConnectionState == BifrostClient.ConnectionStatus.Disconnected, "both sides refuse");
                 Assert.Equal(0, connectedOnServer);
+                // Each side closes the refused link itself and drops the client, as it does for a peer that leaves.
+                WaitUntil(() => server.Network.Clients.Count == 0 && client.Network.Clients.Count == 0, "both sides drop the refused client");
             }
             finally
             {
