@@ -104,6 +104,8 @@ namespace ZalvaNor.Bifrost
                 return;
             }
 
+            if (Mode == NetworkMode.Uninitialized) Server?.CloseServer();
+
             SetMode(NetworkMode.Client);
 
             Server = new BifrostServer(this, ownTcpServerPort, allowDynamicServerPort);
@@ -220,23 +222,37 @@ namespace ZalvaNor.Bifrost
             if (remoteIP == null) return null;
             if (port == 0) return null;
 
-            foreach (var c in Clients)
+            BifrostClient result = null;
+            _lock.ExecuteWithReadLock(() =>
             {
-                if (remoteIP.Equals(c.RemoteIP) && port == c.UnreliableChannelServerPort)
+                foreach (var c in Clients)
                 {
-                    return c;
+                    if (remoteIP.Equals(c.RemoteIP) && port == c.UnreliableChannelServerPort)
+                    {
+                        result = c;
+                        return;
+                    }
                 }
-            }
+            });
 
-            return null;
+            return result;
         }
         public BifrostClient GetClientByIPAndPort(byte[] ipAddress, ushort tcpPort)
         {
-            foreach (var c in Clients)
+            BifrostClient found = null;
+            _lock.ExecuteWithReadLock(() =>
             {
-                if (c.Equals(ipAddress, tcpPort))
-                    return c;
-            }
+                foreach (var c in Clients)
+                {
+                    if (c.Equals(ipAddress, tcpPort))
+                    {
+                        found = c;
+                        return;
+                    }
+                }
+            });
+            if (found != null)
+                return found;
 
             Log.LogError($"{this} Could not find Client that connects to {new IPAddress(ipAddress)}:{tcpPort}");
 
