@@ -20,7 +20,7 @@ namespace ZalvaNor.Bifrost.Channel
         private readonly BifrostChannel _bifrostChannel;
         private readonly BifrostReceiver _bifrostReceiver;
         private readonly Thread _incomingMessageThread;
-        private readonly Thread _keepAliveThread;
+        private Thread _keepAliveThread;
 
         private Socket _channelSocket;
 
@@ -320,6 +320,10 @@ namespace ZalvaNor.Bifrost.Channel
                     _bifrostChannel.Close();
                 }
             }
+            catch (Exception e)
+            {
+                Log.LogError(e.ToString());
+            }
             finally
             {
                 // Always set, so the receive loop is not left waiting after an error.
@@ -369,10 +373,16 @@ namespace ZalvaNor.Bifrost.Channel
                 _keepAliveIntervalInMilliseconds = intervalInMilliseconds;
             }
 
-            // The thread is started at most once. A repeated call only updates the interval.
+            // While keep-alive is enabled, a repeated call only updates the interval.
             if (_isKeepAliveEnabled)
             {
                 return;
+            }
+
+            if (_keepAliveThread.ThreadState != ThreadState.Unstarted)
+            {
+                _keepAliveThread.Join();
+                _keepAliveThread = new Thread(KeepAlive);
             }
 
             _isKeepAliveEnabled = true;
@@ -409,7 +419,10 @@ namespace ZalvaNor.Bifrost.Channel
                     // A ping is sent only if no other send completed during the last interval.
                     if (_sendKeepAliveDuringNextInterval) 
                     {
-                        _channelSocket.Send(message);
+                        lock (_outgoingLock)
+                        {
+                            _channelSocket.Send(message);
+                        }
                     }
                     _sendKeepAliveDuringNextInterval = true;
 
