@@ -30,7 +30,7 @@ namespace ZalvaNor.Bifrost.Channel
         /// Written by callers and read by the keep-alive thread without locking.
         /// </summary>
         private bool _isKeepAliveEnabled = false;
-        private readonly Thread _keepAliveThread;
+        private Thread _keepAliveThread;
         // Because the send function will reset keep-alive
         private bool _sendKeepAliveDuringNextInterval = true;
         private int _keepAliveIntervalInMilliseconds = 1000;
@@ -42,8 +42,8 @@ namespace ZalvaNor.Bifrost.Channel
             _bifrostChannel = bifrostChannel ?? throw new ArgumentNullException();
             _bifrostReceiver = bifrostReceiver ?? throw new ArgumentNullException();
 
-            // A Thread can be started only once, so keep-alive can run a single time per processor
-            // instance.
+            // A Thread can be started only once, so a new one is created when keep-alive starts
+            // again.
             _keepAliveThread = new Thread(KeepAlive);
 
             _bifrostChannel.RegisterToAllProcessorListeners(this);
@@ -184,6 +184,12 @@ namespace ZalvaNor.Bifrost.Channel
             if (_isKeepAliveEnabled == true)
             {
                 return;
+            }
+
+            if (_keepAliveThread.ThreadState != ThreadState.Unstarted)
+            {
+                _keepAliveThread.Join();
+                _keepAliveThread = new Thread(KeepAlive);
             }
             _isKeepAliveEnabled = true;
 
