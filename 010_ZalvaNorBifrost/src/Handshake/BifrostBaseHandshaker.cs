@@ -54,14 +54,6 @@ namespace ZalvaNor.Bifrost.Handshake {
                     _handshakeAnswerByBifrostClient.Remove(bifrostClient);
                     return true;
                 } else {
-                    return false;
-                }
-            })) {
-                // Invoked outside the lock so the callback can re-enter this class without hitting
-                // the NoRecursion lock.
-                handshakeCompletedCallback(bifrostClient, wasSuccessful);
-            } else {
-                _dictionaryLock.ExecuteWithWriteLock(() => {
                     if (_handshakeCompleteCallbackByBifrostClient.ContainsKey(bifrostClient)) {
                         // A second prepare for the same client replaces the earlier callback; the
                         // earlier one is never called.
@@ -69,7 +61,13 @@ namespace ZalvaNor.Bifrost.Handshake {
                     } else {
                         _handshakeCompleteCallbackByBifrostClient.Add(bifrostClient, handshakeCompletedCallback);
                     }
-                });
+                    return false;
+                }
+            })) {
+                // Invoked outside the lock so the callback can re-enter this class without hitting
+                // the NoRecursion lock.
+                handshakeCompletedCallback(bifrostClient, wasSuccessful);
+            } else {
                 // BeginInvoke rather than Invoke, so listeners run without blocking the caller of
                 // InitiateHandshake or ReceiveHandshake.
                 StartHandshakeAction.BeginInvoke(bifrostClient);
