@@ -49,7 +49,11 @@ namespace ZalvaNor.Bifrost
                 var messageLength = ByteConverter.ReadUInt16(_buffer, _nextChunkReadPosition);
                 if (messageLength < 2)
                 {
-                    _nextChunkWritePosition += 2;
+                    _nextChunkReadPosition += 2;
+                    if (_readingChunks.Count == 0)
+                    {
+                        _readPosition = _nextChunkReadPosition;
+                    }
                     Log.LogError("[MessageBuffer] Message Length should never be < 2! MessageLength: " + messageLength);
                     return null;
                 }
@@ -215,7 +219,11 @@ namespace ZalvaNor.Bifrost
                 var messageLength = ByteConverter.ReadUInt16(_buffer, _nextChunkReadPosition);
                 if (messageLength < 2)
                 {
-                    _nextChunkWritePosition += 2;
+                    _nextChunkReadPosition += 2;
+                    if (_readingChunks.Count == 0)
+                    {
+                        _readPosition = _nextChunkReadPosition;
+                    }
                     Log.LogError("[MessageBuffer] Message Length should never be < 2! MessageLength: " + messageLength);
                     return false;
                 }
