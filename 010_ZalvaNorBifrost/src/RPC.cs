@@ -354,7 +354,7 @@ namespace ZalvaNor.Bifrost
                            }
                            return false;
                        })
-                .SelectMany(assembly => assembly.GetTypes().SelectMany(t => t.GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance)))
+                .SelectMany(assembly => assembly.GetTypes().SelectMany(t => t.GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.DeclaredOnly)))
                 .Where(m => m.GetCustomAttributes(typeof(RPC), false).Length > 0).ToList();
 
             foreach (var assembly in AppDomain.CurrentDomain.GetAssemblies())
