@@ -77,6 +77,12 @@ namespace LauncherCore.Testing
             TearDownConnection();
         }
 
+        private static void Verify(bool received, string checkName)
+        {
+            if (!received)
+                throw new Exception($"{checkName}: the message did not arrive with the expected values.");
+        }
+
         /// <summary>
         /// Each check registers its own listener and then waits for its event, so the checks run
         /// one after another on the same connection.
@@ -129,6 +135,7 @@ namespace LauncherCore.Testing
             // This wait has no timeout, so a lost message blocks the whole run rather than moving
             // on to the next check.
             waitForServer.WaitOne();
+            Verify(received, nameof(GameVersionReceivedActionShouldBeReceivedCorrectly));
         }
 
         private static void DownloadRequestReceivedActionShouldBeReceivedCorrectly()
@@ -149,6 +156,7 @@ namespace LauncherCore.Testing
             // A one-second timeout keeps a missing message from hanging the run, but the result of
             // WaitOne is not checked.
             waitForServer.WaitOne(1000);
+            Verify(received, nameof(DownloadRequestReceivedActionShouldBeReceivedCorrectly));
         }
 
         private static void DownloadProgressReceivedActionShouldBeReceivedCorrectly()
@@ -167,6 +175,7 @@ namespace LauncherCore.Testing
 
             _sendingConnector.SendDownloadProgressMessage(targetGame, intProgress);
             waitForServer.WaitOne(1000);
+            Verify(received, nameof(DownloadProgressReceivedActionShouldBeReceivedCorrectly));
         }
 
         private static void DownloadFinishedReceivedActionShouldBeReceivedCorrectly()
@@ -183,6 +192,7 @@ namespace LauncherCore.Testing
 
             _sendingConnector.SendDownloadFinishedMessage(targetGame);
             waitForServer.WaitOne(1000);
+            Verify(received, nameof(DownloadFinishedReceivedActionShouldBeReceivedCorrectly));
         }
 
         private static void ClientLauncherDownloadFinishedActionShouldBeReceivedCorrectly()
@@ -200,6 +210,7 @@ namespace LauncherCore.Testing
 
             _sendingConnector.SendClientLauncherDownloadFinishedMessage();
             waitForServer.WaitOne(1000);
+            Verify(received, nameof(ClientLauncherDownloadFinishedActionShouldBeReceivedCorrectly));
         }
 
         private static void DownloadFailureReceivedActionShouldBeReceivedCorrectly()
@@ -216,6 +227,7 @@ namespace LauncherCore.Testing
 
             _sendingConnector.SendDownloadFailedMessage(targetGame);
             waitForServer.WaitOne(1000);
+            Verify(received, nameof(DownloadFailureReceivedActionShouldBeReceivedCorrectly));
         }
 
         private static void InstallationProgressReceivedActionShouldBeReceivedCorrectly()
@@ -235,6 +247,7 @@ namespace LauncherCore.Testing
 
             _sendingConnector.SendInstallationProgressMessage(targetGame, targetProgress);
             waitForServer.WaitOne(1000);
+            Verify(received, nameof(InstallationProgressReceivedActionShouldBeReceivedCorrectly));
         }
 
         private static void InstallationFailureReceivedActionShouldBeReceivedCorrectly()
@@ -254,6 +267,7 @@ namespace LauncherCore.Testing
 
             _sendingConnector.SendInstallationFailureMessage(targetGame, targetErrorMessage);
             waitForServer.WaitOne(1000);
+            Verify(received, nameof(InstallationFailureReceivedActionShouldBeReceivedCorrectly));
         }
 
         private static void GameStartRequestReceivedActionShouldBeReceivedCorrectly()
@@ -280,6 +294,7 @@ namespace LauncherCore.Testing
 
             _sendingConnector.SendStartGameRequest(_sendingWorld.Network.MasterClient, targetGame, port, isTeleport, targetSettings, targetOffset);
             waitForServer.WaitOne(1000);
+            Verify(received, nameof(GameStartRequestReceivedActionShouldBeReceivedCorrectly));
         }
 
         private static void GameRestoreRequestReceivedActionShouldBeReceivedCorrectly()
@@ -307,6 +322,7 @@ namespace LauncherCore.Testing
 
             _sendingConnector.SendRestoreGameRequest(_sendingWorld.Network.MasterClient, targetGame, targetPlayerId, port, isTeleport, targetSettings, targetOffset);
             waitForServer.WaitOne(1000);
+            Verify(received, nameof(GameRestoreRequestReceivedActionShouldBeReceivedCorrectly));
         }
 
         private static void ClientErrorReceivedActionShouldBeReceivedCorrectly()
@@ -323,6 +339,7 @@ namespace LauncherCore.Testing
 
             _sendingConnector.SendClientError(targetErrorMessage);
             waitForServer.WaitOne(1000);
+            Verify(received, nameof(ClientErrorReceivedActionShouldBeReceivedCorrectly));
         }
 
         private static void GameStartingReceivedActionShouldBeReceivedCorrectly()
@@ -339,6 +356,7 @@ namespace LauncherCore.Testing
 
             _sendingConnector.SendGameStartingMessage(targetGame);
             waitForServer.WaitOne(1000);
+            Verify(received, nameof(GameStartingReceivedActionShouldBeReceivedCorrectly));
         }
 
         private static void GameStopRequestReceivedActionShouldBeReceivedCorrectly()
@@ -355,6 +373,7 @@ namespace LauncherCore.Testing
 
             _sendingConnector.SendStopGameRequest(_sendingWorld.Network.MasterClient, targetGame);
             waitForServer.WaitOne(1000);
+            Verify(received, nameof(GameStopRequestReceivedActionShouldBeReceivedCorrectly));
         }
 
         private static void GameStoppedOnClientActionShouldBeReceivedCorrectly()
@@ -371,6 +390,7 @@ namespace LauncherCore.Testing
 
             _sendingConnector.SendGameStoppedMessage(targetGame);
             waitForServer.WaitOne(1000);
+            Verify(received, nameof(GameStoppedOnClientActionShouldBeReceivedCorrectly));
         }
 
         private static void GameCrashReceivedActionShouldBeReceivedCorrectly()
@@ -387,6 +407,7 @@ namespace LauncherCore.Testing
 
             _sendingConnector.SendGameCrashMessage(targetGame);
             waitForServer.WaitOne(1000);
+            Verify(received, nameof(GameCrashReceivedActionShouldBeReceivedCorrectly));
         }
 
         private static void UpdateClientLauncherRequestActionShouldBeReceivedCorrectly()
@@ -402,6 +423,7 @@ namespace LauncherCore.Testing
 
             _sendingConnector.SendClientLauncherUpdateRequest(_sendingWorld.Network.MasterClient);
             waitForServer.WaitOne(1000);
+            Verify(received, nameof(UpdateClientLauncherRequestActionShouldBeReceivedCorrectly));
         }
 
         private static void HandshakeSuccessReceivedActionShouldBeReceivedCorrectly()
@@ -418,6 +440,7 @@ namespace LauncherCore.Testing
 
             _sendingConnector.SendHandshakeSuccessMessage(_sendingWorld.Network.MasterClient, targetClientID);
             waitForServer.WaitOne(1000);
+            Verify(received, nameof(HandshakeSuccessReceivedActionShouldBeReceivedCorrectly));
         }
 
         private static void SessionForGameReceivedActionShouldBeReceivedCorrectly()
@@ -436,6 +459,7 @@ namespace LauncherCore.Testing
 
             _sendingConnector.SendSessionToClient(_sendingWorld.Network.MasterClient, serializedSession);
             waitForServer.WaitOne(1000);
+            Verify(received, nameof(SessionForGameReceivedActionShouldBeReceivedCorrectly));
         }
 
         private static void GameVersionRequestReceivedActionShouldBeReceivedCorrectly()
@@ -452,6 +476,7 @@ namespace LauncherCore.Testing
 
             _sendingConnector.SendGameVersionRequest(_sendingWorld.Network.MasterClient, targetGame);
             waitForServer.WaitOne(1000);
+            Verify(received, nameof(GameVersionRequestReceivedActionShouldBeReceivedCorrectly));
         }
 
 
@@ -475,6 +500,7 @@ namespace LauncherCore.Testing
             _sendingConnector.SendStartHandshake(targetVersion, pcName);
             // This wait has no timeout either, so the run blocks here until the handshake arrives.
             waitForServer.WaitOne();
+            Verify(received, nameof(StartHandshakeReceivedActionShouldBeReceivedCorrectly));
         }
     }
 }
