@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Web;
 
 namespace HtmlPlotter
@@ -33,14 +34,14 @@ namespace HtmlPlotter
             lines.Add("type: 'line',");
             lines.Add("xref: 'x',");
             lines.Add("yref: 'y',");
-            lines.Add(string.Format("x0: {0},", XValue));
+            lines.Add(string.Format(CultureInfo.InvariantCulture, "x0: {0},", XValue));
             lines.Add("y0: 0,");
-            lines.Add(string.Format("x1: {0},", XValue));
+            lines.Add(string.Format(CultureInfo.InvariantCulture, "x1: {0},", XValue));
             // The scaling factor stretches the line, e.g. height 40 and factor 1.1 ends it at 44.
-            lines.Add(string.Format("y1: {0},", shapeHeight * scalingFactor));
-            lines.Add(string.Format("opacity: {0},", Opacity));
+            lines.Add(string.Format(CultureInfo.InvariantCulture, "y1: {0},", shapeHeight * scalingFactor));
+            lines.Add(string.Format(CultureInfo.InvariantCulture, "opacity: {0},", Opacity));
             lines.Add("line: {");
-            lines.Add(string.Format("width: {0},", lineWidth));
+            lines.Add(string.Format(CultureInfo.InvariantCulture, "width: {0},", lineWidth));
             lines.Add("color: '"+LineColor+"',");
             lines.Add("},");
             lines.Add("},");
@@ -71,12 +72,12 @@ namespace HtmlPlotter
                 alignString = "left";
             }
             lines.Add("{");
-            lines.Add(string.Format("x: {0},", XValue));
-            lines.Add(string.Format("y: {0},", yPosition));
+            lines.Add(string.Format(CultureInfo.InvariantCulture, "x: {0},", XValue));
+            lines.Add(string.Format(CultureInfo.InvariantCulture, "y: {0},", yPosition));
             lines.Add("xref: 'x',");
             lines.Add("yref: 'y',");
             lines.Add("text: '<b>" + HttpUtility.JavaScriptStringEncode(MarkerName) + "</b>',");
-            lines.Add(string.Format("textangle: '{0}',", TextAngle));
+            lines.Add(string.Format(CultureInfo.InvariantCulture, "textangle: '{0}',", TextAngle));
             lines.Add("align: '"+alignString+"',");
             lines.Add("showarrow: false,");
             lines.Add("},");
