@@ -131,6 +131,9 @@ namespace LauncherApp.Logic
 
                 return pc;
             });
+            // The PC is registered before any reply can be sent, so later handlers that look it
+            // up on pool threads always find it.
+            _computerManager.AddComputer(pc);
             // If the versions don't match, no success message is sent and the handshake stays
             // open. It is completed later with false in HandleClientLauncherDownloadSuccess, after
             // the client has updated its launcher.
@@ -150,9 +153,7 @@ namespace LauncherApp.Logic
                 pc.MarkAsNotUpToDate();
             }
 
-            // The PC is registered on a pool thread. Later handlers also look it up on pool
-            // threads, and queued work items run in no fixed order.
-            ThreadPool.QueueUserWorkItem(callback => { _computerManager.AddComputer(pc); });
+
         }
 
         /// <summary>
@@ -160,8 +161,7 @@ namespace LauncherApp.Logic
         /// </summary>
         public void HandleGameVersionInformation(BifrostClient sender, GameType game, SerializableVersion version)
         {
-            // This runs after the handshake queued AddComputer. Because the pool gives no
-            // ordering, the computer might not be registered yet when it is looked up.
+            // This runs after the handshake has registered the computer, so the lookup finds it.
             ThreadPool.QueueUserWorkItem(callback =>
             {
                 _computerManager.GetComputerByClient(sender).SetGameVersionInformation(game, version);
@@ -290,14 +290,13 @@ namespace LauncherApp.Logic
         {
             ThreadPool.QueueUserWorkItem(callback =>
             {
-                // Adding the message and raising the event under one lock means listeners run
-                // while the lock is held. A listener that calls GetErrorLog on the same thread
-                // would re-enter a lock that does not allow recursion.
+                // The message is added under the lock, and the event is raised after the lock is
+                // released, so listeners may call GetErrorLog.
                 _errorLock.ExecuteWithWriteLock(() =>
                 {
                     _errorLog.Add(errorMessage);
-                    ClientErrorReceivedAction.Invoke();
                 });
+                ClientErrorReceivedAction.Invoke();
             });
         }
 
