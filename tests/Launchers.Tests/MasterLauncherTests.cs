@@ -263,6 +263,37 @@ namespace Launchers.Tests
         }
 
         [Fact]
+        public void PcStillReportingItsGameVersionsIsReportedOnceWhenItDisconnects()
+        {
+            // ComputerManager.AddComputer for a PC with the right launcher whose game versions are not all in yet.
+            ushort port = FreePort.Get();
+            using MasterSide master = new MasterSide(port, 2, _root + "ML/");
+            ClientSide client = new ClientSide(_root + "CL/", port, master.HttpPort);
+            bool clientClosed = false;
+            try
+            {
+                Assert.NotNull(master.Heard.Wait("handshake"));
+                ComputerManager computerManager = new ComputerManager();
+                computerManager.RegisterLauncherWorld(master.World);
+                Heard heard = new Heard();
+                computerManager.ComputerManagerEventTriggered.Listener.RegisterMasterListener((ComputerManager.ComputerManagerEvents e) => heard.Add(e.ToString()));
+                Computer computer = new Computer(master.Client, ClientSide.PcName, 2);
+                computerManager.AddComputer(computer);
+                Assert.Same(computer, computerManager.GetComputerByClient(master.Client));
+
+                client.Dispose();
+                clientClosed = true;
+                Assert.NotNull(heard.Wait("ComputerRemoved"));
+                Assert.Same(computer, Assert.Single(computerManager.GetDisconnectedPcs()));
+                Assert.Null(computerManager.GetComputerByClient(master.Client));
+            }
+            finally
+            {
+                if (!clientClosed) client.Dispose();
+            }
+        }
+
+        [Fact]
         public void SessionAutoStopWarnsThenStopsAndAnExtensionOrAStopPutsItOff()
         {
             // GameSessionView: a started session times out after 90 min (warning), the stop follows

@@ -83,17 +83,17 @@ namespace LauncherApp.Logic {
                     Log.LogInfo($"[ComputerManager] New computer {newPc.ComputerName} with wrong client version connected");
                     // A PC with a wrong launcher is marked known by name at once; a PC still
                     // collecting data only gets its name added once all versions are present.
-                    _pcNames.Add(newPc.ComputerName);
+                    _pcLock.ExecuteWithWriteLock(() => { _pcNames.Add(newPc.ComputerName); });
                     NewClientWithWrongVersionAction.BeginInvoke(newPc);
                     _pcLock.ExecuteWithWriteLock(() => _pcsWithoutCorrectVersion.Add(newPc));
                 } else { // OR this pc lacks version information on some games
                     Log.LogInfo($"[ComputerManager] New computer {newPc.ComputerName} without complete game version information connected");
                     // The single-use listener is registered before the check, so a PC that already
                     // has complete data still reaches HandleAllGameInfosForPcPresent.
+                    _pcLock.ExecuteWithWriteLock(() => _pcsWithoutCompleteData.Add(newPc));
                     newPc.AllVersionInformationPresentEvent.Listener.RegisterSingleUseMasterListener(HandleAllGameInfosForPcPresent);
                     newPc.CheckIfVersionInformationIsCompleteForFirstTime();
                     NewComputerWithoutVersionInformationAction.BeginInvoke(newPc);
-                    _pcLock.ExecuteWithWriteLock(() => _pcsWithoutCompleteData.Add(newPc));
                 }
             }
         }
@@ -130,6 +130,8 @@ namespace LauncherApp.Logic {
                 var allComputers = new List<Computer>(_knownPCs);
                 // and also append the ones without a correct client version
                 allComputers.AddRange(_pcsWithoutCorrectVersion);
+                // and the ones still collecting version data
+                allComputers.AddRange(_pcsWithoutCompleteData);
             
                 foreach (var pc in allComputers) {
                     if (pc.Client.ConnectionState == ZalvaNor.Bifrost.BifrostClient.ConnectionStatus.Disconnected
@@ -161,7 +163,7 @@ namespace LauncherApp.Logic {
         private void RemoveComputerWithoutLocking(Computer pcToRemove) {
             // Removal is keyed by name; an unknown name is only logged, so repeated removal is
             // harmless.
-            if (!_pcNames.Contains(pcToRemove.ComputerName)) {
+            if (!_pcNames.Contains(pcToRemove.ComputerName) && !_pcsWithoutCompleteData.Contains(pcToRemove)) {
                 Log.LogInfo("Trying to remove an unknown PC " + pcToRemove.ComputerName);
                 return;
             }
@@ -175,6 +177,8 @@ namespace LauncherApp.Logic {
             if (_pcsWithoutCorrectVersion.Contains(pcToRemove)) {
                 _pcsWithoutCorrectVersion.Remove(pcToRemove);
             }
+
+            _pcsWithoutCompleteData.Remove(pcToRemove);
 
             _pcNames.Remove(pcToRemove.ComputerName);
 
