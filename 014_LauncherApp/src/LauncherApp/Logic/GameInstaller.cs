@@ -47,7 +47,7 @@ namespace LauncherApp.Logic
 
         /// <summary>
         /// Runs on the install thread once each install finishes. It starts the next queued game on
-        /// that same thread, so installs never overlap.
+        /// a new thread once this one is done with it, so installs never overlap.
         /// </summary>
         private void OnThreadDone()
         {
@@ -62,7 +62,8 @@ namespace LauncherApp.Logic
                     // Each game's callback is stored by game, so queuing a game again replaces its
                     // earlier callback.
                     _callOnInstallComplete = _finishedInstallActionByGame[_currentlyInstalledGame];
-                    InstallGameThread();
+                    _installThread = new Thread(InstallGameThread);
+                    _installThread.Start();
                     return;
                 }
                 _installThread = null;
@@ -81,12 +82,12 @@ namespace LauncherApp.Logic
                 {
                     _currentlyInstalledGame = game;
                     _callOnInstallComplete = _finishedInstallActionByGame[game];
+                    _installThread = new Thread(InstallGameThread);
                     return false;
                 }
                 return true;
             })) return;
             _currentlyInstalledGame = game;
-            _installThread = new Thread(InstallGameThread);
             _installThread.Start();
         }
 
@@ -105,23 +106,23 @@ namespace LauncherApp.Logic
             }
 
             string outputPath = _pathFinder.GetPathToGame(_currentlyInstalledGame);
-            // Only top-level files are deleted before extracting. Subfolders stay, and the extract
-            // overwrites them.
-            if (Directory.Exists(outputPath))
-            {
-                string[] files = Directory.GetFiles(outputPath);
-                foreach(string file in files)
-                {
-                    File.Delete(file);
-                }
-            }
-            else
-            {
-                Directory.CreateDirectory(outputPath);
-            }
-
             try
             {
+                // Only top-level files are deleted before extracting. Subfolders stay, and the extract
+                // overwrites them.
+                if (Directory.Exists(outputPath))
+                {
+                    string[] files = Directory.GetFiles(outputPath);
+                    foreach(string file in files)
+                    {
+                        File.Delete(file);
+                    }
+                }
+                else
+                {
+                    Directory.CreateDirectory(outputPath);
+                }
+
                 ZipFile.ExtractToDirectory(inputPath, outputPath, true);
                 Log.LogInfo($"[GameInstaller.cs] Finished extracting {_currentlyInstalledGame}." +
                     "Starting the integrity check.");
