@@ -18,14 +18,20 @@ namespace LauncherApp.Logic
 
         public void DispatchOnMainThread()
         {
-            // Actions run while the lock is held. An action that calls Enqueue on another thread
-            // waits until the queue has been drained.
-            lock (_executionQueue)
+            // Actions run after the lock is released, so an action may wait on another thread
+            // that calls Enqueue.
+            while (true)
             {
-                while (_executionQueue.Count > 0)
+                Action action;
+                lock (_executionQueue)
                 {
-                    _executionQueue.Dequeue()?.Invoke();
+                    if (_executionQueue.Count == 0)
+                    {
+                        break;
+                    }
+                    action = _executionQueue.Dequeue();
                 }
+                action?.Invoke();
             }
         }
 
