@@ -362,6 +362,7 @@ namespace LauncherApp.Logic
             if(_potentiallyRunningClients.Count == 0)
             {
                 this._connectionToGmGame.SendStopMessage(gameToStop);
+                _gameStopTimeoutManager.SetTimeout(new TimeSpan(0, 0, 10));
             } else
             {
                 // Copied and cleared up front. Each callback closure keeps the copy, so the count
@@ -378,8 +379,8 @@ namespace LauncherApp.Logic
                     });
                 }
 
-                // The timeout is set only when there are clients. With none, only the GM stop
-                // response can fire the all-stopped signal.
+                // The timeout is set with or without clients, so the all-stopped signal fires even
+                // if no GM stop response arrives.
                 _gameStopTimeoutManager.SetTimeout(new TimeSpan(0, 0, 10));
             }
         }
@@ -627,11 +628,14 @@ namespace LauncherApp.Logic
 
                 if (_gameSettingsManager.DoWeNeedToStartClientsSequentially(_currentGame))
                 {
-                    // Sequential restore stops right away if the first client has no live link.
-                    // Nothing else launches, and FailedToRestoreGame is not raised on this path.
+                    // Sequential restore stops right away if the first client has no live link,
+                    // raises FailedToRestoreGame and switches to the HandleNewClient listener.
                     if (_clientsToStart.Count == 0 || _clientsToStart[0].Client == null || _clientsToStart[0].Client.ConnectionState != BifrostClient.ConnectionStatus.Connected)
                     {
                         Log.LogError("Could not restore the game on all clients because there was a problem with the connection to one of the clients for which the game should be started!");
+                        _isRestoring = false;
+                        FailedToRestoreGame.Invoke(_currentGame, $"[RunningGamesManager] Failed to restore the game {_currentGame}, because at least one client could not be connected to the game!");
+                        _connectionToGmGame.ClientConnectedToGameAction.Listener.RegisterMasterListener(HandleNewClient);
                         return;
                     }
 
@@ -661,8 +665,7 @@ namespace LauncherApp.Logic
 
         /// <summary>
         /// Runs on each client connect during sequential restore. A client with a dead link stops
-        /// the chain without raising FailedToRestoreGame, and leaves no connect listener registered
-        /// until the next start or restore.
+        /// the chain, raises FailedToRestoreGame and switches to the HandleNewClient listener.
         /// </summary>
         private void RestoreNextPlayerSequentially(ushort clientID)
         {
@@ -690,6 +693,9 @@ namespace LauncherApp.Logic
                     if (notStartedPc.Client == null || notStartedPc.Client.ConnectionState != BifrostClient.ConnectionStatus.Connected)
                     {
                         Log.LogError("Could not restore the game on all clients because there was a problem with the connection to one of the clients for which the game should be started!");
+                        _isRestoring = false;
+                        FailedToRestoreGame.Invoke(_currentGame, $"[RunningGamesManager] Failed to restore the game {_currentGame}, because at least one client could not be connected to the game!");
+                        _connectionToGmGame.ClientConnectedToGameAction.Listener.RegisterMasterListener(HandleNewClient);
                         return;
                     }
 
