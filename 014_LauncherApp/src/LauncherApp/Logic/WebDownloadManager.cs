@@ -230,8 +230,8 @@ namespace LauncherApp.Logic
         {
             try
             {
-                var webClient = new WebClient();
-                webClient.OpenRead(gameUrl);
+                using var webClient = new WebClient();
+                webClient.OpenRead(gameUrl).Dispose();
                 var contentLength = Convert.ToUInt64(webClient.ResponseHeaders["Content-Length"]);
 
                 ulong existingLength = 0;
@@ -285,8 +285,8 @@ namespace LauncherApp.Logic
             var rangeStart = skippedChunks * CHUNK_SIZE;
             var rangeEnd = (skippedChunks + 1) * CHUNK_SIZE;
 
-            var webClient = new WebClient();
-            webClient.OpenRead(gameUrl);
+            using var webClient = new WebClient();
+            webClient.OpenRead(gameUrl).Dispose();
             var contentLength = Convert.ToUInt64(webClient.ResponseHeaders["Content-Length"]);
 
             var chunkIndex = skippedChunks;
@@ -316,7 +316,7 @@ namespace LauncherApp.Logic
                         {
                             var request = (HttpWebRequest)WebRequest.Create(gameUrl);
                             request.AddRange((long)rangeStart, (long)rangeEnd - 1);
-                            var response = request.GetResponse();
+                            using var response = request.GetResponse();
                             var memoryStream = new MemoryStream();
                             response.GetResponseStream()?.CopyTo(memoryStream);
                             var chunkData = memoryStream.ToArray();
