@@ -49,7 +49,7 @@ namespace LauncherApp.Utils
 				// Reading the folder's ACL stands in for the access test. Only
 				// PrivilegeNotHeldException gives false; other exceptions, such as a missing
 				// folder, are passed on.
-				dInfo.GetAccessControl(System.Security.AccessControl.AccessControlSections.All);
+				dInfo.GetAccessControl(System.Security.AccessControl.AccessControlSections.Access);
 				return true;
 	        }
 	        catch (System.Security.AccessControl.PrivilegeNotHeldException)
