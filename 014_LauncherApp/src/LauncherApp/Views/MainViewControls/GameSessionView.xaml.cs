@@ -1593,6 +1593,7 @@ namespace LauncherApp.Views.MainViewControls
                     return;
                 }
                 _sessionSavingThread = new Thread(SaveSessionPeriodically);
+                _sessionSavingThread.IsBackground = true;
                 _sessionSavingThread.Start();
             });
         }
