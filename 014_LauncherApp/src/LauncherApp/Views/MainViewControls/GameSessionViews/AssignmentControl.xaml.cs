@@ -630,11 +630,11 @@ namespace LauncherApp.Views.MainViewControls.GameSessionViews
 
         private void DeleteControls( ControlRow controls )
         {
-            // After session creation, the row's client and player are both dereferenced, so both
-            // must be set when a row is deleted.
-            if( _hasSessionBeenCreated )
+            // After session creation, the parent is told about a row that has a client; the player
+            // passed along may be null when the row has none.
+            if( _hasSessionBeenCreated && controls.AssignedClientData != null )
             {
-                _parentView.ClientDeleted( controls.AssignedClientData.Client, controls.AssignedPlayerData.Player );
+                _parentView.ClientDeleted( controls.AssignedClientData.Client, controls.AssignedPlayerData?.Player );
             }
 
             // Removes the player before removing the client, because HandleRemoveClient reads
@@ -1387,8 +1387,7 @@ namespace LauncherApp.Views.MainViewControls.GameSessionViews
             _dictionaryLock.ExecuteWithWriteLock( () =>
             {
                 // Enumeration follows dictionary order, not the row order on screen; each pc is
-                // looked up in playersByPC by key, so a pc without an entry there throws
-                // KeyNotFoundException.
+                // looked up in playersByPC by key, and a pc without an entry there is skipped.
                 foreach( var pc in _controlsByPc.Keys )
                 {
                     if( playerIndex >= playersByPC.Count )
@@ -1399,7 +1398,10 @@ namespace LauncherApp.Views.MainViewControls.GameSessionViews
                     }
 
                     ControlRow controlCell = _controlsByPc[pc];
-                    GameSessionView.PlayerData playerData = playersByPC[pc];
+                    if( !playersByPC.TryGetValue( pc, out GameSessionView.PlayerData playerData ) )
+                    {
+                        continue;
+                    }
                     playerIndex++;
 
                     AddPlayerDataToControl( controlCell, playerData );
