@@ -188,6 +188,30 @@ namespace Launchers.Tests
         }
 
         [Fact]
+        public void Huxley1SceneTimeCountsForASceneReachedAfterPlayersWentBack()
+        {
+            // The players go back to the planet surface before the maze (4); the maze's 10 minutes still count.
+            PathFinder pathFinder = new PathFinder(33533, AppContext.BaseDirectory);
+            DateTime start = new DateTime(2026, 3, 1, 14, 30, 0);
+            BelvoraSession session = new BelvoraSession { Game = GameType.Huxley1_Belvora, SessionTimings = new SessionTimings { SessionStartTime = start } };
+            foreach ((Huxley1Scenes scene, double minutesLeft) in new[] { (Huxley1Scenes.Planet_Surface, 40.0), (Huxley1Scenes.Huxley_Present, 35.0),
+                         (Huxley1Scenes.Planet_Surface, 33.0), (Huxley1Scenes.Maze, 30.0), (Huxley1Scenes.Brain, 20.0) })
+            {
+                session.SessionTimings.LoggedSceneTimes.Add(new LoggedSceneTime { Scene = (byte)scene, RemainingTimeAtStartOfScene = TimeSpan.FromMinutes(minutesLeft) });
+            }
+            PlayerInSession player = new PlayerInSession { User = new BelvoraUser { UserID = 10, UserName = "Anna" } };
+            player.SpeechEvents.Add(new SpeechEvent { SpeakShare = 20, TimeStamp = start.AddMinutes(1) });
+            player.Movements.Add(new Movement { Distance = 1.5f, TimeStamp = start.AddMinutes(1) });
+            session.Players.Add(player);
+            session.CalculatePlayerPersonalities();
+            Directory.CreateDirectory(_root);
+
+            new Huxley1PlotBuilder(player, session, pathFinder.PathToPlottingData).WriteHtmlToPath(_root + "BelvoraGameAnalysis.html");
+
+            Assert.Contains("your time: 10 min", File.ReadAllText(_root + "BelvoraGameAnalysis.html"));
+        }
+
+        [Fact]
         public void QueuedSessionsAreAnalysedOneAfterAnotherAndTheAnalyzerIsFreeAgainAfterwards()
         {
             // HandleSessionDone used to go on to the next queued session while still holding the

@@ -149,10 +149,13 @@ namespace MasterLauncher.Logic.Plotting
                     int sceneNumber = _SceneNumberByScene[scene];
                     // Only the first visit to each scene is recorded; when a later visit ends,
                     // nothing is added for it.
-                    if (sceneNumber != lastScene && _TimesByScene.ContainsKey(lastScene) == false)
+                    if (sceneNumber != lastScene)
                     {
-                        _TimesByScene.Add(lastScene, lastTime - totalMinutes);
-                        Console.WriteLine(string.Format("{0}: {1}", lastScene, lastTime - totalMinutes));
+                        if (_TimesByScene.ContainsKey(lastScene) == false)
+                        {
+                            _TimesByScene.Add(lastScene, lastTime - totalMinutes);
+                            Console.WriteLine(string.Format("{0}: {1}", lastScene, lastTime - totalMinutes));
+                        }
 
                         lastTime = sceneEvent.RemainingTimeAtStartOfScene.TotalMinutes;
                         lastScene = sceneNumber;
