@@ -134,8 +134,13 @@ namespace MasterLauncher.Views.MainViewControls.GameSessionViews
         private void AddClientButton_OnClick(object sender, RoutedEventArgs e)
         {
             _assignmentControl.HandleAddClientWindowAddedClient(_relevantControls, _lastSelectedClient);
-            // The window does not close here; the selection is cleared but the last button keeps
-            // its selected look.
+            // The window does not close here; the selection is cleared and the last button gets
+            // its unselected look back.
+            var btn = _buttonByClientData[_lastSelectedClient];
+            btn.Background = _clientButtonNotSelectedBrush;
+            var label = btn.Content as Label;
+            label.Foreground = Brushes.Black;
+            AddClientButton.Visibility = Visibility.Hidden;
             _lastSelectedClient = null;
         }
 
