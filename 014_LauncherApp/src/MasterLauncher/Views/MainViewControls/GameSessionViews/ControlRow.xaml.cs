@@ -297,11 +297,13 @@ namespace MasterLauncher.Views.MainViewControls.GameSessionViews
         /// </summary>
         public void HandleGameConnectedToGM()
         {
+            bool isCompleted = false;
             _guiLock.ExecuteWithWriteLock(() =>
             {
                 _isGameConnected = true;
-                DisplayCompletionState(this.AssignedPlayerData != null);
+                isCompleted = this.AssignedPlayerData != null;
             });
+            DisplayCompletionState(isCompleted);
         }
 
         /// <summary>
@@ -312,8 +314,8 @@ namespace MasterLauncher.Views.MainViewControls.GameSessionViews
             _guiLock.ExecuteWithWriteLock(() =>
             {
                 _isGameConnected = false;
-                DisplayCompletionState(false);
             });
+            DisplayCompletionState(false);
         }
 
         /// <summary>
