@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Text;
 using System.Web;
@@ -309,10 +310,10 @@ namespace HtmlPlotter
             // later declaration wins and both array entries refer to it.
             var markerIdentifier = "Marker_" + ToIdentifierPart(marker.MarkerName);
             _Content.Add("var " + markerIdentifier + " = {");
-            _Content.Add(string.Format("x: [{0}, {1}],", marker.XValue, marker.XValue));
+            _Content.Add(string.Format(CultureInfo.InvariantCulture, "x: [{0}, {1}],", marker.XValue, marker.XValue));
             // The line starts 5% of the maximum below zero, e.g. maxYData 40 gives y from -2 to
             // 40, so it reaches just under the axis.
-            _Content.Add(string.Format("y: [{0}, {1}],", -maxYData*0.05, maxYData));
+            _Content.Add(string.Format(CultureInfo.InvariantCulture, "y: [{0}, {1}],", -maxYData*0.05, maxYData));
             _Content.Add("mode: 'lines',");
             _Content.Add("line: {");
             _Content.Add("color: '" + marker.LineColor + "',");
@@ -351,7 +352,7 @@ namespace HtmlPlotter
             {
                 _Content.Add("title: '" + HttpUtility.JavaScriptStringEncode(_XAxisName) + "',");
             }
-            _Content.Add(string.Format("tickangle: {0},", XTickAngle));
+            _Content.Add(string.Format(CultureInfo.InvariantCulture, "tickangle: {0},", XTickAngle));
             _Content.Add("},");
             _Content.Add("yaxis: {");
             if (_YAxisName != "")
@@ -452,7 +453,7 @@ namespace HtmlPlotter
             _Content.Add("polar: {");
             _Content.Add("radialaxis: {");
             _Content.Add("visible: true,");
-            _Content.Add(string.Format("range: [0, {0}],", upperRange));
+            _Content.Add(string.Format(CultureInfo.InvariantCulture, "range: [0, {0}],", upperRange));
             _Content.Add("}");
             _Content.Add("},");
             _Content.Add("showlegend: false,");
@@ -641,15 +642,15 @@ namespace HtmlPlotter
             return additionalData;
         }
         /// <summary>
-        /// Uses each element's ToString with the current culture, so where the decimal separator is
-        /// a comma, 1.5 prints as 1,5 and breaks the JavaScript array.
+        /// Numbers are written in the invariant culture, so 1.5 stays 1.5 in the JavaScript array
+        /// whatever the machine's decimal separator.
         /// </summary>
         protected string GetListString<T>(IEnumerable<T> enumerable)
         {
             string listString = "[";
             foreach (T e in enumerable)
             {
-                listString += e + ",";
+                listString += string.Format(CultureInfo.InvariantCulture, "{0},", e);
             }
             listString = listString.Trim(',');
             listString += "]";
