@@ -4,7 +4,7 @@
 //   <Game>.exe -l 127.0.0.1:<launcherPort> (-c <gmIp>:<gmPort> | -s <port>) -logFile "<path>" -id <n> [-r <userId>] [-t]
 // It connects as a UkiyoBifrostWorld client to the launcher's port (-s: to the master launcher, -c: to the
 // client launcher), shakes hands (ClientGameHandShake), takes the settings and offset it is sent, and
-// answers StopGame with StopGameResponse (done by 002's SessionAndGame) and then exits. When the launcher
+// answers StopGame with StopGameResponse (done by UkiyoBifrost's SessionAndGame) and then exits. When the launcher
 // sends it a session (UpdateBelvoraSession or StartSession) it streams a score and a movement for each
 // player in it. It ends when the link to the launcher drops; a launcher it cannot reach leaves it running
 // until it is ended. What it gets and does is written to the console and to the -logFile file.
@@ -110,7 +110,7 @@ namespace ZalvaNor.GameStandIn
 
         private static void OnStopGame()
         {
-            // 002 has already sent StopGameResponse; a moment lets it go out before the world closes.
+            // UkiyoBifrost has already sent StopGameResponse; a moment lets it go out before the world closes.
             Write("[GameStandIn] Stop requested, answered");
             Thread.Sleep(200);
             _exit.Set();

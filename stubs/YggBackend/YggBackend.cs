@@ -1,7 +1,7 @@
 // STAND-IN for the backend server ("Ygg"), the sign-in and licence service the master launcher talks to,
-// which cannot be had here. It is built on the project's own classes: a BifrostWorld server (010) with the
+// which cannot be had here. It is built on the project's own classes: a BifrostWorld server (ZalvaNor.Bifrost) with the
 // launcher's handshaker list (one BifrostBaseHandshaker) and application version YggConnector.YggBifrostVersion,
-// and 008's YggConnector, which holds the server-side receivers and senders.
+// and ZalvaNor.YggBifrost's YggConnector, which holds the server-side receivers and senders.
 //   ZalvaNor.YggBackend <port> <accountsFile> <dataFolder> <expectedLauncherVersion, e.g. 1.1.1>
 // - accountsFile: one account a line, "<mail> <password>". Mail/password logins are answered from it, with the
 //   expected launcher version; token logins are always invalid (it issues no tokens, since it makes no licences).
@@ -69,8 +69,8 @@ namespace ZalvaNor.YggBackend
         /// </summary>
         public static YggBackend Start(ushort port, string accountsFile, string dataFolder, SerializableVersion expectedLauncherVersion)
         {
-            // 010's RPC numbers the bare [RPC] methods (nine of them in YggConnector) by the assemblies
-            // loaded when it first runs. UkiyoBifrost (002) shares their number range and is loaded in the
+            // ZalvaNor.Bifrost's RPC numbers the bare [RPC] methods (nine of them in YggConnector) by the assemblies
+            // loaded when it first runs. UkiyoBifrost shares their number range and is loaded in the
             // master launcher, so it is loaded here too, before the world is made.
             _ = typeof(UkiyoBifrost.UkiyoBifrostWorld).Assembly;
             return new YggBackend(port, accountsFile, dataFolder, expectedLauncherVersion);

@@ -74,9 +74,9 @@ namespace Launchers.Tests
     }
 
     /// <summary>
-    /// Master launcher side: a Bifrost server with 011's LauncherConnector, answering the handshake
-    /// as 014's ClientLauncherConnectionManager does (success message with the client id), and the
-    /// master's file server (014 SimpleHttpServer) for its download folder.
+    /// Master launcher side: a Bifrost server with ZalvaNor.LauncherCore's LauncherConnector, answering the handshake
+    /// as MasterLauncher's ClientLauncherConnectionManager does (success message with the client id), and the
+    /// master's file server (MasterLauncher's SimpleHttpServer) for its download folder.
     /// </summary>
     internal sealed class MasterSide : IDisposable
     {

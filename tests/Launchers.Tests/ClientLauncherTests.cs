@@ -14,8 +14,8 @@ using ZalvaNor.Serialization;
 namespace Launchers.Tests
 {
     /// <summary>
-    /// The client launcher's jobs (005): the client side joined as ClientLauncherApp joins it, the
-    /// master side 011's LauncherConnector and 014's file server, on loopback with free ports.
+    /// The client launcher's jobs: the client side joined as ClientLauncherApp joins it, the
+    /// master side ZalvaNor.LauncherCore's LauncherConnector and MasterLauncher's file server, on loopback with free ports.
     /// </summary>
     public class ClientLauncherTests : IDisposable
     {

@@ -9,7 +9,7 @@ using Xunit;
 namespace Launchers.Tests
 {
     /// <summary>
-    /// The master launcher (014) looks up its images and styles by key (FindResource in the code,
+    /// The master launcher looks up its images and styles by key (FindResource in the code,
     /// StaticResource/DynamicResource in the XAML) and loads PNGs from pack://application:,,,/images/;
     /// a missing key throws when the window or view opens. Read from the repository's files, since
     /// WPF can't run here.
@@ -24,7 +24,7 @@ namespace Launchers.Tests
                 dir = dir.Parent;
             }
             Assert.NotNull(dir);
-            return Path.Combine(dir.FullName, "014_LauncherApp", "src");
+            return Path.Combine(dir.FullName, "MasterLauncher", "src");
         }
 
         [Fact]

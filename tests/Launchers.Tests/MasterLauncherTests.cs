@@ -22,7 +22,7 @@ using ZalvaNor.YggBifrost.Networking;
 namespace Launchers.Tests
 {
     /// <summary>
-    /// The master launcher's jobs (014), run through its classes below the windows, joined as
+    /// The master launcher's jobs, run through its classes below the windows, joined as
     /// MasterLauncherApp joins them (its static getters build GameHandler, GameInstaller, ... from
     /// one PathFinder and one SerializerManager with the Belvora serializers hooked up).
     ///
@@ -37,23 +37,23 @@ namespace Launchers.Tests
     ///   HandleAllGameInfosForPcPresent sends the UTC time through MasterLauncherApp.LauncherBifrost,
     ///   and the wrong-version update runs MasterLauncher.StartClientLauncherUpdate and
     ///   ClientLauncherUploader, whose constructor hooks MasterLauncherApp.LauncherWindow.Tick. The
-    ///   client side of these talks (005 with 011's LauncherConnector, the file server's game zip
+    ///   client side of these talks (ClientLauncher with ZalvaNor.LauncherCore's LauncherConnector, the file server's game zip
     ///   and ClientLauncher.zip) is run in ClientLauncherTests and SimpleHttpServerTests.
     /// - download from the backend's URL, pause/resume/cancel: WebDownloadManager.GetUrls and
     ///   HandleUrlAndVersionResponse read MasterLauncherApp; pushing to one/all PCs is
     ///   ClientLauncherUploader (above) and GameBanner (view).
     /// - play areas: PlayArea's constructor sets TempPlayAreaName, which names its PlayAreaControlRow
     ///   (a UserControl); loading/migrating PlayAreas(_V2).dat is in MainView, saving in PlayAreaView.
-    /// - game settings: GameSettingsView (view) over 006's GameSettingsUpdater and 011's
+    /// - game settings: GameSettingsView (view) over ZalvaNor's GameSettingsUpdater and ZalvaNor.LauncherCore's
     ///   SettingsManager, which ZalvaNor.Tests covers.
     /// - sessions: UkiyoBifrostHandler's and RunningGamesManager's constructors read
     ///   MasterLauncherApp (BelvoraTracker, GameHandler); assignment, start, save, stop and upload
-    ///   run from GameSessionView/AssignmentControl (views) and 008's SessionSaver; the session's
+    ///   run from GameSessionView/AssignmentControl (views) and ZalvaNor.YggBifrost's SessionSaver; the session's
     ///   auto-stop (TimeoutManager) is tested below.
     /// - result PDFs: BelvoraGameAnalyzer.GenerateHux1Plot reads MasterLauncherApp.PathFinder, so the
-    ///   test below runs its steps for each player (Huxley1PlotBuilder over 013's HtmlPlotter, then
+    ///   test below runs its steps for each player (Huxley1PlotBuilder over HtmlPlotter, then
     ///   the same PuppeteerSharp print with the installed browser).
-    /// - closing: MasterLauncher_Closed (window) calls GameHandler.KillAllRunningGames (011, which kills
+    /// - closing: MasterLauncher_Closed (window) calls GameHandler.KillAllRunningGames (ZalvaNor.LauncherCore, which kills
     ///   processes by a fixed list of names) and the backend's closing message, then kills itself.
     /// </summary>
     public class MasterLauncherTests : IDisposable
@@ -248,7 +248,7 @@ namespace Launchers.Tests
         [Fact]
         public void PcWithWrongLauncherVersionIsHeldApartAndReportedOnceWhenItDisconnects()
         {
-            // The master side of the link is 011's LauncherConnector as ClientLauncherConnectionManager
+            // The master side of the link is ZalvaNor.LauncherCore's LauncherConnector as ClientLauncherConnectionManager
             // answers a handshake (MasterSide); what that handler then does for a wrong launcher version
             // is done here: the PC is marked not up to date and handed to the ComputerManager.
             ushort port = FreePort.Get();

@@ -3,7 +3,7 @@ using System.Runtime.CompilerServices;
 namespace Launchers.Tests
 {
     /// <summary>
-    /// 010's RPC numbers the [RPC] methods of the assemblies loaded when it first runs and reads every
+    /// ZalvaNor.Bifrost's RPC numbers the [RPC] methods of the assemblies loaded when it first runs and reads every
     /// type of each assembly whose name holds a listed prefix such as "Launcher". The window types of
     /// the WPF apps (ClientLauncher, MasterLauncher) can't be read here, so the RPC table is built
     /// once when this test assembly loads: with the RPC assemblies loaded, before an app assembly is.

@@ -12,7 +12,7 @@ namespace ZalvaNor.Tests
     /// <summary>
     /// DownloadManagerCore's part of a launcher self-update: it starts Updater.exe from the unzipped launcher folder
     /// with the launcher's folder and exe, then tells the launcher to close. The launchers' download managers
-    /// (005, 014) derive from it; here a small subclass calls it the same way. Updater.exe is a script that writes
+    /// (ClientLauncher, MasterLauncher) derive from it; here a small subclass calls it the same way. Updater.exe is a script that writes
     /// down its arguments.
     /// </summary>
     public class DownloadManagerTests : IDisposable

@@ -9,7 +9,7 @@ using ZalvaNor.Firewall.FirewallHelper;
 namespace ZalvaNor.Tests
 {
     /// <summary>
-    /// FirewallInstallationCleaner (009), FullFirewallChecker (001) and NetshRunner (012) against the stand-ins:
+    /// FirewallInstallationCleaner, FullFirewallChecker (ZalvaNor.Firewall.FirewallHelper) and NetshRunner against the stand-ins:
     /// the netsh stand-in (copied to netsh/ beside the tests) on PATH, the rules in a file of the test's own,
     /// ZALVANOR_FirewallCleaner.exe beside the launcher in a temporary launcher folder.
     /// </summary>

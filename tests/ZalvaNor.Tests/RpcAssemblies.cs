@@ -6,7 +6,7 @@ using System.Runtime.CompilerServices;
 namespace ZalvaNor.Tests
 {
     /// <summary>
-    /// 010's RPC numbers the [RPC] methods of the assemblies loaded when it first runs (its walk from
+    /// ZalvaNor.Bifrost's RPC numbers the [RPC] methods of the assemblies loaded when it first runs (its walk from
     /// the entry assembly only follows signed assemblies). This loads the project assemblies beside
     /// the tests before any test runs, so every test sees the same numbering.
     /// </summary>

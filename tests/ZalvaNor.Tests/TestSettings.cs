@@ -1,5 +1,5 @@
 using Xunit;
 
-// 006's SerializerManager fills static dictionaries that are not thread-safe, and several tests
+// ZalvaNor's SerializerManager fills static dictionaries that are not thread-safe, and several tests
 // start servers and programs: the test classes run one after another.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]

@@ -8,8 +8,8 @@ using Xunit;
 namespace ZalvaNor.Tests
 {
     /// <summary>
-    /// Updater (003) as a process from a folder of its own holding LauncherSoftware.zip, with the netsh stand-in on
-    /// PATH and the user32 stand-in (libuser32.dll.so, built with 001) beside it reading the button from stdin.
+    /// Updater as a process from a folder of its own holding LauncherSoftware.zip, with the netsh stand-in on
+    /// PATH and the user32 stand-in (libuser32.dll.so, built with ZalvaNor.Firewall.FirewallHelper) beside it reading the button from stdin.
     /// Shares a collection with ProgramsTests: both start and stop processes named ClientLauncher.
     /// </summary>
     [Collection("Launcher processes")]

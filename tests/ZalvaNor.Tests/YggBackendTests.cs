@@ -16,7 +16,7 @@ using YggBackendStandIn = ZalvaNor.YggBackend.YggBackend;
 namespace ZalvaNor.Tests
 {
     /// <summary>
-    /// The stand-in backend on a free loopback port, and the master launcher's side joined as 014 joins it:
+    /// The stand-in backend on a free loopback port, and the master launcher's side joined as MasterLauncher joins it:
     /// BackendWorld with the Ygg handshaker, MasterClientConnector, and on connection
     /// BackendConnectionManager.RegisterRPCs and a LoginValidator.
     /// </summary>
