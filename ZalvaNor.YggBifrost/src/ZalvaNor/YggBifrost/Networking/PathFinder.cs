@@ -143,11 +143,11 @@ namespace ZalvaNor.YggBifrost.Networking
         
         // GAME TYPE SPECIFIC
 
-        public string GetPathToGame(GameType name)
+        public string GetPathToGame(GameType game)
         {
             // The enum name is used as the folder, for example LocalPath + "Data/Games/Huxley1/".
             // Renaming an enum member moves its install path.
-            return Path.GetFullPath(LocalPath+"Data/Games/"+name+"/");
+            return Path.GetFullPath(LocalPath+"Data/Games/"+game+"/");
         }
 
         
@@ -272,9 +272,8 @@ namespace ZalvaNor.YggBifrost.Networking
 
             try
             {
-                // This opens CurrentUser even though the variable is named hklm64.
-                using (RegistryKey hklm64 = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Registry64))
-                using (RegistryKey key = hklm64.OpenSubKey(RegistryKeyForMasterLauncherPath))
+                using (RegistryKey hkcu64 = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Registry64))
+                using (RegistryKey key = hkcu64.OpenSubKey(RegistryKeyForMasterLauncherPath))
                 {
                
                     if (key == null)
@@ -308,8 +307,8 @@ namespace ZalvaNor.YggBifrost.Networking
             try
             {
 
-                using (RegistryKey hklm64 = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Registry64))
-                using (RegistryKey key = hklm64.OpenSubKey(RegistryKeyForClientLauncherPath))
+                using (RegistryKey hkcu64 = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Registry64))
+                using (RegistryKey key = hkcu64.OpenSubKey(RegistryKeyForClientLauncherPath))
                 {
                
                     if (key == null)
@@ -473,16 +472,16 @@ namespace ZalvaNor.YggBifrost.Networking
         
         public string GetLogFilePathForGame(GameType game)
         {
-            string p = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
-            if (!p.EndsWith("/") && !p.EndsWith("\\"))
-                p += "/";
+            string documentsPath = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
+            if (!documentsPath.EndsWith("/") && !documentsPath.EndsWith("\\"))
+                documentsPath += "/";
 
-            string launcherPath = $"{p}ZalvaNor/{game}/DebugLogs/";
+            string gameLogDirectory = $"{documentsPath}ZalvaNor/{game}/DebugLogs/";
 
-            if (!Directory.Exists(launcherPath))
-                Directory.CreateDirectory(launcherPath);
+            if (!Directory.Exists(gameLogDirectory))
+                Directory.CreateDirectory(gameLogDirectory);
 
-            return launcherPath;
+            return gameLogDirectory;
         }
 
         private string GetLogFilePathAsSingleToken(GameType game)
@@ -537,33 +536,33 @@ namespace ZalvaNor.YggBifrost.Networking
                               "_"+ sessionStartTime.ToString("HH-mm") +
                               "_player" + playerNames+".pdf";
 
-            string p = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
+            string desktopPath = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
             
-            if (!Directory.Exists(p))
+            if (!Directory.Exists(desktopPath))
             {
                 Log.LogWarning("[PathFinder] The special folder desktop directory does not exists! " +
                                "-> Generate PDFs in local directory");
-                p = "./";
+                desktopPath = "./";
             }
 
-            if (!Utils.HasFolderPermission(p))
+            if (!Utils.HasFolderPermission(desktopPath))
             {
                 Log.LogWarning("[PathFinder] The program has no rights to write to special folder desktop directory! " +
                                "-> Generate PDFs in local directory");
-                p = "./";
+                desktopPath = "./";
             }
 
             // Every string fails at least one of these two EndsWith checks, so this always appends
             // "/". A path that already ends in a separator gets a doubled one, which GetFullPath
             // on the next return normalises.
-            if (!p.EndsWith("/") || !p.EndsWith("\\"))
-                p += "/";
+            if (!desktopPath.EndsWith("/") || !desktopPath.EndsWith("\\"))
+                desktopPath += "/";
             
             string directory = "ZALVANOR_BELVORA/" + 
                                sessionStartTime.ToString("yyyy-MM-dd") + 
                               "_"+ sessionStartTime.ToString("HH-mm") +"/";
             
-            return (Path.GetFullPath(p + directory),fileName);
+            return (Path.GetFullPath(desktopPath + directory),fileName);
         }
 
         public List<string> GetCollectedLogDirectories()
