@@ -77,7 +77,7 @@ namespace YggdrasilBivrost.Util
         /// <summary>
         /// Record, AbsoluteFilePath by RequestID.
         /// </summary>
-        private Dictionary<ulong, string> _fileNameByRequest = new Dictionary<ulong, string>();
+        private Dictionary<ulong, string> _filePathByRequest = new Dictionary<ulong, string>();
 
         /// <summary>
         /// Record, True if Upload for RequestID was successful. False otherwise.
@@ -283,18 +283,18 @@ namespace YggdrasilBivrost.Util
                     // The error zip is wrapped once more into a new in-memory archive whose single
                     // entry is the file itself, so the whole payload is held in memory before
                     // chunking.
-                    using (var fileStream = new MemoryStream())
+                    using (var archiveStream = new MemoryStream())
                     {
                         // leaveOpen is true so disposing the archive writes its central directory
                         // without closing the stream that is read afterwards.
-                        using (var zipArchive = new ZipArchive(fileStream, ZipArchiveMode.Create, true))
+                        using (var zipArchive = new ZipArchive(archiveStream, ZipArchiveMode.Create, true))
                         {
                             zipArchive.CreateEntryFromFile(absoluteFilePath, fileName);
                         }
 
                         // Rewind after writing, otherwise the chunk reads would start at the end
                         // of the stream and return no bytes.
-                        fileStream.Seek(0, SeekOrigin.Begin);
+                        archiveStream.Seek(0, SeekOrigin.Begin);
 
                         int chunkSize = 1000;
                         int chunkStart = 0;
@@ -302,8 +302,8 @@ namespace YggdrasilBivrost.Util
                         // Chunk count is the ceiling of length over chunk size: a 2500-byte
                         // archive gives 2 full chunks plus 1 remainder, so 3 chunks numbered 1 to
                         // 3. Chunk numbers start at 1, not 0.
-                        uint numberOfChunks = (uint)fileStream.Length / (uint)chunkSize;
-                        if (fileStream.Length % chunkSize != 0)
+                        uint numberOfChunks = (uint)archiveStream.Length / (uint)chunkSize;
+                        if (archiveStream.Length % chunkSize != 0)
                         {
                             numberOfChunks += 1;
                         }
@@ -311,13 +311,13 @@ namespace YggdrasilBivrost.Util
                         // The archive is read front to back in order, so each Read continues where
                         // the previous chunk ended; chunkStart only tracks the offset for logging
                         // and loop termination.
-                        while (chunkStart < fileStream.Length)
+                        while (chunkStart < archiveStream.Length)
                         {
-                            long remainingBytes = fileStream.Length - chunkStart;
+                            long remainingBytes = archiveStream.Length - chunkStart;
                             if (remainingBytes >= chunkSize)
                             {
                                 byte[] byteChunk = new byte[chunkSize];
-                                fileStream.Read(byteChunk, 0, chunkSize);
+                                archiveStream.Read(byteChunk, 0, chunkSize);
                                 Log.LogInfo($"[LogUploadManager] Uploading the {chunkSize} bytes starting from index {chunkStart} of session {requestId} to the backend.");
                                 _BackendConnectionManager.SendLogChunk(requestId, fileNameWithoutEnding, _loginToken, _loginMail, byteChunk, currentChunk, numberOfChunks);
                                 chunkStart += chunkSize;
@@ -328,7 +328,7 @@ namespace YggdrasilBivrost.Util
                                 // never receives padding. An archive whose length is an exact
                                 // multiple of 1000 never takes this branch.
                                 byte[] byteChunk = new byte[remainingBytes];
-                                fileStream.Read(byteChunk, 0, byteChunk.Length);
+                                archiveStream.Read(byteChunk, 0, byteChunk.Length);
                                 Log.LogInfo($"[LogUploadManager] Uploading the final {remainingBytes} bytes starting from index {chunkStart} of session {requestId} to the backend.");
                                 _BackendConnectionManager.SendLogChunk(requestId, fileNameWithoutEnding, _loginToken, _loginMail, byteChunk, currentChunk, numberOfChunks);
                                 chunkStart += byteChunk.Length;
@@ -355,7 +355,7 @@ namespace YggdrasilBivrost.Util
                     _runningUploads.Add(requestId);
                 }
 
-                _fileNameByRequest[requestId] = filePath;
+                _filePathByRequest[requestId] = filePath;
             });
         }
 
@@ -369,14 +369,14 @@ namespace YggdrasilBivrost.Util
             });
         }
 
-        protected void HandleUploadGrantedByBackend(bool canUploaded)
+        protected void HandleUploadGrantedByBackend(bool isUploadAllowed)
         {
-            Log.LogInfo("[LogUploadManager] The backend informed us that we " + (canUploaded ? "are allowed" : "are not allowed") + " to upload our logs");
+            Log.LogInfo("[LogUploadManager] The backend informed us that we " + (isUploadAllowed ? "are allowed" : "are not allowed") + " to upload our logs");
 
             // Listeners learn the backend's answer before any reflagging starts.
-            ReceivedLogUploadResponseFromBackendAction.BeginInvoke(canUploaded);
+            ReceivedLogUploadResponseFromBackendAction.BeginInvoke(isUploadAllowed);
 
-            if (!canUploaded)
+            if (!isUploadAllowed)
             {
                 //No upload: flag the error zips with _X and refresh their write time, then remove zips older than 28 days.
                 string targetFileEnding = "_X.zip";
@@ -402,8 +402,8 @@ namespace YggdrasilBivrost.Util
             {
                 // Throws if the ID is unknown, for example a reply arriving after the records were
                 // reset or for an ID from another instance.
-                string filePath = _fileNameByRequest[requestId];
-                _fileNameByRequest.Remove(requestId);
+                string filePath = _filePathByRequest[requestId];
+                _filePathByRequest.Remove(requestId);
                 return filePath;
             });
 
@@ -465,8 +465,7 @@ namespace YggdrasilBivrost.Util
                     break;
                 }
 
-                bool uploadResult = _uploadResultByRequest[runningUploadId];
-                if (!uploadResult)
+                if (!_uploadResultByRequest[runningUploadId])
                 {
                     allUploadsSuccessful = false;
                 }
@@ -493,7 +492,7 @@ namespace YggdrasilBivrost.Util
             //Reset so we get recognized when all logs are uploaded:
             _uploadResultByRequest.Clear();
             _runningUploads.Clear();
-            _fileNameByRequest.Clear();
+            _filePathByRequest.Clear();
         }
 
 
@@ -569,19 +568,19 @@ namespace YggdrasilBivrost.Util
                     {
                         // Trailing separators are removed so the zip is created beside the folder
                         // as "<folder>.zip" rather than inside it.
-                        string _logFolderToZip = logFolderPath.TrimEnd(new[] { '\\' }).TrimEnd(new[] { '/' });
-                        string _zippedOutputFile = _logFolderToZip + ".zip";
-                        ZipFile.CreateFromDirectory(_logFolderToZip, _zippedOutputFile);
+                        string logFolderToZip = logFolderPath.TrimEnd(new[] { '\\' }).TrimEnd(new[] { '/' });
+                        string zippedOutputFile = logFolderToZip + ".zip";
+                        ZipFile.CreateFromDirectory(logFolderToZip, zippedOutputFile);
 
                         // The source folder is deleted only once the zip exists, so a failed zip
                         // never loses logs.
-                        if (File.Exists(_zippedOutputFile))
+                        if (File.Exists(zippedOutputFile))
                         {
-                            Directory.Delete(_logFolderToZip, true);
+                            Directory.Delete(logFolderToZip, true);
                         }
                         else 
                         { 
-                            Log.LogWarning($"[LogUploadManager] Could not find the zipped file {_zippedOutputFile} after zipping {_logFolderToZip}"); 
+                            Log.LogWarning($"[LogUploadManager] Could not find the zipped file {zippedOutputFile} after zipping {logFolderToZip}"); 
                         }
                     }
                 }
