@@ -193,8 +193,8 @@ namespace LauncherApp.Logic
                     // A fresh file name is computed on every iteration, even when the session is
                     // overwritten. In that case the name is unused, but it is recorded for IDs seen
                     // for the first time.
-                    ulong sessionID = Utils.FindLargestFreeSessionFileId(_pathFinder.SessionDirectory, _pathFinder);
-                    var fileName = "session" + _pathFinder.SessionNameDelimiter + sessionID + _pathFinder.SessionFileEnding;
+                    ulong sessionFileId = Utils.FindLargestFreeSessionFileId(_pathFinder.SessionDirectory, _pathFinder);
+                    var fileName = "session" + _pathFinder.SessionNameDelimiter + sessionFileId + _pathFinder.SessionFileEnding;
                     string filePath = _pathFinder.SessionDirectory + fileName;
 
                     //first check if the session was already saved to a path or if there is a path associated with the id

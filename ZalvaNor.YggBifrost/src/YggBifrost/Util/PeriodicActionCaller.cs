@@ -35,7 +35,7 @@ namespace YggBifrost.Util {
                     return;
                 }
                 _isPeriodicCallStopping = false;
-                _periodicCallThread = new Thread(PeriodicSaveThread);
+                _periodicCallThread = new Thread(PeriodicCallLoop);
                 _periodicCallThread.Start();
             });
         }
@@ -44,7 +44,7 @@ namespace YggBifrost.Util {
             _periodicCallLock.ExecuteWithWriteLock(() => _isPeriodicCallStopping = true);
         }
 
-        void PeriodicSaveThread() {
+        void PeriodicCallLoop() {
             bool runThread = true;
             while (runThread)
             {

@@ -48,13 +48,13 @@ namespace ZalvaNor.LauncherCore.Networking
 
             // Passes the base directory and the executable path, each in single quotes; the .dll
             // entry assembly is swapped for the .exe host.
-            string update = "'" + AppDomain.CurrentDomain.BaseDirectory + "' '" +
+            string updaterArguments = "'" + AppDomain.CurrentDomain.BaseDirectory + "' '" +
                             System.Environment.GetCommandLineArgs()[0].Replace(".dll", ".exe") + "'";
 
             try
             {
-                Log.LogInfo("[DownloadManagerCore] starting " + pathToUpdater + " with " + update);
-                Process.Start(new ProcessStartInfo(pathToUpdater, update) { CreateNoWindow = false, UseShellExecute = true });
+                Log.LogInfo("[DownloadManagerCore] starting " + pathToUpdater + " with " + updaterArguments);
+                Process.Start(new ProcessStartInfo(pathToUpdater, updaterArguments) { CreateNoWindow = false, UseShellExecute = true });
                 Log.LogInfo("[DownloadManagerCore] Waiting a second to give the updater time to run");
                 // Gives the updater a second to start before the launcher is told to close.
                 Thread.Sleep(1000); //give the process some time to start

@@ -266,7 +266,7 @@ namespace ZalvaNor.LauncherCore.Networking
                 threadShouldExit = _responseTimeoutLock.ExecuteWithWriteLock(() =>
                 {
                     List<GameType> gamesToRemove = new List<GameType>();
-                    int tmpRemoveCount = 0;
+                    int checkedGameCount = 0;
                     foreach (var game in _stopResponseTimeoutByGame.Keys)
                     {
                         if (DateTime.Now > _stopResponseTimeoutByGame[game])
@@ -282,7 +282,7 @@ namespace ZalvaNor.LauncherCore.Networking
                             });
                             gamesToRemove.Add(game);
                         }
-                        tmpRemoveCount++;
+                        checkedGameCount++;
                     }
                     foreach (var game in gamesToRemove)
                     {
@@ -292,7 +292,7 @@ namespace ZalvaNor.LauncherCore.Networking
                     // Exits once every deadline in this pass has expired and been removed, which
                     // includes an empty table. The field is cleared under the lock, so a later
                     // SetResponseTimeout starts a new watcher.
-                    if (tmpRemoveCount == gamesToRemove.Count)
+                    if (checkedGameCount == gamesToRemove.Count)
                     {
                         _responseTimeoutThread = null;
                         return true;

@@ -425,9 +425,9 @@ namespace ZalvaNor.YggBifrost.Networking
         {
             return _requestIdLock.ExecuteWithWriteLock(() =>
             {
-                ulong toRetOrigVal = _NextRequestId;
+                ulong requestId = _NextRequestId;
                 _NextRequestId++;
-                return toRetOrigVal;
+                return requestId;
             });
         }
 

@@ -319,7 +319,7 @@ namespace ZalvaNor.YggBifrost.Networking {
                     (backendResponse) => { this.CompleteUploadProcess(backendResponse, 0); });
             }
             else {
-                int anonymousThreadId = 0;
+                int sentSessionCount = 0;
                 BelvoraSession deserializedSession = null;
                 foreach (var sessionFilePath in Directory.GetFiles(this._pathFinder.SessionDirectory)) {
                     if (sessionFilePath.EndsWith(this._pathFinder.SessionFileEnding)) {
@@ -388,14 +388,14 @@ namespace ZalvaNor.YggBifrost.Networking {
                         // Spaces out the requests by 100 ms each, so ten sessions add about one
                         // second to the loop.
                         Thread.Sleep(100);
-                        anonymousThreadId++;
+                        sentSessionCount++;
                     }
                 }
 
                 Log.LogInfo(string.Format(
                     "[UploadManager] The backend should now have received all {0} sessions. Check if the backend already returned all answers.",
-                    anonymousThreadId));
-                if (anonymousThreadId == 0) {
+                    sentSessionCount));
+                if (sentSessionCount == 0) {
                     this.CompleteUploadProcess(false, 0);
                     return;
                 }
@@ -470,12 +470,12 @@ namespace ZalvaNor.YggBifrost.Networking {
 
             this._finalizeUploadLock.ExecuteWithWriteLock(() => {
                 int uploadingSessions = this._sessionUploadsIds.Count;
-                int currentSuccessfulUploads = this._uploadResultById.Count;
+                int receivedUploadResults = this._uploadResultById.Count;
 
                 // Results are counted regardless of success, so this fires once every request has
                 // answered. The non-zero check stops a run in which no file deserialized from
                 // completing here.
-                if (currentSuccessfulUploads == uploadingSessions && uploadingSessions != 0) {
+                if (receivedUploadResults == uploadingSessions && uploadingSessions != 0) {
                     Log.LogInfo(string.Format("We received upload responses for all {0} sessions to upload!",
                         this._sessionUploadsIds.Count));
 
@@ -535,7 +535,7 @@ namespace ZalvaNor.YggBifrost.Networking {
                     if (uploadSuccessful) {
                         Log.LogInfo(
                             string.Format("Uploading all {0} successfull -> tell this to the backend",
-                                currentSuccessfulUploads));
+                                receivedUploadResults));
                         this._backendConnectionManager.SendSessionUploadSuccessMessage(
                             backendToken, loginMail,
                             (backendResponse) => {
