@@ -448,8 +448,7 @@ namespace ZalvaNor.Belvora
                     return;
                 }
 
-                TimeSpan diff = stopTime - BelvoraSession.SessionTimings.SessionStartTime;
-                BelvoraSession.SessionTimings.SessionDuration = diff;
+                BelvoraSession.SessionTimings.SessionDuration = stopTime - BelvoraSession.SessionTimings.SessionStartTime;
             });
         }
         /// <summary>
