@@ -39,15 +39,14 @@ namespace LauncherCore.Testing
         private static void SetUpConnectors()
         {
             _receivingWorld = new BifrostWorld("serverWorld", _testVersion);
-            // The client below connects to this same port, 11001, so the two numbers must be
-            // changed together.
-            _receivingWorld.StartServer(11001, true);
+            // The client below connects to this same port, 11001.
+            _receivingWorld.StartServer(BifrostNetwork.DEFAULT_PORT_SERVER, true);
             // Gives the server a second to start listening before the client tries to connect.
             Thread.Sleep(1000);
 
             _sendingWorld = new BifrostWorld("clientWorld", _testVersion);
             // The client binds local port 11002, so that port must also be free.
-            _sendingWorld.ConnectAsClient("localhost", 11001, 11002, false, true);
+            _sendingWorld.ConnectAsClient("localhost", BifrostNetwork.DEFAULT_PORT_SERVER, BifrostNetwork.DEFAULT_PORT_CLIENT, false, true);
 
             // Waits three seconds for the connection to be set up, because nothing here signals
             // when it is ready.
@@ -163,17 +162,17 @@ namespace LauncherCore.Testing
         {
             GameType targetGame = (GameType)2;
             bool received = false;
-            int intProgress = 42;
+            int targetProgress = 42;
             ManualResetEvent waitForServer = new ManualResetEvent(false);
             waitForServer.Reset();
 
             _receivingConnector.DownloadProgressReceivedAction.Listener.RegisterMasterListener((BifrostClient sender, GameType game, int progress) =>
             {
-                received = game == targetGame && progress == intProgress;
+                received = game == targetGame && progress == targetProgress;
                 waitForServer.Set();
             });
 
-            _sendingConnector.SendDownloadProgressMessage(targetGame, intProgress);
+            _sendingConnector.SendDownloadProgressMessage(targetGame, targetProgress);
             waitForServer.WaitOne(1000);
             Verify(received, nameof(DownloadProgressReceivedActionShouldBeReceivedCorrectly));
         }

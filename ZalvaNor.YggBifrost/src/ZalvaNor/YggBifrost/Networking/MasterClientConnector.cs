@@ -109,7 +109,7 @@ namespace ZalvaNor.YggBifrost.Networking
 			// it could still be possible, that the client didn't connect, since uNetwork.ConnectToServer may run asynchronous
 			Log.LogInfo("[MasterClientConnector] Connecting to server " + _host);
 			_connectionReported = 0;
-			_world.Network.ConnectToServer(_host, _port, true, 11002, true);
+			_world.Network.ConnectToServer(_host, _port, true, BifrostNetwork.DEFAULT_PORT_CLIENT, true);
 
 			if (_world.Network.MasterClient == null || _world.Network.MasterClient.ConnectionState == BifrostClient.ConnectionStatus.ConnectionFailed)
 			{
