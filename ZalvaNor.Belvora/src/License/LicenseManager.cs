@@ -34,7 +34,7 @@ namespace ZalvaNor.Belvora.License
             LicenseValid,
             InsufficientSoftwareVersion,
             InsufficientLauncherVersion,
-            // Statuses the master launcher (014) names.
+            // Statuses the master launcher names.
             noEthernetAdapter,
             BivrostNotUpToDate,
             BivrostNotFound,

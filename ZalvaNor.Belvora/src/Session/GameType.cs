@@ -65,7 +65,7 @@ namespace ZalvaNor.Belvora.Session
 		PretendGameForTests = 244,
 		/// Firewall rules for a test.
 		FirewallTest = 245,
-		/// Games the master launcher (014) names: seat offsets and player-name limits.
+		/// Games the master launcher names: seat offsets and player-name limits.
 		Charades = 50,
 		JustDance = 60,
 		FourPlayerScavengerHunt = 70,
