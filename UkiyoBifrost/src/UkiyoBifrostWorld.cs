@@ -129,7 +129,7 @@ namespace UkiyoBifrost
                 return;
             
             _connectActionInvoked = 0;
-            Network.ConnectToServer(serverIp, serverPort, false, 11002, true);
+            Network.ConnectToServer(serverIp, serverPort, false, BifrostNetwork.DEFAULT_PORT_CLIENT, true);
 
             // A single-use listener fires the action the first time MasterClient reaches
             // Connected. It is registered before the state is read, so a Connected that comes in

@@ -80,8 +80,8 @@ namespace ZalvaNor.Bifrost
             {
                 // Both channels send keep-alives at the same interval of 1000, in the channel's
                 // own unit.
-                _reliableChannel.ActivateKeepAlive(1000);
-                _unreliableChannel.ActivateKeepAlive(1000);
+                _reliableChannel.ActivateKeepAlive(BifrostChannel.KEEP_ALIVE_INTERVAL_MILLISECOND);
+                _unreliableChannel.ActivateKeepAlive(BifrostChannel.KEEP_ALIVE_INTERVAL_MILLISECOND);
             }
         }
 

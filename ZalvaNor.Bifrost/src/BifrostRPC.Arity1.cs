@@ -76,7 +76,7 @@ namespace ZalvaNor.Bifrost
 		{
 			// L'opération ci-dessous donne la longueur en bytes de value une fois que value est sérialisée.
 			var byteContent = BifrostRPC.GetUniqueRPCMessageBufferWithHeader(_Serializer.GetSerializedByteLength(value), _Message);
-			int byteDepth = 4;
+			int byteDepth = BifrostRPC.UNIQUE_RPC_MESSAGE_HEADER_LENGTH_IN_BYTES;
 
 			byteDepth += _Serializer.SerializeValue(byteContent, byteDepth, value);
 

@@ -79,7 +79,7 @@ namespace ZalvaNor.Bifrost
             // L'opération ci-dessous donne la longueur en bytes de value une fois que value est sérialisée.
             int length = _SerializerVar1.GetSerializedByteLength(var1) + _SerializerVar2.GetSerializedByteLength(var2);
             var byteContent = BifrostRPC.GetUniqueRPCMessageBufferWithHeader(length, _Message);
-            int byteDepth = 4;
+            int byteDepth = BifrostRPC.UNIQUE_RPC_MESSAGE_HEADER_LENGTH_IN_BYTES;
 
 			byteDepth += _SerializerVar1.SerializeValue(byteContent, byteDepth, var1);
 			byteDepth += _SerializerVar2.SerializeValue(byteContent, byteDepth, var2);

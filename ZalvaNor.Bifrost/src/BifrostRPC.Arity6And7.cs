@@ -75,7 +75,7 @@ namespace ZalvaNor.Bifrost
             // Writing starts at 4, after the header written by
             // GetUniqueRPCMessageBufferWithHeader. With two 4-byte arguments, for example, they
             // land at 4 and 8 and the buffer ends at 12.
-            int counter = 4;
+            int counter = BifrostRPC.UNIQUE_RPC_MESSAGE_HEADER_LENGTH_IN_BYTES;
             counter += _SerializerVar1.SerializeValue(content, counter, var1);
             counter += _SerializerVar2.SerializeValue(content, counter, var2);
             counter += _SerializerVar3.SerializeValue(content, counter, var3);
@@ -205,7 +205,7 @@ namespace ZalvaNor.Bifrost
 
             // The payload begins after the 4-byte header. A seventh 4-byte value, for example,
             // would start at 28 when the first six are 4 bytes each.
-            int counter = 4;
+            int counter = BifrostRPC.UNIQUE_RPC_MESSAGE_HEADER_LENGTH_IN_BYTES;
             counter += _SerializerVar1.SerializeValue(content, counter, var1);
             counter += _SerializerVar2.SerializeValue(content, counter, var2);
             counter += _SerializerVar3.SerializeValue(content, counter, var3);

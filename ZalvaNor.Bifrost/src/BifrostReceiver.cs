@@ -51,7 +51,7 @@ namespace ZalvaNor.Bifrost
             length -= MESSAGE_FIELD_LENGTH;
 
             // While the handshake is not finished, these messages are buffered whole and replayed once it completes
-            if (sender.ConnectionState < BifrostClient.ConnectionStatus.Connecting && (UInt16)message >= 100)
+            if (sender.ConnectionState < BifrostClient.ConnectionStatus.Connecting && message >= BifrostMessage.MinimumCustomRPCMessageNumber)
             {
                 AddBufferedHandshakeMessage(sender, message, content, index - MESSAGE_FIELD_LENGTH - MESSAGE_FIELD_LENGTH, length + MESSAGE_FIELD_LENGTH + MESSAGE_FIELD_LENGTH);
                 return;
@@ -72,10 +72,10 @@ namespace ZalvaNor.Bifrost
                 return;
             }
 
-            var i = f(sender, message, content, index, length);
-            if (i != length)
+            var consumedLength = f(sender, message, content, index, length);
+            if (consumedLength != length)
             {
-                Log.LogError($"[BifrostReceiver] ({BifrostWorld.WorldName}) The content length of the message [{message}] was not correct! [{i}/{length}]");
+                Log.LogError($"[BifrostReceiver] ({BifrostWorld.WorldName}) The content length of the message [{message}] was not correct! [{consumedLength}/{length}]");
             }
 
         }
@@ -136,7 +136,7 @@ namespace ZalvaNor.Bifrost
 
         public void HandshakeComplete(BifrostClient bifrostClient)
         {
-            var l = _handshakeBufferLock.ExecuteWithLock(() =>
+            var bufferedMessages = _handshakeBufferLock.ExecuteWithLock(() =>
             {
                 if (!_handshakeBuffer.TryGetValue(bifrostClient, out var messageList))
                 {
@@ -148,14 +148,14 @@ namespace ZalvaNor.Bifrost
                 return messageList;
             });
 
-            if (l == null)
+            if (bufferedMessages == null)
             {
                 return;
             }
 
-            foreach (var b in l)
+            foreach (var bufferedMessage in bufferedMessages)
             {
-                ReceivedMessage(bifrostClient, b.Content, b.Index, b.Length);
+                ReceivedMessage(bifrostClient, bufferedMessage.Content, bufferedMessage.Index, bufferedMessage.Length);
             }
         }
 
@@ -184,10 +184,10 @@ namespace ZalvaNor.Bifrost
 
                 foreach (var bufferedMessage in messages)
                 {
-                    var j = handler(bufferedMessage.Sender, message, bufferedMessage.Content, bufferedMessage.Index, bufferedMessage.Length);
-                    if (j != bufferedMessage.Length)
+                    var consumedLength = handler(bufferedMessage.Sender, message, bufferedMessage.Content, bufferedMessage.Index, bufferedMessage.Length);
+                    if (consumedLength != bufferedMessage.Length)
                     {
-                        Log.LogError($"[BifrostReceiver] ({BifrostWorld.WorldName}) The content length of the message was not correct! [{j}/{bufferedMessage.Length}]");
+                        Log.LogError($"[BifrostReceiver] ({BifrostWorld.WorldName}) The content length of the message was not correct! [{consumedLength}/{bufferedMessage.Length}]");
                     }
 
                 }

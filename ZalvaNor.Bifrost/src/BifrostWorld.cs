@@ -145,7 +145,7 @@ namespace ZalvaNor.Bifrost
         /// <summary>
         /// Starts the BifrostWorld as a dedicated Server that waits for incoming connections.
         /// </summary>
-        public virtual void StartServer(ushort serverPort = 11001, bool allowDynamicServerPort = true)
+        public virtual void StartServer(ushort serverPort = BifrostNetwork.DEFAULT_PORT_SERVER, bool allowDynamicServerPort = true)
         {
             // The server and host act as master for time synchronisation, so the master-side clock
             // is initialised only after the network has started.
@@ -156,7 +156,7 @@ namespace ZalvaNor.Bifrost
         /// <summary>
         /// Starts the BifrostWorld as a Host that can receive incoming connections and also send outgoing connections.
         /// </summary>
-        public virtual void StartHost(ushort serverPort = 11001, bool allowDynamicServerPort = true)
+        public virtual void StartHost(ushort serverPort = BifrostNetwork.DEFAULT_PORT_SERVER, bool allowDynamicServerPort = true)
         {
             Network.StartHost(serverPort, allowDynamicServerPort);
             BifrostTime.InitializeOnMasterClient();
@@ -165,7 +165,7 @@ namespace ZalvaNor.Bifrost
         /// <summary>
         /// Starts the BifrostWorld as a Client that sends outgoing connections.
         /// </summary>
-        public virtual void ConnectAsClient(string remoteHost, ushort remoteHostPort = 11001, ushort ownServerPort = 11002, bool useKeepAliveMessages = false, bool allowDynamicServerPort = true)
+        public virtual void ConnectAsClient(string remoteHost, ushort remoteHostPort = BifrostNetwork.DEFAULT_PORT_SERVER, ushort ownServerPort = BifrostNetwork.DEFAULT_PORT_CLIENT, bool useKeepAliveMessages = false, bool allowDynamicServerPort = true)
         {
             // The own server port defaults to 11002, one above the default remote port 11001, so a
             // client and a host can run on the same machine without a port clash.

@@ -105,11 +105,11 @@ namespace ZalvaNor.Bifrost
                     // The read position moves to the lowest index still being read, because
                     // everything before it is finished.
                     _readPosition = int.MaxValue;
-                    foreach (var chunks in _readingChunks)
+                    foreach (var readingChunk in _readingChunks)
                     {
-                        if (chunks.Index < _readPosition)
+                        if (readingChunk.Index < _readPosition)
                         {
-                            _readPosition = chunks.Index;
+                            _readPosition = readingChunk.Index;
                         }
                     }
                 }
@@ -197,11 +197,11 @@ namespace ZalvaNor.Bifrost
                 else
                 {
                     _writePosition = int.MaxValue;
-                    foreach (var chunks in _writingChunks)
+                    foreach (var writingChunk in _writingChunks)
                     {
-                        if (chunks.Index < _writePosition)
+                        if (writingChunk.Index < _writePosition)
                         {
-                            _writePosition = chunks.Index;
+                            _writePosition = writingChunk.Index;
                         }
                     }
                 }

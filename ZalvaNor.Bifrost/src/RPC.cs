@@ -183,7 +183,7 @@ namespace ZalvaNor.Bifrost
 
                 // check if assembly is a new assembly
                 var assemblyName = info.DeclaringType.Assembly.FullName;
-                var prevAssemblyPrefix = currentAssemblyPrefix;
+                var matchedAssemblyPrefix = currentAssemblyPrefix;
                 // Substring matching: an assembly full name that contains the current prefix keeps
                 // that prefix.
                 if (!assemblyName.Contains(currentAssemblyPrefix))
@@ -195,7 +195,7 @@ namespace ZalvaNor.Bifrost
                         {
                             found = true;
                             // did go to a next assembly
-                            prevAssemblyPrefix = assemblyPrefix;
+                            matchedAssemblyPrefix = assemblyPrefix;
                             break;
                         }
                     }
@@ -206,9 +206,9 @@ namespace ZalvaNor.Bifrost
                     }
                 }
 
-                // either currentAssmeblyPrefix is same as prevAssemblyPrefix => same assembly, do nothing
+                // either currentAssmeblyPrefix is same as matchedAssemblyPrefix => same assembly, do nothing
                 // or the currentAssemblyPrefix did change => assembly prefix updated
-                currentAssemblyPrefix = prevAssemblyPrefix;
+                currentAssemblyPrefix = matchedAssemblyPrefix;
 
 
                 // extract attribute
@@ -239,7 +239,7 @@ namespace ZalvaNor.Bifrost
                     // range.
                     var (minValue, maxValue) = _idRangeByAssemblyPrefix[currentAssemblyPrefix];
 
-                    var nextFreeBifrostMessage = (ushort) minValue; // always start with minimum
+                    var nextFreeBifrostMessage = minValue; // always start with minimum
                     if (_nextFreeIdByAssemblyPrefix.ContainsKey(currentAssemblyPrefix))
                     {
                         nextFreeBifrostMessage = _nextFreeIdByAssemblyPrefix[currentAssemblyPrefix];

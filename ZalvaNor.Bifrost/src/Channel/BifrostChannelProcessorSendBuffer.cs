@@ -81,9 +81,9 @@ namespace ZalvaNor.Bifrost.Channel
             _outgoingLock.ExecuteWithLock(() => 
             {
                 // Messages are re-sent in the order they were buffered.
-                foreach(var data in _outgoingBuffer)
+                foreach(var bufferedMessage in _outgoingBuffer)
                 {
-                    _bifrostChannel.Send(data.Data, data.Index, data.Length);
+                    _bifrostChannel.Send(bufferedMessage.Data, bufferedMessage.Index, bufferedMessage.Length);
                 }
                 _outgoingBuffer.Clear();
             });

@@ -25,7 +25,7 @@ namespace ZalvaNor.Bifrost.Channel
         private Socket _channelSocket;
 
         private readonly ManualResetEvent _incomingDoneSignal = new ManualResetEvent(false);
-        private readonly byte[] _incomingBuffer = new byte[2048];
+        private readonly byte[] _incomingBuffer = new byte[BifrostChannel.BUFFER_SIZE];
         private readonly MessageBuffer _incomingMessageBuffer = new MessageBuffer();
 
         private readonly ManualResetEvent _outgoingDoneSignal = new ManualResetEvent(false);
@@ -39,7 +39,7 @@ namespace ZalvaNor.Bifrost.Channel
 
         private bool _isKeepAliveEnabled = false;
         private bool _sendKeepAliveDuringNextInterval = true;
-        private int _keepAliveIntervalInMilliseconds = 1000;
+        private int _keepAliveIntervalInMilliseconds = BifrostChannel.KEEP_ALIVE_INTERVAL_MILLISECOND;
 
         /// <summary>
         /// Five seconds, used as the connect timeout.
@@ -213,12 +213,12 @@ namespace ZalvaNor.Bifrost.Channel
         {
             try
             {
-                int bytesSend = _channelSocket.EndSend(ar);
+                int bytesSent = _channelSocket.EndSend(ar);
 
                 var expectedToSend = (int) ar.AsyncState;
-                if (bytesSend != expectedToSend)
+                if (bytesSent != expectedToSend)
                 {
-                    Log.LogError($"{this} We expected to send {expectedToSend} bytes but only {bytesSend} bytes were sent reliably!");
+                    Log.LogError($"{this} We expected to send {expectedToSend} bytes but only {bytesSent} bytes were sent reliably!");
                 }
 
                 // Any completed send counts as traffic, so the keep-alive skips its next ping.
@@ -259,7 +259,7 @@ namespace ZalvaNor.Bifrost.Channel
                        && _channelSocket.Connected)
                 {
                     _incomingDoneSignal.Reset();
-                    _channelSocket.BeginReceive(_incomingBuffer, 0, 2048, 0, ReceiveCallback, null);
+                    _channelSocket.BeginReceive(_incomingBuffer, 0, BifrostChannel.BUFFER_SIZE, 0, ReceiveCallback, null);
 
                     _incomingDoneSignal.WaitOne();
                 }

@@ -33,7 +33,7 @@ namespace ZalvaNor.Bifrost.Channel
         private Thread _keepAliveThread;
         // Because the send function will reset keep-alive
         private bool _sendKeepAliveDuringNextInterval = true;
-        private int _keepAliveIntervalInMilliseconds = 1000;
+        private int _keepAliveIntervalInMilliseconds = BifrostChannel.KEEP_ALIVE_INTERVAL_MILLISECOND;
 
         public BifrostChannelProcessorUdp(BifrostWorld bifrostWorld, BifrostClient bifrostClient, BifrostChannel bifrostChannel, BifrostReceiver bifrostReceiver)
         {
