@@ -75,8 +75,8 @@ namespace ZalvaNor.Crypto {
         private static RSACryptoServiceProvider GetCryptoProvider(string filename) {
             var csp = new RSACryptoServiceProvider();
             using (var fs = new FileStream(filename, FileMode.Open, FileAccess.Read)) {
-                var x = (RSAParameters)new XmlSerializer(typeof(RSAParameters)).Deserialize(fs);
-                csp.ImportParameters(x);
+                var rsaParameters = (RSAParameters)new XmlSerializer(typeof(RSAParameters)).Deserialize(fs);
+                csp.ImportParameters(rsaParameters);
                 return csp;
             }
         }
@@ -92,8 +92,7 @@ namespace ZalvaNor.Crypto {
         public static ICryptoChannel GetCryptoChannelAndGenerateNewKey(EncryptionAlgorithmType type) {
             switch (type) {
                 case EncryptionAlgorithmType.AES256: {
-                    var cc = new CryptoChannelAES(256, 128);
-                    return cc;
+                    return new CryptoChannelAES(256, 128);
                 }
                 case EncryptionAlgorithmType.RSA2024: {
                     var cc = new CryptoChannelRSA(2048);
@@ -133,8 +132,7 @@ namespace ZalvaNor.Crypto {
         public static ICryptoChannel GetCryptoChannelWithExistingKey(EncryptionAlgorithmType type, byte[] keyData) {
             switch (type) {
                 case EncryptionAlgorithmType.AES256: {
-                    var cc = new CryptoChannelAES(keyData);
-                    return cc;
+                    return new CryptoChannelAES(keyData);
                 }
                 case EncryptionAlgorithmType.RSA2024: {
                     var cc = new CryptoChannelRSA(keyData);
@@ -155,8 +153,7 @@ namespace ZalvaNor.Crypto {
 
             switch (type) {
                 case EncryptionAlgorithmType.AES256: {
-                    var cc = new CryptoChannelAES(keyData);
-                    return cc;
+                    return new CryptoChannelAES(keyData);
                 }
                 case EncryptionAlgorithmType.RSA2024: {
                     var cc = new CryptoChannelRSA(keyData);

@@ -45,9 +45,9 @@ namespace ZalvaNor.Serialization
 
             // Pinning lets the value be stored through a pointer without the runtime moving the
             // array mid-write.
-            fixed (byte* array2 = array)
+            fixed (byte* arrayPointer = array)
             {
-                *(sbyte*)&array2[index] = value;
+                *(sbyte*)&arrayPointer[index] = value;
             }
         }
 
@@ -61,9 +61,9 @@ namespace ZalvaNor.Serialization
             if (index < 0 || index > array.Length - 2)
                 throw new ArgumentOutOfRangeException("index");
 
-            fixed (byte* array2 = array)
+            fixed (byte* arrayPointer = array)
             {
-                *(short*)&array2[index] = value;
+                *(short*)&arrayPointer[index] = value;
             }
         }
 
@@ -76,9 +76,9 @@ namespace ZalvaNor.Serialization
             if (index < 0 || index > array.Length - 4)
                 throw new ArgumentOutOfRangeException("index");
 
-            fixed (byte* array2 = array)
+            fixed (byte* arrayPointer = array)
             {
-                *(int*)&array2[index] = value;
+                *(int*)&arrayPointer[index] = value;
             }
         }
 
@@ -91,9 +91,9 @@ namespace ZalvaNor.Serialization
             if (index < 0 || index > array.Length - 8)
                 throw new ArgumentOutOfRangeException("index");
 
-            fixed (byte* array2 = array)
+            fixed (byte* arrayPointer = array)
             {
-                *(long*)&array2[index] = value;
+                *(long*)&arrayPointer[index] = value;
             }
         }
 
@@ -142,20 +142,18 @@ namespace ZalvaNor.Serialization
         }
 
         [SecuritySafeCritical]
-        public unsafe static void WriteBytes(byte[] array, int index, DateTime value)
+        public static void WriteBytes(byte[] array, int index, DateTime value)
         {
             // ToBinary keeps the DateTimeKind with the ticks, so ReadDateTime restores Local, Utc
             // or Unspecified.
-            long value2 = value.ToBinary();
-            WriteBytes(array, index, *&value2);
+            WriteBytes(array, index, value.ToBinary());
         }
 
         [SecuritySafeCritical]
-        public unsafe static void WriteBytes(byte[] array, int index, TimeSpan value)
+        public static void WriteBytes(byte[] array, int index, TimeSpan value)
         {
             // Only the tick count is stored; ReadTimeSpan rebuilds from it exactly.
-            long value2 = value.Ticks;
-            WriteBytes(array, index, *&value2);
+            WriteBytes(array, index, value.Ticks);
         }
 
         /// <summary>
@@ -177,13 +175,13 @@ namespace ZalvaNor.Serialization
             if (index < 0 || index > array.Length - 2 * value.Length - 4)
                 throw new ArgumentOutOfRangeException("index");
 
-            fixed (byte* array2 = array)
+            fixed (byte* arrayPointer = array)
             {
-                *(int*)&array2[index] = value.Length;
+                *(int*)&arrayPointer[index] = value.Length;
                 // Each character lands at index + 4 + 2*i, right after the count prefix.
                 for (int i = 0; i < value.Length; i++)
                 {
-                    *(char*)&array2[4 + (index + i * 2)] = value[i];
+                    *(char*)&arrayPointer[4 + (index + i * 2)] = value[i];
                 }
             }
         }
@@ -201,28 +199,28 @@ namespace ZalvaNor.Serialization
             if (index < 0 || index > array.Length - 4)
                 throw new ArgumentOutOfRangeException("index");
 
-            fixed (byte* array2 = array)
+            fixed (byte* arrayPointer = array)
             {
-                int num = *(int*)&array2[index];
+                int charCount = *(int*)&arrayPointer[index];
 
                 // A negative count can only come from bad data; rejecting it keeps the char array
                 // allocation valid.
-                if (num < 0)
+                if (charCount < 0)
                     throw new ArgumentOutOfRangeException("index");
 
                 // Checks that the characters announced by the prefix really fit, before any are
                 // copied out.
-                if (index > array.Length - 2L * num - 4)
+                if (index > array.Length - 2L * charCount - 4)
                     throw new ArgumentOutOfRangeException("index");
 
-                char[] array3 = new char[num];
+                char[] chars = new char[charCount];
 
-                for (int i = 0; i < num; i++)
+                for (int i = 0; i < charCount; i++)
                 {
-                    array3[i] = *(char*)&array2[4 + (index + i * 2)];
+                    chars[i] = *(char*)&arrayPointer[4 + (index + i * 2)];
                 }
 
-                return new string(array3);
+                return new string(chars);
             }
         }
 

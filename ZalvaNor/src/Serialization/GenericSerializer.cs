@@ -105,8 +105,8 @@ namespace ZalvaNor.Serialization
             var wrapper = _wrapperList[_wrapperIndex];
             IValueSerializerWrapper<T> wrapperConverter =
                 wrapper.PropertyInfo != null ?
-                (IValueSerializerWrapper<T>)new ValueSerializerWrapper<T, V>(_serializerManager, wrapper.PropertyInfo) :
-                (IValueSerializerWrapper<T>)new ValueSerializerWrapper<T, V>(_serializerManager, wrapper.FieldInfo);
+                new ValueSerializerWrapper<T, V>(_serializerManager, wrapper.PropertyInfo) :
+                new ValueSerializerWrapper<T, V>(_serializerManager, wrapper.FieldInfo);
 
             _propertyWrappers.Add(wrapperConverter);
 

@@ -11,7 +11,7 @@ namespace ZalvaNor.Serialization
 		public ListSerializer(SerializerManager serializerManager)
 		{
 			_serializer = serializerManager.GetSerializer<T>() ?? throw new ArgumentNullException();
-			_serializedType = (SerializedType)(byte)(80 + (byte)_serializer.GetSerializedType());
+			_serializedType = (SerializedType)(byte)((byte)SerializedType.ListStart + (byte)_serializer.GetSerializedType());
 		}
 
 		public override SerializedType GetSerializedType() => _serializedType;
@@ -34,7 +34,7 @@ namespace ZalvaNor.Serialization
 				ByteConverter.WriteBytes(array, index, 0);
 				return 4;
 			}
-			int result = index;
+			int startIndex = index;
 
 			ByteConverter.WriteBytes(array, index, values.Count);
 			index += 4;
@@ -42,13 +42,13 @@ namespace ZalvaNor.Serialization
 			foreach (T value in values)
 				index += _serializer.SerializeValue(array, index, value);
 
-			return index - result;
+			return index - startIndex;
 		}
 
 		public override int DeserializeValue(byte[] array, int index, out List<T> values)
 		{
 			values = new List<T>();
-			int result = index;
+			int startIndex = index;
 
 			int count = ByteConverter.ReadInt32(array, index);
 			index += 4;
@@ -59,7 +59,7 @@ namespace ZalvaNor.Serialization
 				values.Add(value);
 			}
 
-			return index - result;
+			return index - startIndex;
 		}
 
 		public override int SerializeValueWithNames(byte[] array, int index, List<T> value) => SerializeValue(array, index, value);

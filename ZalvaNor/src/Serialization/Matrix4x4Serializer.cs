@@ -63,13 +63,13 @@ namespace ZalvaNor.Serialization
 
         public override int DeserializeValueWithNames(byte[] array, int index, out Matrix4x4 value)
         {
-            int length = ByteConverter.ReadInt32(array, index);
+            int version = ByteConverter.ReadInt32(array, index);
             index += 4;
             // A mismatched version returns -1 with a default matrix, so the caller must check for
             // -1 before using the result as a length.
-            if(length != _structSerializerVersion)
+            if(version != _structSerializerVersion)
             {
-                Log.LogWarning($"[Matrix4x4Serializer] The version of the serialized data ({length}) does not match the version of the current serializer ({_structSerializerVersion})!");
+                Log.LogWarning($"[Matrix4x4Serializer] The version of the serialized data ({version}) does not match the version of the current serializer ({_structSerializerVersion})!");
                 value = default;
                 return -1;
             }

@@ -101,13 +101,13 @@ namespace ZalvaNor.Serialization
         public override int DeserializeValueWithNames(byte[] array, int index, out Quaternion value)
         {
             int startIndex = index;
-            int length = ByteConverter.ReadInt32(array, index);
+            int version = ByteConverter.ReadInt32(array, index);
             index += 4;
 
             // A version mismatch logs a warning and returns -1, leaving the value as Zero.
-            if (length != _structSerializerVersion)
+            if (version != _structSerializerVersion)
             {
-                Log.LogWarning($"[Vector4Serializer] The version of the serialized data ({length}) does not match the version of the current serializer ({_structSerializerVersion})!");
+                Log.LogWarning($"[Vector4Serializer] The version of the serialized data ({version}) does not match the version of the current serializer ({_structSerializerVersion})!");
                 value = Quaternion.Zero;
                 return -1;
             }

@@ -17,13 +17,13 @@ namespace ZalvaNor.Serialization
 
 		public int GetSerializedByteLength()
 		{
-			int num = 4;
+			int byteLength = 4;
 			foreach (KeyValuePair<T, U> current in this)
 			{
-				num += _SerializerValue1.GetSerializedByteLength(current.Key);
-				num += _SerializerValue2.GetSerializedByteLength(current.Value);
+				byteLength += _SerializerValue1.GetSerializedByteLength(current.Key);
+				byteLength += _SerializerValue2.GetSerializedByteLength(current.Value);
 			}
-			return num;
+			return byteLength;
 		}
 
 		public byte[] Serialize()
@@ -37,7 +37,7 @@ namespace ZalvaNor.Serialization
 
 		public int Serialize(byte[] array, int index)
 		{
-			int result = index;
+			int startIndex = index;
 			ByteConverter.WriteBytes(array, index, Count);
 			index += 4;
 			foreach (KeyValuePair<T, U> current in this)
@@ -45,24 +45,24 @@ namespace ZalvaNor.Serialization
 				index += _SerializerValue1.SerializeValue(array, index, current.Key);
 				index += _SerializerValue2.SerializeValue(array, index, current.Value);
 			}
-			return index - result;
+			return index - startIndex;
 		}
 
 		public int Deserialize(byte[] array) => Deserialize(array, 0);
 
 		public int Deserialize(byte[] array, int index)
 		{
-			int result = index;
-			int num = ByteConverter.ReadInt32(array, index);
+			int startIndex = index;
+			int count = ByteConverter.ReadInt32(array, index);
 			index += 4;
 			Clear();
-			for (int i = 0; i < num; i++)
+			for (int i = 0; i < count; i++)
 			{
 				index += _SerializerValue1.DeserializeValue(array, index, out T key);
 				index += _SerializerValue2.DeserializeValue(array, index, out U value);
 				Add(key, value);
 			}
-			return index - result;
+			return index - startIndex;
 		}
 
 		public Dictionary<T, U> GetValue() => this;

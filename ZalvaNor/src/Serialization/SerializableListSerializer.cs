@@ -12,7 +12,7 @@ namespace ZalvaNor.Serialization
 		{
 			_serializerManager = serializerManager ?? throw new ArgumentNullException();
 			_serializer = serializerManager.GetSerializer<T>() ?? throw new ArgumentNullException();
-			_serializedType = (SerializedType)(byte)(80 + (byte)_serializer.GetSerializedType());
+			_serializedType = (SerializedType)(byte)((byte)SerializedType.ListStart + (byte)_serializer.GetSerializedType());
 		}
 
 		public override SerializedType GetSerializedType() => _serializedType;
@@ -35,7 +35,7 @@ namespace ZalvaNor.Serialization
 				ByteConverter.WriteBytes(array, index, 0);
 				return 4;
 			}
-			int result = index;
+			int startIndex = index;
 
 			ByteConverter.WriteBytes(array, index, values.Count);
 			index += 4;
@@ -43,7 +43,7 @@ namespace ZalvaNor.Serialization
 			foreach (SerializableVariable<T> value in values)
 				index += value.Serialize(array, index);
 
-			return index - result;
+			return index - startIndex;
 		}
 
 		public override int DeserializeValue(byte[] array, int index, out SerializableList<T> value)
@@ -54,20 +54,20 @@ namespace ZalvaNor.Serialization
 
 		public int DeserializeValue(byte[] array, int index, SerializableList<T> value)
 		{
-			int result = index;
+			int startIndex = index;
 
 			int count = ByteConverter.ReadInt32(array, index);
 			index += 4;
 
 			for (int i = 0; i < count; i++)
 			{
-				var val = new SerializableVariable<T>(_serializerManager);
+				var item = new SerializableVariable<T>(_serializerManager);
 
-				index += val.Deserialize(array, index);
-				value.Add(val);
+				index += item.Deserialize(array, index);
+				value.Add(item);
 			}
 
-			return index - result;
+			return index - startIndex;
 		}
 
 		public override int SerializeValueWithNames(byte[] array, int index, SerializableList<T> value) => SerializeValue(array, index, value);

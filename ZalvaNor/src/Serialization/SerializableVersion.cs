@@ -26,7 +26,7 @@ namespace ZalvaNor.Serialization
 
 		public override bool Equals(object obj)
 		{
-			if (obj is SerializableVersion equal2) return Equals(equal2);
+			if (obj is SerializableVersion other) return Equals(other);
 			return false;
 		}
 

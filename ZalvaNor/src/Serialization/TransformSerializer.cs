@@ -80,12 +80,12 @@ namespace ZalvaNor.Serialization
 
         public override int DeserializeValueWithNames(byte[] array, int index, out Transform value)
         {
-            int length = ByteConverter.ReadInt32(array, index);
+            int version = ByteConverter.ReadInt32(array, index);
             index += 4;
             // A mismatched version returns -1 and a default Transform.
-            if(length != _structSerializerVersion)
+            if(version != _structSerializerVersion)
             {
-                Log.LogWarning($"[Matrix4x4Serializer] The version of the serialized data ({length}) does not match the version of the current serializer ({_structSerializerVersion})!");
+                Log.LogWarning($"[Matrix4x4Serializer] The version of the serialized data ({version}) does not match the version of the current serializer ({_structSerializerVersion})!");
                 value = new Transform();
                 return -1;
             }

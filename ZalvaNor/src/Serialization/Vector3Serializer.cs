@@ -93,14 +93,14 @@ namespace ZalvaNor.Serialization
         public override int DeserializeValueWithNames(byte[] array, int index, out Vector3 value)
         {
             int startIndex = index;
-            int length = ByteConverter.ReadInt32(array, index);
+            int version = ByteConverter.ReadInt32(array, index);
             index += 4;
 
             // On a version mismatch the value is Zero and -1 is returned. Callers must not add -1
             // to their index as if it were a length.
-            if (length != _structSerializerVersion)
+            if (version != _structSerializerVersion)
             {
-                Log.LogWarning($"[Vector3Serializer] The version of the serialized data ({length}) does not match the version of the current serializer ({_structSerializerVersion})!");
+                Log.LogWarning($"[Vector3Serializer] The version of the serialized data ({version}) does not match the version of the current serializer ({_structSerializerVersion})!");
                 value = Vector3.Zero;
                 return -1;
             }

@@ -104,13 +104,13 @@ namespace ZalvaNor.Serialization
         public override int DeserializeValueWithNames(byte[] array, int index, out Vector4 value)
         {
             int startIndex = index;
-            int length = ByteConverter.ReadInt32(array, index);
+            int version = ByteConverter.ReadInt32(array, index);
             index += 4;
 
             // Any version other than 1 yields Zero and a return of -1 instead of a byte count.
-            if (length != _structSerializerVersion)
+            if (version != _structSerializerVersion)
             {
-                Log.LogWarning($"[Vector4Serializer] The version of the serialized data ({length}) does not match the version of the current serializer ({_structSerializerVersion})!");
+                Log.LogWarning($"[Vector4Serializer] The version of the serialized data ({version}) does not match the version of the current serializer ({_structSerializerVersion})!");
                 value = Vector4.Zero;
                 return -1;
             }

@@ -106,18 +106,18 @@ namespace ZalvaNor.Serialization
         {
             int startIndex = index;
 
-            int length = ByteConverter.ReadInt32(array, index);
+            int version = ByteConverter.ReadInt32(array, index);
             index += 4;
 
             // Any version other than 1 or 2 is logged and returns -1 instead of a byte count.
             // Callers must check for -1 before advancing their index.
-            if(length != _structSerializerVersion)
+            if(version != _structSerializerVersion)
             {
-                if(length == 1)
+                if(version == 1)
                 {
                     return DeserializeValueWithNamesV1(array, index, out value);
                 }
-                Log.LogWarning($"[VersionSerializer] The version of the serialized data ({length}) does not match the version of the current serializer ({_structSerializerVersion})!");
+                Log.LogWarning($"[VersionSerializer] The version of the serialized data ({version}) does not match the version of the current serializer ({_structSerializerVersion})!");
                 value = new SerializableVersion(0, 0, 0, true);
                 return -1;
             }

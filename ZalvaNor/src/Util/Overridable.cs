@@ -69,16 +69,16 @@ namespace ZalvaNor.Util
                     if (itr1.MoveNext() != itr2.MoveNext())
                         //collections are not the same size, and therefore cannot be the same
                         return false;
-                    T local1 = itr1.Current;
-                    T local2 = itr2.Current;
+                    T element1 = itr1.Current;
+                    T element2 = itr2.Current;
                     // Two nulls at the same position count as equal and the loop moves on.
-                    if (local1 != null || local2 != null)
+                    if (element1 != null || element2 != null)
                     {
-                        if (local1 == null || local2 == null)
+                        if (element1 == null || element2 == null)
                             //one is null and the other isn't, therefore, they're not the same
                             return false;
-                        else if (!local1.IsEqual(local2))
-                            //both local1 and local2 aren't null, so call IsEqual to compare them
+                        else if (!element1.IsEqual(element2))
+                            //both element1 and element2 aren't null, so call IsEqual to compare them
                             return false;
                     }
                 }
@@ -112,27 +112,27 @@ namespace ZalvaNor.Util
                     if (itr1.MoveNext() != itr2.MoveNext())
                         //dictionaries are not the same size, and therefore cannot be the same
                         return false;
-                    var local1 = itr1.Current;
-                    var local2 = itr2.Current;
+                    var entry1 = itr1.Current;
+                    var entry2 = itr2.Current;
                     // Keys are compared with IsEqual. Two null keys at the same position count as
                     // equal.
-                    if (local1.Key != null || local2.Key != null)
+                    if (entry1.Key != null || entry2.Key != null)
                     {
-                        if (local1.Key == null || local2.Key == null)
+                        if (entry1.Key == null || entry2.Key == null)
                             //one is null and the other isn't, therefore, they're not the same
                             return false;
-                        else if (!local1.Key.IsEqual(local2.Key))
-                            //both local1 and local2 aren't null, so call IsEqual to compare them
+                        else if (!entry1.Key.IsEqual(entry2.Key))
+                            //both entry1 and entry2 aren't null, so call IsEqual to compare them
                             return false;
                     }
                     // Values are compared with Equals, so a reference type that does not override
                     // Equals is compared by identity.
-                    if (local1.Value != null || local2.Value != null)
+                    if (entry1.Value != null || entry2.Value != null)
                     {
-                        if (local1.Value == null || local2.Value == null)
+                        if (entry1.Value == null || entry2.Value == null)
                             //one is null and the other isn't, therefore, they're not the same
                             return false;
-                        else if (!local1.Value.Equals(local2.Value))
+                        else if (!entry1.Value.Equals(entry2.Value))
                             return false;
                     }
                 }
@@ -167,25 +167,25 @@ namespace ZalvaNor.Util
                     if (itr1.MoveNext() != itr2.MoveNext())
                         //dictionaries are not the same size, and therefore cannot be the same
                         return false;
-                    var local1 = itr1.Current;
-                    var local2 = itr2.Current;
+                    var entry1 = itr1.Current;
+                    var entry2 = itr2.Current;
                     // In this variant keys use Equals, since only the value type is IOverride.
-                    if (local1.Key != null || local2.Key != null)
+                    if (entry1.Key != null || entry2.Key != null)
                     {
-                        if (local1.Key == null || local2.Key == null)
+                        if (entry1.Key == null || entry2.Key == null)
                             //one is null and the other isn't, therefore, they're not the same
                             return false;
-                        else if (!local1.Key.Equals(local2.Key))
+                        else if (!entry1.Key.Equals(entry2.Key))
                             return false;
                     }
                     // Values are compared with IsEqual. Two null values at the same position count
                     // as equal.
-                    if (local1.Value != null || local2.Value != null)
+                    if (entry1.Value != null || entry2.Value != null)
                     {
-                        if (local1.Value == null || local2.Value == null)
+                        if (entry1.Value == null || entry2.Value == null)
                             //one is null and the other isn't, therefore, they're not the same
                             return false;
-                        else if (!local1.Value.IsEqual(local2.Value))
+                        else if (!entry1.Value.IsEqual(entry2.Value))
                             return false; ;
                     }
                 }
@@ -219,23 +219,23 @@ namespace ZalvaNor.Util
                     if (itr1.MoveNext() != itr2.MoveNext())
                         //dictionaries are not the same size, and therefore cannot be the same
                         return false;
-                    var local1 = itr1.Current;
-                    var local2 = itr2.Current;
+                    var entry1 = itr1.Current;
+                    var entry2 = itr2.Current;
                     // Both keys and values are compared with IsEqual here.
-                    if (local1.Key != null || local2.Key != null)
+                    if (entry1.Key != null || entry2.Key != null)
                     {
-                        if (local1.Key == null || local2.Key == null)
+                        if (entry1.Key == null || entry2.Key == null)
                             //one is null and the other isn't, therefore, they're not the same
                             return false;
-                        else if (!local1.Key.IsEqual(local2.Key))
+                        else if (!entry1.Key.IsEqual(entry2.Key))
                             return false;
                     }
-                    if (local1.Value != null || local2.Value != null)
+                    if (entry1.Value != null || entry2.Value != null)
                     {
-                        if (local1.Value == null || local2.Value == null)
+                        if (entry1.Value == null || entry2.Value == null)
                             //one is null and the other isn't, therefore, they're not the same
                             return false;
-                        else if (!local1.Value.IsEqual(local2.Value))
+                        else if (!entry1.Value.IsEqual(entry2.Value))
                             return false;
                     }
                 }
@@ -283,15 +283,15 @@ namespace ZalvaNor.Util
                     if (itr1.MoveNext() != itr2.MoveNext())
                         //collections are not the same size, and therefore cannot be the same
                         return false;
-                    T local1 = itr1.Current;
-                    T local2 = itr2.Current;
+                    T element1 = itr1.Current;
+                    T element2 = itr2.Current;
                     // Two nulls at the same position count as equal.
-                    if (local1 != null || local2 != null)
+                    if (element1 != null || element2 != null)
                     {
-                        if (local1 == null || local2 == null)
+                        if (element1 == null || element2 == null)
                             //one is null and the other isn't, therefore, they're not the same
                             return false;
-                        else if (!local1.Equals(local2))
+                        else if (!element1.Equals(element2))
                             return false;
                     }
                 }
@@ -321,23 +321,23 @@ namespace ZalvaNor.Util
                     if (itr1.MoveNext() != itr2.MoveNext())
                         //dictionaries are not the same size, and therefore cannot be the same
                         return false;
-                    var local1 = itr1.Current;
-                    var local2 = itr2.Current;
+                    var entry1 = itr1.Current;
+                    var entry2 = itr2.Current;
                     // Keys and values both use Equals in this variant.
-                    if (local1.Key != null || local2.Key != null)
+                    if (entry1.Key != null || entry2.Key != null)
                     {
-                        if (local1.Key == null || local2.Key == null)
+                        if (entry1.Key == null || entry2.Key == null)
                             //one is null and the other isn't, therefore, they're not the same
                             return false;
-                        else if (!local1.Key.Equals(local2.Key))
+                        else if (!entry1.Key.Equals(entry2.Key))
                             return false;
                     }
-                    if (local1.Value != null || local2.Value != null)
+                    if (entry1.Value != null || entry2.Value != null)
                     {
-                        if (local1.Value == null || local2.Value == null)
+                        if (entry1.Value == null || entry2.Value == null)
                             //one is null and the other isn't, therefore, they're not the same
                             return false;
-                        else if (!local1.Value.Equals(local2.Value))
+                        else if (!entry1.Value.Equals(entry2.Value))
                             return false;
                     }
                 }
@@ -478,16 +478,16 @@ namespace ZalvaNor.Util
             // Value replacements are collected here because assigning into dictTarget while
             // enumerating it throws InvalidOperationException.
             List<KeyValuePair<T, U>> updates = new List<KeyValuePair<T, U>>();
-            foreach (var localSource in dictTarget)
+            foreach (var targetEntry in dictTarget)
             {
                 bool found = false;
                 // This is a linear search with IsEqual, so the cost is target count times source
                 // count.
-                foreach (KeyValuePair<T, U> localPending in dictPending)
+                foreach (KeyValuePair<T, U> pendingEntry in dictPending)
                 {
-                    if (localSource.Key.IsEqual(localPending.Key))
+                    if (targetEntry.Key.IsEqual(pendingEntry.Key))
                     {
-                        otherKeyValue = localPending;
+                        otherKeyValue = pendingEntry;
                         found = true;
                         break;
                     }
@@ -496,8 +496,8 @@ namespace ZalvaNor.Util
                 {
                     // The target's key object stays in the dictionary and takes the source key's
                     // values. The source's value then replaces the target's value.
-                    localSource.Key.OverrideValues(otherKeyValue.Key);
-                    updates.Add(new KeyValuePair<T, U>(localSource.Key, otherKeyValue.Value));
+                    targetEntry.Key.OverrideValues(otherKeyValue.Key);
+                    updates.Add(new KeyValuePair<T, U>(targetEntry.Key, otherKeyValue.Value));
                     // A matched source pair is consumed so it is not added again below.
                     dictPending.Remove(otherKeyValue.Key);
                 }
@@ -507,8 +507,8 @@ namespace ZalvaNor.Util
                 dictTarget[update.Key] = update.Value;
             // Add throws ArgumentException if an unmatched source key already exists in the target
             // by the dictionary's own key equality.
-            foreach (var localPending in dictPending)
-                dictTarget.Add(localPending.Key, localPending.Value);
+            foreach (var pendingEntry in dictPending)
+                dictTarget.Add(pendingEntry.Key, pendingEntry.Value);
             return dictTarget;
         }
     }

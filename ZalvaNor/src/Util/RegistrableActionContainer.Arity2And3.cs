@@ -52,14 +52,14 @@ namespace ZalvaNor.Util
 
 			_Lock.ExecuteWithLock(() =>
 			 {
-				 Action a;
+				 Action existingListeners;
 				 // Delegates are immutable: += builds a new chain, so it must be written back into
 				 // the dictionary. Adding the same callback twice makes it run twice, and one
 				 // deregistration removes only one of those copies.
-				 if (_listenersByType.TryGetValue(type, out a))
+				 if (_listenersByType.TryGetValue(type, out existingListeners))
 				 {
-					 a += call;
-					 _listenersByType[type] = a;
+					 existingListeners += call;
+					 _listenersByType[type] = existingListeners;
 				 }
 				 else _listenersByType[type] = call;
 			 });
@@ -71,11 +71,11 @@ namespace ZalvaNor.Util
 
 			_Lock.ExecuteWithLock(() =>
 			{
-				Action a;
-				if (_listenersByTypeSingleUse.TryGetValue(type, out a))
+				Action existingListeners;
+				if (_listenersByTypeSingleUse.TryGetValue(type, out existingListeners))
 				{
-					a += call;
-					_listenersByTypeSingleUse[type] = a;
+					existingListeners += call;
+					_listenersByTypeSingleUse[type] = existingListeners;
 				}
 				else _listenersByTypeSingleUse[type] = call;
 			});
@@ -87,11 +87,11 @@ namespace ZalvaNor.Util
 
 			_Lock.ExecuteWithLock(() =>
 			{
-				Action<T1, T2> a;
-				if (_listenersByTypeWithValue.TryGetValue(type, out a))
+				Action<T1, T2> existingListeners;
+				if (_listenersByTypeWithValue.TryGetValue(type, out existingListeners))
 				{
-					a += call;
-					_listenersByTypeWithValue[type] = a;
+					existingListeners += call;
+					_listenersByTypeWithValue[type] = existingListeners;
 				}
 				else _listenersByTypeWithValue[type] = call;
 			});
@@ -103,11 +103,11 @@ namespace ZalvaNor.Util
 
 			_Lock.ExecuteWithLock(() =>
 			{
-				Action<T1, T2> a;
-				if (_listenersByTypeWithValueSingleUse.TryGetValue(type, out a))
+				Action<T1, T2> existingListeners;
+				if (_listenersByTypeWithValueSingleUse.TryGetValue(type, out existingListeners))
 				{
-					a += call;
-					_listenersByTypeWithValueSingleUse[type] = a;
+					existingListeners += call;
+					_listenersByTypeWithValueSingleUse[type] = existingListeners;
 				}
 				else _listenersByTypeWithValueSingleUse[type] = call;
 			});
@@ -138,15 +138,15 @@ namespace ZalvaNor.Util
 
 			_Lock.ExecuteWithLock(() =>
 			 {
-				 Action a;
-				 if (_listenersByType.TryGetValue(type, out a))
+				 Action existingListeners;
+				 if (_listenersByType.TryGetValue(type, out existingListeners))
 				 {
-					 a -= call;
+					 existingListeners -= call;
 					 // Removing the last delegate leaves null; the key is removed then, so the
 					 // dictionary holds only non-null chains. Removing a delegate that was never
 					 // added leaves the chain unchanged.
-					 if (a == null) _listenersByType.Remove(type);
-					 else _listenersByType[type] = a;
+					 if (existingListeners == null) _listenersByType.Remove(type);
+					 else _listenersByType[type] = existingListeners;
 				 }
 			 });
 		}
@@ -157,12 +157,12 @@ namespace ZalvaNor.Util
 
 			_Lock.ExecuteWithLock(() =>
 			{
-				Action a;
-				if (_listenersByTypeSingleUse.TryGetValue(type, out a))
+				Action existingListeners;
+				if (_listenersByTypeSingleUse.TryGetValue(type, out existingListeners))
 				{
-					a -= call;
-					if (a == null) _listenersByTypeSingleUse.Remove(type);
-					else _listenersByTypeSingleUse[type] = a;
+					existingListeners -= call;
+					if (existingListeners == null) _listenersByTypeSingleUse.Remove(type);
+					else _listenersByTypeSingleUse[type] = existingListeners;
 				}
 			});
 		}
@@ -173,12 +173,12 @@ namespace ZalvaNor.Util
 
 			_Lock.ExecuteWithLock(() =>
 			{
-				Action<T1, T2> a;
-				if (_listenersByTypeWithValue.TryGetValue(type, out a))
+				Action<T1, T2> existingListeners;
+				if (_listenersByTypeWithValue.TryGetValue(type, out existingListeners))
 				{
-					a -= call;
-					if (a == null) _listenersByTypeWithValue.Remove(type);
-					else _listenersByTypeWithValue[type] = a;
+					existingListeners -= call;
+					if (existingListeners == null) _listenersByTypeWithValue.Remove(type);
+					else _listenersByTypeWithValue[type] = existingListeners;
 				}
 			});
 		}
@@ -189,12 +189,12 @@ namespace ZalvaNor.Util
 
 			_Lock.ExecuteWithLock(() =>
 			{
-				Action<T1, T2> a;
-				if (_listenersByTypeWithValueSingleUse.TryGetValue(type, out a))
+				Action<T1, T2> existingListeners;
+				if (_listenersByTypeWithValueSingleUse.TryGetValue(type, out existingListeners))
 				{
-					a -= call;
-					if (a == null) _listenersByTypeWithValueSingleUse.Remove(type);
-					else _listenersByTypeWithValueSingleUse[type] = a;
+					existingListeners -= call;
+					if (existingListeners == null) _listenersByTypeWithValueSingleUse.Remove(type);
+					else _listenersByTypeWithValueSingleUse[type] = existingListeners;
 				}
 			});
 		}
@@ -225,13 +225,13 @@ namespace ZalvaNor.Util
 			{
 				Action result = null;
 
-				Action a;
-				if (_listenersByType.TryGetValue(value, out a)) result += a;
+				Action permanentListeners;
+				if (_listenersByType.TryGetValue(value, out permanentListeners)) result += permanentListeners;
 
-				Action s;
-				if(_listenersByTypeSingleUse.TryGetValue(value, out s))
+				Action singleUseListeners;
+				if(_listenersByTypeSingleUse.TryGetValue(value, out singleUseListeners))
 				{
-					result += s;
+					result += singleUseListeners;
 					// The whole entry is removed instead of being set to null, so the dictionary
 					// never holds a null delegate and a later registration for this key starts a
 					// fresh chain.
@@ -253,13 +253,13 @@ namespace ZalvaNor.Util
 			{
 				Action<T1, T2> result = null;
 
-				Action<T1, T2> a;
-				if (_listenersByTypeWithValue.TryGetValue(value, out a)) result += a;
+				Action<T1, T2> permanentListeners;
+				if (_listenersByTypeWithValue.TryGetValue(value, out permanentListeners)) result += permanentListeners;
 
-				Action<T1, T2> s;
-				if (_listenersByTypeWithValueSingleUse.TryGetValue(value, out s))
+				Action<T1, T2> singleUseListeners;
+				if (_listenersByTypeWithValueSingleUse.TryGetValue(value, out singleUseListeners))
 				{
-					result += s;
+					result += singleUseListeners;
 					_listenersByTypeWithValueSingleUse.Remove(value);
 				}
 
@@ -307,11 +307,11 @@ namespace ZalvaNor.Util
 
 			_Lock.ExecuteWithLock(() =>
 			{
-				Action a;
-				if (_listenersByType.TryGetValue(type, out a))
+				Action existingListeners;
+				if (_listenersByType.TryGetValue(type, out existingListeners))
 				{
-					a += call;
-					_listenersByType[type] = a;
+					existingListeners += call;
+					_listenersByType[type] = existingListeners;
 				}
 				else _listenersByType[type] = call;
 			});
@@ -323,11 +323,11 @@ namespace ZalvaNor.Util
 
 			_Lock.ExecuteWithLock(() =>
 			{
-				Action a;
-				if (_listenersByTypeSingleUse.TryGetValue(type, out a))
+				Action existingListeners;
+				if (_listenersByTypeSingleUse.TryGetValue(type, out existingListeners))
 				{
-					a += call;
-					_listenersByTypeSingleUse[type] = a;
+					existingListeners += call;
+					_listenersByTypeSingleUse[type] = existingListeners;
 				}
 				else _listenersByTypeSingleUse[type] = call;
 			});
@@ -339,11 +339,11 @@ namespace ZalvaNor.Util
 
 			_Lock.ExecuteWithLock(() =>
 			{
-				Action<T1, T2, T3> a;
-				if (_listenersByTypeWithValue.TryGetValue(type, out a))
+				Action<T1, T2, T3> existingListeners;
+				if (_listenersByTypeWithValue.TryGetValue(type, out existingListeners))
 				{
-					a += call;
-					_listenersByTypeWithValue[type] = a;
+					existingListeners += call;
+					_listenersByTypeWithValue[type] = existingListeners;
 				}
 				else _listenersByTypeWithValue[type] = call;
 			});
@@ -355,11 +355,11 @@ namespace ZalvaNor.Util
 
 			_Lock.ExecuteWithLock(() =>
 			{
-				Action<T1, T2, T3> a;
-				if (_listenersByTypeWithValueSingleUse.TryGetValue(type, out a))
+				Action<T1, T2, T3> existingListeners;
+				if (_listenersByTypeWithValueSingleUse.TryGetValue(type, out existingListeners))
 				{
-					a += call;
-					_listenersByTypeWithValueSingleUse[type] = a;
+					existingListeners += call;
+					_listenersByTypeWithValueSingleUse[type] = existingListeners;
 				}
 				else _listenersByTypeWithValueSingleUse[type] = call;
 			});
@@ -384,12 +384,12 @@ namespace ZalvaNor.Util
 
 			_Lock.ExecuteWithLock(() =>
 			{
-				Action a;
-				if (_listenersByType.TryGetValue(type, out a))
+				Action existingListeners;
+				if (_listenersByType.TryGetValue(type, out existingListeners))
 				{
-					a -= call;
-					if (a == null) _listenersByType.Remove(type);
-					else _listenersByType[type] = a;
+					existingListeners -= call;
+					if (existingListeners == null) _listenersByType.Remove(type);
+					else _listenersByType[type] = existingListeners;
 				}
 			});
 		}
@@ -400,12 +400,12 @@ namespace ZalvaNor.Util
 
 			_Lock.ExecuteWithLock(() =>
 			{
-				Action a;
-				if (_listenersByTypeSingleUse.TryGetValue(type, out a))
+				Action existingListeners;
+				if (_listenersByTypeSingleUse.TryGetValue(type, out existingListeners))
 				{
-					a -= call;
-					if (a == null) _listenersByTypeSingleUse.Remove(type);
-					else _listenersByTypeSingleUse[type] = a;
+					existingListeners -= call;
+					if (existingListeners == null) _listenersByTypeSingleUse.Remove(type);
+					else _listenersByTypeSingleUse[type] = existingListeners;
 				}
 			});
 		}
@@ -416,12 +416,12 @@ namespace ZalvaNor.Util
 
 			_Lock.ExecuteWithLock(() =>
 			{
-				Action<T1, T2, T3> a;
-				if (_listenersByTypeWithValue.TryGetValue(type, out a))
+				Action<T1, T2, T3> existingListeners;
+				if (_listenersByTypeWithValue.TryGetValue(type, out existingListeners))
 				{
-					a -= call;
-					if (a == null) _listenersByTypeWithValue.Remove(type);
-					else _listenersByTypeWithValue[type] = a;
+					existingListeners -= call;
+					if (existingListeners == null) _listenersByTypeWithValue.Remove(type);
+					else _listenersByTypeWithValue[type] = existingListeners;
 				}
 			});
 		}
@@ -432,12 +432,12 @@ namespace ZalvaNor.Util
 
 			_Lock.ExecuteWithLock(() =>
 			{
-				Action<T1, T2, T3> a;
-				if (_listenersByTypeWithValueSingleUse.TryGetValue(type, out a))
+				Action<T1, T2, T3> existingListeners;
+				if (_listenersByTypeWithValueSingleUse.TryGetValue(type, out existingListeners))
 				{
-					a -= call;
-					if (a == null) _listenersByTypeWithValueSingleUse.Remove(type);
-					else _listenersByTypeWithValueSingleUse[type] = a;
+					existingListeners -= call;
+					if (existingListeners == null) _listenersByTypeWithValueSingleUse.Remove(type);
+					else _listenersByTypeWithValueSingleUse[type] = existingListeners;
 				}
 			});
 		}
@@ -461,13 +461,13 @@ namespace ZalvaNor.Util
 			{
 				Action result = null;
 
-				Action a;
-				if (_listenersByType.TryGetValue(value, out a)) result += a;
+				Action permanentListeners;
+				if (_listenersByType.TryGetValue(value, out permanentListeners)) result += permanentListeners;
 
-				Action s;
-				if (_listenersByTypeSingleUse.TryGetValue(value, out s))
+				Action singleUseListeners;
+				if (_listenersByTypeSingleUse.TryGetValue(value, out singleUseListeners))
 				{
-					result += s;
+					result += singleUseListeners;
 					// The entry is removed so these one-time listeners are handed out only once.
 					_listenersByTypeSingleUse.Remove(value);
 				}
@@ -482,13 +482,13 @@ namespace ZalvaNor.Util
 			{
 				Action<T1,T2,T3> result = null;
 
-				Action<T1, T2, T3> a;
-				if (_listenersByTypeWithValue.TryGetValue(value, out a)) result += a;
+				Action<T1, T2, T3> permanentListeners;
+				if (_listenersByTypeWithValue.TryGetValue(value, out permanentListeners)) result += permanentListeners;
 
-				Action<T1, T2, T3> s;
-				if (_listenersByTypeWithValueSingleUse.TryGetValue(value, out s))
+				Action<T1, T2, T3> singleUseListeners;
+				if (_listenersByTypeWithValueSingleUse.TryGetValue(value, out singleUseListeners))
 				{
-					result += s;
+					result += singleUseListeners;
 					// Only one-time listeners that take a value are cleared here; argument-free
 					// ones are cleared by the Action overload.
 					_listenersByTypeWithValueSingleUse.Remove(value);

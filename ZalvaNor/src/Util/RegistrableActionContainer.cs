@@ -256,12 +256,12 @@ namespace ZalvaNor.Util
             return _Lock.ExecuteWithLock(() =>
             {
                 Action eventAction = null;
-                if (_listenersByType.TryGetValue(value, out Action listener1))
-                    eventAction += listener1;
+                if (_listenersByType.TryGetValue(value, out Action permanentListeners))
+                    eventAction += permanentListeners;
                 // Single-use listeners come after permanent ones in the combined delegate.
-                if (_listenersByTypeSingleUse.TryGetValue(value, out Action listener2))
+                if (_listenersByTypeSingleUse.TryGetValue(value, out Action singleUseListeners))
                 {
-                    eventAction += listener2;
+                    eventAction += singleUseListeners;
                     _listenersByTypeSingleUse.Remove(value);
                 }
                 return eventAction;
@@ -276,11 +276,11 @@ namespace ZalvaNor.Util
             return _Lock.ExecuteWithLock(() =>
             {
                 Action<T1> eventAction = null;
-                if (_listenersByTypeWithValue.TryGetValue(value, out Action<T1> listener1))
-                    eventAction += listener1;
-                if (_listenersByTypeWithValueSingleUse.TryGetValue(value, out Action<T1> listener2))
+                if (_listenersByTypeWithValue.TryGetValue(value, out Action<T1> permanentListeners))
+                    eventAction += permanentListeners;
+                if (_listenersByTypeWithValueSingleUse.TryGetValue(value, out Action<T1> singleUseListeners))
                 {
-                    eventAction += listener2;
+                    eventAction += singleUseListeners;
                     _listenersByTypeWithValueSingleUse.Remove(value);
                 }
                 return eventAction;

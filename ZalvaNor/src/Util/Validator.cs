@@ -22,29 +22,29 @@ namespace ZalvaNor.Util
             }
 
             // there is exactly one @
-            int firstIndex = -1;
-            int lastIndex = -1;
+            int atIndex = -1;
+            int lastDotIndex = -1;
 
             for (int i = 0; i < eMail.Length; i++)
             {
                 if (eMail[i] == '@')
                 {
-                    if (firstIndex == -1)
-                        firstIndex = i;
+                    if (atIndex == -1)
+                        atIndex = i;
                     else
                         return false;
                 }
                 else if (eMail[i] == '.')
-                    lastIndex = i;
+                    lastDotIndex = i;
             }
 
-            if (firstIndex == -1)
+            if (atIndex == -1)
                 return false;
 
-            if (lastIndex == -1)
+            if (lastDotIndex == -1)
                 return false;
 
-            if (lastIndex < firstIndex)
+            if (lastDotIndex < atIndex)
                 return false;
 
             return true;
