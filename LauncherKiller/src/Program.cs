@@ -6,8 +6,8 @@ namespace LauncherKiller
     {
         static void Main(string[] args)
         {
-            var procs = Process.GetProcessesByName("MasterLauncher");
-            foreach (var proc in procs)
+            var masterLauncherProcesses = Process.GetProcessesByName("MasterLauncher");
+            foreach (var proc in masterLauncherProcesses)
             {
                 // Passing true also ends every child process, so no orphaned helpers survive to
                 // hold files or ports.
@@ -15,8 +15,8 @@ namespace LauncherKiller
                 proc.WaitForExit();
             }
             // An empty result, when nothing is running, skips the loop.
-            var procs2 = Process.GetProcessesByName("ClientLauncher");
-            foreach (var proc in procs2)
+            var clientLauncherProcesses = Process.GetProcessesByName("ClientLauncher");
+            foreach (var proc in clientLauncherProcesses)
             {
                 proc.Kill(true);
                 proc.WaitForExit();

@@ -60,7 +60,7 @@ namespace ClientLauncher
         private SettingsManager _settingsManager;
 
         private StreamWriter? _pcNameWriter;
-        private StreamReader? _ipReader;
+        private StreamReader? _hostReader;
         private StreamReader? _nameReader;
         private StreamWriter? _hostWriter;
 
@@ -246,9 +246,9 @@ namespace ClientLauncher
             string[] saHosts = strHosts.Split(',');
 
             _hostWriter = new StreamWriter(_pathFinder.ClientHostNameFilePath);
-            foreach (string ip in saHosts)
+            foreach (string host in saHosts)
             {
-                _hostWriter.WriteLine(ip);
+                _hostWriter.WriteLine(host);
             }
             _hostWriter.Close();
 
@@ -291,13 +291,13 @@ namespace ClientLauncher
             if (File.Exists(_pathFinder.ClientHostNameFilePath))
             {
                 _hosts.Clear();
-                _ipReader = new StreamReader(_pathFinder.ClientHostNameFilePath);
-                while (!_ipReader.EndOfStream)
+                _hostReader = new StreamReader(_pathFinder.ClientHostNameFilePath);
+                while (!_hostReader.EndOfStream)
                 {
-                    _hosts.Add(_ipReader.ReadLine());
+                    _hosts.Add(_hostReader.ReadLine());
                 }
                 Log.LogInfo("Read hosts " + ToCsv(_hosts));
-                _ipReader.Close();
+                _hostReader.Close();
             }
 
             RunStateLabel.Content = "Connecting to " + ToCsv(_hosts);
@@ -626,7 +626,7 @@ namespace ClientLauncher
             RunStateLabel.Dispatcher?.Invoke(() =>
             {
                 Log.LogInfo("[ClientLauncher] Closing for install");
-                _ipReader?.Dispose();
+                _hostReader?.Dispose();
                 _nameReader?.Dispose();
                 _pcNameWriter?.Dispose();
                 _hostWriter?.Dispose();

@@ -1,3 +1,4 @@
+using HtmlPlotter.PlotFactory;
 using System.Collections.Generic;
 using System.IO;
 
@@ -46,7 +47,7 @@ namespace HtmlPlotter
                     _content.Add("heightSum += element.offsetHeight;");
                 }
 
-                double heightOfA4Sheet = 1272;
+                double heightOfA4Sheet = FactoryPage.A4Height;
                 _content.Add(string.Format("var paddingHeight = {0} - heightSum;", heightOfA4Sheet));
                 // Pages already taller than the sheet get no padding instead of a negative height.
                 _content.Add("document.getElementById(\"" + _paddingDivName + "\").style.height = Math.max(paddingHeight, 0) + \"px\";");

@@ -269,9 +269,9 @@ namespace HtmlPlotter
             // Starts at 0, so with only negative or no data the maximum is 0 and marker lines run
             // from -0 to 0.
             double maxYData = 0;
-            List<int> playerNumber = new List<int>(_Data.Keys);
-            playerNumber.Sort();
-            foreach (int pn in playerNumber)
+            List<int> playerNumbers = new List<int>(_Data.Keys);
+            playerNumbers.Sort();
+            foreach (int pn in playerNumbers)
             {
                 string playerName = _PlayerNamesByPlayerNumber[pn];
                 List<double > curData = _Data[pn];
@@ -585,20 +585,20 @@ namespace HtmlPlotter
 
                     // The same entry format as the averages, but with the rounded sum, e.g. 3.24
                     // and 1.5 give 4.7.
-                    string curPlayerAverage = "<span class=\"dot\" style=\"background-color: " +
-                                              HtmlPlotFactory.ColorByPlayerNumber[pn] + "\"></span>" +
-                                              $" {HttpUtility.HtmlEncode(playerName)}: {Math.Round(sum, 1)}, ";
+                    string curPlayerTotal = "<span class=\"dot\" style=\"background-color: " +
+                                            HtmlPlotFactory.ColorByPlayerNumber[pn] + "\"></span>" +
+                                            $" {HttpUtility.HtmlEncode(playerName)}: {Math.Round(sum, 1)}, ";
                     if (MoveAdditionalDataToRightSide)
                     {
                         additionalInfo += "<tr>";
                         additionalInfo += "<td>";
-                        additionalInfo += "<p class=\"additionalData\">" + curPlayerAverage.Trim().Trim(',') + "</p>";
+                        additionalInfo += "<p class=\"additionalData\">" + curPlayerTotal.Trim().Trim(',') + "</p>";
                         additionalInfo += "</td>";
                         additionalInfo += "</tr>";
                     }
                     else
                     {
-                        additionalInfo += curPlayerAverage;
+                        additionalInfo += curPlayerTotal;
                     }
                 }
 

@@ -138,14 +138,14 @@ namespace HtmlPlotter
         }
         private List<string> LoadPlotly(string targetFilePath)
         {
-            List<string> plotlyHelper = new List<string>();
+            List<string> plotlyLines = new List<string>();
             StreamReader sr = new StreamReader(targetFilePath);
             while (!sr.EndOfStream)
             {
-                plotlyHelper.Add(sr.ReadLine());
+                plotlyLines.Add(sr.ReadLine());
             }
             sr.Close();
-            return plotlyHelper;
+            return plotlyLines;
         }
     }
 }

@@ -115,10 +115,10 @@ namespace HtmlPlotter.PlotCollections
                     // slower bins: counts 2, 3, 5 in bins 0, 1, 2 give 8, 5, 0.
                     for(int index = yData.Count - 1; index >= 0; --index)
                     {
-                        double timePassed = yData[index];
+                        double count = yData[index];
                         int timeIndex = int.Parse(xData[index]);
                         percentages[timeIndex] = runningSum;
-                        runningSum += timePassed;
+                        runningSum += count;
                     }
                     // Half the total count; the first bin where the cumulative count reaches it is
                     // taken as the median bin.
@@ -126,27 +126,27 @@ namespace HtmlPlotter.PlotCollections
                     double sum = 0.0;
                     for (int index = 0; index < yData.Count; ++index)
                     {
-                        double timePassed = yData[index];
+                        double count = yData[index];
                         int timeIndex = int.Parse(xData[index]);
                         // For counts 2, 3, 5 the half is 5, reached at bin 1, so the median is 1.
-                        if (sum + timePassed >= median)
+                        if (sum + count >= median)
                         {
                             _medianBySceneNumber.Add(sceneNumber, timeIndex);
                             break;
                         }
-                        sum += timePassed;
+                        sum += count;
                     }
-                    double placeHolder = 0.0;
+                    double previousValue = 0.0;
                     for(int index = percentages.Length - 1; index >= 0; --index)
                     {
                         double p = percentages[index];
                         // Bins never filled, and bins with nothing slower, hold 0 and take the
                         // value of the next higher bin instead, so the curve has no gaps.
-                        if(p == 0) { p = placeHolder; }
+                        if(p == 0) { p = previousValue; }
                         // Turns counts into fractions of all recorded results: 8 slower out of 10
                         // gives 0.8. An empty file makes runningSum 0 and yields NaN.
                         percentages[index] = p / runningSum;
-                        placeHolder = p;
+                        previousValue = p;
                     }
                     _percentWorseThanGroupByScene.Add(sceneNumber, percentages);
                 }
@@ -233,22 +233,22 @@ namespace HtmlPlotter.PlotCollections
             page.AddPlotTable(timePlottable);
 
             // Throws if no file named Total exists, since the index then stays -1.
-            Tuple<List<string>, List<double>> data2 = ParseGlobalTimeDistribution(dataFiles[gameResultIndex]);
-            List<string> xData2 = data2.Item1;
-            List<double> yData2 = data2.Item2;
+            Tuple<List<string>, List<double>> totalData = ParseGlobalTimeDistribution(dataFiles[gameResultIndex]);
+            List<string> totalXData = totalData.Item1;
+            List<double> totalYData = totalData.Item2;
             // Rounded once so the label and the marker position agree.
             double rTotalGameTime = Math.Round(_totalGameTime, 2);
-            List<PlotMarker> timeMarker2 = new List<PlotMarker>();
-            PlotMarker groupMarker2 = new PlotMarker("your time: " + rTotalGameTime + " min", rTotalGameTime);
-            groupMarker2.LineColor = _timeColor;
-            groupMarker2.DashType = "solid";
-            timeMarker2.Add(groupMarker2);
-            PlotMarker medianMarker2 = new PlotMarker("median", _medianBySceneNumber[-1]);
-            medianMarker2.LineColor = _medianColor;
-            medianMarker2.AdditionalRelativeOffset *= 1.2;
-            timeMarker2.Add(medianMarker2);
+            List<PlotMarker> totalTimeMarkers = new List<PlotMarker>();
+            PlotMarker totalGroupMarker = new PlotMarker("your time: " + rTotalGameTime + " min", rTotalGameTime);
+            totalGroupMarker.LineColor = _timeColor;
+            totalGroupMarker.DashType = "solid";
+            totalTimeMarkers.Add(totalGroupMarker);
+            PlotMarker totalMedianMarker = new PlotMarker("median", _medianBySceneNumber[-1]);
+            totalMedianMarker.LineColor = _medianColor;
+            totalMedianMarker.AdditionalRelativeOffset *= 1.2;
+            totalTimeMarkers.Add(totalMedianMarker);
 
-            GroupResultPlot gameResult = new GroupResultPlot("Huxley 1 Total Gametime", "", "", yData2, xData2, timeMarker2,
+            GroupResultPlot gameResult = new GroupResultPlot("Huxley 1 Total Gametime", "", "", totalYData, totalXData, totalTimeMarkers,
                     _percentWorseThanGroupByScene[-1], rTotalGameTime, _playerNameByPlayerNumber);
             gameResult.ShowLegend = false;
             gameResult.DivHeight = 270;

@@ -99,13 +99,13 @@ namespace HtmlPlotter.PlotFactory
         }
         private void AddSvgBackgroundImage(string pathToBackgroundImage, StreamWriter htmlWriter)
         {
-            var backgroungImageContent = new List<string>();
+            var backgroundImageContent = new List<string>();
 
-            backgroungImageContent.Add("<div>");
-            backgroungImageContent.AddRange(LoadSvg(pathToBackgroundImage));
-            backgroungImageContent.Add("</div>");
+            backgroundImageContent.Add("<div>");
+            backgroundImageContent.AddRange(LoadSvg(pathToBackgroundImage));
+            backgroundImageContent.Add("</div>");
 
-            foreach (var line in backgroungImageContent)
+            foreach (var line in backgroundImageContent)
             {
                 htmlWriter.WriteLine(line);
             }
@@ -121,13 +121,13 @@ namespace HtmlPlotter.PlotFactory
                 fileStream.Read(bytes, 0, bytes.Length);
                 fileStream.Close();
             }
-            string decodedFile = Convert.ToBase64String(bytes);
+            string base64Image = Convert.ToBase64String(bytes);
 
             htmlWriter.WriteLine("<img ");
             // 1122 by 792 pixels matches the width used for the page content.
             htmlWriter.WriteLine("height=\"792\" ");
             htmlWriter.WriteLine("width=\"1122\" ");
-            htmlWriter.WriteLine("src=\"data:image/png;base64," + decodedFile + "\">");
+            htmlWriter.WriteLine("src=\"data:image/png;base64," + base64Image + "\">");
         }
 
         public void AddStartDateOnFirstPage(DateTime startTime)

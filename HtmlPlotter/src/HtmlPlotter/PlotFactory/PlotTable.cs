@@ -81,7 +81,7 @@ namespace HtmlPlotter.PlotFactory
                 for (int index = 0; index < _plottables.Count; index++)
                 {
                     var plottable = _plottables[index];
-                    var positionInformaiton = "";
+                    var positionStyle = "";
 
                     // Headers without a matching position entry fall back to normal table flow.
                     if (_absolutePositionsForTableHeaders != null && index < _absolutePositionsForTableHeaders.Count)
@@ -90,12 +90,12 @@ namespace HtmlPlotter.PlotFactory
                         var top = positions.top;
                         var left = positions.left;
 
-                        positionInformaiton = $"style=\"position: absolute; top: {top}px; left: {left}px;\"";
+                        positionStyle = $"style=\"position: absolute; top: {top}px; left: {left}px;\"";
                     }
 
 
 
-                    htmlWriter.WriteLine("<th><p class=\"plotTitle\" " + positionInformaiton + ">" + plottable.GetTitle() + "</p></th>");
+                    htmlWriter.WriteLine("<th><p class=\"plotTitle\" " + positionStyle + ">" + plottable.GetTitle() + "</p></th>");
                 }
                 htmlWriter.WriteLine("</tr>");
             }

@@ -251,17 +251,13 @@ namespace HtmlPlotterNetStandard.PlotCollections
         private FactoryPage GenerateSecondPage()
         {
             var imgPath = _pathToPlottingDirectory + "Images/Belvora-02.png";
-            var page = new FactoryPageV2(2, true, imgPath, false, true);
-
-            return page;
+            return new FactoryPageV2(2, true, imgPath, false, true);
         }
 
         private FactoryPage GenerateThirdPage()
         {
             var imgPath = _pathToPlottingDirectory + "Images/Belvora-03.png";
-            var page = new FactoryPageV2(3, true, imgPath, false, true);
-
-            return page;
+            return new FactoryPageV2(3, true, imgPath, false, true);
         }
 
 	
@@ -276,8 +272,8 @@ namespace HtmlPlotterNetStandard.PlotCollections
 	    }
 	    var page = new FactoryPageV2(4,true,imgPath,false,true);
 
-	    var divPuzzleTitle = new GenericDiv(new List<string>(),"style=\"height:25px\"");
-	    var divPuzzleTitle2 = new GenericDiv(new List<string>(),"style=\"height:0px\"");
+	    var divSectionSpacer = new GenericDiv(new List<string>(),"style=\"height:25px\"");
+	    var divRowSpacer = new GenericDiv(new List<string>(),"style=\"height:0px\"");
 	    var divRowPadding = new GenericDiv(new List<string>(),"style=\"height:8px\"");
 
 	    PlotTable group = new PlotTable(3,false);
@@ -344,7 +340,7 @@ namespace HtmlPlotterNetStandard.PlotCollections
 	        if (i % 3 == 0 && i != 0)
 	        {
 	            page.AddPlotTable(group);
-	            page.AddDiv(divPuzzleTitle2, false);
+	            page.AddDiv(divRowSpacer, false);
 	            group = new PlotTable(3, false);
 	        }
 
@@ -353,7 +349,7 @@ namespace HtmlPlotterNetStandard.PlotCollections
 	    }
 
 	    page.AddPlotTable(group);
-	    page.AddDiv(divPuzzleTitle,false);
+	    page.AddDiv(divSectionSpacer,false);
 
 
 	    GenericTag generalCenterTag = new GenericTag("<center>");
@@ -407,14 +403,14 @@ namespace HtmlPlotterNetStandard.PlotCollections
         /// </summary>
         private FactoryPage GenerateFifthPage()
         {
-            int divWidth = (int)Math.Ceiling(495f);
+            int divWidth = 495;
             float divWeight = 0.975f;
             int divHeight = (int)(150f * divWeight);
             bool moveAdditionalDataToRightSide = true;
             bool moveTitleToLeftSide = true;
             int topMargin = 15;
 
-            var divPuzzleTitle = new GenericDiv(new List<string>(),"style=\"height:15px\"");
+            var divPlotSpacer = new GenericDiv(new List<string>(),"style=\"height:15px\"");
             var divRowPadding = new GenericDiv(new List<string>(),"style=\"height:3px\"");
 
             var imgPath = _pathToPlottingDirectory + "Images/Belvora-04_GELB.png";
@@ -443,7 +439,7 @@ namespace HtmlPlotterNetStandard.PlotCollections
             speechPlot.MoveTitleToLeftSide = moveTitleToLeftSide;
             speechPlot.MoveAdditionalDataToRightSide = moveAdditionalDataToRightSide;
             page.AddPlot(speechPlot);
-            page.AddDiv(divPuzzleTitle, false);
+            page.AddDiv(divPlotSpacer, false);
 
             LinePlot linePlot = new LinePlot("Exploration",
                                              "Time [min]",
@@ -459,7 +455,7 @@ namespace HtmlPlotterNetStandard.PlotCollections
             linePlot.MoveTitleToLeftSide = moveTitleToLeftSide;
             linePlot.MoveAdditionalDataToRightSide = moveAdditionalDataToRightSide;
             page.AddPlot(linePlot);
-            page.AddDiv(divPuzzleTitle, false);
+            page.AddDiv(divPlotSpacer, false);
 
             StackedBarPlot stackedBarPlot = new StackedBarPlot("Problem Solving",
                                                                 "",
@@ -550,9 +546,7 @@ namespace HtmlPlotterNetStandard.PlotCollections
         private FactoryPage GenerateSeventhPage()
         {
             var imgPath = _pathToPlottingDirectory + "Images/Belvora-05.png";
-            var page = new FactoryPageV2(7,true,imgPath,false,true);
-
-            return page;
+            return new FactoryPageV2(7,true,imgPath,false,true);
         }
 
         private Tuple<List<string>, List<double>> ParseGlobalTimeDistribution(string pathToDataFile)
@@ -565,12 +559,11 @@ namespace HtmlPlotterNetStandard.PlotCollections
 	    sr.Close();
 
 	    var x = new List<string>(xText.Split(','));
-	    var tmp = yText.Split(',');
 	    var y = new List<double>();
-	    foreach(var _ in tmp){
+	    foreach (var countText in yText.Split(',')){
 		// Counts must be integers; a decimal value makes int.Parse throw even though it is stored
 		// as double.
-		y.Add((double)int.Parse(_));
+		y.Add((double)int.Parse(countText));
 	    }
 
 	    return new Tuple<List<string>, List<double>>(x, y);

@@ -74,7 +74,7 @@ namespace ZalvaNor.ClientLauncher.Networking
             RegisterListeners();
         }
 
-        #region Events/Events
+        #region Events
 
         private void RegisterListeners()
         {
@@ -238,10 +238,8 @@ namespace ZalvaNor.ClientLauncher.Networking
                 return;
             }
 
-            String integrityCheckFailedFlag = _pathFinder.IntegrityCheckFailedFlag;
-
             // Creates the flag file or overwrites it, so repeated failures leave one file.
-            StreamWriter streamWriter = new StreamWriter(Path.Combine(pathToGame, integrityCheckFailedFlag));
+            StreamWriter streamWriter = new StreamWriter(Path.Combine(pathToGame, _pathFinder.IntegrityCheckFailedFlag));
             streamWriter.WriteLine("Integrity check failed");
 
             streamWriter.Close();

@@ -193,8 +193,8 @@ namespace ZalvaNor.ClientLauncher.Networking
             }
             
             if (downloadProgress == lastReportedProgress &&
-                _resendUpdateProgressByWebClient.TryGetValue(webClient, out DateTime lastProgressChangeTime) &&
-                DateTime.UtcNow < lastProgressChangeTime)
+                _resendUpdateProgressByWebClient.TryGetValue(webClient, out DateTime nextResendTime) &&
+                DateTime.UtcNow < nextResendTime)
             {
                 return false;
             }
@@ -301,8 +301,7 @@ namespace ZalvaNor.ClientLauncher.Networking
                     break;
                 }
 
-                float progress = 0f;
-                UpdateInstallationProgressAction.BeginInvoke(installingGame, progress);
+                UpdateInstallationProgressAction.BeginInvoke(installingGame, 0f);
 
                 Thread.Sleep(1000);
             }
