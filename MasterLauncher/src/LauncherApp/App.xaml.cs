@@ -111,11 +111,11 @@ namespace LauncherApp
         /// </summary>
         public static bool IsConnectedToBackend
         {
-            get => __isConnectedToBacked;
+            get => _isConnectedToBackend;
             set
             {
-                __isConnectedToBacked = value;
-                if (__isConnectedToBacked)
+                _isConnectedToBackend = value;
+                if (_isConnectedToBackend)
                 {
                     LauncherWindow?.AppChanges.Invoke(MasterLauncher.AppUpdates.ConnectedToBackend);
                 }
@@ -215,7 +215,7 @@ namespace LauncherApp
 
         public static int PortForDownloadServer = 33533;
 
-        private static bool __isConnectedToBacked = false;
+        private static bool _isConnectedToBackend = false;
 
         private static SerializerManager? _serializerManager = null;
         public static SerializerManager SerializerManager

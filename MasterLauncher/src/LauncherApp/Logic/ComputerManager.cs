@@ -253,18 +253,18 @@ namespace LauncherApp.Logic {
             // A write lock is needed because the queue is cleared: each disconnected PC is
             // returned to one caller only.
             return _pcLock.ExecuteWithWriteLock(() => {
-                List<Computer> rcsc = new List<Computer>(_disconnectedPCs);
+                List<Computer> disconnectedPcs = new List<Computer>(_disconnectedPCs);
                 _disconnectedPCs.Clear();
-                return rcsc;
+                return disconnectedPcs;
             });
         }
         
         public List<Computer> GetNewlyConnectedPcs() {
             // Like GetDisconnectedPcs, each new PC is returned once, then the queue is empty.
             return _pcLock.ExecuteWithWriteLock(() => {
-                List<Computer> rcsc = new List<Computer>(_newPCs);
+                List<Computer> newPcs = new List<Computer>(_newPCs);
                 _newPCs.Clear();
-                return rcsc;
+                return newPcs;
             });
         }
 

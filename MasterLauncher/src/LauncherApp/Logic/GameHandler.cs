@@ -90,8 +90,7 @@ namespace LauncherApp.Logic
             if (backendConnectionManager is null || !backendConnectionManager.IsInitialized)
             {
                 Log.LogInfo("[GameHandler] There currently is no connection to the backend! Loading offline data.");
-                List<VersionInformation> data = LoadGameInformationFromFile();
-                GameData = data;
+                GameData = LoadGameInformationFromFile();
                 callOnDataReceived(GameData);
                 return;
             }
@@ -104,8 +103,7 @@ namespace LauncherApp.Logic
                 if (versionInformation.Count == 0)
                 {
                     Log.LogWarning("[GameHandler] We received no game data. This is probably due to an error in the backend! Loading the offline data instead.");
-                    List<VersionInformation> data = LoadGameInformationFromFile();
-                    GameData = data;
+                    GameData = LoadGameInformationFromFile();
                     callOnDataReceived(GameData);
                     return;
                 }
@@ -114,9 +112,9 @@ namespace LauncherApp.Logic
                 // The lookup is rebuilt from scratch. Add throws if the reply holds the same
                 // GameType twice.
                 _loadedDataByGame.Clear();
-                foreach (VersionInformation can in versionInformation)
+                foreach (VersionInformation gameInfo in versionInformation)
                 {
-                    _loadedDataByGame.Add(can.Game, can);
+                    _loadedDataByGame.Add(gameInfo.Game, gameInfo);
                 }
                 // GameData must be set before saving, because SaveGameInformation serializes the
                 // GameData property. Setting it also fires GameDataLoadedAction.

@@ -489,14 +489,12 @@ namespace LauncherApp.Logic
         /// </summary>
         public List<string> GetErrorLog()
         {
-            List<string> logCopy = _errorLock.ExecuteWithWriteLock(() =>
+            return _errorLock.ExecuteWithWriteLock(() =>
             {
                 List<String> copy = new List<string>(_errorLog);
                 _errorLog.Clear();
                 return copy;
             });
-
-            return logCopy;
         }
 
         public void StartSession(BelvoraSession session, bool isBelvoraGameAnalysisSession)

@@ -33,12 +33,12 @@ namespace LauncherApp.Views
         /// Counts down once per window tick; starts at zero, so the first tick already runs a
         /// disconnected-client check.
         /// </summary>
-        private int _tikzUntilNextDisconnectedClientCheck;
+        private int _ticksUntilNextDisconnectedClientCheck;
         /// <summary>
         /// Number of ticks in roughly one second, assuming TickLength is in milliseconds; integer
         /// division truncates, e.g. a TickLength of 30 gives 33 ticks.
         /// </summary>
-        private int _tiksBetweenDisconnectedClientCheck = (1000 / MasterLauncher.TickLength);
+        private int _ticksBetweenDisconnectedClientChecks = (1000 / MasterLauncher.TickLength);
         
         public MainView()
         {
@@ -61,8 +61,8 @@ namespace LauncherApp.Views
         /// </summary>
         private void HandleTimePassed()
         {
-            _tikzUntilNextDisconnectedClientCheck--;
-            if (_tikzUntilNextDisconnectedClientCheck <= 0)
+            _ticksUntilNextDisconnectedClientCheck--;
+            if (_ticksUntilNextDisconnectedClientCheck <= 0)
             {
                 // Closed connections must be determined before asking for disconnected PCs, or the
                 // list may not include clients that dropped since the last check.
@@ -76,7 +76,7 @@ namespace LauncherApp.Views
                     _downloadView?.HandleClientDisconnect(disconnectedPcs);
                 }
                 
-                _tikzUntilNextDisconnectedClientCheck = _tiksBetweenDisconnectedClientCheck;
+                _ticksUntilNextDisconnectedClientCheck = _ticksBetweenDisconnectedClientChecks;
             }
         }
 

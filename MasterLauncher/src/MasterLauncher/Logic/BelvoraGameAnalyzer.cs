@@ -161,7 +161,7 @@ namespace MasterLauncher.Logic
 
                         var html = await page.GetContentAsync();
 
-                        PdfOptions options1 = new PdfOptions
+                        PdfOptions pdfOptions = new PdfOptions
                         {
                             Format = PuppeteerSharp.Media.PaperFormat.A4,
                             Landscape = true,
@@ -180,7 +180,7 @@ namespace MasterLauncher.Logic
                         string fullOutPath = outPath + outputFileName;
 
                         ZalvaNor.Util.Log.LogInfo("[BelvoraGameAnalyzer] Generating PDF in: " + fullOutPath);
-                        await page.PdfAsync(fullOutPath, options1);
+                        await page.PdfAsync(fullOutPath, pdfOptions);
                     }
                 }
                 catch (Exception pdfException)
@@ -207,17 +207,17 @@ namespace MasterLauncher.Logic
         {
             bool hasMoreSessions = _startThreadLock.ExecuteWithWriteLock(() =>
             {
-                var hadAnymoreSessions = _sessionListLock.ExecuteWithReadLock(() =>
+                var isQueueEmpty = _sessionListLock.ExecuteWithReadLock(() =>
                 {
                     return _serializedSessionToGeneratePDFsFor.Count == 0;
                 });
-                // True means the queue is empty, despite the name. The thread is then released so
+                // True means the queue is empty. The thread is then released so
                 // the next GeneratePDFs starts a new one.
-                if (hadAnymoreSessions)
+                if (isQueueEmpty)
                 {
                     _pdfGeneratorThread = null;
                 }
-                return !hadAnymoreSessions;
+                return !isQueueEmpty;
             });
 
             // The next session runs on the same thread after _startThreadLock is released (it is

@@ -28,7 +28,7 @@ namespace MasterLauncher.Network
         /// Counts down once per launcher tick while a target is active. When it reaches zero, the
         /// download is treated as failed.
         /// </summary>
-        private int _tiksUntilDownloadTimeout;
+        private int _ticksUntilDownloadTimeout;
         /// <summary>
         /// Holds at most one open task per game. A later request for the same game merges its
         /// clients into that task rather than queueing a second one.
@@ -56,9 +56,9 @@ namespace MasterLauncher.Network
                 if (_currentDownloadTarget != null)
                 {
                     // This only runs while a target is set, so an idle uploader never times out.
-                    _tiksUntilDownloadTimeout--;
+                    _ticksUntilDownloadTimeout--;
 
-                    if (_tiksUntilDownloadTimeout <= 0)
+                    if (_ticksUntilDownloadTimeout <= 0)
                     {
                         Log.LogError("[ClientLauncherUploader] The current download target did not send us a download "
                             + $"progress update for more than {_emergencyDownloadFailedWaitTime} ms." 
@@ -198,7 +198,7 @@ namespace MasterLauncher.Network
         {
             // Converts milliseconds to ticks. For example, if TickLength were 100, 60000 / 100
             // gives 600 ticks. Integer division rounds down.
-            _tiksUntilDownloadTimeout = _emergencyDownloadFailedWaitTime / LauncherApp.MasterLauncher.TickLength;
+            _ticksUntilDownloadTimeout = _emergencyDownloadFailedWaitTime / LauncherApp.MasterLauncher.TickLength;
         }
 
         private void HandleDisconnectedClient(BifrostClient.ConnectionStatus newState, BifrostClient client)

@@ -108,20 +108,20 @@ namespace MasterLauncher.Network
                         }
                     }
 
-                    // True means no deadlines remain, despite the name. The loop then stops and
+                    // True means no deadlines remain. The loop then stops and
                     // clears the running flag.
-                    bool anyHadTimeouts = true;
+                    bool noTimeoutsLeft = true;
 
                     foreach (KeyValuePair<BifrostClient, Dictionary<GameType, TimeoutInformation>> keyValuePair in _timeoutByClientAndGame)
                     {
                         if (keyValuePair.Value.Count > 0)
                         {
-                            anyHadTimeouts = false;
+                            noTimeoutsLeft = false;
                             break;
                         }
                     }
 
-                    if (anyHadTimeouts)
+                    if (noTimeoutsLeft)
                     {
                         _timeoutByClientAndGame.Clear();
                         _timeoutThreadRunning = false;

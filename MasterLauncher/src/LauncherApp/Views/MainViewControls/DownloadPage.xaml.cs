@@ -183,11 +183,11 @@ namespace LauncherApp.Views.MainViewControls
 
             // These PCs are listed besides the connected ones so that clients needing a different
             // launcher version still appear.
-            List<Computer> matchingVersionPcs = MasterLauncherApp.ComputerManager.GetPcsWithWrongClientVersion();
+            List<Computer> wrongVersionPcs = MasterLauncherApp.ComputerManager.GetPcsWithWrongClientVersion();
             MasterLauncherApp.ComputerManager.NewClientWithWrongVersionAction.ListenerOnMainThread.RegisterMasterListener(
                 AddNewClient);
 
-            foreach (Computer clientPC in matchingVersionPcs)
+            foreach (Computer clientPC in wrongVersionPcs)
             {
                 AddClientElements(clientPC);
             }
@@ -250,10 +250,10 @@ namespace LauncherApp.Views.MainViewControls
                 // client already has a view reuses it instead of getting a fresh one.
                 if (!_downloadViewByClient.ContainsKey(client.Client))
                 {
-                    DownloadDetailsView nvDownloadDetails =
+                    DownloadDetailsView downloadDetailsView =
                         new DownloadDetailsView(_gameData, client, _gmDetails,
                             _installImageSource, _updateRequiredImageSource, _upToDateImageSource, _noLicenseImageSource);
-                    _downloadViewByClient.Add(client.Client, nvDownloadDetails);
+                    _downloadViewByClient.Add(client.Client, downloadDetailsView);
                 }
             });
         }
@@ -326,10 +326,10 @@ namespace LauncherApp.Views.MainViewControls
                 // exists, so it is rebuilt on demand before being shown.
                 if (!_downloadViewByClient.ContainsKey(client.Client))
                 {
-                    DownloadDetailsView nvDownloadDetails =
+                    DownloadDetailsView downloadDetailsView =
                         new DownloadDetailsView(_gameData, client, _gmDetails, 
                             _installImageSource, _updateRequiredImageSource, _upToDateImageSource, _noLicenseImageSource);
-                    _downloadViewByClient.Add(client.Client, nvDownloadDetails);
+                    _downloadViewByClient.Add(client.Client, downloadDetailsView);
                 }
             });
     
@@ -424,9 +424,9 @@ namespace LauncherApp.Views.MainViewControls
 
             foreach (Computer pc in pcsToDeactivateButton)
             {
-                if (_downloadViewByClient.TryGetValue(pc.Client, out DownloadDetailsView nv))
+                if (_downloadViewByClient.TryGetValue(pc.Client, out DownloadDetailsView detailsView))
                 {
-                    nv.DeactivateUpdateButtonFor(game);
+                    detailsView.DeactivateUpdateButtonFor(game);
                 }
             }
         }

@@ -85,7 +85,7 @@ namespace LauncherApp.Views.MainViewControls
         /// <summary>
         /// Gets the client data by its row in the client area grid.
         /// </summary>
-        private Dictionary<ClientListEntry, ClientData> _computerDataByButton = new Dictionary<ClientListEntry, ClientData>();
+        private Dictionary<ClientListEntry, ClientData> _clientDataByListEntry = new Dictionary<ClientListEntry, ClientData>();
 
         private readonly SmartReadWriteLock _gridLock = new SmartReadWriteLock(System.Threading.LockRecursionPolicy.SupportsRecursion);
         
@@ -230,9 +230,9 @@ namespace LauncherApp.Views.MainViewControls
 
         private const int _emergencyButtonReenableWaitTime = 20000;
 
-        private int _tiksUntilReenablingTheCancelButton = -1;
-        private int _tiksUntilReenablingTheStopButton = -1;
-        private int _tiksUntilReenablingTheRestoreButton = -1;
+        private int _ticksUntilReenablingTheCancelButton = -1;
+        private int _ticksUntilReenablingTheStopButton = -1;
+        private int _ticksUntilReenablingTheRestoreButton = -1;
 
         #endregion
 
@@ -354,8 +354,7 @@ namespace LauncherApp.Views.MainViewControls
                 return;
             }
 
-            GameType newGameType = _gameByDropdownLabel[gameString];
-            _currentGame = newGameType;
+            _currentGame = _gameByDropdownLabel[gameString];
             // Setting SelectedValue programmatically can raise the selection handler again; it
             // calls this method with the same label, which only does the same work again.
             GameComboBox.SelectedValue = gameString;
@@ -513,8 +512,7 @@ namespace LauncherApp.Views.MainViewControls
             GameComboBox.Items.Add(LANGUAGE_CHOOSE_STRING);
             foreach (VersionInformation versionInfo in _loadedData)
             {
-                var localVersionInformation = versionInfo;
-                var gameStatus = MasterLauncherApp.GameHandler.GetGameStatus(localVersionInformation.Game);
+                var gameStatus = MasterLauncherApp.GameHandler.GetGameStatus(versionInfo.Game);
 
                 //only games that are installed and not installing/uninstalling shall be shown
                 switch (gameStatus)
@@ -529,8 +527,8 @@ namespace LauncherApp.Views.MainViewControls
                     }
                     default:
                     {
-                        GameComboBox.Items.Add(localVersionInformation.Game.ToString());
-                        _gameByDropdownLabel.Add(localVersionInformation.Game.ToString(), localVersionInformation.Game);
+                        GameComboBox.Items.Add(versionInfo.Game.ToString());
+                        _gameByDropdownLabel.Add(versionInfo.Game.ToString(), versionInfo.Game);
                         break;
                     }
                 }
@@ -595,10 +593,10 @@ namespace LauncherApp.Views.MainViewControls
                     // rows by computer name.
                     int rowForClient = ClientGrid.RowDefinitions.Count - 1;
                     //create the client select button
-                    ClientListEntry button = new ClientListEntry(this, pc.ComputerName, _assignClientButtonSource, _assignClientButtonHoverSource);
+                    ClientListEntry listEntry = new ClientListEntry(this, pc.ComputerName, _assignClientButtonSource, _assignClientButtonHoverSource);
 
                     ContentControl content = new ContentControl();
-                    content.Content = button;
+                    content.Content = listEntry;
                     Grid.SetRow(content, rowForClient); //so as to show correctly when turned to visible
 
                     ClientGrid.Children.Add(content);
@@ -607,10 +605,10 @@ namespace LauncherApp.Views.MainViewControls
                     ClientData clientData = new ClientData()
                     {
                         Client = pc,
-                        ListEntry = button,
+                        ListEntry = listEntry,
                         ClientControl = content
                     };
-                    _computerDataByButton.Add(button, clientData);
+                    _clientDataByListEntry.Add(listEntry, clientData);
                     AllConnectedClients.Add(clientData);
 
                     
@@ -644,7 +642,7 @@ namespace LauncherApp.Views.MainViewControls
         /// <param name="listEntry"></param>
         public void OnClientButtonClicked(ClientListEntry listEntry)
         {
-            LastSelectedClientData = _computerDataByButton[listEntry];
+            LastSelectedClientData = _clientDataByListEntry[listEntry];
         }
 
         /// <summary>
@@ -921,21 +919,21 @@ namespace LauncherApp.Views.MainViewControls
         {
             // Converts milliseconds into ticks of the launcher window; for example, 20000 ms with
             // a 100 ms tick gives 200 ticks, and integer division rounds down.
-            _tiksUntilReenablingTheCancelButton = duration / MasterLauncher.TickLength;
+            _ticksUntilReenablingTheCancelButton = duration / MasterLauncher.TickLength;
             ChangeCancelButtonEnabledness(false);
             _waitingToEnableCancelButton = true;
         }
         
         private void DisableStopSessionButton(int duration = _emergencyButtonReenableWaitTime)
         {
-            _tiksUntilReenablingTheStopButton = duration / MasterLauncher.TickLength;
+            _ticksUntilReenablingTheStopButton = duration / MasterLauncher.TickLength;
             ChangeStopSessionButtonEnabledness(false);
             _waitingToEnableStopButton = true;
         }
 
         private void DisableRestoreSessionButton(int duration = _emergencyButtonReenableWaitTime)
         {
-            _tiksUntilReenablingTheRestoreButton = duration / MasterLauncher.TickLength;
+            _ticksUntilReenablingTheRestoreButton = duration / MasterLauncher.TickLength;
             ChangeRestoreSessionButtonEnabledness(false);
             _waitingToEnableRestoreButton = true;
         }
@@ -1265,13 +1263,13 @@ namespace LauncherApp.Views.MainViewControls
                     allFieldsHaveValue = false;
                 }
 
-                bool atLeastOneClient = false;
+                bool hasGmNameAndClient = false;
                 // A game master name and at least one assigned client are both required; the
                 // flag's name covers both conditions.
                 if (!String.IsNullOrEmpty(GmNameTextBox.Text)
                     && _assignmentControl.GetAssignedClients().Count > 0)
                 {
-                    atLeastOneClient = true;
+                    hasGmNameAndClient = true;
                 }
 
                 if (_isGameStopping)
@@ -1279,7 +1277,7 @@ namespace LauncherApp.Views.MainViewControls
                     allFieldsHaveValue = false;
                 }
 
-                allFieldsHaveValue &= atLeastOneClient;
+                allFieldsHaveValue &= hasGmNameAndClient;
 
                 ChangeCreateSessionButtonEnabledness(allFieldsHaveValue);
             });
@@ -1874,8 +1872,8 @@ namespace LauncherApp.Views.MainViewControls
         {
             if (_waitingToEnableCancelButton)
             {
-                _tiksUntilReenablingTheCancelButton -= 1;
-                if (_tiksUntilReenablingTheCancelButton <= 0)
+                _ticksUntilReenablingTheCancelButton -= 1;
+                if (_ticksUntilReenablingTheCancelButton <= 0)
                 {
                     ChangeCancelButtonEnabledness(true);
                     _waitingToEnableCancelButton = false;
@@ -1884,8 +1882,8 @@ namespace LauncherApp.Views.MainViewControls
             
             if (_waitingToEnableStopButton)
             {
-                _tiksUntilReenablingTheStopButton -= 1;
-                if (_tiksUntilReenablingTheStopButton <= 0)
+                _ticksUntilReenablingTheStopButton -= 1;
+                if (_ticksUntilReenablingTheStopButton <= 0)
                 {
                     ChangeStopSessionButtonEnabledness(true);
                     _waitingToEnableStopButton = false;
@@ -1894,8 +1892,8 @@ namespace LauncherApp.Views.MainViewControls
 
             if (_waitingToEnableRestoreButton)
             {
-                _tiksUntilReenablingTheRestoreButton -= 1;
-                if (_tiksUntilReenablingTheRestoreButton <= 0)
+                _ticksUntilReenablingTheRestoreButton -= 1;
+                if (_ticksUntilReenablingTheRestoreButton <= 0)
                 {
                     ChangeRestoreSessionButtonEnabledness(true);
                     _waitingToEnableRestoreButton = false;
@@ -2023,9 +2021,9 @@ namespace LauncherApp.Views.MainViewControls
             int rowIndex = AllPlayerGrid.RowDefinitions.Count - 1;
 
             //initialize the controls for the player
-            var button = new PlayerDetails(this, player);
+            var playerDetails = new PlayerDetails(this, player);
             ContentControl content = new ContentControl();
-            content.Content = button;
+            content.Content = playerDetails;
             Grid.SetRow(content, rowIndex);
 
             AllPlayerGrid.Children.Add(content);
@@ -2033,18 +2031,18 @@ namespace LauncherApp.Views.MainViewControls
             var playerData = new PlayerData()
             {
                 Player = player,
-                GuiElements = button,
-                PlayerSelectButton = button.ChooseClientButton,
-                DeletePlayerButton = button.DeletePlayerButton,
-                PlayerNameBox = button.PlayerNameBox,
-                PlayerMailBox = button.PlayerMailBox
+                GuiElements = playerDetails,
+                PlayerSelectButton = playerDetails.ChooseClientButton,
+                DeletePlayerButton = playerDetails.DeletePlayerButton,
+                PlayerNameBox = playerDetails.PlayerNameBox,
+                PlayerMailBox = playerDetails.PlayerMailBox
             };
             // Both buttons map to the same PlayerData, so either one leads back to the same
             // player.
-            _playerDataByButton.Add(button.ChooseClientButton, playerData);
-            _playerDataByButton.Add(button.DeletePlayerButton, playerData);
-            _playerDataByPlayerBox.Add(button.PlayerNameBox, playerData);
-            _playerDataByPlayerBox.Add(button.PlayerMailBox, playerData);
+            _playerDataByButton.Add(playerDetails.ChooseClientButton, playerData);
+            _playerDataByButton.Add(playerDetails.DeletePlayerButton, playerData);
+            _playerDataByPlayerBox.Add(playerDetails.PlayerNameBox, playerData);
+            _playerDataByPlayerBox.Add(playerDetails.PlayerMailBox, playerData);
             _allCreatedPlayers.Add(playerData);
 
             return playerData;

@@ -165,7 +165,7 @@ namespace MasterLauncher.Logic.Plotting
 
 
             _SpeechXData = new List<string>();
-            List<double> totalSpeakList = new List<double>();
+            List<double> silenceShares = new List<double>();
 
             _SpeechData = new Dictionary<int, List<double>>();
             _MovementData = new Dictionary<int, List<double>>();
@@ -259,9 +259,9 @@ namespace MasterLauncher.Logic.Plotting
 
             // Silence at each time step is 100 minus the sum of all player shares, clamped at 0;
             // e.g. shares 30 and 50 give 20.
-            for (int i2 = 0; i2 < _SpeechXData.Count; i2++)
+            for (int timeStep = 0; timeStep < _SpeechXData.Count; timeStep++)
             {
-                double totalShare = 100.0;
+                double silenceShare = 100.0;
                 foreach (ulong userId in _PlayerNumberByUserID.Keys)
                 {
                     int playerId = _PlayerNumberByUserID[userId];
@@ -269,20 +269,20 @@ namespace MasterLauncher.Logic.Plotting
                     if (_SpeechData.ContainsKey(playerId))
                     {
                         // Players with fewer samples simply add nothing at the later steps.
-                        if (i2 < _SpeechData[playerId].Count)
+                        if (timeStep < _SpeechData[playerId].Count)
                         {
-                            totalShare -= _SpeechData[playerId][i2];
+                            silenceShare -= _SpeechData[playerId][timeStep];
                         }
                     }
                 }
-                if (totalShare < 0)
+                if (silenceShare < 0)
                 {
-                    totalShare = 0;
+                    silenceShare = 0;
                 }
 
-                totalSpeakList.Add(totalShare);
+                silenceShares.Add(silenceShare);
             }
-            _SpeechData.Add(_silenceNumber, totalSpeakList);
+            _SpeechData.Add(_silenceNumber, silenceShares);
 
 
             GenerateHuxley1Plot(pathToPlotDataDirectory, sessionStart, names, playerNameByPlayerNumber);

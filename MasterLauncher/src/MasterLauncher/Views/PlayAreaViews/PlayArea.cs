@@ -22,7 +22,7 @@ namespace MasterLauncher.Views.PlayAreaViews
         public TextBlock InnerAreaNameLabel;
         public Grid PlayAreaGrid;
 
-        private string _tempTempPlayAreaName = "";
+        private string _tempPlayAreaName = "";
         private byte _tempPlayAreaLimit;
 
         /// <summary>
@@ -33,11 +33,11 @@ namespace MasterLauncher.Views.PlayAreaViews
         {
             set
             {
-                _tempTempPlayAreaName = value;
-                if(Controls != null) Controls.AreaNameTextBlock.Text = _tempTempPlayAreaName;
+                _tempPlayAreaName = value;
+                if(Controls != null) Controls.AreaNameTextBlock.Text = _tempPlayAreaName;
             }
 
-            get { return _tempTempPlayAreaName; }
+            get { return _tempPlayAreaName; }
         }
 
         public byte TempPlayerLimit
@@ -84,7 +84,7 @@ namespace MasterLauncher.Views.PlayAreaViews
         /// </summary>
         public void SaveTemporaryChanges()
         {
-            _playAreaName = _tempTempPlayAreaName;
+            _playAreaName = _tempPlayAreaName;
             _playerLimit = _tempPlayAreaLimit;
             _isFreeRoamingArea = _tempIsFreeRoamingArea;
 

@@ -137,8 +137,8 @@ namespace MasterLauncher.Views.PlayAreaViews
         
         public void HandlePlayAreaNameInput(object sender, KeyEventArgs e)
         {
-            TextBox activeCountField = sender as TextBox;
-            if (activeCountField == null)
+            TextBox editedNameBox = sender as TextBox;
+            if (editedNameBox == null)
             {
                 Log.LogInfo($"Problem with parsing the textbox!");
                 return;
@@ -149,7 +149,7 @@ namespace MasterLauncher.Views.PlayAreaViews
                 return;
             }
             // Key input from any box other than the one opened for editing is ignored.
-            if (activeCountField != _lastSelectedBox)
+            if (editedNameBox != _lastSelectedBox)
             {
                 Log.LogInfo($"[AssignmentControl] unexpected box changed!");
                 return;
@@ -232,11 +232,11 @@ namespace MasterLauncher.Views.PlayAreaViews
             }
 
             PlayArea area = _playAreaByButton[button];
-            TextBox targetArea = area.Controls.AreaNameBox;
+            TextBox targetNameBox = area.Controls.AreaNameBox;
 
             // True when the edit button of the area already being edited is pressed again, which
             // acts as a toggle: the name is saved and editing is not reopened.
-            var canChangeBox = targetArea == _lastSelectedBox;
+            var isSameBoxClickedAgain = targetNameBox == _lastSelectedBox;
             if (_lastSelectedBox != null)
             {
                 // Any open edit, on this or another area, is committed before switching, so only
@@ -244,10 +244,10 @@ namespace MasterLauncher.Views.PlayAreaViews
                 SavePlayAreaNameChange();
             }
 
-            if (canChangeBox)
+            if (isSameBoxClickedAgain)
                 return;
 
-            _lastSelectedBox = targetArea;
+            _lastSelectedBox = targetNameBox;
 
             area.Controls.AreaNameBox.Visibility = Visibility.Visible;
             area.Controls.AreaNameBox.Focus();

@@ -47,10 +47,10 @@ namespace LauncherApp.Views.MainViewControls.DownloadPageViews
 
         private void OnSaveClientLauncherButtonClicked(object sender, RoutedEventArgs e)
         {
-            string pathToUpdater = PathFinder.GetPathToClientLauncherInstaller();
+            string pathToInstaller = PathFinder.GetPathToClientLauncherInstaller();
             // A null, empty or blank path means there is no setup file to copy, so the user is
             // told and no dialog opens.
-            if (string.IsNullOrWhiteSpace(pathToUpdater))
+            if (string.IsNullOrWhiteSpace(pathToInstaller))
             {
                 MessageBox.Show(LauncherApp.Utils.UserMessages_eng.ClientLauncherInstallerNotFound, LauncherApp.Utils.UserMessages_eng.ClientLauncherInstallerNotFound_Caption);
                 return;
@@ -64,7 +64,7 @@ namespace LauncherApp.Views.MainViewControls.DownloadPageViews
             // does nothing. Overwrite is on because the dialog has already asked about replacing
             // an existing file.
             if (dialog.ShowDialog() == true)
-                System.IO.File.Copy(pathToUpdater, dialog.FileName, true);
+                System.IO.File.Copy(pathToInstaller, dialog.FileName, true);
         }
 
         private void SaveClientLauncherButton_OnMouseEnter(object sender, MouseEventArgs e)

@@ -136,12 +136,12 @@ namespace LauncherApp.Views.MainViewControls.GameSessionViews
                         // The number of rows is taken from the area's saved player limit. When it
                         // changes, every row in the area is thrown away and rebuilt, so the
                         // clients and players assigned to it are dropped.
-                        var shouldCount = area.GetSavedPlayerLimit();
-                        var hasCount = _controlsByPlayArea[area];
-                        if( shouldCount != hasCount.Count )
+                        var targetRowCount = area.GetSavedPlayerLimit();
+                        var existingRows = _controlsByPlayArea[area];
+                        if( targetRowCount != existingRows.Count )
                         {
                             // recreate the controls
-                            foreach( var control in hasCount )
+                            foreach( var control in existingRows )
                             {
                                 DeleteControls( control );
                                 _assignmentControls.Remove( control );
@@ -152,11 +152,11 @@ namespace LauncherApp.Views.MainViewControls.GameSessionViews
                             // left in place, so the grid keeps growing.
                             _controlsByPlayArea[area].Clear();
 
-                            for( int i = 0; i < shouldCount; i++ )
+                            for( int i = 0; i < targetRowCount; i++ )
                             {
                                 // Only the final row of the area gets the last-row flag, matching
                                 // GenerateControlsForArea.
-                                AddControlForPlayArea( area, i == shouldCount - 1 );
+                                AddControlForPlayArea( area, i == targetRowCount - 1 );
                             }
                         }
                     }
@@ -768,18 +768,18 @@ namespace LauncherApp.Views.MainViewControls.GameSessionViews
                 {
                     var controls = _controlsByPlayArea[playArea];
 
-                    ControlRow firstShownControl = null;
+                    ControlRow lastShownControl = null;
                     foreach( var control in controls )
                     {
                         // Assignment happens without a break, so this ends up holding the last row
-                        // with a client, not the first.
+                        // with a client.
                         if( control.AssignedClientData != null )
                         {
-                            firstShownControl = control;
+                            lastShownControl = control;
                         }
                     }
 
-                    if( firstShownControl == null )
+                    if( lastShownControl == null )
                     {
                         // An area with no assigned client has its name label hidden as well.
                         playArea.OuterAreaNameLabel.Visibility = Visibility.Collapsed;
@@ -788,18 +788,18 @@ namespace LauncherApp.Views.MainViewControls.GameSessionViews
                     {
                         // Keeps the original bottom margin so ResetGuiElements can put it back
                         // after the margin is set to 20.
-                        if( _oldBottomMarginByControls.ContainsKey( firstShownControl ) )
+                        if( _oldBottomMarginByControls.ContainsKey( lastShownControl ) )
                         {
-                            _oldBottomMarginByControls[firstShownControl] = firstShownControl.OuterBorder.Margin.Bottom;
+                            _oldBottomMarginByControls[lastShownControl] = lastShownControl.OuterBorder.Margin.Bottom;
                         }
                         else
                         {
-                            _oldBottomMarginByControls.Add( firstShownControl, firstShownControl.OuterBorder.Margin.Bottom );
+                            _oldBottomMarginByControls.Add( lastShownControl, lastShownControl.OuterBorder.Margin.Bottom );
                         }
 
-                        var margin = firstShownControl.OuterBorder.Margin;
-                        margin.Bottom = 20;
-                        firstShownControl.OuterBorder.Margin = margin;
+                        var margin = lastShownControl.OuterBorder.Margin;
+                        margin.Bottom = ControlRow.BOTTOM_MARGIN_OFFSET_FOR_LAST_ROW;
+                        lastShownControl.OuterBorder.Margin = margin;
                     }
                 }
             } );

@@ -211,7 +211,7 @@ namespace MasterLauncher.Views.MainViewControls.DownloadPageViews
             this.UpdateButton.IsEnabled = false;
             this.UpdateButton.Content = new Image
             {
-                Source = (ImageSource)_installGameDisabledSource
+                Source = _installGameDisabledSource
             };
             ValidityTextBlock.Text = GetValidityString(game);
             ValidityTextBlock.Visibility = Visibility.Hidden;
@@ -443,7 +443,7 @@ namespace MasterLauncher.Views.MainViewControls.DownloadPageViews
                             GameStateTextBlock.Text = "NO LICENSE";
                             var image = new System.Windows.Controls.Image
                             {
-                                Source = (ImageSource)_noLicenseImageSource
+                                Source = _noLicenseImageSource
                             };
                             UpdateButton.Content = image;
                             UpdateButton.IsEnabled = false;
@@ -454,7 +454,7 @@ namespace MasterLauncher.Views.MainViewControls.DownloadPageViews
                             GameStateTextBlock.Text = "NOT INSTALLED";
                             var image = new System.Windows.Controls.Image
                             {
-                                Source = (ImageSource)_noLicenseImageSource
+                                Source = _noLicenseImageSource
                             };
                             UpdateButton.Content = image;
                             UpdateButton.IsEnabled = false;
@@ -467,7 +467,7 @@ namespace MasterLauncher.Views.MainViewControls.DownloadPageViews
                                 GameStateTextBlock.Text = "INSTALL";
                                 var installImage = new System.Windows.Controls.Image
                                 {
-                                    Source = (ImageSource)_installButtonSource
+                                    Source = _installButtonSource
                                 };
                                 UpdateButton.Content = installImage;
                                 UpdateButton.IsEnabled = true;
@@ -476,7 +476,7 @@ namespace MasterLauncher.Views.MainViewControls.DownloadPageViews
                                 GameStateTextBlock.Text = "INSTALLED";
                                 var image = new System.Windows.Controls.Image
                                 {
-                                    Source = (ImageSource)_upToDateImageSource
+                                    Source = _upToDateImageSource
                                 };
                                 UpdateButton.Content = image;
                                 UpdateButton.IsEnabled = false;
@@ -493,7 +493,7 @@ namespace MasterLauncher.Views.MainViewControls.DownloadPageViews
                                 GameStateTextBlock.Text = "UPDATE";
                                 var updateImage = new System.Windows.Controls.Image
                                 {
-                                    Source = (ImageSource)_updateRequiredSource
+                                    Source = _updateRequiredSource
                                 };
                                 UpdateButton.Content = updateImage;
                                 UpdateButton.IsEnabled = true;
@@ -557,7 +557,7 @@ namespace MasterLauncher.Views.MainViewControls.DownloadPageViews
                                 GameStateTextBlock.Text = "UPDATE";
                                 var updateImage = new System.Windows.Controls.Image
                                 {
-                                    Source = (ImageSource) _updateRequiredSource
+                                    Source = _updateRequiredSource
                                 };
                                 UpdateButton.Content = updateImage;
                                 UpdateButton.IsEnabled = true;
@@ -578,26 +578,23 @@ namespace MasterLauncher.Views.MainViewControls.DownloadPageViews
 
                         case UpToDate:
                             GameStateTextBlock.Text = "INSTALLED";
-                            var image1 = new System.Windows.Controls.Image
+                            UpdateButton.Content = new System.Windows.Controls.Image
                             {
-                                Source = (ImageSource)_upToDateImageSource
+                                Source = _upToDateImageSource
                             };
-                            UpdateButton.Content = image1;
                             UpdateButton.IsEnabled = false;
                             ValidityTextBlock.Visibility = Visibility.Visible;
                             VersionInformationTextBlock.Visibility = Visibility.Visible;
-                            var version1 = MasterLauncherApp.GameHandler.GetGameVersion(_game);
-                            VersionInformationTextBlock.Text = GetGameVersionString(version1);
+                            VersionInformationTextBlock.Text = GetGameVersionString(MasterLauncherApp.GameHandler.GetGameVersion(_game));
                             _downloadFromWebRunning = false;
                             goto case WrongVersion;
 
                         case NotOwned:
                             GameStateTextBlock.Text = "NO LICENSE";
-                            var image2 = new System.Windows.Controls.Image
+                            UpdateButton.Content = new System.Windows.Controls.Image
                             {
-                                Source = (ImageSource)_noLicenseImageSource
+                                Source = _noLicenseImageSource
                             };
-                            UpdateButton.Content = image2;
                             UpdateButton.IsEnabled = false;
                             ValidityTextBlock.Visibility = Visibility.Hidden;
                             VersionInformationTextBlock.Visibility = Visibility.Hidden;
@@ -637,8 +634,7 @@ namespace MasterLauncher.Views.MainViewControls.DownloadPageViews
                                 UpdateAllClientsButton.Visibility = Visibility.Visible;
                                 ChangeUpdateAllClientButtonEnabledness(true);
                                 VersionInformationTextBlock.Visibility = Visibility.Visible;
-                                var version2 = MasterLauncherApp.GameHandler.GetGameVersion(_game);
-                                VersionInformationTextBlock.Text = GetGameVersionString(version2);
+                                VersionInformationTextBlock.Text = GetGameVersionString(MasterLauncherApp.GameHandler.GetGameVersion(_game));
                                 ValidityTextBlock.Visibility = Visibility.Visible;
                             }
 
