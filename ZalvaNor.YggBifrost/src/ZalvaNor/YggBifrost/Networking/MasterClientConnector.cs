@@ -94,16 +94,14 @@ namespace ZalvaNor.YggBifrost.Networking
 				if (ex.ErrorCode == 11001) //Host not found
 				{
 					Log.LogInfo("Host " + _host + " not found!");
-					//Try to connect again after a few seconds
-					ThreadPool.QueueUserWorkItem((callback) => ConnectToMasterLauncher());
-					return;
 				}
 				else
 				{
 					Log.LogInfo("Name lookup for " + _host + " failed: " + ex.Message);
-					ThreadPool.QueueUserWorkItem((callback) => ConnectToMasterLauncher());
-					return;
 				}
+				//Try to connect again after a few seconds
+				ThreadPool.QueueUserWorkItem((callback) => ConnectToMasterLauncher());
+				return;
 			}
 
 			// it could still be possible, that the client didn't connect, since uNetwork.ConnectToServer may run asynchronous
