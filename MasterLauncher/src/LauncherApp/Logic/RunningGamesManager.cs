@@ -362,7 +362,6 @@ namespace LauncherApp.Logic
             if(_potentiallyRunningClients.Count == 0)
             {
                 this._connectionToGmGame.SendStopMessage(gameToStop);
-                _gameStopTimeoutManager.SetTimeout(new TimeSpan(0, 0, 10));
             } else
             {
                 // Copied and cleared up front. Each callback closure keeps the copy, so the count
@@ -378,11 +377,11 @@ namespace LauncherApp.Logic
                         HandleGameStoppedOnPc(stoppedGame, stoppedClients, computer, clientsToStop);
                     });
                 }
-
-                // The timeout is set with or without clients, so the all-stopped signal fires even
-                // if no GM stop response arrives.
-                _gameStopTimeoutManager.SetTimeout(new TimeSpan(0, 0, 10));
             }
+
+            // The timeout is set with or without clients, so the all-stopped signal fires even if
+            // no GM stop response arrives.
+            _gameStopTimeoutManager.SetTimeout(new TimeSpan(0, 0, 10));
         }
 
         private void HandleGameStoppedOnPc(GameType stoppedGame, List<Computer> stoppedClients, Computer computer, List<Computer> clientsToStop)
@@ -631,9 +630,7 @@ namespace LauncherApp.Logic
                     if (_clientsToStart.Count == 0 || _clientsToStart[0].Client == null || _clientsToStart[0].Client.ConnectionState != BifrostClient.ConnectionStatus.Connected)
                     {
                         Log.LogError("Could not restore the game on all clients because there was a problem with the connection to one of the clients for which the game should be started!");
-                        _isRestoring = false;
-                        FailedToRestoreGame.Invoke(_currentGame, $"[RunningGamesManager] Failed to restore the game {_currentGame}, because at least one client could not be connected to the game!");
-                        _connectionToGmGame.ClientConnectedToGameAction.Listener.RegisterMasterListener(HandleNewClient);
+                        AbortSequentialRestore();
                         return;
                     }
 
@@ -659,6 +656,17 @@ namespace LauncherApp.Logic
             {
                 Log.LogError($"There was an exception when trying to restore the game: {ex}");
             }
+        }
+
+        /// <summary>
+        /// Ends a sequential restore that cannot go on: raises FailedToRestoreGame and switches to
+        /// the HandleNewClient listener.
+        /// </summary>
+        private void AbortSequentialRestore()
+        {
+            _isRestoring = false;
+            FailedToRestoreGame.Invoke(_currentGame, $"[RunningGamesManager] Failed to restore the game {_currentGame}, because at least one client could not be connected to the game!");
+            _connectionToGmGame.ClientConnectedToGameAction.Listener.RegisterMasterListener(HandleNewClient);
         }
 
         /// <summary>
@@ -691,9 +699,7 @@ namespace LauncherApp.Logic
                     if (notStartedPc.Client == null || notStartedPc.Client.ConnectionState != BifrostClient.ConnectionStatus.Connected)
                     {
                         Log.LogError("Could not restore the game on all clients because there was a problem with the connection to one of the clients for which the game should be started!");
-                        _isRestoring = false;
-                        FailedToRestoreGame.Invoke(_currentGame, $"[RunningGamesManager] Failed to restore the game {_currentGame}, because at least one client could not be connected to the game!");
-                        _connectionToGmGame.ClientConnectedToGameAction.Listener.RegisterMasterListener(HandleNewClient);
+                        AbortSequentialRestore();
                         return;
                     }
 
