@@ -328,23 +328,23 @@ namespace LauncherApp
                         else //so the token is valid but we need a new client because version update
                         {
                             Log.LogInfo($"[ML] The token is valid but the version is not up-to-date");
+                            MasterLauncherApp.DisableBackendReconnect = true;
                             MasterLauncherApp.YggHandshaker.CompleteHandshake(YggClientForHandshake, false);
                             MessageBox.Show(UserMessages_eng.MasterLauncherOldVersionRestart,
                                 UserMessages_eng.MasterLauncherOldVersionRestart_Caption);
-                            MasterLauncherApp.DisableBackendReconnect = true;
                             MasterLauncherApp.BackendWorld.Network.CloseAllConnections();
                             MasterLauncherApp.IsConnectedToBackend = false;
                         }
                     }
                     else //so the token is not valid and we need to delete the token
                     {
-                        MasterLauncherApp.YggHandshaker.CompleteHandshake(YggClientForHandshake, false);
-                        MessageBox.Show(UserMessages_eng.LicenseSuddenlyInvalid,
-                            UserMessages_eng.LicenseSuddenlyInvalid_Caption);
-                        // An invalid token fails the handshake, stops reconnects, drops the
+                        // An invalid token stops reconnects, fails the handshake, drops the
                         // backend link, and deletes the local licence, so the next start goes back
                         // to activation.
                         MasterLauncherApp.DisableBackendReconnect = true;
+                        MasterLauncherApp.YggHandshaker.CompleteHandshake(YggClientForHandshake, false);
+                        MessageBox.Show(UserMessages_eng.LicenseSuddenlyInvalid,
+                            UserMessages_eng.LicenseSuddenlyInvalid_Caption);
                         MasterLauncherApp.BackendWorld.Network.CloseAllConnections();
                         MasterLauncherApp.IsConnectedToBackend = false;
                         MasterLauncherApp.LicenseHandler.DeleteLicense();

@@ -131,6 +131,12 @@ namespace LauncherApp.Logic
 
                 return pc;
             });
+            // A PC with another launcher version is marked before it is registered, so
+            // AddComputer sees the wrong version.
+            if (!clientLauncherVersion.Equals(MasterLauncherApp.ExpectedClientLauncherVersion))
+            {
+                pc.MarkAsNotUpToDate();
+            }
             // The PC is registered before any reply can be sent, so later handlers that look it
             // up on pool threads always find it.
             _computerManager.AddComputer(pc);
@@ -150,7 +156,6 @@ namespace LauncherApp.Logic
                 Log.LogWarning(
                     $"Received client version {clientLauncherVersion}, which did not match the expected version " +
                     $"{MasterLauncherApp.ExpectedClientLauncherVersion}");
-                pc.MarkAsNotUpToDate();
             }
 
 
