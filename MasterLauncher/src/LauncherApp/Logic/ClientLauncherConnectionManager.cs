@@ -133,7 +133,8 @@ namespace LauncherApp.Logic
             });
             // A PC with another launcher version is marked before it is registered, so
             // AddComputer sees the wrong version.
-            if (!clientLauncherVersion.Equals(MasterLauncherApp.ExpectedClientLauncherVersion))
+            var hasExpectedVersion = clientLauncherVersion.Equals(MasterLauncherApp.ExpectedClientLauncherVersion);
+            if (!hasExpectedVersion)
             {
                 pc.MarkAsNotUpToDate();
             }
@@ -143,7 +144,7 @@ namespace LauncherApp.Logic
             // If the versions don't match, no success message is sent and the handshake stays
             // open. It is completed later with false in HandleClientLauncherDownloadSuccess, after
             // the client has updated its launcher.
-            if (clientLauncherVersion.Equals(MasterLauncherApp.ExpectedClientLauncherVersion))
+            if (hasExpectedVersion)
             {
                 Log.LogInfo(
                     $"Received client version {clientLauncherVersion}, which matched the expected version" +
