@@ -267,9 +267,7 @@ namespace ZalvaNor.Firewall.FirewallHelper
 
                 _timeoutThread = new Thread(FinishAfterTimeout);
                 _timeoutThread.Start();
-                // With false, the runner's exit code is not reported, and the finished action
-                // comes from the timeout thread.
-                StartNetshRunner(netshArguments, false);
+                StartNetshRunner(netshArguments);
             }
             catch (Exception e)
             {

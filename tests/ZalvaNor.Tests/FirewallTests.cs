@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using Xunit;
+using ZalvaNor.Belvora.Session;
 using ZalvaNor.Firewall.FirewallHelper;
 
 namespace ZalvaNor.Tests
@@ -92,6 +93,33 @@ namespace ZalvaNor.Tests
 
                 Assert.True(IsUpToDate(new FullFirewallChecker(LauncherDirectory, false)));
                 Assert.Equal(ClientRules, Rules());
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("PATH", oldPath);
+                Environment.SetEnvironmentVariable(FirewallPrograms.RulesVariable, null);
+            }
+        }
+
+        [Fact]
+        public void FixFirewallReportsTheRunnersSuccessWithoutWaitingForTheTimeout()
+        {
+            string oldPath = Environment.GetEnvironmentVariable("PATH");
+            Environment.SetEnvironmentVariable("PATH", FirewallPrograms.NetshDirectory + Path.PathSeparator + oldPath);
+            Environment.SetEnvironmentVariable(FirewallPrograms.RulesVariable, RulesFile);
+            try
+            {
+                var helper = new FirewallHelper(GameType.ClientLauncher, Path.Combine(LauncherDirectory, "ClientLauncher.exe"),
+                    Path.Combine(LauncherDirectory, "ZALVANOR_FirewallCleaner.exe"));
+                var finished = new TaskCompletionSource<bool>();
+                helper.FirewallCheckFinishedAction.Listener.RegisterMasterListener((bool success) => finished.TrySetResult(success));
+
+                helper.FixFirewall();
+
+                // the timeout thread would report false only after a minute
+                Assert.True(finished.Task.Wait(30000));
+                Assert.True(finished.Task.Result);
+                Assert.Equal(ClientRules.Take(2), Rules());
             }
             finally
             {

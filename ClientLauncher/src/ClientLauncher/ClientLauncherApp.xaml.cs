@@ -53,6 +53,12 @@ namespace ClientLauncher
 
         private UkiyoBifrostHandlerCore _ukiyoBifrostHandler;
 
+        /// <summary>
+        /// The master connection whose stop request was sent last; the stop response is answered
+        /// through it.
+        /// </summary>
+        private ConnectionToMasterLauncher _stopRequestingLogic;
+
         private ushort _masterLauncherServerPort = MasterLauncherSettings.ServerPort;
 
         private GameType _currentGame = GameType.Unknown;
@@ -117,6 +123,9 @@ namespace ClientLauncher
             _ukiyoBifrostHandler = new UkiyoBifrostHandlerCore("ClientLauncherWorld", _pathFinder, GameType.Unknown, 
                 ZalvaNor.Serialization.SerializableVersion.STANDARD_VERSION, _settingsManager, ZalvaNor.Belvora.BelvoraTracker.Instance);
             _ukiyoBifrostHandler.GameNetworkStateChangedAction.Listener.RegisterListener(UkiyoBifrostHandlerCore.GameNetworkState.ConnectionToGameClosed, HandleGameConnectionClosed);
+            // Registered once, so each stop response stops the game once, whatever the number of
+            // master connections.
+            _ukiyoBifrostHandler.StopGameResponseReceivedAction.Listener.RegisterMasterListener((GameType gameToStop, ushort timeout) => HandleGameStopResponse(gameToStop, timeout, _stopRequestingLogic));
             _ukiyoBifrostHandler.StartServer(OnBifrostSamsaraRunning);
 
             Log.LogInfo(Path.GetFullPath(_pathFinder.LocalPath));
@@ -283,6 +292,7 @@ namespace ClientLauncher
             _connectors.Clear();
             _worlds.Clear();
             _networkLogics.Clear();
+            _stopRequestingLogic = null;
             Thread.Sleep(1000);
             _autoReconnectEnabled = true;
 
@@ -340,9 +350,6 @@ namespace ClientLauncher
                 networkLogic.RestoreGameAction.Listener.RegisterMasterListener((ConnectionToMasterLauncher.GameStartInformation gameInformation) => HandleGameRestoreRequest(gameInformation, networkLogic));
                 networkLogic.HandshakeSuccessAction.Listener.RegisterMasterListener((BifrostClient client) => HandleHandshakeSuccess(client));
                 networkLogic.UpdateSessionOnClientsAction.Listener.RegisterMasterListener((BelvoraSession updatedSession) => HandleSessionUpdateReceived(updatedSession));
-                // This is registered on the shared Ukiyo handler once per connected host, so every
-                // connection that has been set up receives every stop response.
-                _ukiyoBifrostHandler.StopGameResponseReceivedAction.Listener.RegisterMasterListener((GameType gameToStop, ushort timeout) => HandleGameStopResponse(gameToStop, timeout, networkLogic));
                 networkLogic.RegisterRpcs(world.Network);
                 RunStateLabel.Dispatcher?.Invoke(UpdateText);
                 networkLogic.StartHandshake(_chosenPcName);
@@ -402,8 +409,12 @@ namespace ClientLauncher
             }
             Log.LogWarning($"Connection to master launcher {disconnectedHost} closed! Trying to reconnect");
             // FindIndex returns -1 when the host is no longer listed, for example after
-            // ConnectToGM cleared the lists, and RemoveAt(-1) then throws.
+            // ConnectToGM cleared the lists; that old connection is not rebuilt.
             int indexOfDisconnected = _hosts.FindIndex((string hostName) => hostName == disconnectedHost);
+            if (indexOfDisconnected < 0)
+            {
+                return;
+            }
             _hosts.RemoveAt(indexOfDisconnected);
             _connectors.RemoveAt(indexOfDisconnected);
             if (_currentGame != GameType.Unknown)
@@ -504,6 +515,7 @@ namespace ClientLauncher
             {
                 Log.LogInfo("Received stop game request");
                 _isGameClosing = true;
+                _stopRequestingLogic = logic;
                 _ukiyoBifrostHandler.SendStopMessage(_currentGame);
             });
         }
@@ -532,10 +544,10 @@ namespace ClientLauncher
                 _isGameClosing = false;
                 if (!success)
                 {
-                    logic.SendClientError(gameToStop, errorMessage);
+                    logic?.SendClientError(gameToStop, errorMessage);
                     return;
                 }
-                logic.SendGameStoppedMessage(gameToStop);
+                logic?.SendGameStoppedMessage(gameToStop);
             });
         }
 

@@ -57,13 +57,16 @@ namespace ZalvaNor.Bifrost.Channel
             var localIndex = index;
             var localLength = length;
 
-            _outgoingLock.ExecuteWithLock(() => 
-            {
-                _outgoingBuffer.Add(new MessageData(localData, localIndex, localLength));
-            });
             // Returning true marks the message as held here, rather than passed on along the
-            // chain.
-            return true;
+            // chain. The state is read again under the flush's lock, so a message is not added
+            // after the final flush; it then passes on (false).
+            return _outgoingLock.ExecuteWithLock(() => 
+            {
+                if(_bifrostChannel.ConnectionState != BifrostClient.ConnectionStatus.Uninitialized &&
+                    _bifrostChannel.ConnectionState != BifrostClient.ConnectionStatus.Connecting) return false;
+                _outgoingBuffer.Add(new MessageData(localData, localIndex, localLength));
+                return true;
+            });
         }
 
         private void SendBufferedMessages()

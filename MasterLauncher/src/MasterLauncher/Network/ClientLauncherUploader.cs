@@ -282,6 +282,9 @@ namespace MasterLauncher.Network
         private void HandleDownloadFailed(BifrostClient failedClient, GameType game)
         {
             Log.LogInfo($"[ClientLauncherUploader] Received notification about failed download of {game} by {failedClient}");
+            // The second before a retry is waited before the write lock is taken, so progress,
+            // tick and request handling go on meanwhile.
+            System.Threading.Thread.Sleep(1000);
             _pcUpdateLock.ExecuteWithWriteLock(() =>
             {
                 // A failure is retried on the same client without limit and without advancing the
@@ -292,9 +295,6 @@ namespace MasterLauncher.Network
                 if (!_openUploadTasksByGame.ContainsKey(game)) return;
 
                 Log.LogInfo($"[ClientLauncherUploader] Retry download!");
-                // Sleeping here keeps the write lock held for one second, which blocks progress,
-                // tick and request handling meanwhile.
-                System.Threading.Thread.Sleep(1000);
                 UploadTask runningTask = _openUploadTasksByGame[_currentlyDownloadedGame];
                 _connectionToCLs.SendDownloadRequest(_currentDownloadTarget, runningTask.Game, runningTask.GameVersion);
 

@@ -213,10 +213,11 @@ namespace ZalvaNor.ClientLauncher.Networking
                 finishedWebClient = (WebClient) sender;
                 GameType game = _downloadedGameByWebClient[finishedWebClient];
 
-                // A failed download goes to the failure handling below, not out as finished.
-                if (eventArgs.Error != null)
+                // A failed or cancelled download goes to the failure handling below, not out as
+                // finished.
+                if (eventArgs.Error != null || eventArgs.Cancelled)
                 {
-                    throw eventArgs.Error;
+                    throw eventArgs.Error ?? new OperationCanceledException();
                 }
 
                 DownloadFinishedAction.Invoke(game);

@@ -29,8 +29,8 @@ namespace MasterLauncher.Views.PlayAreaViews
         private Serializer<byte> _byteSerializer;
         private Serializer<bool> _boolSerializer;
         /// <summary>
-        /// The list is replaced by the shared MasterLauncherApp.SavedPlayAreas instance, so
-        /// removals and additions here change that shared list directly.
+        /// A copy of the shared MasterLauncherApp.SavedPlayAreas, so removals and additions here
+        /// reach that shared list only on save.
         /// </summary>
         private List<PlayArea> _savedAreas = new List<PlayArea>();
         private List<PlayArea> _unsavedAreas = new List<PlayArea>();
@@ -83,8 +83,8 @@ namespace MasterLauncher.Views.PlayAreaViews
 
         private void LoadPredefinedPlayAreas()
         {
-            // Assigns a reference, not a copy, so this view and MasterLauncherApp share one list.
-            _savedAreas = MasterLauncherApp.SavedPlayAreas;
+            // A copy, so a cancel leaves MasterLauncherApp's list as it was.
+            _savedAreas = new List<PlayArea>(MasterLauncherApp.SavedPlayAreas);
         }
 
         private void FillAreaListWithSavedAreas()
@@ -301,7 +301,7 @@ namespace MasterLauncher.Views.PlayAreaViews
             // A copy is handed over because _deletedAreas is cleared right after.
             MasterLauncherApp.DeletedPlayAreas = new List<PlayArea>(_deletedAreas);
             _deletedAreas.Clear();
-            MasterLauncherApp.SavedPlayAreas = _savedAreas;
+            MasterLauncherApp.SavedPlayAreas = new List<PlayArea>(_savedAreas);
 
             var areaBytes = PlayArea.SerializePlayAreaList(_savedAreas, _stringSerializer, _byteSerializer, _boolSerializer);
             
@@ -318,8 +318,27 @@ namespace MasterLauncher.Views.PlayAreaViews
 
         public void HandleCancelConfigButtonClicked(object sender, RoutedEventArgs e)
         {
-            // Edits stay in the areas' temporary fields and in the shared saved list, so discarded
-            // changes are not reverted here.
+            // Discarded edits are reverted: the rows follow the last saved list again, and the Temp
+            // values get the saved values back.
+            foreach (PlayArea area in _deletedAreas.Concat(_unsavedAreas))
+            {
+                area.Controls.AreaGrid.Visibility = MasterLauncherApp.SavedPlayAreas.Contains(area) ? Visibility.Visible : Visibility.Collapsed;
+            }
+            _savedAreas = new List<PlayArea>(MasterLauncherApp.SavedPlayAreas);
+            _unsavedAreas.Clear();
+            _deletedAreas.Clear();
+            foreach (PlayArea area in _savedAreas)
+            {
+                area.TempPlayAreaName = area.GetSavedPlayAreaName();
+                area.TempPlayerLimit = area.GetSavedPlayerLimit();
+                area.TempIsFreeRoamingArea = area.SupportsFreeRoaming();
+            }
+            ChangeAddPlayAreaButtonEnabledness(_savedAreas.Count < PLAY_AREA_LIMIT);
+            // The details control reads the Temp values when built, so it is built again.
+            if (_currentlyShownArea != null && _savedAreas.Contains(_currentlyShownArea))
+            {
+                ShowAreaDetails(_currentlyShownArea);
+            }
             ShowLastView();
         }
 

@@ -95,12 +95,10 @@ namespace LauncherApp.Views.MainViewControls.DownloadPageViews
 			// ShowGmDetails must run after it.
 			InitializeComponent();
 
-			SetUpUpdateButton();
-			// SetUpUpdateButton runs first and may already set button content from the image
-			// fields before they are loaded. ChangeUpdateLauncherButtonEnabledness dispatches
-			// synchronously on the UI thread, so that content is built while the image fields are
-			// still null.
+			// The image fields are loaded first, because SetUpUpdateButton may already build the
+			// button content from them.
 			LoadGuiImages();
+			SetUpUpdateButton();
 			
 			// A finished install can add a game to the session dropdown and change every banner's
 			// state, so both are refreshed.

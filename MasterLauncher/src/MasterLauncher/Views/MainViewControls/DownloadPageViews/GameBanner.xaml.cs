@@ -230,11 +230,11 @@ namespace MasterLauncher.Views.MainViewControls.DownloadPageViews
             }
             pc.GameVersionUpdateAction.ListenerOnMainThread.RegisterListener(
                 _game, HandleGameUpdatedOnClientLauncher);
-            // A new PC can make the push to all clients possible. Removing a PC is handled
-            // separately in HandlePcRemoved.
+            // A new PC can make the push to all clients possible; UpdateGmGameState then shows
+            // the offer. Removing a PC is handled separately in HandlePcRemoved.
             if (DoesUpdateAllClientsButtonNeedToBeActivated(pc))
             {
-                ChangeUpdateAllClientButtonEnabledness(true);
+                UpdateGmGameState();
             }
         }
 
@@ -274,7 +274,7 @@ namespace MasterLauncher.Views.MainViewControls.DownloadPageViews
 
             if (DoesUpdateAllClientsButtonNeedToBeActivated(updatedPc))
             {
-                ChangeUpdateAllClientButtonEnabledness(true);
+                UpdateGmGameState();
             }
         }
 
