@@ -81,10 +81,7 @@ namespace ZalvaNor.Tests
         {
             // In-process: the checker reads the rules file named here and starts the runner, which finds netsh on PATH.
             // The rules start empty: a non-empty list would be cached for five seconds.
-            string oldPath = Environment.GetEnvironmentVariable("PATH");
-            Environment.SetEnvironmentVariable("PATH", FirewallPrograms.NetshDirectory + Path.PathSeparator + oldPath);
-            Environment.SetEnvironmentVariable(FirewallPrograms.RulesVariable, RulesFile);
-            try
+            WithNetshOnPath(() =>
             {
                 var checker = new FullFirewallChecker(LauncherDirectory, false);
                 Assert.False(IsUpToDate(checker));
@@ -93,21 +90,13 @@ namespace ZalvaNor.Tests
 
                 Assert.True(IsUpToDate(new FullFirewallChecker(LauncherDirectory, false)));
                 Assert.Equal(ClientRules, Rules());
-            }
-            finally
-            {
-                Environment.SetEnvironmentVariable("PATH", oldPath);
-                Environment.SetEnvironmentVariable(FirewallPrograms.RulesVariable, null);
-            }
+            });
         }
 
         [Fact]
         public void FixFirewallReportsTheRunnersSuccessWithoutWaitingForTheTimeout()
         {
-            string oldPath = Environment.GetEnvironmentVariable("PATH");
-            Environment.SetEnvironmentVariable("PATH", FirewallPrograms.NetshDirectory + Path.PathSeparator + oldPath);
-            Environment.SetEnvironmentVariable(FirewallPrograms.RulesVariable, RulesFile);
-            try
+            WithNetshOnPath(() =>
             {
                 var helper = new FirewallHelper(GameType.ClientLauncher, Path.Combine(LauncherDirectory, "ClientLauncher.exe"),
                     Path.Combine(LauncherDirectory, "ZALVANOR_FirewallCleaner.exe"));
@@ -120,6 +109,18 @@ namespace ZalvaNor.Tests
                 Assert.True(finished.Task.Wait(30000));
                 Assert.True(finished.Task.Result);
                 Assert.Equal(ClientRules.Take(2), Rules());
+            });
+        }
+
+        /// <summary>Runs <paramref name="test"/> in-process with the netsh stand-in on PATH and this test's rules file.</summary>
+        private void WithNetshOnPath(Action test)
+        {
+            string oldPath = Environment.GetEnvironmentVariable("PATH");
+            Environment.SetEnvironmentVariable("PATH", FirewallPrograms.NetshDirectory + Path.PathSeparator + oldPath);
+            Environment.SetEnvironmentVariable(FirewallPrograms.RulesVariable, RulesFile);
+            try
+            {
+                test();
             }
             finally
             {
